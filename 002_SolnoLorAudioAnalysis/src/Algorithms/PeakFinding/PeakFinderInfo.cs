@@ -1,0 +1,8 @@
+namespace SolnoLor.AudioAnalysis.Algorithms.PeakFinding;
+
+/// <summary>
+/// Holds no members.
+/// </summary>
+public class PeakFinderInfo
+{
+}

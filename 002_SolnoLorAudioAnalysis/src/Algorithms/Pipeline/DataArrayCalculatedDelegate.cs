@@ -1,0 +1,11 @@
+using SolnoLor.Common.DataObjects;
+using SolnoLor.Objects;
+using SolnoLor.Objects.Basic;
+
+namespace SolnoLor.AudioAnalysis.Algorithms.Pipeline
+{
+    /// <summary>
+    /// The id lets one handler tell apart arrays from several sources.
+    /// </summary>
+    public delegate void DataArrayCalculatedDelegate(float[] data, int dataId);
+}

@@ -1,0 +1,14 @@
+namespace SolnoLor.Common.DataObjects
+{
+    public enum AccidentalEnum
+    {
+        /// <summary>
+        /// The values run from -2 to 2, so NONE is 0 and each member equals its shift in semitones.
+        /// </summary>
+        DOUBLEFLAT = -2,
+        FLAT,
+        NONE,
+        SHARP,
+        DOUBLESHARP
+    }
+}

@@ -1,0 +1,19 @@
+using SolnoLor.Common.Enums;
+
+namespace SolnoLor.Common.DataObjects
+{
+    public enum FollowingMode
+    {
+        /// <summary>
+        /// The values are spaced by 10, so they are stable integers when persisted.
+        /// </summary>
+        normal = 10, searching = 20, searchAndKeyshiftSearch = 30
+    }
+    public enum KeyShiftValidationState
+    {
+        /// <summary>
+        /// The values are spaced by 10, so they are stable integers when persisted.
+        /// </summary>
+        initial = 10, unsure = 20, validated = 30
+    }
+}

@@ -1,0 +1,14 @@
+namespace SolnoLor.Common.Enums
+{
+    /// <summary>
+    /// The styles offered when rendering text.
+    /// </summary>
+    public enum FontStyles
+    {
+        Regular,
+        Bold,
+        Italic,
+        BoldItalic,
+        Underlined
+    }
+}

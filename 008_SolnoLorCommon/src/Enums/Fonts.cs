@@ -1,0 +1,12 @@
+namespace SolnoLor.Common.Enums
+{
+    /// <summary>
+    /// Keys used with IFontList.getFont.
+    /// </summary>
+    public enum Fonts
+    {
+        SolnoLor,
+        TimesNewRoman,
+        Kokila
+    }
+}

@@ -1,0 +1,10 @@
+namespace SolnoLor.Common.Enums
+{
+    /// <summary>
+    /// Keys used with IMusicSheet.setMusicSheetParameter.
+    /// </summary>
+    public enum MusicSheetParameters
+    {
+        Title, Composer, StartTempoInBPM, MusicSheetTranspose, HighlightErrors
+    }
+}

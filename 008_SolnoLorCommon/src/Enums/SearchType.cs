@@ -1,0 +1,10 @@
+namespace SolnoLor.Common.Enums
+{
+    /// <summary>
+    /// Fields that a library search looks through.
+    /// </summary>
+    public enum SearchType
+    {
+        All, Title, Composer
+    }
+}

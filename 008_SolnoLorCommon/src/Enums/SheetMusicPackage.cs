@@ -1,0 +1,12 @@
+namespace SolnoLor.Common.Enums
+{
+    /// <summary>
+    /// Optional sheet music bundles.
+    /// </summary>
+    public enum SheetMusicPackage
+    {
+        None,
+        XmasPackage,
+        LearnPianoPackage1
+    }
+}
