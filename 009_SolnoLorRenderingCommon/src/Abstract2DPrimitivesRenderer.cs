@@ -321,7 +321,7 @@ namespace SolnoLor.RenderingCommon
                 catch (OutOfMemoryException oome)
                 {
                     MethodBase method = MethodBase.GetCurrentMethod();
-                    Logger.DefaultLogger.logError(LogLevel.Critical, string.Format("{0}: {1}", method.DeclaringType.Name, method.Name), oome);
+                    Logger.DefaultLogger.logError(LogLevel.Error, string.Format("{0}: {1}", method.DeclaringType.Name, method.Name), oome);
                     // Out of memory is logged as critical and rethrown so the caller can free
                     // images and retry.
                     throw;
@@ -350,7 +350,7 @@ namespace SolnoLor.RenderingCommon
                 catch (OutOfMemoryException oome)
                 {
                     MethodBase method = MethodBase.GetCurrentMethod();
-                    Logger.DefaultLogger.logError(LogLevel.Critical, string.Format("{0}: {1}", method.DeclaringType.Name, method.Name), oome);
+                    Logger.DefaultLogger.logError(LogLevel.Error, string.Format("{0}: {1}", method.DeclaringType.Name, method.Name), oome);
                     throw;
                 }
                 finally

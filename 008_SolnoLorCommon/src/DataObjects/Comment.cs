@@ -1,6 +1,5 @@
 using SolnoLor.Common.Interfaces;
 using SolnoLor.Common.DataObjects;
-using SolnoLor.Common.View;
 
 namespace SolnoLor.Common.DataObjects
 {

@@ -9,6 +9,8 @@ namespace SolnoLor.Common.Enums
         Bold,
         Italic,
         BoldItalic,
-        Underlined
+        Underlined,
+
+        PLAIN = Regular
     }
 }

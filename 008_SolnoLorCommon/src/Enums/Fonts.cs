@@ -7,6 +7,8 @@ namespace SolnoLor.Common.Enums
     {
         SolnoLor,
         TimesNewRoman,
-        Kokila
+        Kokila,
+
+        DEFAULT = TimesNewRoman
     }
 }

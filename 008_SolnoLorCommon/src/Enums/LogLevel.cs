@@ -9,5 +9,10 @@ namespace SolnoLor.Common.Enums
         NORMAL = 10,
         ADMIN = 20,
         DEBUG = 30,
+
+        // Spellings used widely across the parts.
+        Error = STATE, ERROR = STATE, ERR = STATE, FATAL = STATE, LL_FATAL = STATE, SEVERE = STATE, Disaster = STATE, ApplicationError = STATE, LVL__IMPORTANT = STATE,
+        Warning = NORMAL, WARNING = NORMAL, WARN = NORMAL, MinorWarning = NORMAL, Info = NORMAL, INFO = NORMAL, Information = NORMAL, STANDARD = NORMAL,
+        Debug = DEBUG, Trace = DEBUG, VERBOSE = DEBUG,
     }
 }

@@ -1,5 +1,4 @@
 using SolnoLor.Common.Enums;
-using SolnoLor.Common.Helpers.Instruments;
 using System;
 using System.Collections.Generic;
 

@@ -9,12 +9,10 @@
  */
 using SolnoLor.Common.Delegates;
 using SolnoLor.Common.Enums;
-using SolnoLor.Common.Helper;
 using System;
 using System.Collections.Generic;
 using SolnoLor.Common.DataObjects;
 using SolnoLor.Common.Interfaces;
-using XmlExchange;
 using System.Linq;
 using Xamarin.Essentials;
 using System.Timers;

@@ -1,0 +1,30 @@
+using System;
+using System.Collections.Generic;
+using SolnoLor.Common.Enums;
+using SolnoLor.Common.Logging;
+
+namespace TelvaLia.Tests
+{
+    /// <summary>
+    /// Collects what the code logs, so tests can check that an error was logged.
+    /// </summary>
+    public class TestLogger : Logger
+    {
+        public readonly List<string> Errors = new List<string>();
+
+        public static TestLogger Install()
+        {
+            TestLogger logger = new TestLogger();
+            DefaultLogger = logger;
+            return logger;
+        }
+
+        public override void logError(LogLevel level, string source, string message) { lock (Errors) Errors.Add(source + ": " + message); }
+        public override void logError(LogLevel level, string source, Exception exception) { lock (Errors) Errors.Add(source + ": " + exception); }
+        public override void logError(LogLevel level, string source, string message, Exception exception) { lock (Errors) Errors.Add(source + ": " + message + " " + exception); }
+        public override void logError(LogLevel level, string source, string message, long errorCode) { lock (Errors) Errors.Add(source + ": " + message + " " + errorCode); }
+        public override void log(LogLevel level, string source, string message) { }
+        public override void log(LogLevel level, string source, string message, string details) { }
+        public override void passCheckpoint(string checkpoint) { }
+    }
+}
