@@ -19,7 +19,7 @@ namespace SolnoLor.Midi
 
         protected Dictionary<int, IDisposable> _activeSamples = new Dictionary<int, IDisposable>();
 
-        protected SoundFont piano = new SoundFont("Piano", MidiInstrument.Piano);
+        protected SoundFont piano = new SoundFont("Piano", MidiInstrument.Acoustic_Grand_Piano);
 
         protected SoundFont drums = new SoundFont("Percussion", MidiInstrument.Percussion);
 
@@ -296,7 +296,7 @@ namespace SolnoLor.Midi
         public void releaseSoundFont(MidiInstrument soundId)
         {
             // Piano stays loaded because it is the fallback for every channel.
-            if(soundId == MidiInstrument.Piano)
+            if(soundId == MidiInstrument.Acoustic_Grand_Piano)
             {
                 return; // Piano can't be released
             }

@@ -663,7 +663,7 @@ namespace SolnoLor.Midi
                 catch (Exception e)
                 {
                     MethodBase methodbase = MethodBase.GetCurrentMethod();
-                    Logger.DefaultLogger.logError(LogLevel.Normal, methodbase.DeclaringType.Name + ": " + methodbase.Name, e);
+                    Logger.DefaultLogger.logError(LogLevel.NORMAL, methodbase.DeclaringType.Name + ": " + methodbase.Name, e);
                 }
                 // Track index idx+1 is passed because file track 0 usually holds only meta data.
                 // Instruments are added only for tracks with notes, so idx and the file track
@@ -1448,7 +1448,7 @@ namespace SolnoLor.Midi
             MusicSheet s = readMusicSheet(sheet);
             // readMusicSheet does not fill in the composer, so this reads whatever the sheet holds
             // by default.
-            sheetObject.Composer = s.Composer.Text;
+            sheetObject.Composer = s.ComposerString;
             sheetObject.Title = Path.GetFileNameWithoutExtension(path);
             sheetObject.BPM = s.UserStartTempoInBPM;
             sheetObject.Filename = path;

@@ -23,77 +23,77 @@ namespace SolnoLor.MusicalScore
             //see https://jazz-soft.net/demo/GeneralMidi.en.html
             //see also software s3m2mid, http://cd.textfiles.com/blackratdos/blackrat/zine-sources/source-reaper-2/S3M2MID%20v1.02.txt
 
-            {"cello", MidiInstrument.Instrument_43_Cello},
-            {"violon-c", MidiInstrument.Instrument_43_Cello},
+            {"cello", MidiInstrument.Cello},
+            {"violon-c", MidiInstrument.Cello},
 
-            {"contrabass", MidiInstrument.Instrument_44_Contrabass},
-            {"kontrabass", MidiInstrument.Instrument_44_Contrabass},
+            {"contrabass", MidiInstrument.Contrabass},
+            {"kontrabass", MidiInstrument.Contrabass},
 
-            {"clarinet", MidiInstrument.Instrument_72_Clarinet},
-            {"klarinette", MidiInstrument.Instrument_72_Clarinet},
+            {"clarinet", MidiInstrument.Clarinet},
+            {"klarinette", MidiInstrument.Clarinet},
 
-            {"flute", MidiInstrument.Instrument_74_Flute},
-            {"flöte", MidiInstrument.Instrument_74_Flute},
+            {"flute", MidiInstrument.Flute},
+            {"flöte", MidiInstrument.Flute},
 
-            {"frenchhorn", MidiInstrument.Instrument_61_BrassSection},
+            {"frenchhorn", MidiInstrument.Brass_Section},
 
-            {"guitar", MidiInstrument.Instrument_26_Guitar_Jazz},
-            {"gitarre", MidiInstrument.Instrument_26_Guitar_Jazz},
+            {"guitar", MidiInstrument.Electric_Guitar_jazz},
+            {"gitarre", MidiInstrument.Electric_Guitar_jazz},
 
-            {"harp", MidiInstrument.Instrument_47_Harp}, // Sounds a bit like shot sound 
-            {"harfe", MidiInstrument.Instrument_47_Harp},
+            {"harp", MidiInstrument.Orchestral_Harp}, // Sounds a bit like shot sound 
+            {"harfe", MidiInstrument.Orchestral_Harp},
 
-            {"oboe", MidiInstrument.Instrument_69_Oboe},
+            {"oboe", MidiInstrument.Oboe},
 
-            {"organ", MidiInstrument.Instrument_20_Reed_Organ},
-            {"orgue", MidiInstrument.Instrument_20_Reed_Organ},
-            {"orgel", MidiInstrument.Instrument_20_Reed_Organ},
+            {"organ", MidiInstrument.Reed_Organ},
+            {"orgue", MidiInstrument.Reed_Organ},
+            {"orgel", MidiInstrument.Reed_Organ},
 
-            {"piano", MidiInstrument.Instrument_0_Acoustic_Grand_Piano},
-            {"klavier", MidiInstrument.Instrument_0_Acoustic_Grand_Piano},
+            {"piano", MidiInstrument.Acoustic_Grand_Piano},
+            {"klavier", MidiInstrument.Acoustic_Grand_Piano},
 
-            {"piccolo", MidiInstrument.Instrument_73_Piccolo},
-            {"strings", MidiInstrument.Instrument_49_String_Ensemble_1},
-            {"streicher", MidiInstrument.Instrument_49_String_Ensemble_1},
-            {"steeldrum", MidiInstrument.Instrument_115_Steel_Drums},
+            {"piccolo", MidiInstrument.Piccolo},
+            {"strings", MidiInstrument.String_Ensemble_1},
+            {"streicher", MidiInstrument.String_Ensemble_1},
+            {"steeldrum", MidiInstrument.Steel_Drums},
 
-            {"trombone", MidiInstrument.Instrument_58_Trombone},
-            {"posaune", MidiInstrument.Instrument_58_Trombone},
-            {"brass", MidiInstrument.Instrument_58_Trombone},
+            {"trombone", MidiInstrument.Trombone},
+            {"posaune", MidiInstrument.Trombone},
+            {"brass", MidiInstrument.Trombone},
 
-            {"trumpet", MidiInstrument.Instrument_57_Trumpet_1},
-            {"trompete", MidiInstrument.Instrument_57_Trumpet_1},
-            {"tpt", MidiInstrument.Instrument_57_Trumpet_1},
+            {"trumpet", MidiInstrument.Trumpet},
+            {"trompete", MidiInstrument.Trumpet},
+            {"tpt", MidiInstrument.Trumpet},
 
-            {"tuba", MidiInstrument.Instrument_59_Tuba},
-            {"sax", MidiInstrument.Instrument_67_Soprano_Sax},
+            {"tuba", MidiInstrument.Tuba},
+            {"sax", MidiInstrument.Soprano_Sax},
             
-            {"viola", MidiInstrument.Instrument_42_Viola},
-            {"bratsche", MidiInstrument.Instrument_42_Viola},
+            {"viola", MidiInstrument.Viola},
+            {"bratsche", MidiInstrument.Viola},
             
-            {"violin", MidiInstrument.Instrument_41_Violin},
-            {"violon.", MidiInstrument.Instrument_41_Violin},
+            {"violin", MidiInstrument.Violin},
+            {"violon.", MidiInstrument.Violin},
             
-            {"woodblock", MidiInstrument.Instrument_116_Woodblock},
+            {"woodblock", MidiInstrument.Woodblock},
 
-            {"alt", MidiInstrument.Instrument_55_Female_Voice},
-            {"alto", MidiInstrument.Instrument_55_Female_Voice},
-            {"tenor", MidiInstrument.Instrument_55_Female_Voice},
-            {"bariton", MidiInstrument.Instrument_55_Female_Voice},
-            {"baritone", MidiInstrument.Instrument_55_Female_Voice},
-            {"bass", MidiInstrument.Instrument_55_Female_Voice},
-            {"sopran", MidiInstrument.Instrument_55_Female_Voice},
-            {"voice", MidiInstrument.Instrument_55_Female_Voice},
+            {"alt", MidiInstrument.Voice_Oohs},
+            {"alto", MidiInstrument.Voice_Oohs},
+            {"tenor", MidiInstrument.Voice_Oohs},
+            {"bariton", MidiInstrument.Voice_Oohs},
+            {"baritone", MidiInstrument.Voice_Oohs},
+            {"bass", MidiInstrument.Voice_Oohs},
+            {"sopran", MidiInstrument.Voice_Oohs},
+            {"voice", MidiInstrument.Voice_Oohs},
             
-            {"recorder", MidiInstrument.Instrument_75_Recorder},
-            {"blockflöte", MidiInstrument.Instrument_75_Recorder},
-            {"banjo", MidiInstrument.Instrument_106_Banjo},
+            {"recorder", MidiInstrument.Recorder},
+            {"blockflöte", MidiInstrument.Recorder},
+            {"banjo", MidiInstrument.Banjo},
             
-            {"drums", MidiInstrument.Instrument_128_Drums},
-            {"percussion", MidiInstrument.Instrument_128_Drums},
-            { "schlagzeug", MidiInstrument.Instrument_128_Drums},
-            { "schlagwerk", MidiInstrument.Instrument_128_Drums},
-            {"unnamed", MidiInstrument.Instrument_0_Acoustic_Grand_Piano}
+            {"drums", MidiInstrument.Percussion},
+            {"percussion", MidiInstrument.Percussion},
+            { "schlagzeug", MidiInstrument.Percussion},
+            { "schlagwerk", MidiInstrument.Percussion},
+            {"unnamed", MidiInstrument.Acoustic_Grand_Piano}
         };
 
         /// <summary>
@@ -145,11 +145,11 @@ namespace SolnoLor.MusicalScore
         public static bool isPianoInstrument(MidiInstrument instrument)
         {
             return
-                instrument == MidiInstrument.Instrument_0_Acoustic_Grand_Piano
-                || instrument == MidiInstrument.Instrument_1_Bright_Acoustic_Piano
-                || instrument == MidiInstrument.Instrument_2_Electric_Grand_Piano
-                || instrument == MidiInstrument.Instrument_4_Electric_Piano_1
-                || instrument == MidiInstrument.Instrument_5_Electric_Piano_2;
+                instrument == MidiInstrument.Acoustic_Grand_Piano
+                || instrument == MidiInstrument.Bright_Acoustic_Piano
+                || instrument == MidiInstrument.Electric_Grand_Piano
+                || instrument == MidiInstrument.Electric_Piano_1
+                || instrument == MidiInstrument.Electric_Piano_2;
         }
 
 
@@ -200,13 +200,13 @@ namespace SolnoLor.MusicalScore
                     }
                 }
 
-                return MidiInstrument.Instrument_0_Acoustic_Grand_Piano;
+                return MidiInstrument.Acoustic_Grand_Piano;
             }
             catch (Exception e)
             {
                 MethodBase methodBase = MethodBase.GetCurrentMethod();
                 Logger.DefaultLogger.logError(LogLevel.ERROR, string.Format("{0}: {1}", methodBase.DeclaringType.Name, methodBase.Name), "Instrument type: " + instrumentType + " Using default piano.", e);
-                return MidiInstrument.Instrument_0_Acoustic_Grand_Piano;
+                return MidiInstrument.Acoustic_Grand_Piano;
             }
         }
 

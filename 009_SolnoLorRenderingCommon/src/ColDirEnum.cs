@@ -8,6 +8,7 @@ namespace SolnoLor.RenderingCommon
         Left = 0,
         Right = 1,
         Up = 2,
-        Down = 3
+        Down = 3,
+        RIGHT = Right
     }
 }

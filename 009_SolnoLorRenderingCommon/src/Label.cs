@@ -1,3 +1,4 @@
+using SolnoLor.Common.DataObjects;
 using SolnoLor.Common.Enums;
 
 namespace SolnoLor.RenderingCommon
@@ -24,6 +25,7 @@ namespace SolnoLor.RenderingCommon
         public FontStyles FontStyle { get; set; }
         public float FontHeight { get; set; }
         public TextAlignment TextAlignment { get; set; }
+        public PSColor Color { get; set; }
 
         public override string ToString()
         {

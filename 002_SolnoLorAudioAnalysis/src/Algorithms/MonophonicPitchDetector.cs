@@ -2,10 +2,6 @@ using SolnoLor.AudioAnalysis.Algorithms;
 using SolnoLor.Common.Audio;
 using SolnoLor.Common.DataObjects;
 using SolnoLor.MusicalScore.VoiceData;
-using SolnoLor.Common.Utils;
-using SolnoLor.Log;
-using SolnoLor.Common.Pipeline;
-using SolnoLor.Common.Pipeline.Pipes;
 
 namespace SolnoLor.AudioAnalysis.Algorithms
 {

@@ -10,7 +10,6 @@ using SolnoLor.Common.Parametrization;
 using SolnoLor.Common.DataObjects;
 using SolnoLor.AudioAnalysis.Algorithms.InstantPitchMonitoring;
 using SolnoLor.Common.Audio;
-using SolnoLor.Common.Monitoring;
 using SolnoLor.Common.Algorithms;
 using SolnoLor.Common.Interfaces;
 using SolnoLor.MusicalScore.MusicParts;

@@ -261,14 +261,14 @@ namespace SolnoLor.AudioIO.Playback
 
         public void stateChangedOccurred(AudioInputState state)
         {
-            if (state == AudioInputState.RECORDING)
+            if (state == AudioInputState.Playing)
             {
             }
-            else if (state == AudioInputState.STOP_RECORDING)
+            else if (state == AudioInputState.Paused)
             {
                 pause();
             }
-            else if (state == AudioInputState.SHUTDOWN)
+            else if (state == AudioInputState.Stopped)
             {
                 stop();
             }

@@ -1,12 +1,8 @@
 using System;
-using SolnoLor.Common.Extensions;
 using SolnoLor.MusicalScore.Enums;
-using SolnoLor.MusicalScore.Graphical.DataObjects;
-using SolnoLor.MusicalScore.Graphical.SheetEventArgs;
-using SolnoLor.MusicalScore.Model;
 using SolnoLor.Common.Enums;
 using SolnoLor.Common.Logging;
-using static SolnoLor.MusicalScore.Graphical.SheetData;
+using SolnoLor.MusicalScore.Graphical.SheetData;
 
 namespace SolnoLor.MusicalScore.Graphical
 {
@@ -412,6 +408,11 @@ namespace SolnoLor.MusicalScore.Graphical
         /// The EngravingRules might be applied createCopy object.
         /// </summary>
         public float MinimumStaffLineDistance { get; set; } = 1 * unit;
+        public float MarkedAreaXDisplacement { get; set; } = 0.5f * unit;
+        public float MarkedAreaYStartPosition { get; set; } = -2 * unit;
+        public float MarkedAreaYAdditionalEndPosition { get; set; } = 2 * unit;
+        public float MarkedAreaLabelFontHeight { get; set; } = 1.5f * unit;
+        public float CommentLabelFontHeight { get; set; } = 1.5f * unit;
 
         /// <summary>
         /// Measured in Stem width

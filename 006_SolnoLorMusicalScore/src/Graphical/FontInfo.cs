@@ -62,7 +62,7 @@ namespace SolnoLor.MusicalScore.Graphical
                  float scaleFactor = info.getScaleFactor(symbol);
                  // getString returns null for a symbol missing from the map, and that null would
                  // then go to the measurer.
-                 float ratio = textMeasurer.computeTextWidthToHeightRatio(info.getString(symbol));
+                 float ratio = textMeasurer.computeTextWidthToHeightRatio(info.getString(symbol), Fonts.SolnoLor, FontStyles.Regular);
                  SizeF_2D symbolSize = new SizeF_2D(ratio * scaleFactor, scaleFactor);
                  // Stores the new size on the symbol's existing info. The center, margins and
                  // glyph string are kept.

@@ -147,7 +147,7 @@ namespace SolnoLor.MusicalScore.Library
             private set
             {
                 isBusy = value;
-                BusyChanged?.Invoke(isBusy);
+                BusyChanged?.Invoke(null, isBusy);
             }
         }
 

@@ -1048,7 +1048,7 @@ namespace SolnoLor.MusicalScore.ScoreIO {
           KeyInstruction keyInstruction = (KeyInstruction)currentInstruction.Value;
           // Only the fifths count is compared, so a change of mode alone does not create a new
           // key.
-          if (ActiveKey == null || ActiveKey.Key != keyInstruction.Key) {
+          if (ActiveKey == null || ActiveKey.Key != keyInstruction.Key || !this.activeKeyHasBeenInitialized) {
             ActiveKey = keyInstruction;
             abstractInstructions.Remove(currentInstruction);
             SourceMeasure firstInstructionMeasure;

@@ -1294,11 +1294,11 @@ namespace SolnoLor.MusicalScore.ScoreIO
                                             {
                                                 //10 is percussion instrument and not the regular music instrument
                                                 if (StringToNumberConverter.toInteger(element.Value) == 10)
-                                                    instrument.MidiInstrumentId = MidiInstrument.DRUM_BASIC_KIT;
+                                                    instrument.MidiInstrumentId = MidiInstrument.Percussion;
                                             }
                                             else if (element.Name == "midi-program")
                                             {
-                                                if (instrument.SubInstruments.Count > 0 && instrument.MidiInstrumentId != MidiInstrument.DRUM_BASIC_KIT)
+                                                if (instrument.SubInstruments.Count > 0 && instrument.MidiInstrumentId != MidiInstrument.Percussion)
                                                 {
                                                     //midi-program changes choice of music sounds!!
                                                     si.MidiInstrumentId = (MidiInstrument)Math.Max(0, StringToNumberConverter.toInteger(element.Value) - 1);

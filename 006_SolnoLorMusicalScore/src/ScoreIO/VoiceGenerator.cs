@@ -577,7 +577,7 @@ namespace SolnoLor.MusicalScore.ScoreIO
         private Note addRestNote(Fraction noteDuration, PSColor? noteheadColor)
         {
             var noteDurationClone = Fraction.createFromFraction(noteDuration);
-            var note = new Note(currentVoiceEntry, currentStaffEntry, noteDurationClone);
+            var note = new Note(currentVoiceEntry, currentStaffEntry, noteDurationClone, null);
             if (noteheadColor != null)
             {
                 note.Color = noteheadColor.Value;

@@ -258,10 +258,10 @@ namespace SolnoLor.MusicalScore.VoiceData
                     // The key signature supplies the default alteration for the upper neighbour.
                     AccidentalEnum upperPitchAlteration = activeKey.getAlterationForPitch(upperPitch);
                     if (voiceEntryWithOrnament.OrnamentContainer.AccidentalAbove !=
-                        AccidentalEnum.NONE)
+                        AccEnum.NONE)
                     {
                         // if there is an alteration written, the alteration should be applied
-                        upperPitchAlteration = voiceEntryWithOrnament.OrnamentContainer.AccidentalAbove;
+                        upperPitchAlteration = voiceEntryWithOrnament.OrnamentContainer.AccidentalAbove switch { AccEnum.FLATFLAT => AccidentalEnum.DOUBLEFLAT, AccEnum.FLAT => AccidentalEnum.FLAT, AccEnum.SHARP => AccidentalEnum.SHARP, AccEnum.DOUBLESHARP => AccidentalEnum.DOUBLESHARP, _ => AccidentalEnum.NONE };
                     }
 
                     for (int i = 0; i < 8; i++)

@@ -9,6 +9,8 @@ namespace SolnoLor.Common.DataObjects
         FLAT,
         NONE,
         SHARP,
-        DOUBLESHARP
+        DOUBLESHARP,
+        None = NONE, Flat = FLAT, Sharp = SHARP,
+        FLAT_FLAT = DOUBLEFLAT, DOUBLE_SHARP = DOUBLESHARP,
     }
 }

@@ -6,6 +6,7 @@ namespace SolnoLor.Common.Enums
     public enum FileSource
     {
         Local,
-        Pelledex
+        Pelledex,
+        File = Local
     }
 }

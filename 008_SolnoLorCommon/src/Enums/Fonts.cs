@@ -9,6 +9,9 @@ namespace SolnoLor.Common.Enums
         TimesNewRoman,
         Kokila,
 
-        DEFAULT = TimesNewRoman
+        DEFAULT = TimesNewRoman,
+        Times = TimesNewRoman, TimesBold = TimesNewRoman, TEXT = TimesNewRoman, StyleText = TimesNewRoman,
+        SansSerif = TimesNewRoman, OpenSans = TimesNewRoman, FontVerdana = TimesNewRoman, StyleLyricSymbols = SolnoLor,
+        TIMES_12 = TimesNewRoman, Fonts_Petaluma = TimesNewRoman
     }
 }

@@ -14,5 +14,6 @@ namespace SolnoLor.Common.Enums
         Error = STATE, ERROR = STATE, ERR = STATE, FATAL = STATE, LL_FATAL = STATE, SEVERE = STATE, Disaster = STATE, ApplicationError = STATE, LVL__IMPORTANT = STATE,
         Warning = NORMAL, WARNING = NORMAL, WARN = NORMAL, MinorWarning = NORMAL, Info = NORMAL, INFO = NORMAL, Information = NORMAL, STANDARD = NORMAL,
         Debug = DEBUG, Trace = DEBUG, VERBOSE = DEBUG,
+        Low = DEBUG, BEGINNER = DEBUG, Verbose = DEBUG,
     }
 }

@@ -11,6 +11,7 @@ namespace SolnoLor.Common.Enums
         FileNotFound,
         PelledexTokenChanged,
         PelledexTokenRequired,
-        PelledexMembershipExpired
+        PelledexMembershipExpired,
+        AddedSheetsCapacityReached
     }
 }

@@ -5,6 +5,7 @@ namespace SolnoLor.Common.Enums
     /// </summary>
     public enum MusicSheetParameters
     {
-        Title, Composer, StartTempoInBPM, MusicSheetTranspose, HighlightErrors
+        Title, Composer, StartTempoInBPM, MusicSheetTranspose, HighlightErrors, METRONOME_ENABLED,
+        TRANSPOSE = MusicSheetTranspose, PLAYBACK_TEMPO = StartTempoInBPM
     }
 }

@@ -10,6 +10,7 @@ namespace SolnoLor.Common.Enums
         xml,
         mid,
         pdf,
-        customTitle
+        customTitle,
+        MusicXmlPacked = mxl, MusicXml = xml, Midi = mid, Pdf = pdf, CustomTitle = customTitle
     }
 }

@@ -5,6 +5,7 @@ namespace SolnoLor.Common.Enums
     /// </summary>
     public enum SearchType
     {
-        All, Title, Composer
+        All, Title, Composer,
+        TitleAndComposer = All, TitleOnly = Title, ComposerOnly = Composer
     }
 }

@@ -8,6 +8,7 @@ namespace SolnoLor.Common.Enums
         Title,
         Composer,
         RecentlyOpened,
-        Filename
+        Filename,
+        LastOpened = RecentlyOpened
     }
 }

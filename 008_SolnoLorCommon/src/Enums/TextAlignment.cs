@@ -26,5 +26,11 @@ namespace SolnoLor.Common.Enums
         CENTER_ABOVE = HorizontalCenter | Above,
         LEFT_ABOVE_VERITCALCENTERED = Left | Above | VerticalCenter,
         LEFT_ABOVE = Left | Above,
+        LEFT = Left | VerticalCenter,
+        UpLeft = Left | Top, UpCenter = HorizontalCenter | Top, UpRight = Right | Top,
+        MiddleLeft = Left | VerticalCenter, MiddleCenter = CENTER, MiddleRight = Right | VerticalCenter,
+        DownLeft = Left | Bottom, DownCenter = HorizontalCenter | Bottom, DownRight = Right | Bottom,
+        LeftTop = UpLeft, CenterTop = UpCenter, LeftCenter = MiddleLeft, CenterCenter = MiddleCenter, RightCenter = MiddleRight,
+        LeftBottom = DownLeft, CenterBottom = DownCenter, RightBottom = DownRight,
     }
 }

@@ -7,6 +7,7 @@ namespace SolnoLor.Common.Interfaces
     {
         Stopped,
         Playing,
-        Paused
+        Paused,
+        Recording = Playing,
     }
 }

@@ -9,5 +9,6 @@ namespace SolnoLor.Common.Logging
         DEBUG,
         AUDIO_ANALYSIS,
         GUI,
+        SOLNOLOR = AUDIO_ANALYSIS,
     }
 }

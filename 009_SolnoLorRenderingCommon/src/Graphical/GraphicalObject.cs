@@ -19,5 +19,9 @@ namespace SolnoLor.RenderingCommon.Graphical
     /// </summary>
     public class Clickable : GraphicalObject
     {
+        /// <summary>
+        /// The marked area, comment or other object that a tap on this one refers to.
+        /// </summary>
+        public object DataObject { get; set; }
     }
 }

@@ -1,5 +1,4 @@
 using MathNet.Numerics.LinearAlgebra;
-using SolnoLor.AudioAnalysis.Algorithms.AudioToSheetSynching.Beats;
 using SolnoLor.AudioAnalysis.DataObjects;
 using SolnoLor.Common.Algorithms.RubberBandFitting;
 using SolnoLor.Common.Algorithms.SignalProcessing;
@@ -12,7 +11,6 @@ using SolnoLor.Common.Statistics;
 using SolnoLor.Common.Statistics.Filter;
 using SolnoLor.Common.Statistics.Filter.FourierFilter;
 using SolnoLor.MusicalScore;
-using SolnoLor.ScorePositioning;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -293,7 +291,7 @@ namespace SolnoLor.AudioAnalysis.Algorithms.AudioToSheetSynching
         /// </summary>
         private void findAudioSignalBounds(short[] signal, float samlingRate)
         {
-            float maxAmp = signal.findMax() * 0.01f;
+            float maxAmp = MathExtensions.findMax(signal) * 0.01f;
             int threshold = 6;
 
             _audioStart = 0;

@@ -6,7 +6,6 @@ using SolnoLor.MusicalScore.Interfaces;
 using System.Collections.Generic;
 using MathNet.Numerics.LinearAlgebra;
 using MathNet.Numerics.LinearAlgebra.Double;
-using SolnoLor.Log;
 
 namespace SolnoLor.AudioAnalysis.Algorithms.InstantPitchMonitoring
 {

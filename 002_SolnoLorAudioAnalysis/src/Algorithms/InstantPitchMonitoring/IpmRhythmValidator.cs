@@ -68,7 +68,7 @@ namespace SolnoLor.AudioAnalysis.Algorithms.InstantPitchMonitoring
             float score = 0, timingError = 0;
             // Picks the candidate closest in index to the written start; ties and order follow the
             // shared helper, and a negative result means no candidate.
-            var bestOnsetIndexInOnsetList = possibleOnsets.getIndexOfMaxElement(onset => getOnsetComparisonScore(onset, expectedOnsetIndex));
+            var bestOnsetIndexInOnsetList = CollectionUtils.getIndexOfMaxElement(possibleOnsets, onset => getOnsetComparisonScore(onset, expectedOnsetIndex));
             // Computed even when no candidate was found; the helper then starts from a negative
             // index.
             var nextPossibleOnsetIndex = getNextPossibleOnsetIndex(bestOnsetIndexInOnsetList, possibleOnsets);

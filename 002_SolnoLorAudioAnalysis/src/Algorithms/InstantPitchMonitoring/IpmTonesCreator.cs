@@ -115,7 +115,7 @@ namespace SolnoLor.AudioAnalysis.Algorithms.InstantPitchMonitoring
                 {
                     // Unpitched notes and X-head notes are not monitored.
                     if (note.Pitch == null) continue;
-                    if (note.HeadShape == Note.NoteHeadShape.XShape) continue;
+                    if (note.HeadShape == Note.NoteHeadShape.X) continue;
                     // For tied notes only the first note of the tie yields a tone.
                     if (note.NoteTie != null && note != note.NoteTie.StartNote) continue;
                     returnList.Add(new IpmTone(new Algorithms.ScoreFollowing.ExpectedTones.BasicExpectedTone(note, currentTimestamp)));

@@ -44,10 +44,10 @@ namespace SolnoLor.AudioAnalysis.Algorithms.PhaseRegionFinding
         /// </summary>
         protected override List<SpectralPhaseRegion> findRegionInPhase(float[] amplitudeData, float[] phaseData)
         {
-            ce.Clear();
+            spectralPhaseRegions.Clear();
             unwrapPhaseData(phaseData);
             doRegionSearch(amplitudeData, phaseData);
-            return ce;
+            return spectralPhaseRegions;
         }
 
         private void doRegionSearch(float[] amplitudeData, float[] phaseData)
@@ -211,7 +211,7 @@ namespace SolnoLor.AudioAnalysis.Algorithms.PhaseRegionFinding
                 return;
 
             openRegion.HighIndex = highIndex;
-            ce.Add(openRegion);
+            spectralPhaseRegions.Add(openRegion);
             openRegion = null;
         }
     }

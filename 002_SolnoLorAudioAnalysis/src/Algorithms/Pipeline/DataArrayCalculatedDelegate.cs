@@ -1,6 +1,4 @@
 using SolnoLor.Common.DataObjects;
-using SolnoLor.Objects;
-using SolnoLor.Objects.Basic;
 
 namespace SolnoLor.AudioAnalysis.Algorithms.Pipeline
 {

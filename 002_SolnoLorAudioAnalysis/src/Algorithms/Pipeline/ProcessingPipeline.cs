@@ -122,7 +122,7 @@ namespace SolnoLor.AudioAnalysis.Algorithms.Pipeline
           this.reActivateThreads.WaitOne();
         } catch (Exception e) {
           MethodBase methodInfo = MethodBase.GetCurrentMethod();
-          Logger.DefaultLogger.logError(LogLevel.NULL, methodInfo.DeclaringType.Name + ": " + methodInfo.Name, e);
+          Logger.DefaultLogger.logError(LogLevel.ERROR, methodInfo.DeclaringType.Name + ": " + methodInfo.Name, e);
         }
       }
     } //fftCalculationUnit
@@ -140,7 +140,7 @@ namespace SolnoLor.AudioAnalysis.Algorithms.Pipeline
           this.reActivateThreads.WaitOne();
         } catch (Exception e) {
           MethodBase methodInfo = MethodBase.GetCurrentMethod();
-          Logger.DefaultLogger.logError(LogLevel.NULL, methodInfo.DeclaringType.Name + ": " + methodInfo.Name, e);
+          Logger.DefaultLogger.logError(LogLevel.ERROR, methodInfo.DeclaringType.Name + ": " + methodInfo.Name, e);
         }
       }
     }

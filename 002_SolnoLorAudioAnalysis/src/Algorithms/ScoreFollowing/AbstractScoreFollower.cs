@@ -241,7 +241,7 @@ namespace SolnoLor.AudioAnalysis.Algorithms.ScoreFollowing
         {
             foreach (var tone in tones)
             {
-                Note note = new Note(null, null, new Fraction(1, 2), Pitch.getPitch(tone.Frequency), false, false, Note.NoteHeadShape.Normal, false, false);
+                Note note = new Note(null, null, new Fraction(1, 2), Pitch.getPitch(tone.Frequency), false, false, Note.NoteHeadShape.NORMAL, false, false);
             }
         }
 

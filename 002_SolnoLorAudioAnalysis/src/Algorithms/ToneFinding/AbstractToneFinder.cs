@@ -8,7 +8,6 @@ using SolnoLor.AudioAnalysis.DataObjects.Sorting;
 using SolnoLor.Common;
 using SolnoLor.Common.Audio;
 using SolnoLor.Common.DataObjects;
-using SolnoLor.Common.FileIo;
 using SolnoLor.Common.Parametrization;
 using SolnoLor.Common.Statistics;
 
@@ -337,7 +336,7 @@ namespace SolnoLor.AudioAnalysis.Algorithms.ToneFinding {
             float[] pitchDeviationArray = pitchDeviations.ToArray();
             // If no real peaks were matched, pitchDeviations is empty, and the offset depends on
             // meanSimple's result for an empty array.
-            float pitchDeviationMean = pitchDeviationArray.meanSimple();
+            float pitchDeviationMean = MathExtensions.meanSimple(pitchDeviationArray);
 
             float freqOfFundamental = tone.Harmonics[0].Peak.Frequency;
             // For example, a fundamental of 440 Hz with a mean deviation of +4 Hz gives

@@ -2,7 +2,6 @@ using SolnoLor.Common.Enums;
 using SolnoLor.RenderingCommon;
 using SolnoLor.RenderingCommon.Graphical.Primitives;
 using static System.Math;
-using SolnoLor.RenderingCommon.OutputDevices;
 
 namespace SolnoLor.MusicalScore.Graphical.Primitives
 {

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using MusicalScore.Enums;
 using SolnoLor.Common.DataObjects;
-using SolnoLor.Drawing;
-using SolnoLor.Pelledex;
 using SolnoLor.MusicalScore.Graphical.NoteBindingElements;
 using SolnoLor.MusicalScore.Graphical.NoteElements;
 using SolnoLor.MusicalScore.Graphical.SheetData;

@@ -5,27 +5,17 @@ using SolnoLor.Common.DataObjects;
 using SolnoLor.Common.Enums;
 using SolnoLor.MusicalScore.Enums;
 using SolnoLor.MusicalScore.Graphical.Expressions.ContinuousExpressions;
-using SolnoLor.MusicalScore.Graphical.GraphicalClefsKeys;
-using SolnoLor.MusicalScore.Graphical.GraphicalClefsKeys.Proximity;
-using SolnoLor.MusicalScore.Graphical.GraphicalContinuousDynamics;
-using SolnoLor.MusicalScore.Graphical.GraphicalContinuousDynamics.Proximity;
-using SolnoLor.MusicalScore.Graphical.GraphicalExpressions;
-using SolnoLor.MusicalScore.Graphical.GraphicalExpressions.Proximity;
 using SolnoLor.MusicalScore.Graphical.GraphicalRepetitionInstructions;
 using SolnoLor.MusicalScore.Graphical.GraphicalStaffEntryElements;
-using SolnoLor.MusicalScore.Graphical.GraphicalVoiceEntryElements.Proximity;
 using SolnoLor.MusicalScore.Graphical.HelperObjects;
-using SolnoLor.MusicalScore.Graphical.Interfaces;
 using SolnoLor.MusicalScore.Graphical.Primitives;
 using SolnoLor.MusicalScore.Graphical.SheetData;
 using SolnoLor.MusicalScore.Graphical.StaffLineElements;
 using SolnoLor.MusicalScore.VoiceData;
 using SolnoLor.MusicalScore.VoiceData.Expressions.ContinuousExpressions;
 using SolnoLor.MusicalScore.VoiceData.Instructions;
-using SolnoLor.MusicalScore.VoiceData.RepetitionInstructions;
 using SolnoLor.RenderingCommon;
 using SolnoLor.RenderingCommon.Graphical.Primitives;
-using SolnoLor.RenderingCommon.Interfaces;
 
 namespace SolnoLor.MusicalScore.Graphical.PsImplementation{
     public partial class PsSheetCalculator : MusicSheetCalculator{

@@ -2,13 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
-using SolnoLor.RenderingCommon.MusicalSymbols.SignLayoutCalculation;
 using SolnoLor.MusicalScore.Graphical.HelperObjects;
 using SolnoLor.MusicalScore.Graphical.Primitives;
 using SolnoLor.MusicalScore.Graphical.SheetData;
-using SolnoLor.MusicalScore.Graphical.Calculators;
 using SolnoLor.MusicalScore.VoiceData.Expressions.ContinuousExpressions;
-using SolnoLor.MusicalScore.Graphical.Fonts;
 using SolnoLor.MusicalScore.Graphical.Expressions;
 using SolnoLor.MusicalScore.Graphical.MusicSystemElements;
 using SolnoLor.MusicalScore.Graphical.Expressions.ContinuousExpressions;
@@ -17,17 +14,11 @@ using SolnoLor.RenderingCommon;
 using SolnoLor.RenderingCommon.Graphical;
 using SolnoLor.Common.Enums;
 using SolnoLor.Common.DataObjects;
-using SolnoLor.RenderingCommon.Logging;
-using SolnoLor.Behavior;
-using SolnoLor.Common.Utils;
 using System.Globalization;
 using SolnoLor.MusicalScore.ScoreIO.MusicSymbolModules;
-using SolnoLor.MusicalScore.VoiceData.Expressions.Dynamics;
 using SolnoLor.MusicalScore.VoiceData.Expressions;
 using Tuple = System.Tuple;
 using SolnoLor.MusicalScore.VoiceData.Instructions;
-using SolnoLor.Common.MusicSymbolModules;
-using SolnoLor.MusicalScore.Graphical.Expressions.Dynamics;
 
 namespace SolnoLor.MusicalScore.Graphical.PsImplementation
 {

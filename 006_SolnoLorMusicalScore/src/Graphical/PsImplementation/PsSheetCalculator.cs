@@ -21,7 +21,7 @@ using static SolnoLor.RenderingCommon.Graphical.GraphicalObject;
 
 namespace SolnoLor.MusicalScore.Graphical.PsImplementation
 {
-    public class PsSheetCalculator : MusicSheetCalculator
+    public partial class PsSheetCalculator : MusicSheetCalculator
     {
         private XLayoutCalculator xLayoutCalculator;
         private StemCalculator stemCalculator;

@@ -62,6 +62,12 @@ namespace SolnoLor.MusicalScore.Graphical.Rendering
             {RenderStyle.GreyTransparentFill, GreyOverlayColor },
             {RenderStyle.WhiteFill, PSColor.White },
             {RenderStyle.PelledexWatermark, PSColor.White },
+            {RenderStyle.playback, PlaybackCursor },
+            {RenderStyle.pause, FollowingCursor },
+            {RenderStyle.Bumper, Disabled },
+            {RenderStyle.SelectionBumper, PB_ActionColor },
+            {RenderStyle.SelectionSupportingStaff, HighlightColor },
+            {RenderStyle.Mirrored, GreyOverlayColor },
         };
     }
 }

@@ -6,7 +6,6 @@ using SolnoLor.Common.Logging;
 using SolnoLor.MusicalScore.Graphical.Selection;
 using SolnoLor.MusicalScore.Graphical.GraphicalInstructions;
 using SolnoLor.RenderingCommon.Graphical;
-using SolnoLor.RenderingCommon.Graphical.ExtensionTools;
 
 namespace SolnoLor.MusicalScore.Graphical.SheetData
 {

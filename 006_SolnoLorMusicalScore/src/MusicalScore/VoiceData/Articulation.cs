@@ -8,7 +8,7 @@ using SolnoLor.MusicalScore.Graphical.PsImplementation;
 using SolnoLor.MusicalScore.Graphical.SheetData;
 using SolnoLor.MusicalScore.Enums;
 using SolnoLor.MusicalScore.VoiceData;
-using SolnoLor.MusicalScore.VoiceData.Expressions.DiscreteExpressions;
+using SolnoLor.MusicalScore.Interfaces;
 
 namespace MusicalScore.VoiceData
 {

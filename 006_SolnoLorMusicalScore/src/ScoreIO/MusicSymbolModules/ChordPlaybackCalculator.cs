@@ -37,7 +37,7 @@ namespace SolnoLor.MusicalScore.ScoreIO.MusicSymbolModules
             var chordSubInstrument = new SubInstrument(chordInstrument);
             chordSubInstrument.IdString = chordInstrument.IdString;
             chordSubInstrument.Volume = 0.8f;
-            chordSubInstrument.MidiInstrumentId = Common.Enums.MidiInstrument.AcousticGuitarNylon;
+            chordSubInstrument.MidiInstrumentId = Common.Enums.MidiInstrument.Acoustic_Guitar_nylon;
             chordInstrument.SubInstruments.Add(chordSubInstrument);
             // The new staff takes the id of the staff that carries the chord symbols.
             var chordStaff = new Staff(chordInstrument, 1)

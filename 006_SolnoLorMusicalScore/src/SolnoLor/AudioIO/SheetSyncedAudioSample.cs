@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 
 using SolnoLor.Common.DataObjects;
-using SolnoLor.Common.Entity;
 using SolnoLor.Common.Interfaces;
 
 using SolnoLor.MusicalScore;
@@ -14,7 +13,6 @@ using SolnoLor.Common.Strings;
 using SolnoLor.Common.Logging;
 
 using ATL;
-using SolnoLor.Services;
 
 namespace SolnoLor.AudioIO
 {

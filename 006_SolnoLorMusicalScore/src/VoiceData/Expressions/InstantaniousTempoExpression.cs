@@ -1,7 +1,7 @@
 /*
  * Turns tempo text from a score into a tempo kind and a quarter-note beats-per-minute value. The
  * static constructor builds two lookup tables from the label lists below. It keys them by the form
- * that AsKey(alsoCorrectY: true) produces and fills DefaultValues with each instant tempo's
+ * that AsKey() produces and fills DefaultValues with each instant tempo's
  * default speed. The instance constructor converts its label the same way, tries the instant-tempo
  * table first and then the tempo-change table, so a key present in both is read as an instant
  * tempo. isInputStringInstantaniousTempo runs the same two lookups without building an object, so
@@ -123,7 +123,7 @@ namespace SolnoLor.MusicalScore.VoiceData.Expressions
             this.parentMultiTempoExpression = parentMultiTempoExpression;
             // Must use the same AsKey options as the static constructor, or lookups miss the table
             // keys.
-            var label1 = this.label.AsKey(alsoCorrectY: true);
+            var label1 = this.label.AsKey();
             this.QuarterBpm = bpm; // embedded bpm value
             if (string.IsNullOrWhiteSpace(label)) {
                 return;
@@ -131,7 +131,7 @@ namespace SolnoLor.MusicalScore.VoiceData.Expressions
 
             bool findSubtypeForThisLabel = false;
             var findResultInsts = (InstTempoEnum.none, 0);
-            if (label1.TryDecode(decoderDictionary: DecoderInsts, ref findResultInsts, valueMustExist:true)) {
+            if (label1.TryDecode(DecoderInsts, ref findResultInsts)) {
                 TempoType = TempoEnum.inst;
                 this.InstSubType = findResultInsts.Item1;
                 // A nonzero bpm from the score takes precedence over the table default.
@@ -143,7 +143,7 @@ namespace SolnoLor.MusicalScore.VoiceData.Expressions
            
             ChangeTempoEnum findResultChanges = ChangeTempoEnum.none;
             // Skipped once an instant tempo matched, which gives the instant table priority.
-            if (!findSubtypeForThisLabel && label1.TryDecode(decoderDictionary: DecoderChanges, ref findResultChanges, valueMustExist:true)) {
+            if (!findSubtypeForThisLabel && label1.TryDecode(DecoderChanges, ref findResultChanges)) {
                 TempoType = TempoEnum.change;
                 this.ChangeSubType = findResultChanges;
                 findSubtypeForThisLabel = true;
@@ -162,13 +162,13 @@ namespace SolnoLor.MusicalScore.VoiceData.Expressions
             if (string.IsNullOrEmpty(inputString)) {
                 return false;
             }
-            var inputKey = inputString.AsKey(alsoCorrectY:true);
+            var inputKey = inputString.AsKey();
             var result = (InstTempoEnum.none, 0);
-            if (inputKey.TryDecode<(InstTempoEnum type, int bpm)>(DecoderInsts, ref result, valueMustExist: true)) {
+            if (inputKey.TryDecode<(InstTempoEnum type, int bpm)>(DecoderInsts, ref result)) {
                 return true;
             }
             var result1 = ChangeTempoEnum.none;
-            if (inputKey.TryDecode<ChangeTempoEnum>(DecoderChanges, ref result1, valueMustExist: true)) {
+            if (inputKey.TryDecode<ChangeTempoEnum>(DecoderChanges, ref result1)) {
                 return true;
             }
             return false;
@@ -191,7 +191,7 @@ namespace SolnoLor.MusicalScore.VoiceData.Expressions
 
                 foreach (var label in tempo.labels)
                 {
-                    var labelKey = label.AsKey(alsoCorrectY: true);
+                    var labelKey = label.AsKey();
                     // A repeated key is logged at low level and skipped instead of thrown, so the
                     // first label listed keeps its kind.
                     if (!DecoderInsts.ContainsKey(labelKey))
@@ -218,7 +218,7 @@ namespace SolnoLor.MusicalScore.VoiceData.Expressions
             foreach (var tempoChange in ChangeTempos) {
                 foreach (var label in tempoChange.labels) 
                 {
-                    var labelKey = label.AsKey(alsoCorrectY: true);
+                    var labelKey = label.AsKey();
                     if (!DecoderChanges.ContainsKey(labelKey))
                     {
                         DecoderChanges.Add(labelKey, tempoChange.type);
@@ -237,7 +237,7 @@ namespace SolnoLor.MusicalScore.VoiceData.Expressions
             }
             for (int i = 0; i < AddonTempos.Count - 1; i++)
             {
-                AddonTempos[i] = AddonTempos[i].AsKey(alsoCorrectY: true);
+                AddonTempos[i] = AddonTempos[i].AsKey();
             }
             AddonTempos.Sort();
         }

@@ -6,7 +6,7 @@ using SolnoLor.MusicalScore.Graphical.Expressions.ContinuousExpressions;
 using SolnoLor.MusicalScore.Graphical.SheetData;
 using SolnoLor.MusicalScore.ScoreIO.MusicSymbolModules;
 using SolnoLor.MusicalScore.Graphical.Primitives;
-using SolnoLor.Xml;
+using SolnoLor.MusicalScore.Graphical;
 using SolnoLor.Common.Enums;
 using SolnoLor.MusicalScore.VoiceData.Expressions.ContinuousExpressions;
 

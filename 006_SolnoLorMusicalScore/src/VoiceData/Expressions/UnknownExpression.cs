@@ -1,6 +1,4 @@
-using SolnoLor.MusicalScore.Graphical.Relationships;
 using SolnoLor.MusicalScore.ScoreIO.MusicSymbolModules;
-using SolnoLor.Xml;
 using SolnoLor.Common.Enums;
 
 namespace SolnoLor.MusicalScore.VoiceData.Expressions

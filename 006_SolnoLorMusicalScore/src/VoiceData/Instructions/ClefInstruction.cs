@@ -67,18 +67,18 @@ namespace SolnoLor.MusicalScore.VoiceData.Instructions
             switch (instrument)
             {
                 // Keyboard instruments
-                case MidiInstrument.AcousticGrandPiano:
+                case MidiInstrument.Acoustic_Grand_Piano:
                     return new ClefInstruction(ClefEnum.F, 0, 4);
 
                 // Bass instruments
-                case MidiInstrument.ElectricBassFingerVelo:
-                case MidiInstrument.ElectricBassPickVelo:
-                case MidiInstrument.FretlessBassVelo:
-                case MidiInstrument.SlapBass1Velo:
-                case MidiInstrument.SlapBass2Velo:
-                case MidiInstrument.SynthBass1Velo:
-                case MidiInstrument.SynthBass2Velo:
-                case MidiInstrument.ContrabassVelo:
+                case MidiInstrument.Electric_Bass_finger:
+                case MidiInstrument.Electric_Bass_pick:
+                case MidiInstrument.Fretless_Bass:
+                case MidiInstrument.Slap_Bass_1:
+                case MidiInstrument.Slap_Bass_2:
+                case MidiInstrument.Synth_Bass_1:
+                case MidiInstrument.Synth_Bass_2:
+                case MidiInstrument.Contrabass:
                     return new ClefInstruction(ClefEnum.F, 0, 4);
 
                 // Violins

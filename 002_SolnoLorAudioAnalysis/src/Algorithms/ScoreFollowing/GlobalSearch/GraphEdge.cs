@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using SolnoLor.AudioAnalysis.Algorithms.ScoreFollowing.ExpectedTones;
 using SolnoLor.Common.DataObjects;
-using SolnoLor.Common.Extensions;
 
 namespace SolnoLor.AudioAnalysis.Algorithms.ScoreFollowing.GlobalSearch
 {

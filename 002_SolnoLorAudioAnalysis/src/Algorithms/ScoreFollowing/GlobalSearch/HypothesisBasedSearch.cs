@@ -9,19 +9,6 @@ using SolnoLor.Common.DataObjects;
 
 namespace SolnoLor.AudioAnalysis.Algorithms.ScoreFollowing.GlobalSearch
 {
-    /// <summary>
-    /// Gap between two score entries: the sheet-tempo time, the bounds at tempo ×3 and ÷3, and the
-    /// index distance.
-    /// </summary>
-    struct SourceDistance
-    {
-        public double DefaultDist;
-        public double MinDist;
-        public double MaxDist;
-
-        public int DistInEntries;
-    }
-
     class HypothesisBasedSearch
     {
         private List<List<ExpectedTone>> newTones;

@@ -5,7 +5,6 @@ using SolnoLor.AudioAnalysis.Algorithms.ScoreFollowing.ExpectedTones;
 using SolnoLor.AudioAnalysis.DataObjects;
 using SolnoLor.Common.Collections;
 using SolnoLor.Common.DataObjects;
-using SolnoLor.Common.Extensions;
 
 namespace SolnoLor.AudioAnalysis.Algorithms.ScoreFollowing.GlobalSearch
 {
@@ -116,7 +115,7 @@ namespace SolnoLor.AudioAnalysis.Algorithms.ScoreFollowing.GlobalSearch
 
         public void hypoQualified(PatternSearchHypo hypo)
         {
-            qualifiedHypos.addSorted<PatternSearchHypo>(hypo, hypo, false);
+            CollectionUtils.addSorted<PatternSearchHypo>(qualifiedHypos, hypo, hypo, false);
         }
 
         public void addSourceToRecentlyLinkedSourceList(PatternSearchHypoSource source)

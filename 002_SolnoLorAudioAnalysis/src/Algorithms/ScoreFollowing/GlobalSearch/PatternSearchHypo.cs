@@ -463,7 +463,7 @@ namespace SolnoLor.AudioAnalysis.Algorithms.ScoreFollowing.GlobalSearch
 						i--;
 					}
 				}
-				CollectionUtils.addSorted(this.Hypos, newHypo, newHypo);
+				CollectionUtils.addSorted(this.Hypos, newHypo, newHypo, false);
 			}
 
 			bufferedPatternHypos.Clear();
@@ -471,7 +471,7 @@ namespace SolnoLor.AudioAnalysis.Algorithms.ScoreFollowing.GlobalSearch
 
 		public void bufferPatternHypoForAdding(PatternSearchHypo hypo)
 		{
-			CollectionUtils.addSorted(bufferedPatternHypos, hypo, hypo);
+			CollectionUtils.addSorted(bufferedPatternHypos, hypo, hypo, false);
 		}
 
 		public void addPosition(int position, List<ExpectedTone> tones)

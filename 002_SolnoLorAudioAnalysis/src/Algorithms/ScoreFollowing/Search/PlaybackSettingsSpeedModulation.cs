@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using SolnoLor.Common.DataObjects;
-using SolnoLor.Common.Algorithms.ScoreFollowing;
 using SolnoLor.AudioAnalysis.Algorithms.ScoreFollowing.ExpectedTones;
 
 namespace SolnoLor.AudioAnalysis.Algorithms.ScoreFollowing.Search

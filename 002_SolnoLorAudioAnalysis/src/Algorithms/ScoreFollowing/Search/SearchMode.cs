@@ -392,7 +392,7 @@ namespace SolnoLor.AudioAnalysis.Algorithms.ScoreFollowing.Search
                 }
 
                 // calculate the intersection of both tonelists and cancel if none was found:
-                float timeOverlap = Math.Min(expToneEndsAt, endTone.EndTimeMs) - Math.Max(expToneStartsAt, endTone.AlternativeStartTimeMs);
+                float timeOverlap = (float)(Math.Min(expToneEndsAt, endTone.EndTimeMs) - Math.Max(expToneStartsAt, endTone.AlternativeStartTimeMs));
                 if (timeOverlap <= 0 || !scoreFollower.frequencyMatch(expectedTone, endTone, curKeyDiff, out keydiffSum))
                 {
                     continue;
@@ -409,7 +409,7 @@ namespace SolnoLor.AudioAnalysis.Algorithms.ScoreFollowing.Search
                     // Each tone's quality is counted in proportion to the share of its own
                     // duration that overlaps. For example, a tone of 200 ms with 50 ms of overlap
                     // adds a quarter of its TotalQualitySum.
-                    overlapMultQuality += (endTone.TotalQualitySum * (timeOverlap / endTone.AlternativeDurationMs));
+                    overlapMultQuality += (float)(endTone.TotalQualitySum * (timeOverlap / endTone.AlternativeDurationMs));
                     expectedTone.MatchingPersistentTones.Insert(0, endTone); // build list in ascending order
 
                     // This second match is made with a key difference of 0. It records the raw
@@ -487,7 +487,7 @@ namespace SolnoLor.AudioAnalysis.Algorithms.ScoreFollowing.Search
                                 // The persistent tone is assumed to start where the expected tone
                                 // starts. This gives the time offset that places the whole score
                                 // on the audio timeline at this tempo.
-                                float curPostionStart = curPersistentTone.AlternativeStartTimeMs - curExpectedTone.StartTime*speedModRatio;
+                                float curPostionStart = (float)(curPersistentTone.AlternativeStartTimeMs - curExpectedTone.StartTime*speedModRatio);
                                 float minPositionStop = float.MaxValue;
                                 float minPostionStart = float.MaxValue;
                                 // The walk goes backwards from the candidate position through at
@@ -512,8 +512,8 @@ namespace SolnoLor.AudioAnalysis.Algorithms.ScoreFollowing.Search
                                         foreach (float keyDiff in keydiffs) keyDiffCorrectionValue_toMatchPossNotes += keyDiff;
                                         keyDiffCorrectionValue_toMatchPossNotes /= (keydiffs.Count + 1);
 
-                                        float unmodifiedExpectedToneLength = possibleTone.LengthInMilliseconds * speedModRatio; // adaptation
-                                        float expToneStartsAt = possibleTone.StartTime * speedModRatio + curPostionStart;
+                                        float unmodifiedExpectedToneLength = (float)(possibleTone.LengthInMilliseconds * speedModRatio); // adaptation
+                                        float expToneStartsAt = (float)(possibleTone.StartTime * speedModRatio + curPostionStart);
                                         float expToneEndsAt = expToneStartsAt + unmodifiedExpectedToneLength;
 
                                         // Only persistent tones that end within three tone lengths
@@ -608,7 +608,7 @@ namespace SolnoLor.AudioAnalysis.Algorithms.ScoreFollowing.Search
 
                                     SearchPositionResult searchResult = new SearchPositionResult(curPossibleTonesIndex,
                                         weightedScoreFactor, scoreFollower.LastPersistentTones,
-                                        new float[] { minPositionStop, minPostionStart, curPersistentTone.AlternativeStartTimeMs},
+                                        new float[] { minPositionStop, minPostionStart, (float)curPersistentTone.AlternativeStartTimeMs},
                                         playbackSettings, keydiffs, searchModePositionEntries);
                                     searchResults.Add(searchResult);
                                 }

@@ -1,9 +1,5 @@
-using Common.File;
-using Common.DataObjects;
 using SolnoLor.Common.Logging;
 using MathNet.Numerics.Statistics;
-using SolnoLor.Common.Settings.DataObjects.Algorithms;
-using SolnoLor.Log;
 
 namespace AudioAnalysis.Algorithms.MonophonicPitchDetection
 {
