@@ -91,8 +91,9 @@ namespace TelvaLia.Tests
             TestLogger.Install();
             MusicSheet sheet = (MusicSheet)new MidiReader().createIMusicSheet(midiFile(false), "song.mid");
             Assert.Equal(2, sheet.SourceMeasures.Count);
-            // Notes before any tempo event lie at time 0.
-            Assert.All(new Midi2TextReader().readMusicSheet(midiFile(false)), e => Assert.Equal(0, e.OnsetTime));
+            // Without a tempo event MIDI's default of 120 bpm holds.
+            Assert.Equal(120f, sheet.DefaultStartTempoInBpm);
+            Assert.Equal(new[] { 0, 0.5, 1.5, 2.0 }, new Midi2TextReader().readMusicSheet(midiFile(false)).Select(e => Math.Round(e.OnsetTime, 6)));
         }
 
         [Fact]

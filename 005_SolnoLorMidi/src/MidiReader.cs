@@ -388,7 +388,9 @@ namespace SolnoLor.Midi
             //Create Music Sheet
             MusicSheet sheet = createMusicSheet(measureNumber);
             // Microseconds per quarter note are converted to beats per minute. Example: 500000
-            // gives 60 / 0.5 = 120 bpm.
+            // gives 60 / 0.5 = 120 bpm, the default of a file without a tempo event.
+            if (microsecondsPerQuarterNote == 0)
+                microsecondsPerQuarterNote = 500000;
             sheet.DefaultStartTempoInBpm = (float)Math.Round(60.0f / (microsecondsPerQuarterNote / 1000000.0f));
 
             return sheet;
@@ -1321,8 +1323,7 @@ namespace SolnoLor.Midi
                         {
                             case MetaType.Tempo:
                                 // Only the first tempo in the file is kept. If no tempo event
-                                // appears this stays 0, and the bpm division in readMusicSheet
-                                // divides by zero.
+                                // appears this stays 0, and the sheet gets MIDI's default tempo.
                                 if (microsecondsPerQuarterNote == 0)
                                 {
                                     microsecondsPerQuarterNote = MetaMessage.PackTempo(metaMsg);

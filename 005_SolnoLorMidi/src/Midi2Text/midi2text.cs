@@ -66,7 +66,7 @@ namespace SolnoLor.Midi.Midi2Text
             int endTicks = this.parseMidiEvents();
 
             //compute temporal values
-            int milliseconds_per_quarter = this.microsecondsPerQuarterNote / 1000;
+            int milliseconds_per_quarter = (this.microsecondsPerQuarterNote == 0 ? 500000 : this.microsecondsPerQuarterNote) / 1000;
             this.msPerTick = (double)milliseconds_per_quarter / (double)sequence.Division;
             if (this.LogLevelDebug)
             {
@@ -82,6 +82,8 @@ namespace SolnoLor.Midi.Midi2Text
         private int parseMidiEvents()
         {
             this.microsecondsPerQuarterNote = 0;
+            // MIDI's default tempo (120 bpm) until the first tempo event
+            this.msPerTick = 500.0 / sequence.Division;
             Dictionary<int, int> overlayDict = new Dictionary<int, int>();
             Dictionary<int, int> lengthDict = new Dictionary<int, int>();
 
