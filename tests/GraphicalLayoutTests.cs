@@ -10,6 +10,7 @@ using SolnoLor.MusicalScore;
 using SolnoLor.MusicalScore.Graphical;
 using SolnoLor.MusicalScore.Graphical.Expressions;
 using SolnoLor.MusicalScore.Graphical.PsImplementation;
+using SolnoLor.MusicalScore.Graphical.Rendering;
 using SolnoLor.MusicalScore.Graphical.SheetData;
 using SolnoLor.MusicalScore.Interfaces;
 using SolnoLor.MusicalScore.ScoreIO;
@@ -73,9 +74,11 @@ namespace TelvaLia.Tests
         public void LayoutFillsSystemsStacksThemAndOrdersNotesByTime()
         {
             int wideSystems = 0;
+            AdvancedMusicSheet gms = layout(read(testScore()), 120f);
             foreach (float width in new[] { 120f, 40f })
             {
-                AdvancedMusicSheet gms = layout(read(testScore()), width);
+                gms.ParentMusicSheet.PageWidth = width;
+                gms.reCalculate();
                 List<MusicSystem> all = systems(gms);
                 foreach (GraphicalMeasure measure in gms.MeasureList.SelectMany(column => column))
                 {
@@ -123,6 +126,19 @@ namespace TelvaLia.Tests
             sheet.Transpose = 2;
             gms.reCalculate();
             Assert.Equal(before - 0.5f, firstNoteHeightInStaff(gms), 3);
+        }
+
+        /// <summary>
+        /// The canvas makes one paint per style in declaration order and drawing code picks them by
+        /// number (0 black, 7 the selection markers); the music font has one glyph per symbol.
+        /// </summary>
+        [Fact]
+        public void EveryRenderStyleHasItsColourAndEverySymbolItsOwnGlyph()
+        {
+            Assert.All(System.Enum.GetValues<RenderStyle>(), style => Assert.True(ColorMapper.ColorsDict.ContainsKey(style)));
+            Assert.Equal(new[] { 0, 7 }, new[] { (int)RenderStyle.BlackFill, (int)RenderStyle.StartEndMarker });
+            MusicSymbol[] symbols = System.Enum.GetValues<MusicSymbol>();
+            Assert.Equal(symbols.Length, symbols.Select(symbol => FontInfo.Info.getString(symbol)).Distinct().Count());
         }
 
         /// <summary>

@@ -151,10 +151,9 @@ namespace TelvaLia.Tests
 
             MusicSheet sheet = readXml("<score-partwise><part-list><score-part id=\"P1\"/></part-list><part id=\"P2\"><measure/></part></score-partwise>");
 
-            // another test class may have installed its own logger meanwhile
-            List<string> errors = logger.Errors.Concat((Logger.DefaultLogger as TestLogger)?.Errors ?? new List<string>()).ToList();
             Assert.Null(sheet);
-            Assert.Contains(errors, e => e.StartsWith(nameof(MusicSheetReader)));
+            lock (logger.Errors)
+                Assert.Contains(logger.Errors, e => e.StartsWith(nameof(MusicSheetReader)));
         }
 
         [Fact]

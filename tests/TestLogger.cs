@@ -12,11 +12,17 @@ namespace TelvaLia.Tests
     {
         public readonly List<string> Errors = new List<string>();
 
+        /// <summary>
+        /// One logger for all tests, since test classes run in parallel and share the static logger.
+        /// </summary>
         public static TestLogger Install()
         {
-            TestLogger logger = new TestLogger();
-            DefaultLogger = logger;
-            return logger;
+            lock (typeof(TestLogger))
+            {
+                if (!(DefaultLogger is TestLogger logger))
+                    DefaultLogger = logger = new TestLogger();
+                return logger;
+            }
         }
 
         public override void logError(LogLevel level, string source, string message) { lock (Errors) Errors.Add(source + ": " + message); }

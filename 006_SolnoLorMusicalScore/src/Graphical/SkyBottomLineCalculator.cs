@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using SolnoLor.Common.DataObjects;
+using SolnoLor.MusicalScore.Graphical.SheetData;
 using SolnoLor.RenderingCommon;
 
 namespace SolnoLor.MusicalScore.Graphical

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using SolnoLor.Common.DataObjects;
+using SolnoLor.MusicalScore.Graphical.SheetData;
 
 namespace SolnoLor.MusicalScore.Graphical.Selection
 {

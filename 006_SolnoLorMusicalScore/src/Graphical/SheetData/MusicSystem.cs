@@ -11,7 +11,7 @@ using SolnoLor.MusicalScore.VoiceData;
 using SolnoLor.RenderingCommon;
 using SolnoLor.RenderingCommon.Graphical;
 
-namespace SolnoLor.MusicalScore.Graphical
+namespace SolnoLor.MusicalScore.Graphical.SheetData
 {
     /// <summary>
     /// One line of music on a page: a staff line per visible staff, the barlines through them,
