@@ -3,7 +3,7 @@ using System.Globalization;
 
 namespace SolnoLor.Common.Strings
 {
-    public class StringToNumberConverter
+    public static class StringToNumberConverter
     {
         public static double toNumber(string numberString)
         {
@@ -12,7 +12,7 @@ namespace SolnoLor.Common.Strings
             return Convert.ToDouble(numberString, CultureInfo.InvariantCulture);
         }
         
-        public static int toInteger(string numberString)
+        public static int toInteger(this string numberString)
         {
             // No culture is passed here, so the current culture applies; null yields 0 and
             // non-integer text throws.
