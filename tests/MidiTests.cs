@@ -49,6 +49,8 @@ namespace TelvaLia.Tests
             Assert.Equal("song", sheet.Title.Text);
             Assert.Equal(120f, sheet.DefaultStartTempoInBpm);
             Assert.Single(sheet.Instruments);
+            // An unnamed track is named after its program.
+            Assert.Equal("Acoustic_Grand_Piano", sheet.Instruments[0].Name);
             Assert.Equal(2, sheet.SourceMeasures.Count);
             Assert.All(sheet.SourceMeasures, m => Assert.Equal(new Fraction(1, 1), m.Duration));
             // (timestamp in the measure, pitch or null for a rest, length) of each measure

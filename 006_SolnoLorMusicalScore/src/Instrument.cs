@@ -17,7 +17,7 @@ namespace SolnoLor.MusicalScore
         private bool audible = true, solo, visible = true, following = true, pitchMonitor = true;
 
         public Instrument(int id, string idString, IInstrumentController instrumentController, MusicSheet musicSheet, InstrumentalGroup parent)
-            : base(null, musicSheet, parent)
+            : base(idString, musicSheet, parent)
         {
             Id = id;
             IdString = idString;
