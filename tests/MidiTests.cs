@@ -20,15 +20,15 @@ namespace TelvaLia.Tests
     {
         /// <summary>
         /// A format 1 file, 480 ticks a quarter: a meta track (tempo 120 bpm unless left out, 4/4, C major,
-        /// name "Song") and a piano track: C4, E4 (ended by a note-on of velocity 0, in running status),
+        /// name "Song") and a track of the given program (piano by default): C4, E4 (ended by a note-on of velocity 0, in running status),
         /// a quarter rest, G4, then a whole C5.
         /// </summary>
-        private static MemoryStream midiFile(bool withTempo = true)
+        private static MemoryStream midiFile(bool withTempo = true, byte program = 0)
         {
             List<byte> meta = new List<byte> { 0, 0xFF, 0x58, 4, 4, 2, 24, 8, 0, 0xFF, 0x59, 2, 0, 0, 0, 0xFF, 0x03, 4, (byte)'S', (byte)'o', (byte)'n', (byte)'g' };
             if (withTempo)
                 meta.InsertRange(0, new byte[] { 0, 0xFF, 0x51, 3, 0x07, 0xA1, 0x20 });
-            byte[] notes = { 0, 0xC0, 0, 0, 0x90, 60, 100, 0x83, 0x60, 0x80, 60, 0, 0, 0x90, 64, 100, 0x83, 0x60, 64, 0,
+            byte[] notes = { 0, 0xC0, program, 0, 0x90, 60, 100, 0x83, 0x60, 0x80, 60, 0, 0, 0x90, 64, 100, 0x83, 0x60, 64, 0,
                 0x83, 0x60, 67, 100, 0x83, 0x60, 0x80, 67, 0, 0, 0x90, 72, 100, 0x8F, 0x00, 0x80, 72, 0 };
             List<byte> file = new List<byte> { (byte)'M', (byte)'T', (byte)'h', (byte)'d', 0, 0, 0, 6, 0, 1, 0, 2, 0x01, 0xE0 };
             foreach (IList<byte> track in new[] { meta, notes.ToList() })
@@ -64,6 +64,14 @@ namespace TelvaLia.Tests
                 (0.5f, null, new Fraction(1, 4)),
                 (0.75f, new Pitch(NoteEnum.G, 1, AccidentalEnum.NONE), new Fraction(1, 4)) }, measures[0]);
             Assert.Equal(new (float, Pitch, Fraction)[] { (0f, new Pitch(NoteEnum.C, 2, AccidentalEnum.NONE), new Fraction(1, 1)) }, measures[1]);
+        }
+
+        [Fact]
+        public void ProgramChangeChoosesTheGeneralMidiInstrument()
+        {
+            TestLogger.Install();
+            Assert.Equal(MidiInstrument.Violin, ((MusicSheet)new MidiReader().createIMusicSheet(midiFile(program: 40), "v.mid")).Instruments[0].MidiInstrumentId);
+            Assert.Equal(MidiInstrument.Acoustic_Grand_Piano, ((MusicSheet)new MidiReader().createIMusicSheet(midiFile(), "p.mid")).Instruments[0].MidiInstrumentId);
         }
 
         [Fact]

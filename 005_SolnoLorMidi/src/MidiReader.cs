@@ -658,9 +658,8 @@ namespace SolnoLor.Midi
                 MidiInstrument midiInstrument = 0;
                 try
                 {
-                    // Program numbers are shifted down by one and clamped at zero before being
-                    // cast to the instrument enum.
-                    midiInstrument = (MidiInstrument)Math.Max(0, Convert.ToInt32(track.MidiInstrumentId) - 1);
+                    // A MIDI program change holds the General MIDI program from 0, as the enum does.
+                    midiInstrument = (MidiInstrument)Math.Max(0, Convert.ToInt32(track.MidiInstrumentId));
                 }
                 catch (Exception e)
                 {
