@@ -118,8 +118,12 @@ namespace SolnoLor.Common.SheetMusicWebSearch
                             JObject scores = JObject.Parse(responseText);
                             numberOfScores = (int)scores["count"];
                             // Rounds up so a partial last page is counted. Example: count 101 and
-                            // step 50 give 101/50 = 2.02, rounded up to 3 pages.
-                            numberOfPages = (int)Math.Ceiling((double)numberOfScores / (int)this.parameters["step"]);
+                            // step 50 give 101/50 = 2.02, rounded up to 3 pages. A query sent
+                            // without a parameter object has no step; its subclass counts the pages.
+                            if (this.parameters != null)
+                            {
+                                numberOfPages = (int)Math.Ceiling((double)numberOfScores / (int)this.parameters["step"]);
+                            }
 
                             return parseSearchResponse(scores);
                         }

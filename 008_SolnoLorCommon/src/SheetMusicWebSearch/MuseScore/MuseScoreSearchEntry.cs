@@ -18,11 +18,18 @@ namespace SolnoLor.Common.SheetMusicWebSearch.MuseScore
     public class MuseScoreSearchEntry : SheetMusicSearchEntry
     {
         /// <summary>
-        /// In each template, {0} is the score id and {1} is the secret.
+        /// The file and image servers' addresses, settings: TELVALIA_MUSESCORE_FILES_URL and
+        /// TELVALIA_MUSESCORE_IMAGES_URL point them at another server.
         /// </summary>
-        protected static readonly string _thumbnailUrl = "http://static.musescore.com/{0}/{1}/thumb.png";
-        protected static readonly string _highResThumbnailUrl = "https://df0hmxkf905p0.cloudfront.net/estatic-w300-h420-cfill-gn/{0}/{1}/score_0.png.jpeg";
-        protected static readonly string _mxlUrl = "http://static.musescore.com/{0}/{1}/score.mxl";
+        public static string filesUrl = Environment.GetEnvironmentVariable("TELVALIA_MUSESCORE_FILES_URL") ?? "http://static.musescore.com";
+        public static string imagesUrl = Environment.GetEnvironmentVariable("TELVALIA_MUSESCORE_IMAGES_URL") ?? "https://df0hmxkf905p0.cloudfront.net/estatic-w300-h420-cfill-gn";
+
+        /// <summary>
+        /// In each template, {0} is the score id, {1} is the secret and {2} the server's address.
+        /// </summary>
+        protected static readonly string _thumbnailUrl = "{2}/{0}/{1}/thumb.png";
+        protected static readonly string _highResThumbnailUrl = "{2}/{0}/{1}/score_0.png.jpeg";
+        protected static readonly string _mxlUrl = "{2}/{0}/{1}/score.mxl";
 
         public static readonly int ItemsPerPage = 20;
 
@@ -73,12 +80,12 @@ namespace SolnoLor.Common.SheetMusicWebSearch.MuseScore
         {
             // Built on every read from the high-resolution template, so it always follows the
             // current ScoreId and Secret.
-            get => string.Format(_highResThumbnailUrl, ScoreId, Secret);
+            get => string.Format(_highResThumbnailUrl, ScoreId, Secret, imagesUrl);
         }
 
         public override string MxlUrl
         {
-            get => string.Format(_mxlUrl, ScoreId, Secret);
+            get => string.Format(_mxlUrl, ScoreId, Secret, filesUrl);
         }
 
         /// <summary>

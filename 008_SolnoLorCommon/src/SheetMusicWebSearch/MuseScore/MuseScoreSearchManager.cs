@@ -21,7 +21,10 @@ namespace SolnoLor.Common.SheetMusicWebSearch.MuseScore
             relevance, view_count, date_uploaded, comment_count
         }
 
-        private readonly string baseUrl = "http://api.musescore.com/services/rest";
+        /// <summary>
+        /// The catalogue's address, a setting: TELVALIA_MUSESCORE_API_URL points it at another server.
+        /// </summary>
+        public static string baseUrl = Environment.GetEnvironmentVariable("TELVALIA_MUSESCORE_API_URL") ?? "http://api.musescore.com/services/rest";
         /// <summary>
         /// Begins with a question mark, so every later parameter is added with an ampersand.
         /// </summary>
@@ -65,9 +68,21 @@ namespace SolnoLor.Common.SheetMusicWebSearch.MuseScore
             return search(searchUrl);
         }
 
+        /// <summary>
+        /// Makes one entry for each score in the reply's data array. The base class has no step for
+        /// this query without a parameter object, so the page total is counted here with the
+        /// catalogue's page size. Example: a count of 41 gives 3 pages of 20.
+        /// </summary>
         protected override List<SheetMusicSearchEntry> parseSearchResponse(JObject scores)
         {
-            return new List<SheetMusicSearchEntry>();
+            numberOfPages = (int)Math.Ceiling((double)numberOfScores / MuseScoreSearchEntry.ItemsPerPage);
+
+            List<SheetMusicSearchEntry> searchEntries = new List<SheetMusicSearchEntry>();
+            foreach (JToken score in scores["data"].Children())
+            {
+                searchEntries.Add(new MuseScoreSearchEntry((JObject)score, messageViewer));
+            }
+            return searchEntries;
         }
     }
 }

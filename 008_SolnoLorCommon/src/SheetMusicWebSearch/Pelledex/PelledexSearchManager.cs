@@ -27,7 +27,11 @@ namespace SolnoLor.Common.SheetMusicWebSearch.Pelledex
     // https://www.pelledex.com/en/api-documentation/authentication
     public class PelledexSearchManager : SheetMusicSearchManager
     {
-        public static readonly string baseUrl = "https://www.pelledex.com/ser/search";
+        /// <summary>
+        /// The service's address, a setting: TELVALIA_STORE_URL points it at another server.
+        /// </summary>
+        public static string serverUrl = Environment.GetEnvironmentVariable("TELVALIA_STORE_URL") ?? "https://www.pelledex.com/ser";
+        public static string baseUrl => serverUrl + "/search";
         public static readonly string clientApp = "YOUR_CLIENT_APP";
         public static readonly int clientId = 4;
         public static readonly string clientSecret = "YOUR_CLIENT_SECRET";
@@ -154,7 +158,7 @@ namespace SolnoLor.Common.SheetMusicWebSearch.Pelledex
         {
             MethodBase methodBase = MethodBase.GetCurrentMethod();
 
-            string requestUrl = "https://www.pelledex.com/ser/quota";
+            string requestUrl = serverUrl + "/quota";
             requestUrl += string.Format("?pelledex_client_app={0}&pelledex_client_id={1}&pelledex_client_secret={2}", clientApp, clientId, clientSecret);
 
             WebRequest request = WebRequest.Create(requestUrl);
