@@ -75,6 +75,9 @@ namespace TelvaLia.Tests
         {
             int wideSystems = 0;
             AdvancedMusicSheet gms = layout(read(testScore()), 120f);
+            // The title (CenterTop) hangs centred below its position.
+            BoundingBox title = gms.Title.PositionAndShape;
+            Assert.True(title.BorderRight > 0 && title.BorderLeft == -title.BorderRight && title.BorderTop == 0 && title.BorderBottom > 0);
             foreach (float width in new[] { 120f, 40f })
             {
                 gms.ParentMusicSheet.PageWidth = width;

@@ -2,14 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Timers;
-using SolnoLor.Audio.Sampled.Resources;
 using SolnoLor.Common.Enums;
 using SolnoLor.Common.Interfaces;
 using SolnoLor.Common.Logging;
 using SolnoLor.MusicalScore.Graphical.SheetData;
 using SolnoLor.MusicalScore.VoiceData;
 using SolnoLor.RenderingCommon.Graphical;
-using SolnoLor.bSoundPlayer;
 using MusicalScore.Enums;
 using SolnoLor.MusicalScore.Interfaces;
 

@@ -40,7 +40,7 @@ namespace SolnoLor.MusicalScoreVisualization
 		protected Fraction cursorPositionTimestamp;
 
 		/// <summary>
-		/// Smooths the cursor timestamp in Learning mode, so the cursor glides instead of jumping
+		/// Smooths the cursor timestamp in Following mode, so the cursor glides instead of jumping
 		/// to each detected position.
 		/// </summary>
 		protected PTnController cursorSmoothingController;
@@ -236,7 +236,7 @@ namespace SolnoLor.MusicalScoreVisualization
 
 			// position not "smoothed" in play and dependent followingModes
 			// -> use exact position
-			if (corePositionResetWorkaround || solnoLorInterface.Mode == PsMode.Playback || (followingMode == FollowingMode.None) || cursorPositionTimestamp == null)
+			if (corePositionResetWorkaround || solnoLorInterface.Mode == PsMode.Midi || (followingMode == FollowingMode.None) || cursorPositionTimestamp == null)
 			{
 				cursorPositionTimestamp = scorePositionChangedData.PredictedPosition;
 			}
@@ -355,10 +355,10 @@ namespace SolnoLor.MusicalScoreVisualization
 		{
 			Fraction noteViewTimestamp = enrolledTimeStamp;
 
-			// In Learning mode the target is pushed forward by the smoother's delay (TimeConstant
+			// In Following mode the target is pushed forward by the smoother's delay (TimeConstant
 			// times N), so the smoothed cursor does not trail the player; the selection start is
 			// left as it is.
-			if (solnoLorInterface.Mode == PsMode.Learning)
+			if (solnoLorInterface.Mode == PsMode.Following)
 			{
 				Fraction newCPos = enrolledTimeStamp;
 
@@ -426,13 +426,13 @@ namespace SolnoLor.MusicalScoreVisualization
 
 		private void addCursorToSheet(PointF_2D cursorUpperPoint, PointF_2D cursorLowerPoint)
 		{
-			// Only one cursor is kept; it is drawn in pause style in Learning mode and in playback
+			// Only one cursor is kept; it is drawn in pause style in Following mode and in playback
 			// style otherwise.
 			lock (graphicalMusicSheet.Cursors)
 			{
 				graphicalMusicSheet.Cursors.Clear();
 				RenderStyle renderStyle = RenderStyle.playback;
-				if (solnoLorClient.Mode == PsMode.Learning)
+				if (solnoLorClient.Mode == PsMode.Following)
 				{
 					renderStyle = RenderStyle.pause;
 				}

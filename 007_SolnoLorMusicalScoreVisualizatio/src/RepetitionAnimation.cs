@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using SolnoLor.Common.DataObjects;
 using SolnoLor.Common.Delegates;
 using SolnoLor.Common.Logging;
 using SolnoLor.MusicalScore.Graphical.SheetData;

@@ -240,7 +240,7 @@ namespace SolnoLor.MusicalScoreVisualization
             catch (Exception ex)
             {
                 MethodBase method = MethodInfo.GetCurrentMethod();
-                Logger.DefaultLogger.logError(LogLevel.ScorePositionCalc, string.Format("{0}: {1}", method.DeclaringType.Name, method.Name), ex);
+                Logger.DefaultLogger.logError(LogLevel.DEBUG, string.Format("{0}: {1}", method.DeclaringType.Name, method.Name), ex);
             }
 
             outOfRepOverlayRect = startPointerRect;

@@ -1,4 +1,3 @@
-using SolnoLor.Common.Constants;
 using SolnoLor.Common.DataObjects;
 using SolnoLor.Common.Delegates;
 using SolnoLor.Common.Interfaces;
@@ -45,7 +44,7 @@ namespace SolnoLor.MusicalScoreVisualization
                 if (!this.SingleTouchDisabled && this.UserDisplayInteraction != null)
                 {
                     this.UserDisplayInteraction(new PointF_2D(relPosX, relPosY), PosInUnits,
-                                                InteractionType.SingleTabGesture);
+                                                InteractionType.SingleTouch);
                 }
             }
         }
@@ -57,7 +56,7 @@ namespace SolnoLor.MusicalScoreVisualization
                 if (!this.DoubleTouchDisabled && this.UserDisplayInteraction != null)
                 {
                     this.UserDisplayInteraction(new PointF_2D(relPosX, relPosY), PosInUnits,
-                                               InteractionType.DoubleTabGesture);
+                                               InteractionType.DoubleTouch);
                 }
             }
         }
@@ -355,7 +354,7 @@ namespace SolnoLor.MusicalScoreVisualization
         {
             if (this.usesManuallyControlledZoomMode == true)
             {
-                mouseZoomMode = (currentTool == Common.Enums.PsTool.ZoomIn);
+                mouseZoomMode = (currentTool == Common.Enums.PsTool.Zoom);
             }
         }
 
@@ -436,7 +435,7 @@ namespace SolnoLor.MusicalScoreVisualization
         {
             if (!solnoLorInterface.LockDisplayToCursor)
                 return;
-            if (this.solnoLorInterface.Tool == Common.Enums.PsTool.ZoomIn)
+            if (this.solnoLorInterface.Tool == Common.Enums.PsTool.Zoom)
                 return;  // no need to unlock if you want to zoom on items.
             if (display.DisplayInteractionManager.ZoomGestureActive || display.DisplayInteractionManager.WasZoomGestureActive)
                 return;

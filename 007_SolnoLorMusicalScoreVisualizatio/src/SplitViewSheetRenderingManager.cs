@@ -100,7 +100,7 @@ namespace SolnoLor.MusicalScoreVisualization
                     catch (Exception ex)
                     {
                         System.Reflection.MethodBase site = System.Reflection.MethodBase.GetCurrentMethod();
-                        Common.Logging.Logger.DefaultLogger.logError(Common.Enums.LogLevel.Warn,
+                        Common.Logging.Logger.DefaultLogger.logError(Common.Enums.LogLevel.WARN,
                             string.Format("{0}: {1}", site.DeclaringType.Name, site.Name), ex);
                     }
                 }

@@ -38,7 +38,7 @@ namespace SolnoLor.MusicalScoreVisualization
         {
             // Outside playback the counter is neither set nor decremented, so whatever value it
             // last held decides whether the view follows.
-            if (((ICoreStateReporter)solnoLorInterface).Mode == PsMode.Playback)
+            if (((ICoreStateReporter)solnoLorInterface).Mode == PsMode.Midi)
             {
                 if (currentSystem != curSystem)
                 {

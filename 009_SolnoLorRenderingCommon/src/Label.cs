@@ -18,6 +18,7 @@ namespace SolnoLor.RenderingCommon
             TextAlignment = alignment;
             Font = font;
             FontStyle = FontStyles.Regular;
+            Color = PSColor.Black;
         }
 
         public string Text { get; set; }

@@ -22,15 +22,38 @@ namespace SolnoLor.RenderingCommon
         {
             DisplaySizeInPixel = displaySizeInPixel;
             WidthInUnits = widthInUnits;
-            SizeF_2D region = RegionSizeInPixel;
-            HeightInUnits = region.Width > 0 ? widthInUnits * region.Height / region.Width : 0;
         }
 
-        public SizeF_2D DisplaySizeInPixel { get; set; }
+        /// <summary>
+        /// A new display size keeps the width in units and sets the height that fills it.
+        /// </summary>
+        public SizeF_2D DisplaySizeInPixel
+        {
+            get { return displaySizeInPixel; }
+            set
+            {
+                displaySizeInPixel = value;
+                WidthInUnits = widthInUnits;
+            }
+        }
+        private SizeF_2D displaySizeInPixel;
         public PointF_2D RelativeDisplayPosition { get; set; }
         public SizeF_2D RelativeDisplaySize { get; set; }
         public PointF_2D UpperLeftPositionInUnits { get; set; }
-        public float WidthInUnits { get; set; }
+        /// <summary>
+        /// Units are square: a new width also sets the height that fills the region's pixels.
+        /// </summary>
+        public float WidthInUnits
+        {
+            get { return widthInUnits; }
+            set
+            {
+                widthInUnits = value;
+                SizeF_2D region = RegionSizeInPixel;
+                if (region.Width > 0) HeightInUnits = value * region.Height / region.Width;
+            }
+        }
+        private float widthInUnits;
         public float HeightInUnits { get; set; }
 
         public SizeF_2D RegionSizeInPixel
@@ -85,6 +108,20 @@ namespace SolnoLor.RenderingCommon
         {
             return new PointF_2D(transformPositionXToScreenCoordinates(positionInUnits.X),
                 transformLengthYToScreenCoordinates(positionInUnits.Y - UpperLeftPositionInUnits.Y) + RelativeDisplayPosition.Y * DisplaySizeInPixel.Height);
+        }
+
+        /// <summary>
+        /// A rectangle in sheet units to pixels on the display.
+        /// </summary>
+        public RectangleF_2D transformToScreenCoordinates(RectangleF_2D rectangleInUnits)
+        {
+            PointF_2D upperLeft = transformToScreenCoordinates(new PointF_2D(rectangleInUnits.X, rectangleInUnits.Y));
+            return new RectangleF_2D(upperLeft.X, upperLeft.Y, transformLengthXToScreenCoordinates(rectangleInUnits.Width), transformLengthYToScreenCoordinates(rectangleInUnits.Height));
+        }
+
+        public float transformLengthXToScreenCoordinates(float lengthInUnits)
+        {
+            return lengthInUnits * RegionSizeInPixel.Width / WidthInUnits;
         }
 
         public float transformPositionXToScreenCoordinates(float xInUnits)

@@ -3,14 +3,9 @@ using SolnoLor.Common.Enums;
 using SolnoLor.MusicalScore;
 using SolnoLor.MusicalScore.Graphical;
 using SolnoLor.MusicalScore.Graphical.SheetData;
-using SolnoLor.MusicalScore.Graphical.SheetFormatting;
-using SolnoLor.MusicalScore.Graphical.SymbolData;
-using SolnoLor.MusicalScore.Position;
 using SolnoLor.RenderingCommon;
-using SolnoLor.RenderingCommon.Defaults;
 using SolnoLor.RenderingCommon.Graphical;
 using SolnoLor.RenderingCommon.Graphical.Primitives;
-using SolnoLor.RenderingCommon.Graphical.Symbols;
 using System;
 
 namespace SolnoLor.MusicalScoreVisualization.Drawing

@@ -317,7 +317,7 @@ namespace SolnoLor.MusicalScoreVisualization.Drawing
                 // In pitch training, the symbol shows pitch monitoring if it is enabled, otherwise
                 // audible playback. In other modes it shows whether the staff is being followed.
                 // Without a match, the style stays Disabled.
-                if (core.Mode == PsMode.TrainPitch)
+                if (core.Mode == PsMode.Midi)
                 {
                     if (core.PitchMonitorEnabled)
                     {
@@ -417,6 +417,7 @@ namespace SolnoLor.MusicalScoreVisualization.Drawing
     
         protected virtual void drawStaffLine(StaffLine staffLine) 
         {
+            drawStaffLines(staffLine);
             foreach (GraphicalMeasure measure in staffLine.Measures)
             {
                 drawMeasure(measure);

@@ -7,6 +7,7 @@ namespace SolnoLor.Common.DataObjects
         /// <summary>
         /// The values are spaced by 10, so they are stable integers when persisted.
         /// </summary>
+        None = 0,
         normal = 10, searching = 20, searchAndKeyshiftSearch = 30,
         NormalFollowing = normal, SearchFollowing = searching, Search = searching, ReverseSearchFollowing = 40, Heuristic = 50, OnTheFly = 60, Deterministic = 70, EnrolledSelection = 80,
     }

@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using SolnoLor.Common.DataObjects;
 using SolnoLor.MusicalScore.Graphical.SheetData;
+using SolnoLor.RenderingCommon;
+using SolnoLor.RenderingCommon.Graphical;
 
 namespace SolnoLor.MusicalScore.Graphical.Selection
 {
@@ -8,7 +10,7 @@ namespace SolnoLor.MusicalScore.Graphical.Selection
     /// The marker where playback starts: a vertical line through the whole system at x (absolute
     /// sheet units) with a small arrow pointing right at its top.
     /// </summary>
-    public class SelectionStartSymbol
+    public class SelectionStartSymbol : GraphicalObject
     {
         public SelectionStartSymbol(MusicSystem system, float xPosition)
         {
@@ -18,6 +20,8 @@ namespace SolnoLor.MusicalScore.Graphical.Selection
             LinePosY = system.PositionAndShape.AbsolutePosition.Y + system.PositionAndShape.BorderTop;
             LineHeight = system.PositionAndShape.BorderBottom - system.PositionAndShape.BorderTop;
             arrows.Add(createArrow(xPosition, LinePosY, 1));
+            // The box holds the line and the arrows of both markers, so the drawer's visibility test sees them.
+            boundingBox = new BoundingBox(this) { AbsolutePosition = new PointF_2D(LinePosX, LinePosY), BorderLeft = -3, BorderRight = 1.5f + LineWidth, BorderBottom = LineHeight + 1.5f };
         }
 
         public MusicSystem ParentSystem { get; }

@@ -192,7 +192,7 @@ namespace SolnoLor.MusicalScore.Graphical.SheetData
         /// Absolute X of a timestamp and the system it lies on, interpolated between the staff entries
         /// around it; (0, null) when no staff entry is found.
         /// </summary>
-        public (float, MusicSystem) calculateXPositionFromTimestamp(Fraction timestamp)
+        public (float xPosition, MusicSystem musicSystem) calculateXPositionFromTimestamp(Fraction timestamp)
         {
             if (timestamp == null)
                 return (0, null);

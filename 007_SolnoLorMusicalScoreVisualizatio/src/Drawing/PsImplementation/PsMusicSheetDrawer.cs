@@ -199,7 +199,7 @@ namespace SolnoLor.MusicalScoreVisualization.Drawing.PsImplementation
             if (rectangle.Width <= 0 || rectangle.Height <= 0)
             {
                 Logger.DefaultLogger.logError(
-                    LogLevel.ImportantWarning,
+                    LogLevel.Warning,
                     "renderRectangle",
                     "Rectangle with zero or negative length!");
             }
@@ -273,7 +273,7 @@ namespace SolnoLor.MusicalScoreVisualization.Drawing.PsImplementation
             catch (Exception ex)
             {
                 MethodBase method = MethodBase.GetCurrentMethod();
-                Logger.DefaultLogger.logError(LogLevel.ImportantWarning,
+                Logger.DefaultLogger.logError(LogLevel.Warning,
                     string.Format("{0}: {1}", method.DeclaringType.Name, method.Name),
                     ex);
             }
@@ -766,7 +766,9 @@ namespace SolnoLor.MusicalScoreVisualization.Drawing.PsImplementation
             List<SystemUsageLink> oldestSystems = getOldestSystems();
             foreach (SystemUsageLink link in oldestSystems)
             {
-                renderer.freeBackBufferImage(link.Id);
+                // Images are kept under the system's UniqueId; the link holds its index on the first page.
+                List<MusicSystem> systems = graphicalMusicSheet.MusicPages[0].MusicSystems;
+                if (link.Id < systems.Count) renderer.freeBackBufferImage(systems[link.Id].UniqueId);
             }
         }
 
@@ -828,8 +830,8 @@ namespace SolnoLor.MusicalScoreVisualization.Drawing.PsImplementation
                              heightInPixels,
                              TextAlignment.Left,
                              getSymbolColor(symbolStyle),
-                             Fonts.Maestro,
-                             FontStyles.Normal),
+                             Fonts.SolnoLor,
+                             FontStyles.Regular),
                   0);
             object bitmap = r.draw();
             return bitmap;
@@ -856,8 +858,8 @@ namespace SolnoLor.MusicalScoreVisualization.Drawing.PsImplementation
                              heightInPixels,
                              TextAlignment.Left,
                              color,
-                             Fonts.Maestro,
-                             FontStyles.Normal),
+                             Fonts.SolnoLor,
+                             FontStyles.Regular),
                   0);
             object bitmap = r.draw();
             return bitmap;
@@ -1551,7 +1553,7 @@ namespace SolnoLor.MusicalScoreVisualization.Drawing.PsImplementation
             }
 
             // watermark for sheets from the public library
-            if (graphicalMusicSheet.ParentMusicSheet.LibrarySheet.Source == FileSource.PublicLibrary)
+            if (graphicalMusicSheet.ParentMusicSheet.LibrarySheet.Source == FileSource.Pelledex)
             {
                 if (!PelledexSearchManager.Instance.hasToken())
                 {
@@ -2295,7 +2297,7 @@ namespace SolnoLor.MusicalScoreVisualization.Drawing.PsImplementation
             SizeF_2D boundSize = new SizeF_2D(label.PositionAndShape.BoundingRectangle.Width, label.PositionAndShape.BoundingRectangle.Height);
             switch (alignment)
             {
-                case TextAlignment.UpperLeft:
+                case TextAlignment.UpLeft:
                     pos.X -= boundSize.Width / 2;
                     pos.Y -= boundSize.Height;
                     break;
@@ -2303,26 +2305,26 @@ namespace SolnoLor.MusicalScoreVisualization.Drawing.PsImplementation
                     pos.X -= boundSize.Width / 2;
                     pos.Y -= boundSize.Height / 2;
                     break;
-                case TextAlignment.UpperCenter:
+                case TextAlignment.UpCenter:
                     pos.X -= boundSize.Width / 2;
                     break;
-                case TextAlignment.CenterLeft:
+                case TextAlignment.MiddleLeft:
                     pos.Y -= boundSize.Height;
                     break;
-                case TextAlignment.LowerLeft:
+                case TextAlignment.DownLeft:
                     pos.Y -= boundSize.Height / 2;
                     break;
-                case TextAlignment.UpperRight:
+                case TextAlignment.UpRight:
                     break;
-                case TextAlignment.LowerRight:
+                case TextAlignment.DownRight:
                     pos.X -= boundSize.Width;
                     pos.Y -= boundSize.Height;
                     break;
-                case TextAlignment.CenterRight:
+                case TextAlignment.MiddleRight:
                     pos.X -= boundSize.Width;
                     pos.Y -= boundSize.Height / 2;
                     break;
-                case TextAlignment.LowerCenter:
+                case TextAlignment.DownCenter:
                     pos.X -= boundSize.Width;
                     break;
 
@@ -2348,7 +2350,7 @@ namespace SolnoLor.MusicalScoreVisualization.Drawing.PsImplementation
             SizeF_2D boundSize = new SizeF_2D(label.PositionAndShape.BoundingMarginRectangle.Width, label.PositionAndShape.BoundingMarginRectangle.Height);
             switch (alignment)
             {
-                case TextAlignment.UpperLeft:
+                case TextAlignment.UpLeft:
                     pos.X -= boundSize.Width / 2;
                     pos.Y -= boundSize.Height;
                     break;
@@ -2356,26 +2358,26 @@ namespace SolnoLor.MusicalScoreVisualization.Drawing.PsImplementation
                     pos.X -= boundSize.Width / 2;
                     pos.Y -= boundSize.Height / 2;
                     break;
-                case TextAlignment.UpperCenter:
+                case TextAlignment.UpCenter:
                     pos.X -= boundSize.Width / 2;
                     break;
-                case TextAlignment.CenterLeft:
+                case TextAlignment.MiddleLeft:
                     pos.Y -= boundSize.Height;
                     break;
-                case TextAlignment.LowerLeft:
+                case TextAlignment.DownLeft:
                     pos.Y -= boundSize.Height / 2;
                     break;
-                case TextAlignment.UpperRight:
+                case TextAlignment.UpRight:
                     break;
-                case TextAlignment.LowerRight:
+                case TextAlignment.DownRight:
                     pos.X -= boundSize.Width;
                     pos.Y -= boundSize.Height;
                     break;
-                case TextAlignment.CenterRight:
+                case TextAlignment.MiddleRight:
                     pos.X -= boundSize.Width;
                     pos.Y -= boundSize.Height / 2;
                     break;
-                case TextAlignment.LowerCenter:
+                case TextAlignment.DownCenter:
                     pos.X -= boundSize.Width;
                     break;
 

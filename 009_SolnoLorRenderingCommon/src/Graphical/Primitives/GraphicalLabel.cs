@@ -52,8 +52,7 @@ namespace SolnoLor.RenderingCommon.Graphical.Primitives {
             var height = Label.FontHeight * lines;
 
             var posAndShape = PositionAndShape;
-            // Borders are measured from the label's position at 0. Any alignment not listed here
-            // leaves the previous borders in place.
+            // Borders are measured from the label's position at 0.
             switch(Label.TextAlignment) {
 	            case TextAlignment.CENTER:
 		            posAndShape.BorderTop = 0 - height;
@@ -108,6 +107,17 @@ namespace SolnoLor.RenderingCommon.Graphical.Primitives {
 		            posAndShape.BorderLeft = 0 - (maxLineWidth);
 		            posAndShape.BorderBottom = height;
 		            posAndShape.BorderRight = 0;
+		            break;
+	            default:
+		            // The other alignments name the side of the text that lies at the label's
+		            // position: LeftTop puts the text's upper left corner there.
+		            TextAlignment alignment = Label.TextAlignment;
+		            posAndShape.BorderLeft = alignment.HasFlag(TextAlignment.Right) ? -maxLineWidth
+			            : alignment.HasFlag(TextAlignment.HorizontalCenter) ? -maxLineWidth / 2f : 0;
+		            posAndShape.BorderRight = posAndShape.BorderLeft + maxLineWidth;
+		            posAndShape.BorderTop = alignment.HasFlag(TextAlignment.Bottom) || alignment.HasFlag(TextAlignment.Above) ? -height
+			            : alignment.HasFlag(TextAlignment.VerticalCenter) ? -height / 2f : 0;
+		            posAndShape.BorderBottom = posAndShape.BorderTop + height;
 		            break;
             }
             // The margin is 10% of the total text height on every side, for example 0.6 when the
