@@ -23,7 +23,7 @@ namespace TelvaLia.Tests
         /// name "Song") and a track of the given program (piano by default): C4, E4 (ended by a note-on of velocity 0, in running status),
         /// a quarter rest, G4, then a whole C5.
         /// </summary>
-        private static MemoryStream midiFile(bool withTempo = true, byte program = 0)
+        internal static MemoryStream midiFile(bool withTempo = true, byte program = 0)
         {
             List<byte> meta = new List<byte> { 0, 0xFF, 0x58, 4, 4, 2, 24, 8, 0, 0xFF, 0x59, 2, 0, 0, 0, 0xFF, 0x03, 4, (byte)'S', (byte)'o', (byte)'n', (byte)'g' };
             if (withTempo)
@@ -49,6 +49,7 @@ namespace TelvaLia.Tests
             Assert.Equal("song", sheet.Title.Text);
             Assert.Equal(120f, sheet.DefaultStartTempoInBpm);
             Assert.Single(sheet.Instruments);
+            Assert.Single(sheet.Staves);
             // An unnamed track is named after its program.
             Assert.Equal("Acoustic_Grand_Piano", sheet.Instruments[0].Name);
             Assert.Equal(2, sheet.SourceMeasures.Count);

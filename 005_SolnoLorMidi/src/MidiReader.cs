@@ -685,7 +685,6 @@ namespace SolnoLor.Midi
                 //Staff
                 Staff staff = new Staff(instrument, 1);
                 staff.IdInMusicSheet = idx;
-                sheet.Staves.Add(staff);
                 instrument.Staves.Add(staff);
                 //Voice
                 Voice voice = new Voice(instrument, 1);

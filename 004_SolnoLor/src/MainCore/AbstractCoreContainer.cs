@@ -18,9 +18,7 @@ using SolnoLor.MusicalScore;
 using SolnoLor.MusicalScore.ScoreIO;
 using SolnoLor.RenderingCommon;
 using SolnoLor.Midi;
-using SolnoLor.Common.Settings.TimingSource;
 using Pitch = SolnoLor.Common.DataObjects.Pitch;
-using SolnoLor.CoreHelpers;
 using GalmeTix.FileIO;
 using System.Xml.Linq;
 using System.IO;
@@ -144,7 +142,7 @@ namespace MainCore
 
 				switch (this.mode)
 				{
-					case PsMode.Playback:
+					case PsMode.Manual:
 						{
 							if (this.processingPipeline != null)
 							{
@@ -153,10 +151,10 @@ namespace MainCore
 							}
 							this.playbackManager.CursorPositionChanged -= this.cursorPositionChangedFromPlayback;
 							this.playbackManager.DoPlayback = false;
-							this.playbackManager.Mode = PlaybackMode.Recording;
+							this.playbackManager.Mode = PlaybackMode.MetronomeOnly;
 							break;
 						}
-					case PsMode.Listening:
+					case PsMode.Midi:
 						{
 							if (this.processingPipeline != null)
 							{
@@ -165,7 +163,7 @@ namespace MainCore
 							}
 							this.playbackManager.CursorPositionChanged += this.cursorPositionChangedFromPlayback;
 							this.playbackManager.DoPlayback = true;
-							this.playbackManager.Mode = PlaybackMode.Normal;
+							this.playbackManager.Mode = PlaybackMode.NotesAndMetronome;
 							break;
 						}
 					case PsMode.Following:
@@ -177,7 +175,7 @@ namespace MainCore
 							}
 							this.playbackManager.CursorPositionChanged -= this.cursorPositionChangedFromPlayback;
 							this.playbackManager.DoPlayback = false;
-							this.playbackManager.Mode = PlaybackMode.Normal;
+							this.playbackManager.Mode = PlaybackMode.NotesAndMetronome;
 							break;
 						}
 				}
@@ -190,10 +188,10 @@ namespace MainCore
 				//inform anyone, who is interested
 				if (this.ModeChanged != null)
 				{
-					// The loop is turned off only when leaving Listening, and only when a
+					// The loop is turned off only when leaving Midi, and only when a
 					// ModeChanged handler is attached. requestLoop queues a command, so it runs
 					// after the current command finishes, not immediately.
-					if (oldValue == PsMode.Listening)
+					if (oldValue == PsMode.Midi)
 					{
 						this.requestLoop(false);
 					}
@@ -368,7 +366,7 @@ namespace MainCore
 
 		#region ISolnoLorInterface.Delegates
 
-		public virtual MusicSheetChangedDelegate MusicSheetChanged { get; set; }
+		public virtual SolnoLor.Common.Interfaces.MusicSheetChangedDelegate MusicSheetChanged { get; set; }
 
 		// parameters
 		public virtual MainParameterChangedDelegate MainParameterChanged { get; set; }
@@ -424,7 +422,7 @@ namespace MainCore
 		{
 			if (this.factory != null)
 			{
-				MainParameterChanged?.Invoke(this, ProgramParameters.AudioInput_AvailableSources, this.audioSourceManager.AvailableAudioSources, new List<string>());				
+				MainParameterChanged?.Invoke(this, ProgramParameters.AvailableAudioInputs, this.audioSourceManager.AvailableAudioSources, new List<string>());				
 
 				string selectedMicrophone = this.settings.getString("General/MicrophoneSettings/SelectedMicrophone", string.Empty);
 				this.setAudioInput(selectedMicrophone);                
@@ -503,11 +501,11 @@ namespace MainCore
 				Logger.DefaultLogger.logError(LogLevel.ApplicationError, string.Format("{0}: {1}", method.DeclaringType.Name, method.Name), itemStr, fnfx);
 				if(MessageOccurred != null)
 				{
-					MessageOccurred(MessageBoxType.Error, message, MessageBoxTopic.OpenMusicSheetError, filePath);
+					MessageOccurred(MessageBoxType.Error, message, MessageBoxTopic.SheetLoadingProblem, filePath);
 				}
 				if(CommandProcessingCompleted != null)
 				{
-					CommandProcessingCompleted(CommandType.OpenMusicSheetPath, false);
+					CommandProcessingCompleted(CommandType.openMusicSheet, false);
 				}
 			}
 
@@ -520,11 +518,11 @@ namespace MainCore
 				var text = GalmeTix.Resources.strings.PsCoreContainer_IsNoMusicSheetError;
 				if (this.MessageOccurred != null)
 				{
-					this.MessageOccurred(MessageBoxType.Error, text, MessageBoxTopic.NoMusicSheetFound, filePath);
+					this.MessageOccurred(MessageBoxType.Error, text, MessageBoxTopic.SheetLoadingProblem, filePath);
 				}
 				if (CommandProcessingCompleted != null)
 				{
-					CommandProcessingCompleted(CommandType.OpenMusicSheetPath, false);
+					CommandProcessingCompleted(CommandType.openMusicSheet, false);
 				}
 				return this.musicSheet;
 			}
@@ -551,7 +549,7 @@ namespace MainCore
 					if (this.MessageOccurred != null)
 					{
 						message = message + " - Detailed Error Message: " + ex.Message;
-						this.MessageOccurred(MessageBoxType.Error, message, MessageBoxTopic.OpenMusicSheetError, filePath);
+						this.MessageOccurred(MessageBoxType.Error, message, MessageBoxTopic.SheetLoadingProblem, filePath);
 					}
 				}
 
@@ -691,7 +689,7 @@ namespace MainCore
 					Logger.DefaultLogger.logError(LogLevel.Disaster, method.DeclaringType.Name + ": " + method.Name, message, ex);
 					if(MessageOccurred != null)
 					{
-						this.MessageOccurred(MessageBoxType.Error, message, MessageBoxTopic.Ok, null);
+						this.MessageOccurred(MessageBoxType.Error, message, MessageBoxTopic.Default, null);
 					}
 				}
 			}
@@ -708,9 +706,9 @@ namespace MainCore
 				this.requestLoop(false);
 			}
 
-			if (this.Mode != PsMode.Listening)
+			if (this.Mode != PsMode.Midi)
 			{
-				this.requestMode(PsMode.Listening);
+				this.requestMode(PsMode.Midi);
 			}
 
 			if (PitchMonitorEnabled)
@@ -756,7 +754,7 @@ namespace MainCore
 										break;
 									}
 
-								case PsMode.Listening:
+								case PsMode.Midi:
 									{
 										if (this.playbackManager != null)
 										{
@@ -770,7 +768,7 @@ namespace MainCore
 										break;
 									}
 
-								case PsMode.Playback:
+								case PsMode.Manual:
 									{
 										if (this.playbackManager != null)
 										{
@@ -868,25 +866,25 @@ namespace MainCore
 				}
 
 				// Without a usable microphone, Following cannot work, so the mode drops back to
-				// Listening. The setter is used directly because this already runs inside a queued
+				// Midi. The setter is used directly because this already runs inside a queued
 				// command.
 				if (!this.AudioSourceAvailable)
 				{
 					if (this.Mode == PsMode.Following)
 					{
-						this.Mode = PsMode.Listening;
+						this.Mode = PsMode.Midi;
 					}
 
 					string errMsg = GalmeTix.Resources.strings.CoreContainer_MicError;
 					if (this.MessageOccurred != null)
 					{
-						this.MessageOccurred(MessageBoxType.Warning, errMsg, MessageBoxTopic.Ok, null);
+						this.MessageOccurred(MessageBoxType.Warning, errMsg, MessageBoxTopic.Default, null);
 					}
 				}
 
 				if (this.MainParameterChanged != null)
 				{
-					this.MainParameterChanged(this, ProgramParameters.AudioInput_IsActualized, this.AudioSourceAvailable, previousSetting);
+					this.MainParameterChanged(this, ProgramParameters.AudioInput, this.AudioSourceAvailable, previousSetting);
 				}
 
 			}
@@ -895,7 +893,7 @@ namespace MainCore
 				string messageText = GalmeTix.Resources.strings.CoreContainer_AudioInputError;
 				if (this.MessageOccurred != null)
 				{
-					this.MessageOccurred(MessageBoxType.Error, messageText, MessageBoxTopic.Ok, null);
+					this.MessageOccurred(MessageBoxType.Error, messageText, MessageBoxTopic.Default, null);
 				}
 
 				Logger.DefaultLogger.logError(LogLevel.Information, method.DeclaringType.Name + ": " + method.Name, messageText, ex);
@@ -1005,6 +1003,7 @@ namespace MainCore
 						oldValue = instrument.Visible;
 						if (instrument.Visible != (bool)value )
 						{
+							instrument.Visible = (bool)value;
 							((IInstrument)instrument).InstrumentParameterChanged?.Invoke(this, instrumentId, parameter, instrument.Visible, oldValue);
 						}
 						break;
@@ -1035,17 +1034,17 @@ namespace MainCore
                             {
 								instrument.Audible = false;
 								var messageText = GalmeTix.Resources.strings.InstrumentSettings_PlaybackWhilePitchMonitorNotAllowed;
-								MessageOccurred?.Invoke(MessageBoxType.Info, messageText, MessageBoxTopic.Ok, null);
+								MessageOccurred?.Invoke(MessageBoxType.Info, messageText, MessageBoxTopic.Default, null);
 							}
 
 							((IInstrument)instrument).InstrumentParameterChanged?.Invoke(this, instrumentId, parameter, instrument.Audible, oldValue);
 
 							if (instrument == Metronome)
 							{
-								// In Recording playback mode, muting the metronome while running
+								// In MetronomeOnly playback mode, muting the metronome while running
 								// stops the run. The non-short-circuit '&' still evaluates both
 								// sides, which has no side effects here.
-								if (this.playbackManager.Mode == PlaybackMode.Recording
+								if (this.playbackManager.Mode == PlaybackMode.MetronomeOnly
 									& !instrument.Audible
 									&& this.RunningState == PsState.Running)
 								{
@@ -1084,6 +1083,7 @@ namespace MainCore
 						oldValue = instrument.Following;
 						if ((bool)oldValue != (bool)value)
 						{
+							instrument.Following = (bool)value;
 							((IInstrument)instrument).InstrumentParameterChanged?.Invoke(this, instrumentId, parameter, instrument.Following, oldValue);
 							this.reset_(false);
 						}
@@ -1095,13 +1095,14 @@ namespace MainCore
 						oldValue = instrument.PitchMonitor;
 						if ((bool)oldValue != (bool)value)
 						{
+							instrument.PitchMonitor = (bool)value;
 							((IInstrument)instrument).InstrumentParameterChanged?.Invoke(this, instrumentId, parameter, instrument.PitchMonitor, oldValue);
 							this.reset_(false);
 						}
 						break;
 					}
 
-				case InstrumentParameters.MidiInstrumentId:
+				case InstrumentParameters.MidiSound:
 					{
 						oldValue = (int)instrument.MidiInstrumentId;
 						if ((int)instrument.MidiInstrumentId != (int)value)
@@ -1114,7 +1115,7 @@ namespace MainCore
 						break;
 					}
 
-				case InstrumentParameters.Volume:
+				case InstrumentParameters.MidiVolume:
 					{
 						oldValue = instrument.Volume;
 						// Float volumes are compared with a tolerance of 1e-6 so rounding noise
@@ -1127,7 +1128,7 @@ namespace MainCore
 						break;
 					}
 
-				case InstrumentParameters.VoiceAudible:
+				case InstrumentParameters.VoicesPlayback:
                     {
 						KeyValuePair<bool, List<int>> subValue = (KeyValuePair<bool, List<int>>)value;
 						foreach(int voiceId in subValue.Value)
@@ -1138,7 +1139,7 @@ namespace MainCore
 						break;
 					}
 
-				case InstrumentParameters.VoiceFollow:
+				case InstrumentParameters.VoicesFollow:
 					{
 						KeyValuePair<bool, List<int>> subValue = (KeyValuePair<bool, List<int>>)value;
 						foreach (int voiceId in subValue.Value)
@@ -1150,7 +1151,7 @@ namespace MainCore
 						break;
 				}
 					
-				case InstrumentParameters.VoicePitchMonitor:
+				case InstrumentParameters.VoicesPitchMonitor:
 					{
 						KeyValuePair<bool, List<int>> subValue = (KeyValuePair<bool, List<int>>)value;
 						foreach (int voiceId in subValue.Value)
@@ -1222,7 +1223,7 @@ namespace MainCore
 					{
 						var text = (string)value;
 						oldValue = this.musicSheet.Title.Text;
-						this.musicSheet.Title = new Label(text, TextAlignment.Middle, Fonts.Arial);
+						this.musicSheet.Title = new Label(text, TextAlignment.CENTER, Fonts.SansSerif);
 						this.musicSheet.LibrarySheet.Title = text;
 
 						this.musicSheet.MusicSheetParameterChanged?.Invoke(this, parameter, value, oldValue);
@@ -1233,14 +1234,14 @@ namespace MainCore
 					{
 						var text = (string)value;
 						oldValue = this.musicSheet.Composer.Text;
-						this.musicSheet.Composer = new Label(text, TextAlignment.Middle, Fonts.Arial);
+						this.musicSheet.Composer = new Label(text, TextAlignment.CENTER, Fonts.SansSerif);
 						this.musicSheet.LibrarySheet.Composer = text;
 
 						this.musicSheet.MusicSheetParameterChanged?.Invoke(this, parameter, value, oldValue);
 						break;
 					}
 
-				case MusicSheetParameters.UserTempoInBPM:
+				case MusicSheetParameters.StartTempoInBPM:
 					{
 						float newUserTempo = Convert.ToSingle(value);
 
@@ -1265,7 +1266,7 @@ namespace MainCore
 						break;
 					}
 
-				case MusicSheetParameters.Transpose:
+				case MusicSheetParameters.MusicSheetTranspose:
 					{
 						if (this.musicSheet == null)
 						{
@@ -1493,7 +1494,7 @@ namespace MainCore
 					this.parameters.ScoreFollowing_AllowKeyShift.Value = allow;
 					if (this.MainParameterChanged != null)
 					{
-						this.MainParameterChanged(this, ProgramParameters.AllowKeyShiftedFollowing, allow, oldValue);
+						this.MainParameterChanged(this, ProgramParameters.AllowKeyShift, allow, oldValue);
 					}
 
 					try
@@ -1636,12 +1637,12 @@ namespace MainCore
 			{
 				this.playbackManager.LoopEnabled = loop;
 				// Looping is only supported outside Following. Enabling it switches the mode to
-				// Listening first, and that switch stops and resets a running session.
+				// Midi first, and that switch stops and resets a running session.
 				if (loop)
 				{
 					if (this.Mode == PsMode.Following)
 					{
-						this.Mode = PsMode.Listening;
+						this.Mode = PsMode.Midi;
 					}
 					this.loop_setEndMarker = false;
 				}
@@ -1795,7 +1796,7 @@ namespace MainCore
 
 		protected virtual void cursorPositionChangedFromFollowing(Fraction timestamp, PsCursorPosChangedData data)
 		{
-			if (this.playbackManager.DoPlayback && data.CurrentFollowingMode == FollowingMode.Jump)
+			if (this.playbackManager.DoPlayback && data.CurrentFollowingMode == FollowingMode.OnTheFly)
 			{
 				this.playbackManager.handlePlaybackEvent();
 			}
@@ -1825,7 +1826,7 @@ namespace MainCore
 
 					if (this.MessageOccurred != null)
 					{
-						this.MessageOccurred(MessageBoxType.Error, messageText, MessageBoxTopic.Ok, null);
+						this.MessageOccurred(MessageBoxType.Error, messageText, MessageBoxTopic.Default, null);
 					}
 
 					Logger.DefaultLogger.logError(LogLevel.ApplicationError, "MidiPlaybackManager.SetSound", "Could not set the requested sound on this instrument.");
@@ -1839,7 +1840,7 @@ namespace MainCore
 				Logger.DefaultLogger.logError(LogLevel.Disaster, method.DeclaringType.Name + ": " + method.Name, messageText, ex);
 				if (this.MessageOccurred != null)
 				{
-					MessageOccurred(MessageBoxType.Error, messageText, MessageBoxTopic.Ok, null);
+					MessageOccurred(MessageBoxType.Error, messageText, MessageBoxTopic.Default, null);
 				}
 
 				return false;
@@ -1871,7 +1872,7 @@ namespace MainCore
 				Logger.DefaultLogger.logError(LogLevel.ApplicationError, method.DeclaringType.Name + ": " + method.Name, messageText, ex);
 				if (this.MessageOccurred != null)
 				{
-					this.MessageOccurred(MessageBoxType.Error, messageText, MessageBoxTopic.Ok, null);
+					this.MessageOccurred(MessageBoxType.Error, messageText, MessageBoxTopic.Default, null);
 				}
 			}
 		}

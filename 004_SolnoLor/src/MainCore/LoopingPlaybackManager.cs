@@ -2,9 +2,7 @@ using SolnoLor.Common.DataObjects;
 using SolnoLor.Common.Delegates;
 using SolnoLor.Common.Enums;
 using SolnoLor.Common.Exceptions;
-using SolnoLor.Common.Extensions;
 using SolnoLor.Common.Interfaces;
-using SolnoLor.Common.Settings;
 using SolnoLor.MusicalScore;
 using SolnoLor.MusicalScore.MusicParts;
 using SolnoLor.MusicalScore.VoiceData;
@@ -241,7 +239,7 @@ namespace MainCore
             {
                 // A sheet BPM change alters the reported BPM even though the multiplier stays the
                 // same.
-                case MusicSheetParameters.BeatsPerMinute:
+                case MusicSheetParameters.StartTempoInBPM:
                     notifyLoopParamChanged();
                     break;
                 default:

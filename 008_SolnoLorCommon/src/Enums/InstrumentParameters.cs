@@ -10,6 +10,9 @@ namespace SolnoLor.Common.Enums
         MidiSound, MidiVolume,
         VoicesPlayback, VoicesFollow, VoicesPitchMonitor,
         StaffAudible, StaffFollow, StaffPitchMonitor,
-        Transpose
+        Transpose,
+        TransposingInstrument,
+        // change notices the app's settings lists react to
+        ActiveSoloFound, ActiveFollowFound, FollowAvailable, SoundMaterialAvailable, Muted, DisabledTrack, PitchMonitorFilter
     }
 }

@@ -12,6 +12,7 @@ namespace SolnoLor.Common.Enums
         PelledexTokenChanged,
         PelledexTokenRequired,
         PelledexMembershipExpired,
-        AddedSheetsCapacityReached
+        AddedSheetsCapacityReached,
+        SheetUpdated
     }
 }

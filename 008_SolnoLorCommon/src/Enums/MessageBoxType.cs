@@ -5,6 +5,6 @@ namespace SolnoLor.Common.Enums
     /// </summary>
     public enum MessageBoxType
     {
-        Info, Warning, Error
+        Info, Warning, Error, Debug
     }
 }

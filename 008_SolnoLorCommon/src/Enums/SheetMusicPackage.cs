@@ -7,6 +7,7 @@ namespace SolnoLor.Common.Enums
     {
         None,
         XmasPackage,
-        LearnPianoPackage1
+        LearnPianoPackage1,
+        Web_MXL
     }
 }

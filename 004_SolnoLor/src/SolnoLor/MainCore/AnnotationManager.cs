@@ -11,9 +11,9 @@ namespace SolnoLor.MainCore
         protected MarkedArea markedArea;
         protected Comment comment;
         /// <summary>
-        /// Starts in START, so the first timestamp picked becomes the area's start.
+        /// Starts in Start, so the first timestamp picked becomes the area's start.
         /// </summary>
-        protected MarkedAreaInputState markedAreaInputState = MarkedAreaInputState.START;
+        protected MarkedAreaInputState markedAreaInputState = MarkedAreaInputState.Start;
         protected bool commentPositionSet = false;
 
         public AnnotationManager(ISolnoLorSheetMusicDisplayInterface solnoLorInterface)
@@ -29,13 +29,13 @@ namespace SolnoLor.MainCore
         {
             // Cleared so the next pick is taken as the new comment's position.
             commentPositionSet = false;
-            solnoLorInterface.QueryRequested(QueryType.COMMENT_SET, "Position");
+            solnoLorInterface.QueryRequested(QueryType.Comment, "Position");
         }
 
         public void addMarkedArea()
         {
-            markedAreaInputState = MarkedAreaInputState.START;
-            solnoLorInterface.QueryRequested(QueryType.MARKED_AREA_SET, "Start");
+            markedAreaInputState = MarkedAreaInputState.Start;
+            solnoLorInterface.QueryRequested(QueryType.MarkedArea, "Start");
         }
 
         public void editMarkedAreaLabel(MarkedArea markedArea)
@@ -43,10 +43,10 @@ namespace SolnoLor.MainCore
             this.markedArea = markedArea;
             if (solnoLorInterface.QueryRequested != null)
             {
-                // EDIT is outside the START/END cases in createMarkedArea, so timestamp picks are
+                // Label is outside the Start/End cases in createMarkedArea, so timestamp picks are
                 // ignored while a label is being edited.
-                markedAreaInputState = MarkedAreaInputState.EDIT;
-                solnoLorInterface.QueryRequested(QueryType.MARKED_AREA_SET, this.markedArea);
+                markedAreaInputState = MarkedAreaInputState.Label;
+                solnoLorInterface.QueryRequested(QueryType.MarkedArea, this.markedArea);
             }
         }
 
@@ -56,7 +56,7 @@ namespace SolnoLor.MainCore
             if (solnoLorInterface.QueryRequested != null)
             {
                 commentPositionSet = true;
-                solnoLorInterface.QueryRequested(QueryType.COMMENT_SET, this.comment);
+                solnoLorInterface.QueryRequested(QueryType.Comment, this.comment);
             }
         }
 
@@ -68,42 +68,42 @@ namespace SolnoLor.MainCore
                 commentPositionSet = true;
                 if (solnoLorInterface.QueryRequested != null)
                 {
-                    solnoLorInterface.QueryRequested(QueryType.COMMENT_SET, comment);
+                    solnoLorInterface.QueryRequested(QueryType.Comment, comment);
                 }
             }
         }
 
         /// <summary>
-        /// A two-step pick. START records the start and asks for the end. END accepts only a
+        /// A two-step pick. Start records the start and asks for the end. End accepts only a
         /// timestamp later than the start, then asks for the label.
         /// </summary>
         public void createMarkedArea(Fraction timestamp)
         {
             switch (markedAreaInputState)
             {
-                case MarkedAreaInputState.START:
+                case MarkedAreaInputState.Start:
                     markedArea = new MarkedArea(null, null, "", 9);
                     markedArea.Start = timestamp;
                     if (markedArea.Start != null)
                     {
-                        // Moving on by +1 relies on END coming right after START in the enum.
+                        // Moving on by +1 relies on End coming right after Start in the enum.
                         markedAreaInputState = markedAreaInputState + 1;
                         if (solnoLorInterface.QueryRequested != null)
                         {
-                            solnoLorInterface.QueryRequested(QueryType.MARKED_AREA_SET, "End");
+                            solnoLorInterface.QueryRequested(QueryType.MarkedArea, "End");
                         }
                     }
                     break;
-                case MarkedAreaInputState.END:
+                case MarkedAreaInputState.End:
                     markedArea.End = timestamp;
                     // An end equal to or before the start is stored but not accepted. The state
-                    // stays END, so the next pick replaces it.
+                    // stays End, so the next pick replaces it.
                     if (markedArea.End != null && (markedArea.Start < markedArea.End))
                     {
                         markedAreaInputState = markedAreaInputState + 1;
                         if (solnoLorInterface.QueryRequested != null)
                         {
-                            solnoLorInterface.QueryRequested(QueryType.MARKED_AREA_SET, markedArea);
+                            solnoLorInterface.QueryRequested(QueryType.MarkedArea, markedArea);
                         }
                     }
                     break;
@@ -160,10 +160,10 @@ namespace SolnoLor.MainCore
         {
             switch (type)
             {
-                case QueryType.MARKED_AREA_SET:
+                case QueryType.MarkedArea:
                     AddOrRemoveListObject(markedArea, (bool)result);
                     break;
-                case QueryType.COMMENT_SET:
+                case QueryType.Comment:
                     // A comment with an empty or null label is neither added nor removed.
                     if (!string.IsNullOrEmpty(comment.Label))
                     {
@@ -228,7 +228,7 @@ namespace SolnoLor.MainCore
             // Runs after any change to either list so the display reflects it, then returns to the
             // select tool.
             solnoLorInterface.recalculateGraphicalMusicSheet();
-            solnoLorInterface.requestTool(PsTool.Select);
+            solnoLorInterface.requestTool(PsTool.None);
         }
     }
 }

@@ -160,7 +160,7 @@ namespace SolnoLor.MainCore
         protected bool metronomeSoundPlayed = false;
         protected CursorPosChangedData scorePositionChangedData = new CursorPosChangedData();
         protected bool tooManyInstruments = false;
-        protected PlaybackMode mode = PlaybackMode.SHEET;
+        protected PlaybackMode mode = PlaybackMode.NotesAndMetronome;
         protected float metronomeOnlyBPM = 100f;
         /// <summary>
         /// the channel number that will be used be a particular instrument
@@ -385,6 +385,7 @@ namespace SolnoLor.MainCore
         /// </summary>
         public virtual void initialize(object musicPartMng)
         {
+            MusicPartManager previousManager = musicPartManager;
             lock (playbackThreadSyncObject)
             {
                 if (isInitialized)
@@ -409,7 +410,7 @@ namespace SolnoLor.MainCore
                         // Opens the player with 16 channels and only the distinct sounds used by
                         // the sheet.
                         audioPlayer.open(instruments, 16);
-                        audioPlayer.setSound(percussionChannel, MidiInstrument.Piano);
+                        audioPlayer.setSound(percussionChannel, MidiInstrument.Acoustic_Grand_Piano);
                     }
                     currentReferenceBPM = sheetStartBPM = musicSheet.getExpressionsStartTempoInBPM();
                     tempoUserFactor = (musicSheet.UserStartTempoInBPM / sheetStartBPM);
@@ -452,8 +453,8 @@ namespace SolnoLor.MainCore
                         {
                             if (messageViewer.MessageOccurred != null)
                             {
-                                messageViewer.MessageOccurred(MessageBoxType.WARNING, message,
-                                    MessageBoxTopic.GENERAL,
+                                messageViewer.MessageOccurred(MessageBoxType.Warning, message,
+                                    MessageBoxTopic.Default,
                                     null);
                             }
                         }
@@ -462,10 +463,15 @@ namespace SolnoLor.MainCore
                 }
                 isInitialized = true;
             }
+            // Registered once per part manager, and before the reset, so the iterator the reset
+            // creates already fires this listener, and fires it once.
+            if (musicPartManager != previousManager)
+            {
+                musicPartManager?.registerIteratorListener(this);
+            }
             // The reset runs outside the lock so that the loop thread performs it on its next
             // pass.
             reset();
-            musicPartManager?.registerIteratorListener(this);
         }
         /// <summary>
         /// set the playback up to play
@@ -522,12 +528,12 @@ namespace SolnoLor.MainCore
                 resetRequested = true;
                 // Only the request flag is set unless display mode is on with sheet playback. When
                 // the flag is set, the loop performs the reset on its next pass.
-                if (!(Mode != PlaybackMode.METRONOME && solnoLorInterface.Mode == PsMode.DISPLAY) || musicPartManager == null)
+                if (!(Mode != PlaybackMode.MetronomeOnly && solnoLorInterface.Mode == PsMode.Midi) || musicPartManager == null)
                 {
                     return;
                 }
                 // Wakes the parked loop so a reset requested while waiting is handled at once.
-                if (solnoLorInterface.RunningState == PsState.WAITING)
+                if (solnoLorInterface.RunningState == PsState.Stopped)
                 {
                     playHandle.Set();
                 }
@@ -651,7 +657,7 @@ namespace SolnoLor.MainCore
                                 }
                                 else
                                 {
-                                    audioPlayer.setSound(channelId, MidiInstrument.Piano);
+                                    audioPlayer.setSound(channelId, MidiInstrument.Acoustic_Grand_Piano);
                                 }
                             }
                         }
@@ -675,10 +681,10 @@ namespace SolnoLor.MainCore
         {
             switch (settingType)
             {
-                case ProgramParameters.DO_DYNAMIC_VOLUME_IMPACT:
+                case ProgramParameters.DynamicInstructionsImpact:
                     this.dynamicImpactFactor = Convert.ToSingle(currentValue);
                     break;
-                case ProgramParameters.DO_XM_MOV_TEMPO100P_IMPACT:
+                case ProgramParameters.TempoInstructionsImpact:
                     this.tempoImpactFactor = Convert.ToSingle(currentValue);
                     setTempo();
                     break;
@@ -689,7 +695,7 @@ namespace SolnoLor.MainCore
         {
             switch (parameter)
             {
-                case MusicSheetParameters.USER_START_TEMPO_IN_BPM:
+                case MusicSheetParameters.StartTempoInBPM:
                     tempoUserFactor = Convert.ToSingle(currentValue) / sheetStartBPM;
                     setTempo();
                     break;
@@ -729,7 +735,7 @@ namespace SolnoLor.MainCore
                 {
                     processTempoInstructions();
                 }
-                if (solnoLorInterface.RunningState == PsState.RUNNING)
+                if (solnoLorInterface.RunningState == PsState.Running)
                 {
                     if (endReached)
                     {
@@ -880,11 +886,11 @@ namespace SolnoLor.MainCore
                         // The loop only works while running and initialized. Metronome-only mode
                         // needs no loaded sheet. If this check fails, the thread leaves the loop
                         // and ends for good.
-                        if (isRunning && (isInitialized || mode == PlaybackMode.METRONOME))
+                        if (isRunning && (isInitialized || mode == PlaybackMode.MetronomeOnly))
                         {
                             switch (mode)
                             {
-                                case PlaybackMode.SHEET:
+                                case PlaybackMode.NotesAndMetronome:
                                     handlePlaybackEvent();
                                     if (closestNextTimestamp != null)
                                     {
@@ -895,7 +901,7 @@ namespace SolnoLor.MainCore
                                         interruptWaiting.WaitOne(Math.Max(0, waitIntervalInMs));
                                     }
                                     break;
-                                case PlaybackMode.METRONOME:
+                                case PlaybackMode.MetronomeOnly:
                                     lock (playbackThreadSyncObject)
                                     {
                                         resetPending = resetRequested;
@@ -935,8 +941,8 @@ namespace SolnoLor.MainCore
                         {
                             if (messageViewer.MessageOccurred != null)
                             {
-                                messageViewer.MessageOccurred(MessageBoxType.ERROR, message,
-                                    MessageBoxTopic.GENERAL,
+                                messageViewer.MessageOccurred(MessageBoxType.Error, message,
+                                    MessageBoxTopic.Default,
                                     null);
                             }
                         }
@@ -954,8 +960,8 @@ namespace SolnoLor.MainCore
                 {
                     if (messageViewer.MessageOccurred != null)
                     {
-                        messageViewer.MessageOccurred(MessageBoxType.ERROR, message,
-                            MessageBoxTopic.GENERAL,
+                        messageViewer.MessageOccurred(MessageBoxType.Error, message,
+                            MessageBoxTopic.Default,
                             null);
                     }
                 }
@@ -1120,7 +1126,7 @@ namespace SolnoLor.MainCore
         }
         protected virtual void updateScoreCursorPosition(bool resetOccurred)
         {
-            if (CursorPositionChanged != null && solnoLorInterface.Mode != PsMode.OFF)
+            if (CursorPositionChanged != null && solnoLorInterface.Mode != PsMode.Manual)
             {
                 Fraction timestampToPublish = currentTimestamp;
                 // During the count-in the cursor is reported at the first playable timestamp and
@@ -1416,10 +1422,10 @@ namespace SolnoLor.MainCore
                                 default:
                                     return 43;
                             }
-                        case NoteEnum.H:
+                        case NoteEnum.B:
                             switch (note.HeadShape)
                             {
-                                case Note.NoteHeadShape.Triangle_up:
+                                case Note.NoteHeadShape.TRIANGLE:
                                     return 54;
                                 default:
                                     return 47;
@@ -1433,7 +1439,7 @@ namespace SolnoLor.MainCore
                         case NoteEnum.C:
                             switch (note.HeadShape)
                             {
-                                case Note.NoteHeadShape.Cross:
+                                case Note.NoteHeadShape.X:
                                     return 37;
                                 default:
                                     return 38;
@@ -1441,7 +1447,7 @@ namespace SolnoLor.MainCore
                         case NoteEnum.D:
                             switch (note.HeadShape)
                             {
-                                case Note.NoteHeadShape.Cross:
+                                case Note.NoteHeadShape.X:
                                     return 59;
                                 default:
                                     return 48;
@@ -1449,11 +1455,11 @@ namespace SolnoLor.MainCore
                         case NoteEnum.E:
                             switch (note.HeadShape)
                             {
-                                case Note.NoteHeadShape.Cross:
+                                case Note.NoteHeadShape.X:
                                     return 42;//hhc
-                                case Note.NoteHeadShape.Xcircle:
+                                case Note.NoteHeadShape.CIRCLEX:
                                     return 46;//ohh
-                                case Note.NoteHeadShape.Triangle_up:
+                                case Note.NoteHeadShape.TRIANGLE:
                                     return 56;//cowb high
                                 default:
                                     return 50;//rim tom high
@@ -1461,7 +1467,7 @@ namespace SolnoLor.MainCore
                         case NoteEnum.F:
                             switch (note.HeadShape)
                             {
-                                case Note.NoteHeadShape.Circle_x:
+                                case Note.NoteHeadShape.CIRCLEX:
                                     return 53;//riding cymbal cup
                                 default:
                                     return 51;//ride cym 1
@@ -1469,8 +1475,7 @@ namespace SolnoLor.MainCore
                         case NoteEnum.G:
                             switch (note.HeadShape)
                             {
-                                case Note.NoteHeadShape.Xcircle://open
-                                case Note.NoteHeadShape.Circle_x:
+                                case Note.NoteHeadShape.CIRCLEX://open
                                     return 46;
                                 default://closed
                                     return 42;
@@ -1482,7 +1487,7 @@ namespace SolnoLor.MainCore
                                 default:
                                     return 49;//Crash 1
                             }
-                        case NoteEnum.H:
+                        case NoteEnum.B:
                             switch (note.HeadShape)
                             {
                                 case Note.NoteHeadShape.NORMAL:
@@ -1498,7 +1503,7 @@ namespace SolnoLor.MainCore
                         case NoteEnum.C:
                             switch (note.HeadShape)
                             {
-                                case Note.NoteHeadShape.Xcircle:
+                                case Note.NoteHeadShape.CIRCLEX:
                                     return 52;//chinese 
                                 default:
                                     return 55;//splash
@@ -1550,7 +1555,7 @@ namespace SolnoLor.MainCore
         /// </summary>
         public virtual void moveToNextFired(List<ITimelineEntity> timelineEntities, MusicPartManagerIterator firingIterator, bool playNotes = true)
         {
-            if (solnoLorInterface.RunningState == PsState.RUNNING)
+            if (solnoLorInterface.RunningState == PsState.Running)
             {
                 foreach (ITimelineEntity entity in timelineEntities)
                 {

@@ -56,7 +56,7 @@ namespace SolnoLor.MusicalScore
 
         public MidiInstrument MidiInstrumentId => MidiInstrument.SampleTrack;
 
-        public TransposingInstrument NotateFor => TransposingInstrument.SampleTrack;
+        public TransposingInstrument NotateFor => TransposingInstrument.Original;
 
         public InstrumentParameterChangedDelegate InstrumentParameterChanged
 		{
@@ -77,7 +77,7 @@ namespace SolnoLor.MusicalScore
         {
             switch (parameter)
             {
-                case InstrumentParameters.Mute:
+                case InstrumentParameters.Audible:
                     if (bool.Parse(value.ToString()))
                     {
                         player.Volume = _cachedVolume;
@@ -89,7 +89,7 @@ namespace SolnoLor.MusicalScore
                         player.Volume = 0f;
                     }
                     break;
-                case InstrumentParameters.Volume:
+                case InstrumentParameters.MidiVolume:
                     player.Volume = Single.Parse(value.ToString());
                     break;
             }

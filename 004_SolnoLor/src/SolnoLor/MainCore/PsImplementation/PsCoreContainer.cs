@@ -2,38 +2,16 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Reflection;
-using SolnoLor.AllUnknownCommand.Callback;
 using SolnoLor.AudioIO.Interfaces;
-using SolnoLor.Common.Commands;
-using SolnoLor.Common.Commands.AllUnknown.Callback;
-using SolnoLor.Common.Commands.Display;
-using SolnoLor.Common.Commands.File;
-using SolnoLor.Common.Commands.Information;
-using SolnoLor.Common.Commands.InputDevice;
-using SolnoLor.Common.Commands.MagneticField;
-using SolnoLor.Common.Commands.Output;
-using SolnoLor.Common.Commands.PlayService;
-using SolnoLor.Common.Commands.Spotify;
-using SolnoLor.Common.Commands.SwingFactor;
-using SolnoLor.Common.Commands.TimingSource;
-using SolnoLor.Common.Commands.User;
 using SolnoLor.Common.DataObjects;
-using SolnoLor.Common.Encode;
 using SolnoLor.Common.Enums;
 using SolnoLor.Common.Interfaces;
 using SolnoLor.Common.Logging;
-using SolnoLor.Common.Media;
-using SolnoLor.Common.MenuGroups;
-using SolnoLor.Common.Settings;
-using SolnoLor.Common.Settings.Display;
 using SolnoLor.Common.Strings;
-using SolnoLor.Core.PsCommandParsing;
-using SolnoLor.MagnType;
 using SolnoLor.MusicalScore;
 using SolnoLor.MusicalScore.Graphical;
 using SolnoLor.MusicalScore.Graphical.PsImplementation;
 using SolnoLor.MusicalScore.Graphical.SheetData;
-using SolnoLor.MusicalScore.Music.Data;
 using SolnoLor.RenderingCommon;
 using GalmeTix.Resources;
 
@@ -68,7 +46,7 @@ namespace SolnoLor.MainCore.PsImplementation
 					try
 					{
 						//Ensure that exactly one pitch monitor is activated
-						if (librarySheet.MusicSheetType != MusicSheetType.GUITAR_TAB)
+						if (librarySheet.MusicSheetType != MusicSheetType.pdf)
 						{
 							int pitchmonitorCount = 0;
 							foreach (LibrarySheet.LibrarySheetInstrument sheetInstrument in librarySheet.InstrumentList)
@@ -106,7 +84,7 @@ namespace SolnoLor.MainCore.PsImplementation
 					catch (Exception ex)
 					{
 						var typeOf = MethodInfo.GetCurrentMethod();
-						Logger.DefaultLogger.logError(LogLevel.CRITICAL, typeOf.DeclaringType.Name + ": " + typeOf.Name, ex);
+						Logger.DefaultLogger.logError(LogLevel.Error, typeOf.DeclaringType.Name + ": " + typeOf.Name, ex);
 					}
 
 					// The title is used only for the checkpoint log.
@@ -130,7 +108,7 @@ namespace SolnoLor.MainCore.PsImplementation
 
 					// A running playback is stopped before the sheet is replaced, so it never
 					// plays the old sheet's parts against the new one.
-					if (RunningState == PsState.RUNNING)
+					if (RunningState == PsState.Running)
 						stop_();
 					playbackManager.MetronomeOnlyBPM = 100f;
 
@@ -140,7 +118,7 @@ namespace SolnoLor.MainCore.PsImplementation
 					CurrentLibrarySheet = librarySheet;
 					try
 					{
-						if (librarySheet.MusicSheetType == MusicSheetType.GUITAR_TAB)
+						if (librarySheet.MusicSheetType == MusicSheetType.pdf)
 							return;
 					}
 					catch (Exception ex)
@@ -154,9 +132,9 @@ namespace SolnoLor.MainCore.PsImplementation
 					{
 						switch (librarySheet.MusicSheetType)
 						{
-							case MusicSheetType.MUSIC_XML_TYPE:
-							case MusicSheetType.PHONIC_TYPE:
-							case MusicSheetType.ABC_TYPE:
+							case MusicSheetType.xml:
+							case MusicSheetType.mxl:
+							case MusicSheetType.mid:
 								// Only these three types are read from the library stream. Any
 								// other type leaves musicSheet null and is reported as "no music
 								// sheet" below.
@@ -176,8 +154,8 @@ namespace SolnoLor.MainCore.PsImplementation
 
 						var typeOf = MethodInfo.GetCurrentMethod();
 						Logger.DefaultLogger.logError(LogLevel.ERROR, string.Format("{0}: {1}", typeOf.DeclaringType.Name, typeOf.Name), musicSheetInfo, fileNotFoundException);
-						MessageOccurred?.Invoke(MessageBoxType.ERROR, msg, MessageBoxTopic.NEW_MUSICSHEET, librarySheet.Filename);
-						CommandProcessingCompleted?.Invoke(CommandType.NEW_MUSICSHEET, false);
+						MessageOccurred?.Invoke(MessageBoxType.Error, msg, MessageBoxTopic.SheetLoadingProblem, librarySheet.Filename);
+						CommandProcessingCompleted?.Invoke(CommandType.openMusicSheet, false);
 						return;
 					}
 
@@ -186,8 +164,8 @@ namespace SolnoLor.MainCore.PsImplementation
 					if (musicSheet == null || musicSheet.SourceMeasures.Count == 0)
 					{
 						var uiResText = strings.PsCoreContainer_IsNoMusicSheetError;
-						MessageOccurred?.Invoke(MessageBoxType.ERROR, uiResText, MessageBoxTopic.LIBRARY_SHEET, librarySheet);
-						CommandProcessingCompleted?.Invoke(CommandType.NEW_MUSICSHEET, false);
+						MessageOccurred?.Invoke(MessageBoxType.Error, uiResText, MessageBoxTopic.SheetLoadingProblem, librarySheet);
+						CommandProcessingCompleted?.Invoke(CommandType.openMusicSheet, false);
 						return;
 					}
 
@@ -240,7 +218,7 @@ namespace SolnoLor.MainCore.PsImplementation
 						if (MessageOccurred != null)
 						{
 							errorMsg += " - Detailed Error Message: " + ex.Message;
-							MessageOccurred(MessageBoxType.ERROR, errorMsg, MessageBoxTopic.NEW_MUSICSHEET, librarySheet.Filename);
+							MessageOccurred(MessageBoxType.Error, errorMsg, MessageBoxTopic.SheetLoadingProblem, librarySheet.Filename);
 						}
 					}
 
@@ -271,7 +249,7 @@ namespace SolnoLor.MainCore.PsImplementation
 						if (MessageOccurred != null)
 						{
 							errorMsg += " - Detailed Error Message: " + ex.Message;
-							MessageOccurred(MessageBoxType.ERROR, errorMsg, MessageBoxTopic.NEW_MUSICSHEET, librarySheet.Filename);
+							MessageOccurred(MessageBoxType.Error, errorMsg, MessageBoxTopic.SheetLoadingProblem, librarySheet.Filename);
 						}
 					}
 
@@ -298,9 +276,9 @@ namespace SolnoLor.MainCore.PsImplementation
 				if (MessageOccurred != null)
 				{
 					errorMsg += $" - {strings.DetailedErrorMessage}: " + ex.Message;
-					MessageOccurred(MessageBoxType.ERROR, errorMsg, MessageBoxTopic.LIBRARY_SHEET, librarySheet);
+					MessageOccurred(MessageBoxType.Error, errorMsg, MessageBoxTopic.SheetLoadingProblem, librarySheet);
 				}
-				CommandProcessingCompleted?.Invoke(CommandType.NEW_MUSICSHEET, false);
+				CommandProcessingCompleted?.Invoke(CommandType.openMusicSheet, false);
 			}
 		}
 
@@ -332,7 +310,7 @@ namespace SolnoLor.MainCore.PsImplementation
 				catch (Exception ex)
 				{
 					var uiResText = TextTranslation.translateText("CoreContainerMessages/SavePreviewImageError", "The preview Image for this music score couldn't be saved.");
-					MessageOccurred?.Invoke(MessageBoxType.ERROR, uiResText, MessageBoxTopic.GENERAL, null);
+					MessageOccurred?.Invoke(MessageBoxType.Error, uiResText, MessageBoxTopic.Default, null);
 					var typeOf = MethodInfo.GetCurrentMethod();
 					Logger.DefaultLogger.logError(LogLevel.FATAL, typeOf.DeclaringType.Name + ": " + typeOf.Name, uiResText, ex);
 				}
@@ -347,7 +325,7 @@ namespace SolnoLor.MainCore.PsImplementation
 					var typeOf = MethodInfo.GetCurrentMethod();
 					Logger.DefaultLogger.logError(LogLevel.FATAL, typeOf.DeclaringType.Name + ": " + typeOf.Name, errorMsg, ex);
 					if (MessageOccurred != null)
-						MessageOccurred(MessageBoxType.ERROR, errorMsg, MessageBoxTopic.GENERAL, null);
+						MessageOccurred(MessageBoxType.Error, errorMsg, MessageBoxTopic.Default, null);
 				}
 			}
 			else
@@ -364,7 +342,7 @@ namespace SolnoLor.MainCore.PsImplementation
 						var typeOf = MethodInfo.GetCurrentMethod();
 						Logger.DefaultLogger.logError(LogLevel.FATAL, typeOf.DeclaringType.Name + ": " + typeOf.Name, errorMsg, ex);
 						if (MessageOccurred != null)
-							MessageOccurred(MessageBoxType.ERROR, errorMsg, MessageBoxTopic.GENERAL, null);
+							MessageOccurred(MessageBoxType.Error, errorMsg, MessageBoxTopic.Default, null);
 					}
 				}
 			}
