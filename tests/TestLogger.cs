@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Runtime.CompilerServices;
 using SolnoLor.Common.Enums;
 using SolnoLor.Common.Logging;
 
@@ -11,6 +13,12 @@ namespace TelvaLia.Tests
     public class TestLogger : Logger
     {
         public readonly List<string> Errors = new List<string>();
+
+        /// <summary>
+        /// Each test run keeps the app's data (library, preferences, audio sink) in a fresh folder.
+        /// </summary>
+        [ModuleInitializer]
+        internal static void UseFreshDataFolder() => Environment.SetEnvironmentVariable("TELVALIA_DATA", Directory.CreateTempSubdirectory("telvalia-").FullName);
 
         /// <summary>
         /// One logger for all tests, since test classes run in parallel and share the static logger.

@@ -21,7 +21,7 @@ namespace TelvaLia.Tests
     /// The store's and MuseScore's searches through 008's managers against the local server
     /// (stubs/WebServices) started in this process on a free loopback port.
     /// </summary>
-    [Collection("WebServices")]
+    [Collection("Android host")]
     public class WebSearchTests
     {
         private static readonly string catalogue = Path.Combine(AppContext.BaseDirectory, "data", "catalogue");

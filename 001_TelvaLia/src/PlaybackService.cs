@@ -6,7 +6,6 @@ using AndroidCommons.Core;
 using static SolnoLor.Common.Logging.Logger;
 using Reflection = System.Reflection;
 using static SolnoLor.Common.Enums.LogLevel;
-using SolnoLorMobile.Common;
 using AndroidX.Core.App;
 using Android.Graphics;
 
@@ -116,7 +115,7 @@ namespace TelvaLia
             catch (Exception e)
             {
                 var method = Reflection.MethodBase.GetCurrentMethod();
-                DefaultLogger.logError(CORE, $"{method.DeclaringType.Name}: {method.Name}", e);
+                DefaultLogger.logError(Error, $"{method.DeclaringType.Name}: {method.Name}", e);
             }
 
 #pragma warning disable CS0612 // Typ oder Element ist veraltet

@@ -32,12 +32,9 @@ using SolnoLor.Common.Interfaces;
 using SolnoLor.Common.Logging;
 using SolnoLor.Common.PracticeSessions;
 using SolnoLor.Common.SheetMusicWebSearch.Pelledex;
-using SolnoLor.MusicalScore.System;
-using SolnoLor.MusicalScore.Shared;
 using SolnoLor.MusicalScore.Graphical.GraphicalInstructions;
 
 using TelvaLia.Util;
-using TelvaLia.Gui.Views;
 using TelvaLia.Gui.Util;
 using TelvaLia.Dialogs;
 
@@ -479,7 +476,7 @@ namespace TelvaLia
                 return;
             }
 
-            var aptEnabled = currentmode == PsMode.Automatic;
+            var aptEnabled = currentmode == PsMode.Following;
 
             RunOnUiThread(() =>
             {
@@ -555,7 +552,7 @@ namespace TelvaLia
                             {
                                 // The notice goes through the core's message delegate, so it
                                 // reaches messageOccurred like any core message.
-                                core.MessageOccurred(MessageBoxType.INFO, GetString(Resource.String.PelledexLibAdd_Alert), MessageBoxTopic.Info, null);
+                                core.MessageOccurred(MessageBoxType.Info, GetString(Resource.String.PelledexLibAdd_Alert), MessageBoxTopic.Default, null);
                             }
                             return true;
                     }
@@ -696,7 +693,7 @@ namespace TelvaLia
                                                       GetString(Resource.String.DSA_Button_Text),
                                                       () => RequestRecordPermission()
                                                       );
-                core.requestMode(PsMode.Interactive);
+                core.requestMode(PsMode.Midi);
             }
 
             // Pitch monitoring and recording are switched together in both directions.
@@ -709,13 +706,13 @@ namespace TelvaLia
             var core = AndroidCore.Core;
             var currentmode = core.Mode;
 
-            if (currentmode == PsMode.Automatic)
+            if (currentmode == PsMode.Following)
             {
-                core.requestMode (PsMode.Interactive);
+                core.requestMode (PsMode.Midi);
             }
             else
             {
-                core.requestMode (PsMode.Automatic);
+                core.requestMode (PsMode.Following);
 
                 // Automatic mode turns off pitch monitoring and recording, so the two listening
                 // modes never run at the same time.
@@ -759,7 +756,7 @@ namespace TelvaLia
                     Snackbar.Make(view, Resource.String.warning_permission_denied, Snackbar.LengthLong).Show();
 
                     AndroidCore.Core.requestPitchMonitor(false);
-                    AndroidCore.Core.requestMode(PsMode.Interactive);
+                    AndroidCore.Core.requestMode(PsMode.Midi);
                 }
             }
             else
@@ -849,12 +846,12 @@ namespace TelvaLia
                 }
                 // A new toast replaces any earlier one so relocation notices do not pile up. An
                 // End tag only cancels the pending toast.
-                if (tag == LoopTagType.Start)
+                if (tag == LoopTagType.StartTag)
                 {
                     loopMarkerToast = Toast.MakeText(this, Resource.String.msg_warning_tagsRelocated, ToastLength.Long);
                     loopMarkerToast.Show();
                 }
-                if(tag==LoopTagType.End){
+                if(tag==LoopTagType.EndTag){
                     loopMarkerToast = null;
                 }
             });
@@ -870,7 +867,7 @@ namespace TelvaLia
         {
             // Listening means Automatic mode or IPM. It is read on the calling thread before
             // moving to the UI thread.
-            var isListening = AndroidCore.Core.Mode == PsMode.Automatic || AndroidCore.Core.PitchMonitorEnabled;
+            var isListening = AndroidCore.Core.Mode == PsMode.Following || AndroidCore.Core.PitchMonitorEnabled;
             RunOnUiThread(() =>
             {
                 switch (currentPlaybackState)
@@ -1049,25 +1046,25 @@ namespace TelvaLia
             switch (type)
             {
                 // Debug messages are dropped on purpose.
-                case MessageBoxType.DEBUG:
+                case MessageBoxType.Debug:
                     break;
-                case MessageBoxType.ERROR:
+                case MessageBoxType.Error:
                     DialogFactory.ShowErrorDialog(this, "Error", text, null);
                     break;
-                case MessageBoxType.INFO:
+                case MessageBoxType.Info:
                     // Loop relocation notices go to a toast, a sheet update also triggers a
                     // redraw, and store messages open the token dialog. Every other info message
                     // gets a dialog.
-                    if (topic == MessageBoxTopic.LoopTagRelocated && data is LoopTagType)
+                    if (topic == MessageBoxTopic.LoopMarkerChanged && data is LoopTagType)
                     {
                         loopTagPositionChanged((LoopTagType)data);
                     } 
-                    else if (topic == MessageBoxTopic.sheetUpdated)
+                    else if (topic == MessageBoxTopic.SheetUpdated)
                     {
                         Toast.MakeText(this, text, ToastLength.Long).Show();
                         AndroidCore.Core.redrawGraphicalMusicSheet(true);
                     }
-                    else if (topic == MessageBoxTopic.Pelledex)
+                    else if (topic == MessageBoxTopic.PelledexTokenRequired)
                     {
                         DialogFactory.showPelledexTokenDialog(this);
                     }
@@ -1076,7 +1073,7 @@ namespace TelvaLia
                         DialogFactory.ShowErrorDialog(this, "Info", text, null);
                     }
                     break;
-                case MessageBoxType.WARNING:
+                case MessageBoxType.Warning:
                     DialogFactory.ShowErrorDialog(this, "Warning", text, null);
                     break;
             }

@@ -122,7 +122,7 @@ namespace AndroidCommons
                 Logger.DefaultLogger.logError(LogLevel.Error, "AndroidDisplayInteractionManager.ViewOnTouch", e);
                 // Touch errors are shown to the user as an error message instead of crashing the
                 // event loop.
-                _androidCore.MessageOccurred(MessageBoxType.Error, e.Message, MessageBoxTopic.Generic, null);
+                _androidCore.MessageOccurred(MessageBoxType.Error, e.Message, MessageBoxTopic.Default, null);
             }
         }
 

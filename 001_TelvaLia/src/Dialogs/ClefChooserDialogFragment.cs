@@ -69,29 +69,29 @@ namespace TelvaLia.Dialogs
                 // Give query result to MainCore
                 if (clickedButton.Id == Resource.Id.chooseClef1)
                 {
-                    // Each button id maps to the fixed clef key passed with QueryType.CLEF_CHOICE;
+                    // Each button id maps to the fixed clef key passed with QueryType.ClefChange;
                     // an id outside the six sends no result.
-                    core.queryResult(QueryType.CLEF_CHOICE, "CclefA", GraphicalClefInstruction);
+                    core.queryResult(QueryType.ClefChange, "CclefA", GraphicalClefInstruction);
                 }
                 else if (clickedButton.Id == Resource.Id.chooseClef2)
                 {
-                    core.queryResult(QueryType.CLEF_CHOICE, "CclefT", GraphicalClefInstruction);
+                    core.queryResult(QueryType.ClefChange, "CclefT", GraphicalClefInstruction);
                 }
                 else if (clickedButton.Id == Resource.Id.chooseClef3)
                 {
-                    core.queryResult(QueryType.CLEF_CHOICE, "Fclef", GraphicalClefInstruction);
+                    core.queryResult(QueryType.ClefChange, "Fclef", GraphicalClefInstruction);
                 }
                 else if (clickedButton.Id == Resource.Id.chooseClef4)
                 {
-                    core.queryResult(QueryType.CLEF_CHOICE, "Gclef", GraphicalClefInstruction);
+                    core.queryResult(QueryType.ClefChange, "Gclef", GraphicalClefInstruction);
                 }
                 else if (clickedButton.Id == Resource.Id.chooseClef5)
                 {
-                    core.queryResult(QueryType.CLEF_CHOICE, "GclefOctave", GraphicalClefInstruction);
+                    core.queryResult(QueryType.ClefChange, "GclefOctave", GraphicalClefInstruction);
                 }
                 else if (clickedButton.Id == Resource.Id.chooseClef6)
                 {
-                    core.queryResult(QueryType.CLEF_CHOICE, "GclefOctaveUp", GraphicalClefInstruction);
+                    core.queryResult(QueryType.ClefChange, "GclefOctaveUp", GraphicalClefInstruction);
                 }
             }
             catch (Exception exception)

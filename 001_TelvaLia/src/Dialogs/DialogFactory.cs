@@ -115,10 +115,10 @@ namespace TelvaLia.Dialogs
                 // Any other mode leaves index 0 selected.
                 switch (core.Mode)
                 {
-                    case PsMode.NORMAL:
+                    case PsMode.Following:
                         idx = 1;
                         break;
-                    case PsMode.PRACTICE_IPM:
+                    case PsMode.Midi:
                         {
                             if (core.PitchMonitorEnabled)
                                 idx = 2;
@@ -157,16 +157,16 @@ namespace TelvaLia.Dialogs
                 // OnSortingClickListener. A sort type not listed here preselects entry 0.
                 switch (lib.ActiveSortType)
                 {
-                    case SortType.ALPHABETIC_ASC:
+                    case SortType.Title:
                         idx = 0;
                         break;
-                    case SortType.ALPHABETIC_DESC:
+                    case SortType.Composer:
                         idx = 1;
                         break;
-                    case SortType.DATE_ADDED_ASC:
+                    case SortType.RecentlyOpened:
                         idx = 2;
                         break;
-                    case SortType.DATE_ADDED_DESC:
+                    case SortType.Filename:
                         idx = 3;
                         break;
                 }
@@ -197,10 +197,10 @@ namespace TelvaLia.Dialogs
                 // and OnTitleModeClickListener. Any other mode preselects entry 0.
                 switch (lib.ActiveTitleMode)
                 {
-                    case TitleMode.FILENAME:
+                    case TitleMode.Filename:
                         idx = 0;
                         break;
-                    case TitleMode.META_DATA:
+                    case TitleMode.MusicXmlTitle:
                         idx = 1;
                         break;
                 }
@@ -467,7 +467,7 @@ namespace TelvaLia.Dialogs
         /// </summary>
         static string exceptionToString(System.Exception exception)
         {
-            return exception.Message + Environment.NewLine + Environment.NewLine + exception.StackTrace;
+            return exception.Message + System.Environment.NewLine + System.Environment.NewLine + exception.StackTrace;
         }
 
         /// <summary>
@@ -498,12 +498,12 @@ namespace TelvaLia.Dialogs
                         case 0:
                             core.requestPitchMonitor(false);
                             core.requestRecordingState(false);
-                            core.requestMode(PsMode.PRACTICE_IPM);
+                            core.requestMode(PsMode.Midi);
                             break;
                         case 1:
                             core.requestPitchMonitor(false);
                             core.requestRecordingState(false);
-                            core.requestMode(PsMode.NORMAL);
+                            core.requestMode(PsMode.Following);
                             // The "don't show again" key DSA_APT decides whether this introduction
                             // appears. _finishAction is handed on to that dialog here rather than
                             // run directly.
@@ -513,7 +513,7 @@ namespace TelvaLia.Dialogs
                                 _finishAction);
                             break;
                         case 2:
-                            core.requestMode(PsMode.PRACTICE_IPM);
+                            core.requestMode(PsMode.Midi);
                             core.requestPitchMonitor(true);
                             core.requestRecordingState(true);
 
@@ -561,16 +561,16 @@ namespace TelvaLia.Dialogs
                     switch (which)
                     {
                         case 0:
-                            lib.ActiveSortType = SortType.ALPHABETIC_ASC;
+                            lib.ActiveSortType = SortType.Title;
                             break;
                         case 1:
-                            lib.ActiveSortType = SortType.ALPHABETIC_DESC;
+                            lib.ActiveSortType = SortType.Composer;
                             break;
                         case 2:
-                            lib.ActiveSortType = SortType.DATE_ADDED_ASC;
+                            lib.ActiveSortType = SortType.RecentlyOpened;
                             break;
                         case 3:
-                            lib.ActiveSortType = SortType.DATE_ADDED_DESC;
+                            lib.ActiveSortType = SortType.Filename;
                             break;
                         default:
                             break;
@@ -606,10 +606,10 @@ namespace TelvaLia.Dialogs
                     switch (which)
                     {
                         case 0:
-                            lib.ActiveTitleMode = TitleMode.FILENAME;
+                            lib.ActiveTitleMode = TitleMode.Filename;
                             break;
                         case 1:
-                            lib.ActiveTitleMode = TitleMode.META_DATA;
+                            lib.ActiveTitleMode = TitleMode.MusicXmlTitle;
                             break;
                         default:
                             break;

@@ -1,5 +1,4 @@
 using Android.Content;
-using Android.Preferences;
 
 namespace TelvaLia.Dialogs
 {

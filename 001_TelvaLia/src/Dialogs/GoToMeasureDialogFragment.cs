@@ -7,7 +7,6 @@ using AndroidX.AppCompat.App;
 using Android.Content;
 using Android.OS;
 using AndroidCommons.Core;
-using SolnoLor.Common.MusicalScore.SheetInfo;
 using AlertDialog = Android.App.AlertDialog;
 
 namespace TelvaLia.Dialogs

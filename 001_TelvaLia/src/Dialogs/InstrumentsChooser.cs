@@ -205,7 +205,7 @@ namespace TelvaLia.Dialogs
 
     private bool IsProVersion
     {
-      get { return AvailableComponents.CurrentPreset == AvailableComponents.AvailableComponentsPreset.Pro; }
+      get { return AvailableComponents.CurrentPreset == AvailableComponents.AvailableComponentsPreset.PracticeBird; }
     }
   }
 

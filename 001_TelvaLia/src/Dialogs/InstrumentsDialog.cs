@@ -8,7 +8,6 @@ using AndroidX.Fragment.App;
 using AndroidX.AppCompat.App;
 
 using AlertDialog = AndroidX.AppCompat.App.AlertDialog;
-using SolnoLor.Common.MusicalScore.SheetInfo;
 using AndroidCommons.Core;
 using SolnoLor.Common.Enums;
 using SolnoLor.Common.Interfaces;
@@ -88,7 +87,7 @@ namespace TelvaLia.Dialogs
 
         // Only the premium edition sends the sound change to the core.
         if (IsProVersion)
-          _androidCore.requestInstrumentParameter(instrument.Id, InstrumentParameters.ChangeInstrument, soundType);
+          _androidCore.requestInstrumentParameter(instrument.Id, InstrumentParameters.MidiSound, soundType);
       }
     }
 
@@ -106,7 +105,7 @@ namespace TelvaLia.Dialogs
 
     private bool IsProVersion
     {
-      get { return AvailableComponents.CurrentPreset == AvailableComponents.AvailableComponentsPreset.Pro; }
+      get { return AvailableComponents.CurrentPreset == AvailableComponents.AvailableComponentsPreset.PracticeBird; }
     }
   }
 }

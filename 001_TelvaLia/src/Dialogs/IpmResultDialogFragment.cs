@@ -21,7 +21,6 @@ using SolnoLor.Common.PracticeSessions;
 using System;
 using System.IO;
 using System.Reflection;
-using static TelvaLia.EnumMapping;
 using Color = Android.Graphics.Color;
 using AlertDialog = Android.App.AlertDialog;
 using DialogFragment = AndroidX.Fragment.App.DialogFragment;

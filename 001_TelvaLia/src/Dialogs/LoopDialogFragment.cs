@@ -11,7 +11,6 @@ using SolnoLor.Common.Parametrization;
 using System;
 using Android.Views;
 using Android.Widget;
-using AndroidCommons.Dialogs;
 using static Android.Widget.CompoundButton;
 using static Android.Widget.NumberPicker;
 using SolnoLor.Common.DataObjects;

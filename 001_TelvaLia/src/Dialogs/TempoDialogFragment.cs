@@ -7,12 +7,10 @@ using AndroidX.Fragment.App;
 using MainCore;
 using SolnoLor.Common.Enums;
 using SolnoLor.Common.Logging;
-using SolnoLor.Common.Localization;
 using System;
 using Android.Views;
 using Android.Widget;
 using static Android.Widget.CompoundButton;
-using AndroidCommons.Dialogs;
 using AlertDialog = Android.App.AlertDialog;
 using DialogFragment = AndroidX.Fragment.App.DialogFragment;
 
@@ -62,7 +60,7 @@ namespace TelvaLia.Dialogs
             builder.SetTitle(Resource.String.tempo_dialog_title);
             // OK sends the tempo again, but it was already applied on each change, so Cancel does
             // not revert it.
-            builder.SetPositiveButton(Android.Resource.String.Ok, (args, args2) => androidCore.requestMusicSheetParameter(MusicSheetParameters.INIT_TEMPO, bpmPicker.Value));
+            builder.SetPositiveButton(Android.Resource.String.Ok, (args, args2) => androidCore.requestMusicSheetParameter(MusicSheetParameters.StartTempoInBPM, bpmPicker.Value));
             builder.SetNegativeButton(Android.Resource.String.Cancel, (sender, e) => { });  
 
             return builder.Create();
@@ -77,7 +75,7 @@ namespace TelvaLia.Dialogs
         {
             // Applies live while scrolling, so playback tempo follows the picker before the dialog
             // is confirmed.
-            androidCore.requestMusicSheetParameter(MusicSheetParameters.INIT_TEMPO, bpmPicker.Value);
+            androidCore.requestMusicSheetParameter(MusicSheetParameters.StartTempoInBPM, bpmPicker.Value);
         }
     }
 }

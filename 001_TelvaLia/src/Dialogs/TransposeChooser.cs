@@ -6,7 +6,6 @@ using AndroidX.AppCompat.App;
 using Android.Content  ;
 using Android.OS ;
 using AndroidCommons.Core;
-using SolnoLor.Common.MusicalScore.SheetInfo;
 using AlertDialog = Android.App.AlertDialog;
 using System.Collections.Generic;
 using GalmeTix.Helpers;
@@ -94,7 +93,7 @@ namespace TelvaLia.Dialogs
         // nothing changes.
         TransposingInstrument selectedTransposingInstrument = transposingInstrumentsList[e.Position].Item1;
 
-        androidCore.requestInstrumentParameter(currentInstrument.Id, InstrumentParameters.NotateTransposing, selectedTransposingInstrument);
+        androidCore.requestInstrumentParameter(currentInstrument.Id, InstrumentParameters.TransposingInstrument, selectedTransposingInstrument);
         // The local part is updated too so the adapter's checkmarks reflect the choice at once.
         currentInstrument.NotateFor = selectedTransposingInstrument;
 

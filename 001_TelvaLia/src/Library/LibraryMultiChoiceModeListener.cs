@@ -66,7 +66,7 @@ namespace TelvaLia.Library {
                 }
             } catch (Exception ex) {
                 var mb = MethodBase.GetCurrentMethod();
-                Logger.DefaultLogger.logError(LogLevel.Activity, $"{mb.DeclaringType.Name}: {mb.Name}", ex);
+                Logger.DefaultLogger.logError(LogLevel.Error, $"{mb.DeclaringType.Name}: {mb.Name}", ex);
             }
             return false;
         }
@@ -105,7 +105,7 @@ namespace TelvaLia.Library {
 
                     } catch (Exception ex) {
                         var mb = MethodBase.GetCurrentMethod();
-                        Logger.DefaultLogger.logError(LogLevel.Activity, $"{mb.DeclaringType.Name}: {mb.Name}", ex);
+                        Logger.DefaultLogger.logError(LogLevel.Error, $"{mb.DeclaringType.Name}: {mb.Name}", ex);
                     }
                 }
 

@@ -101,7 +101,7 @@ namespace TelvaLia.Library
 
 				// The title mode is read from the global library manager, not from the manager
 				// passed to this adapter.
-				if (((global::SolnoLor.MusicalScore.Library.LibraryManager)global::AndroidCommons.Core.AndroidCore.LibraryManager).ActiveTitleMode == SolnoLor.Common.Enums.TitleMode.FILENAME)
+				if (((global::SolnoLor.MusicalScore.Library.LibraryManager)global::AndroidCommons.Core.AndroidCore.LibraryManager).ActiveTitleMode == SolnoLor.Common.Enums.TitleMode.Filename)
 				{
 					titleText = musicSheetObject.Filename;
 				}
@@ -135,7 +135,7 @@ namespace TelvaLia.Library
 
 				string titleText = musicSheetObject.Title;
 
-				if (((global::SolnoLor.MusicalScore.Library.LibraryManager)global::AndroidCommons.Core.AndroidCore.LibraryManager).ActiveTitleMode == SolnoLor.Common.Enums.TitleMode.FILENAME)
+				if (((global::SolnoLor.MusicalScore.Library.LibraryManager)global::AndroidCommons.Core.AndroidCore.LibraryManager).ActiveTitleMode == SolnoLor.Common.Enums.TitleMode.Filename)
 				{
 					titleText = musicSheetObject.Filename;
 				}

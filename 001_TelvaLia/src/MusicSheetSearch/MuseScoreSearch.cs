@@ -14,7 +14,6 @@ using SolnoLor.Common.Enums;
 using SolnoLor.Common.Interfaces;
 using SolnoLor.Common.Logging;
 using SolnoLor.Common.SheetMusicWebSearch.MuseScore;
-using TelvaLia.Core;
 using TelvaLia.Dialogs;
 using System;
 using System.Threading.Tasks;

@@ -168,7 +168,7 @@ namespace TelvaLia.MusicSheetSearch {
             Task.Run(() => {
                 try {
                     RunOnUiThread(() => progressBar.Visibility = ViewStates.Visible);
-                    var searchResultList = PelledexSearchManager.Instance.search(searchString, PelledexSearchManager.Language.En, PelledexSearchManager.SortType.NONE, PelledexSearchManager.SortDirection.NONE, 1, 50);
+                    var searchResultList = PelledexSearchManager.Instance.search(searchString, PelledexSearchManager.Language.en, PelledexSearchManager.SortType.downloads, PelledexSearchManager.SortDirection.none, 1, 50);
 
                     if (searchResultList != null) {
                         listAdapter.collectionChanged(searchResultList);
@@ -523,7 +523,7 @@ namespace TelvaLia.MusicSheetSearch {
                 using (var inputStream = new MemoryStream(downloadedData)) {
                     // The data goes into the library under the entry's file name; a null result
                     // counts as a failed download.
-                    sheet = AndroidCore.LibraryManager.addExternalSheet(inputStream, SearchEntry.FileName, false, !saveToDatabase, true, SheetMusicPackage.Web_MXL, SearchEntry.MxlUrl, FileSource.Internet);
+                    sheet = AndroidCore.LibraryManager.addExternalSheet(inputStream, SearchEntry.FileName, false, !saveToDatabase, true, SheetMusicPackage.Web_MXL, SearchEntry.MxlUrl, FileSource.Pelledex);
                 }
                 if (sheet != null) {
                     changeButtonState(DownloadButtonState.Open);

@@ -77,7 +77,7 @@ namespace TelvaLia.Settings
 				// checkbox's own state, so the core decides the final value.
 				checkboxIpmActive.Click += (sender, e) =>
 				{
-					AndroidCore.Core.requestInstrumentParameter(currentInstrument.Id, InstrumentParameters.PITCH_MONITOR, !((bool)currentInstrument.PitchMonitor));
+					AndroidCore.Core.requestInstrumentParameter(currentInstrument.Id, InstrumentParameters.PitchMonitor, !((bool)currentInstrument.PitchMonitor));
 				};
 
 				// A new handler is added each time a row is built and is never removed, so
@@ -86,7 +86,7 @@ namespace TelvaLia.Settings
 				{
 					switch (parameter)
 					{
-						case InstrumentParameters.PITCH_MONITOR:
+						case InstrumentParameters.PitchMonitor:
 
 							_context.RunOnUiThread(() =>
 							{
@@ -96,8 +96,8 @@ namespace TelvaLia.Settings
 
 						// These parameters can change pitch monitoring indirectly, so the checkbox
 						// is read again from the instrument.
-						case InstrumentParameters.DISABLED_TRACK:
-						case InstrumentParameters.PITCH_MONITOR_FILTER:
+						case InstrumentParameters.DisabledTrack:
+						case InstrumentParameters.PitchMonitorFilter:
 
 							_context.RunOnUiThread(() =>
 							{

@@ -69,12 +69,12 @@ namespace TelvaLia.Settings
 			// so both stay in step through the change event below.
 			buttonToggleView.Click += (sender, e) =>
 			{
-				currentInstrument.setInstrumentParameter(InstrumentParameters.INSTRUMENT_VISIBILITY, !(currentInstrument.Visible));
+				currentInstrument.setInstrumentParameter(InstrumentParameters.Visible, !(currentInstrument.Visible));
 			};
 
 			buttonToggleHighlight.Click += (sender, e) =>
 			{
-				currentInstrument.setInstrumentParameter(InstrumentParameters.HIGHLIGHT, !(currentInstrument.Highlight));
+				currentInstrument.setInstrumentParameter(InstrumentParameters.Highlight, !(currentInstrument.Highlight));
 			};
 
 
@@ -84,7 +84,7 @@ namespace TelvaLia.Settings
 			{
 				switch (parameter)
 				{
-					case InstrumentParameters.INSTRUMENT_VISIBILITY:
+					case InstrumentParameters.Visible:
 
 						_context.RunOnUiThread(() =>
 						{
@@ -93,7 +93,7 @@ namespace TelvaLia.Settings
 						break;
 
 
-					case InstrumentParameters.HIGHLIGHT:
+					case InstrumentParameters.Highlight:
 
 						_context.RunOnUiThread(() =>
 						{

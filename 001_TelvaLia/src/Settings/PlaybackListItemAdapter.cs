@@ -101,7 +101,7 @@ namespace TelvaLia.Settings
             };
             seekBarVolume.ProgressChanged += (sender, e) =>
             {
-                instrument.setInstrumentParameter(InstrumentParameters.Volume, (float)seekBarVolume.Progress / 100.0f);
+                instrument.setInstrumentParameter(InstrumentParameters.MidiVolume, (float)seekBarVolume.Progress / 100.0f);
             };
 
             // assign event handler to instrument

@@ -38,7 +38,7 @@ namespace TelvaLia.Util
                 // Any exception, such as a null argument, is logged and the pair is treated as
                 // equal.
                 MethodBase thismethod = MethodBase.GetCurrentMethod();
-                Logger.DefaultLogger.logError(LogLevel.normal, string.Format("{0}: {1}", thismethod.DeclaringType.Name, thismethod.Name), ex);
+                Logger.DefaultLogger.logError(LogLevel.NORMAL, string.Format("{0}: {1}", thismethod.DeclaringType.Name, thismethod.Name), ex);
             }
             return 0;
         }
@@ -62,7 +62,7 @@ namespace TelvaLia.Util
             catch (Exception ex)
             {
                 MethodBase thismethod = MethodBase.GetCurrentMethod();
-                Logger.DefaultLogger.logError(LogLevel.normal, string.Format("{0}: {1}", thismethod.DeclaringType.Name, thismethod.Name), ex);
+                Logger.DefaultLogger.logError(LogLevel.NORMAL, string.Format("{0}: {1}", thismethod.DeclaringType.Name, thismethod.Name), ex);
             }
             return 0;
         }

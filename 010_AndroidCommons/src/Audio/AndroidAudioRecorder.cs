@@ -8,7 +8,6 @@ using System.IO;
 
 using AndroidCommons.Core;
 
-using SolnoLor.AudioIO.Player;
 using SolnoLor.Common.Interfaces;
 using SolnoLor.Common.Logging;
 using SolnoLor.Common.Enums;

@@ -7,7 +7,6 @@ using System;
 
 using AndroidCommons.Core;
 
-using SolnoLor.AudioIO.Player;
 using SolnoLor.Common.Interfaces;
 using SolnoLor.Common.Logging;
 using SolnoLor.Common.Enums;

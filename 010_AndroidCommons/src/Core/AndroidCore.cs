@@ -1,7 +1,5 @@
 using Android.Content;
 using Android.Graphics;
-using Android.Graphics.Fonts;
-using Android.Preferences;
 
 using System;
 using System.IO;
@@ -10,7 +8,6 @@ using System.Xml.Linq;
 
 using SolnoLor.AudioIO.Playback;
 using SolnoLor.AudioIO.Interfaces;
-using SolnoLor.AudioIO.Player;
 
 using SolnoLor.Common;
 using SolnoLor.Common.Enums;
@@ -211,7 +208,7 @@ namespace AndroidCommons.Core
                 // change already sets recording.
                 androidCore.PitchMonitorChanged += androidCore.ipmChanged;
 
-                androidCore.requestMode(PsMode.PITCH_MONITOR);
+                androidCore.requestMode(PsMode.Midi);
             }
             catch (Exception ex)
             {

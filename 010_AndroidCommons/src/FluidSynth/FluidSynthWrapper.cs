@@ -74,9 +74,8 @@ namespace AndroidCommons.FluidSynth
 
 				_initialized = false;
 
-				// _headphonePlugIntent can be null when no sticky broadcast existed at
-				// registration.
-				_headphonePlugIntent.Dispose ();
+				// _headphonePlugIntent is null when no sticky broadcast existed at registration.
+				_headphonePlugIntent?.Dispose ();
 			}
 		}
 

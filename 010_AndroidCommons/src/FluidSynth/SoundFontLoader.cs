@@ -49,9 +49,9 @@ namespace AndroidCommons.FluidSynth
                     _memoryStream = new MemoryStream();
                     reader.BaseStream.CopyTo(_memoryStream);
                 }
-                // The pinned handle keeps the stream reachable while native code holds only this
+                // The handle keeps the stream reachable while native code holds only this
                 // pointer; it is passed back as the handle to read, seek, tell and close.
-                var fs_p = GCHandle.ToIntPtr(GCHandle.Alloc(_memoryStream, GCHandleType.Pinned));
+                var fs_p = GCHandle.ToIntPtr(GCHandle.Alloc(_memoryStream, GCHandleType.Normal));
                 _fileHandles.Add(fs_p, _memoryStream);
 
                 return fs_p;
@@ -104,10 +104,8 @@ namespace AndroidCommons.FluidSynth
                 _memoryStream.Close();
             }
 
-            if (!NativeSoundfontLoader.IsInvalid)
-            {
-                DllWrapper.delete_fluid_sfloader(NativeSoundfontLoader);
-            }
+            // The native loader is not deleted here: the synth it was added to frees it when the
+            // synth is deleted, and a second delete corrupts the heap.
         }
     }
 }

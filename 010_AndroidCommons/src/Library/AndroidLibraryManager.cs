@@ -583,11 +583,11 @@ namespace AndroidCommons.Library
                 using (var stream = getStreamFromLibrary(librarySheet))
                 {
                     // Sheet types other than Xml and Mxl leave doc as null.
-                    if (librarySheet.MusicSheetType == MusicSheetType.Xml)
+                    if (librarySheet.MusicSheetType == MusicSheetType.xml)
                     {
                         doc = loadXDocument(stream);
                     }
-                    else if (librarySheet.MusicSheetType == MusicSheetType.Mxl)
+                    else if (librarySheet.MusicSheetType == MusicSheetType.mxl)
                     {
                         doc = extractSheetFromMxl(stream);
                     }
@@ -621,6 +621,14 @@ namespace AndroidCommons.Library
             }
 
             return null;
+        }
+
+        /// <summary>
+        /// PDF pages are not rendered here: a PDF sheet shows the app's default sheet image.
+        /// </summary>
+        protected override object getThumbnailImageFromPdf(LibrarySheet musicSheet, Stream sourceStream)
+        {
+            return AndroidCommons.Core.AndroidCore.DefaultPreviewImage;
         }
 
         protected override void setEncryptionId()

@@ -77,11 +77,13 @@ namespace AndroidCommons.Rendering {
 
             // Canvas.DrawText places the baseline at y, so bottom alignment uses Y as is, top
             // alignment moves down a full text size and middle alignment half of one.
-            if(text.TextAlignment == TextAlignment.BottomLeft || text.TextAlignment == TextAlignment.BottomCenter || text.TextAlignment == TextAlignment.BottomRight)
+            // TextAlignment combines a horizontal and a vertical part (flags); text placed above
+            // its anchor is drawn as bottom aligned, and text without a vertical part as middle.
+            if((text.TextAlignment & (TextAlignment.Bottom | TextAlignment.Above)) != 0)
                 y = text.Y;
-            else if(text.TextAlignment == TextAlignment.TopLeft || text.TextAlignment == TextAlignment.TopCenter || text.TextAlignment == TextAlignment.TopRight) {
+            else if((text.TextAlignment & TextAlignment.Top) != 0) {
                 y = text.Y + paint.TextSize;
-            } else if(text.TextAlignment == TextAlignment.Left || text.TextAlignment == TextAlignment.Center || text.TextAlignment == TextAlignment.Right)
+            } else
                 y = text.Y + paint.TextSize / 2;
             // Symbol glyphs get an extra tenth of the text size downward; with size 20 that is 2
             // units.
@@ -90,6 +92,57 @@ namespace AndroidCommons.Rendering {
             }
             _canvas.DrawText(text.Text, text.X, y, paint);
             paint.Color = originalColor;
+        }
+
+        public override void drawLine(Line2D line) {
+            if(_canvas == null)
+                return;
+            _canvas.DrawLine(line.start.X, line.start.Y, line.end.X, line.end.Y, GetPrimitivePaint(line, Paint.Style.Stroke, line.StrokeWidth ?? 1));
+        }
+
+        /// <summary>
+        /// A rectangle with a stroke width is outlined with it, otherwise filled; a corner radius rounds it.
+        /// </summary>
+        public override void drawRectangle(Rectangle2D rect) {
+            if(_canvas == null)
+                return;
+            Paint paint = GetPrimitivePaint(rect, rect.StrokeWidth > 0 ? Paint.Style.Stroke : Paint.Style.Fill, rect.StrokeWidth);
+            var bounds = new RectF(rect.Rect.X, rect.Rect.Y, rect.Rect.X + rect.Rect.Width, rect.Rect.Y + rect.Rect.Height);
+            if(rect.CornerRadius > 0)
+                _canvas.DrawRoundRect(bounds, rect.CornerRadius, rect.CornerRadius, paint);
+            else
+                _canvas.DrawRect(bounds.Left, bounds.Top, bounds.Right, bounds.Bottom, paint);
+        }
+
+        public override void drawPolygon(Polygon2D polygon) {
+            if(_canvas == null || polygon.points.Length == 0)
+                return;
+            var path = new Path();
+            path.MoveTo(polygon.points[0].X, polygon.points[0].Y);
+            for(int i = 1; i < polygon.points.Length; i++)
+                path.LineTo(polygon.points[i].X, polygon.points[i].Y);
+            path.Close();
+            _canvas.DrawPath(path, GetPrimitivePaint(polygon, Paint.Style.Fill, 0));
+        }
+
+        /// <summary>
+        /// Lines and cubic Bezier curves from the start point; filled geometries are filled, the others
+        /// stroked.
+        /// </summary>
+        public override void drawMultiPointGeometry(MultiPointGeometry2D multiPointGeometry) {
+            if(_canvas == null)
+                return;
+            var path = new Path();
+            path.MoveTo(multiPointGeometry.StartPoint.X, multiPointGeometry.StartPoint.Y);
+            foreach(MultiPointGeometry2D.IGeometryElement element in multiPointGeometry.elements) {
+                if(element is MultiPointGeometry2D.LineElement line)
+                    path.LineTo(line.point.X, line.point.Y);
+                else if(element is MultiPointGeometry2D.BezierElement bezier)
+                    path.CubicTo(bezier.startControlPoint.X, bezier.startControlPoint.Y, bezier.endControlPoint.X, bezier.endControlPoint.Y, bezier.endPoint.X, bezier.endPoint.Y);
+            }
+            if(multiPointGeometry.Closed)
+                path.Close();
+            _canvas.DrawPath(path, GetPrimitivePaint(multiPointGeometry, multiPointGeometry.Filled ? Paint.Style.Fill : Paint.Style.Stroke, multiPointGeometry.StrokeWidth ?? 1));
         }
 
         public override void drawBackBufferImage(BackBuffer image) {
@@ -143,10 +196,22 @@ namespace AndroidCommons.Rendering {
                 // 7.8.
                 paint.TextSize = text.FontHeight * 0.78f;
             } else {
-                paint = _textPaints[Fonts.Serif];
+                paint = _textPaints[Fonts.TimesNewRoman];
                 paint.TextSize = text.FontHeight;
             }
             paint.TextAlign = ConvertAlignment(text.TextAlignment);
+            return paint;
+        }
+
+        /// <summary>
+        /// A copy of the style's paint with the primitive's colour, so the shared paints keep theirs.
+        /// </summary>
+        private Paint GetPrimitivePaint(Abstract2DPrimitive primitive, Paint.Style style, float strokeWidth) {
+            var paint = new Paint(_paints[primitive.StyleId]);
+            paint.SetStyle(style);
+            paint.StrokeWidth = strokeWidth;
+            if(primitive.Color.HasValue)
+                paint.Color = PSColorToColor(primitive.Color);
             return paint;
         }
 
@@ -164,32 +229,14 @@ namespace AndroidCommons.Rendering {
         /// </summary>
         private Paint.Align ConvertAlignment(TextAlignment alignment) {
             Paint.Align align;
-            switch(alignment) {
-                case TextAlignment.BottomCenter:
+            switch(alignment & (TextAlignment.Left | TextAlignment.HorizontalCenter | TextAlignment.Right)) {
+                case TextAlignment.HorizontalCenter:
                     align = Paint.Align.Center;
-                    break;
-                case TextAlignment.Center:
-                    align = Paint.Align.Center;
-                    break;
-                case TextAlignment.TopCenter:
-                    align = Paint.Align.Center;
-                    break;
-                case TextAlignment.BottomLeft:
-                    align = Paint.Align.Left;
                     break;
                 case TextAlignment.Left:
                     align = Paint.Align.Left;
                     break;
-                case TextAlignment.TopLeft:
-                    align = Paint.Align.Left;
-                    break;
-                case TextAlignment.BottomRight:
-                    align = Paint.Align.Right;
-                    break;
                 case TextAlignment.Right:
-                    align = Paint.Align.Right;
-                    break;
-                case TextAlignment.TopRight:
                     align = Paint.Align.Right;
                     break;
                 default:

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Android.Graphics;
 using SolnoLor.Common.DataObjects;
+using SolnoLor.Common.Enums;
 using SolnoLor.Common.Logging;
 using SolnoLor.RenderingCommon;
 

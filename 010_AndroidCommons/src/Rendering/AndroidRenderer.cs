@@ -28,7 +28,7 @@ namespace AndroidCommons.Rendering {
             Typeface serif = Typeface.Serif;
             var serifPaint = new TextPaint { Color = Color.Black, AntiAlias = true, Dither = true, FilterBitmap = true };
             serifPaint.SetTypeface(serif);
-            _textPaints.Add(Fonts.Serif, serifPaint);
+            _textPaints.Add(Fonts.TimesNewRoman, serifPaint);
 
             // Each layer set gets numMastLayers basic renderers, all sharing the same paints.
             foreach(List<AbstractBasic2DPrimitivesRenderer> basicPrimitivesRenderers in doubledMasterLayerRenderers) {
@@ -132,7 +132,7 @@ namespace AndroidCommons.Rendering {
                 // font size and adds 5%.
                 ratio = (bounds.Right - (float)bounds.Left) / (bounds.Bottom - (float)bounds.Top);
             } else {
-                Paint paint = (Paint)_textPaints[Fonts.Serif];
+                Paint paint = (Paint)_textPaints[Fonts.TimesNewRoman];
                 paint.TextSize = 200;
                 paint.GetTextBounds(text, 0, text.Length, bounds);
                 ratio = (1.05f * (bounds.Right - (float)bounds.Left) / 200);

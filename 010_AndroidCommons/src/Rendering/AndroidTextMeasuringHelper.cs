@@ -35,7 +35,7 @@ namespace AndroidCommons.Rendering {
                 case Fonts.SolnoLor:
                     paint.SetTypeface(_psFont);
                     break;
-                case Fonts.Serif:
+                case Fonts.TimesNewRoman:
                     paint.SetTypeface(Typeface.Serif);
                     break;
                 default:

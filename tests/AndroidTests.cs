@@ -1,0 +1,274 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using Android.Content;
+using Android.Graphics;
+using AndroidCommons;
+using AndroidCommons.Core;
+using AndroidCommons.Library;
+using SolnoLor.AudioAnalysis.Algorithms.Pipeline;
+using SolnoLor.Common.DataObjects;
+using SolnoLor.Common.Enums;
+using SolnoLor.Common.Interfaces;
+using SolnoLor.Common.PracticeSessions;
+using SolnoLor.Common.Parametrization;
+using Xunit;
+
+namespace TelvaLia.Tests
+{
+    /// <summary>
+    /// Part 010 (AndroidCommons) on the Android host stand-in: the core starts, keeps its library,
+    /// draws, plays into the sound card's file sink and listens to the microphone's WAV file.
+    /// </summary>
+    [Collection("Android host")]
+    public class AndroidTests
+    {
+        /// <summary>The C major scale up and down in quarters at 120 bpm, as MIDI keys.</summary>
+        private static readonly int[] Melody = { 60, 62, 64, 65, 67, 69, 71, 72, 72, 71, 69, 67, 65, 64, 62, 60 };
+
+        private static readonly string Folder = Directory.CreateDirectory(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "android-tests")).FullName;
+
+        private static string melodyFile()
+        {
+            string[] steps = { "C", "C", "D", "D", "E", "F", "F", "G", "G", "A", "A", "B" };
+            var xml = new StringBuilder("<?xml version=\"1.0\"?><score-partwise><part-list><score-part id=\"P1\"><part-name>Flute</part-name></score-part></part-list><part id=\"P1\">");
+            for (int n = 0; n < Melody.Length; n++)
+                xml.Append((n % 4 == 0 ? (n > 0 ? "</measure>" : "") + "<measure number=\"" + (n / 4 + 1) + "\">" : "")
+                    + (n == 0 ? "<attributes><divisions>1</divisions><key><fifths>0</fifths></key><time><beats>4</beats><beat-type>4</beat-type></time><clef><sign>G</sign><line>2</line></clef></attributes><sound tempo=\"120\"/>" : "")
+                    + "<note><pitch><step>" + steps[Melody[n] % 12] + "</step><octave>" + (Melody[n] / 12 - 1) + "</octave></pitch><duration>1</duration><voice>1</voice><type>quarter</type></note>");
+            string path = System.IO.Path.Combine(Folder, "scale.musicxml");
+            File.WriteAllText(path, xml.Append("</measure></part></score-partwise>").ToString());
+            return path;
+        }
+
+        /// <summary>
+        /// The melody played at 22050 Hz as a WAV file: tones with eight harmonics, 500 ms apart, then
+        /// a second of silence.
+        /// </summary>
+        private static string melodyWav()
+        {
+            const int rate = 22050;
+            var samples = new List<short>();
+            foreach (int key in Melody.Concat(new[] { -1, -1 }))
+                for (int i = 0; i < rate / 2; i++)
+                {
+                    double t = (double)i / rate, f = 440 * Math.Pow(2, (key - 69) / 12.0), value = 0;
+                    double envelope = key < 0 ? 0 : Math.Max(0, Math.Min(1, Math.Min(i / 100.0, (rate / 2 - i - rate / 40) / 500.0)));
+                    for (int h = 1; h <= 8; h++)
+                        value += Math.Sin(2 * Math.PI * f * h * t) * 6000 / h;
+                    samples.Add((short)(envelope * value));
+                }
+            string path = System.IO.Path.Combine(Folder, "scale.wav");
+            using (var w = new BinaryWriter(File.Create(path)))
+            {
+                w.Write(Encoding.ASCII.GetBytes("RIFF")); w.Write(36 + samples.Count * 2); w.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
+                w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(rate); w.Write(rate * 2); w.Write((short)2); w.Write((short)16);
+                w.Write(Encoding.ASCII.GetBytes("data")); w.Write(samples.Count * 2);
+                samples.ForEach(w.Write);
+            }
+            return path;
+        }
+
+        private static bool waitFor(Func<bool> condition, int seconds)
+        {
+            for (int i = 0; i < seconds * 20 && !condition(); i++)
+                Thread.Sleep(50);
+            return condition();
+        }
+
+        /// <summary>
+        /// Starts the core once as the app does (free edition, which stores sheets), with the display
+        /// components and a thumbnail size.
+        /// </summary>
+        private static AndroidCore core()
+        {
+            lock (Folder)
+            {
+                if (AndroidCore.Core == null)
+                {
+                    // After AndroidCore's static constructor has set its own logger.
+                    TestLogger.Install();
+                    AvailableComponents.enablePreset(AvailableComponents.AvailableComponentsPreset.PracticeBirdFree);
+                    AndroidCore.InitializeAndroidCoreIfNeeded(Android.App.Application.Context, new PartiallySequentialProcessingPipeline());
+                }
+                if (AndroidCore.Core.MusicSheetDisplay == null)
+                {
+                    AndroidCore.LibraryManager.SetThumbnailImageSize(new SizeF_2D(210, 297));
+                    AndroidCore.Core.CreateMusicSheetDisplayComponents();
+                }
+                TestLogger.Install();
+                return AndroidCore.Core;
+            }
+        }
+
+        /// <summary>Adds the melody under a new name and opens it.</summary>
+        private static LibrarySheet openMelody(AndroidCore core)
+        {
+            LibrarySheet sheet;
+            using (Stream stream = File.OpenRead(melodyFile()))
+                sheet = AndroidCore.LibraryManager.addExternalSheet(stream, "scale-" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".musicxml");
+            core.openLibrarySheet(sheet);
+            Assert.True(waitFor(() => core.CurrentLibrarySheet == sheet && core.CurrentMusicSheet != null && !core.IsBusy, 20));
+            return sheet;
+        }
+
+        private static short[] sink(long from)
+        {
+            byte[] bytes = File.ReadAllBytes(Android.Media.SoundCard.SinkFile);
+            short[] samples = new short[Math.Max(0, bytes.Length - from) / 2];
+            Buffer.BlockCopy(bytes, (int)from, samples, 0, samples.Length * 2);
+            return samples;
+        }
+
+
+        [Fact]
+        public void CoreStartsOnTheStandIn()
+        {
+            AndroidCore started = core();
+            TestLogger logger = TestLogger.Install();
+            Assert.NotNull(started);
+            Assert.NotNull(AndroidCore.LibraryManager);
+            Assert.NotNull(AndroidCore.DefaultPreviewImage);
+            Assert.DoesNotContain(logger.Errors.ToArray(), e => e.StartsWith("InitializeAndroidCore"));
+            Assert.True(File.Exists(System.IO.Path.Combine(started.Context.FilesDir.Path, "settings.xml")));
+        }
+
+        [Fact]
+        public void AddedSheetGetsThumbnailAndSurvivesRestart()
+        {
+            AndroidCore started = core();
+            LibrarySheet sheet = openMelody(started);
+            Assert.Contains(AndroidCore.LibraryManager.getSheets(), s => s.IdString == sheet.IdString);
+            // The thumbnail is saved when the sheet is closed.
+            started.closeLibrarySheet();
+            Assert.True(waitFor(() => sheet.ImagePath != null && started.CurrentLibrarySheet == null, 20));
+
+            var restarted = new AndroidLibraryManager(started.Context, "lib.xml", "sheets", "thumbnails");
+            restarted.retrieveLibrary();
+            LibrarySheet reread = restarted.getSheets().Single(s => s.Filename == sheet.Filename);
+            Assert.Equal(sheet.Title, reread.Title);
+            Assert.True(reread.Image is Bitmap thumbnail && thumbnail.Width == (int)AndroidCore.LibraryManager.getThumbnailImageSize().Width);
+        }
+
+        [Fact]
+        public void OpenedSheetDrawsStaffLinesAndNotes()
+        {
+            AndroidCore started = core();
+            openMelody(started);
+            var view = new AndroidMusicSheetCanvasManager(started.Context, null);
+            started.MusicSheetDisplay.SetCanvasManager(view);
+            view.Layout(0, 0, 1080, 1920);
+            started.redrawGraphicalMusicSheet(true);
+            // Staff lines: rows dark over most of the width; notes: dark pixels off those rows.
+            Bitmap frame = null;
+            int[] lineRows = new int[0];
+            Func<int, int, bool> dark = (x, y) => (frame.GetPixel(x, y) & 0xFFFFFF) < 0x808080 && (uint)frame.GetPixel(x, y) >> 24 > 0x80;
+            // The system images are prepared while the view is idle; each poll asks for a new frame.
+            waitFor(() =>
+            {
+                started.redrawGraphicalMusicSheet();
+                Thread.Sleep(200);
+                frame = view.Surface;
+                return frame != null && (lineRows = Enumerable.Range(0, frame.Height).Where(y => Enumerable.Range(0, frame.Width).Count(x => dark(x, y)) > frame.Width / 2).ToArray()).Length >= 5;
+            }, 10);
+            Assert.True(lineRows.Length >= 5, "staff lines: " + lineRows.Length);
+            int between = Enumerable.Range(lineRows.First(), lineRows.Last() - lineRows.First()).Except(lineRows)
+                .Sum(y => Enumerable.Range(0, frame.Width).Count(x => dark(x, y)));
+            Assert.True(between > 200, "note pixels: " + between);
+        }
+
+        private static int loudest(short[] samples) => samples.Length == 0 ? 0 : samples.Max(v => Math.Abs((int)v));
+
+        [Fact]
+        public void PlaybackLeavesSoundInTheSinkFile()
+        {
+            AndroidCore started = core();
+            openMelody(started);
+            started.requestMode(PsMode.Midi);
+            long before = File.Exists(Android.Media.SoundCard.SinkFile) ? new FileInfo(Android.Media.SoundCard.SinkFile).Length : 0;
+            started.start();
+            Thread.Sleep(2500);
+            started.stop();
+            Thread.Sleep(700);
+            Assert.True(loudest(sink(before)) > 200);
+        }
+
+        /// <summary>
+        /// The first HEADSET_PLUG only tells the receiver the state; a change of state makes a new
+        /// audio driver, and playback is heard through it.
+        /// </summary>
+        [Fact]
+        public void HeadsetPlugRecreatesTheAudioDriverAndPlaybackGoesOn()
+        {
+            AndroidCore started = core();
+            var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+            object player = null;
+            for (Type t = started.GetType(); player == null && t != null; t = t.BaseType)
+                player = t.GetFields(flags).Select(f => f.GetValue(started)).FirstOrDefault(v => v is AndroidCommons.Playback.FluidSynthPlayer);
+            var synth = ((AndroidCommons.FluidSynth.FluidSynthWrapper)player.GetType().GetField("_FluidSynthWrapper", flags).GetValue(player)).FluidSynth;
+            Func<object> driver = () => synth.GetType().GetProperty("AudioDriver", flags).GetValue(synth);
+            object first = driver();
+            Context context = started.Context;
+            context.SendStickyBroadcast(new Intent(Intent.ActionHeadsetPlug).PutExtra("state", 0));
+            context.SendStickyBroadcast(new Intent(Intent.ActionHeadsetPlug).PutExtra("state", 1));
+            Assert.True(waitFor(() => driver() != first, 5));
+            // The same state again changes nothing.
+            object second = driver();
+            context.SendStickyBroadcast(new Intent(Intent.ActionHeadsetPlug).PutExtra("state", 1));
+            Android.OS.Handler.Main.WaitIdle();
+            Assert.Same(second, driver());
+
+            openMelody(started);
+            started.requestMode(PsMode.Midi);
+            long before = new FileInfo(Android.Media.SoundCard.SinkFile).Length;
+            started.start();
+            Thread.Sleep(2000);
+            started.stop();
+            Thread.Sleep(700);
+            Assert.True(loudest(sink(before)) > 200);
+        }
+
+        [Fact]
+        public void MicrophoneWavMovesTheCursorInAutomaticMode()
+        {
+            AndroidCore started = core();
+            Environment.SetEnvironmentVariable("ANDROID_MIC_WAV", melodyWav());
+            started.requestAudioInput("");
+            openMelody(started);
+            started.requestMode(PsMode.Following);
+            double furthest = 0;
+            CursorPositionChangedDelegate moved = (client, timestamp, data) => furthest = Math.Max(furthest, timestamp.RealValue);
+            started.CursorPositionChanged += moved;
+            started.start();
+            // Past the first measure (a whole note) of the scale, which takes 8 s to play.
+            bool followed = waitFor(() => furthest >= 1, 12);
+            started.stop();
+            started.CursorPositionChanged -= moved;
+            Assert.True(followed, "cursor at " + furthest);
+        }
+
+        [Fact]
+        public void PitchMonitoringOverTheMicrophoneGivesAResult()
+        {
+            AndroidCore started = core();
+            Environment.SetEnvironmentVariable("ANDROID_MIC_WAV", melodyWav());
+            started.requestAudioInput("");
+            openMelody(started);
+            started.requestMode(PsMode.Midi);
+            started.requestPitchMonitor(true);
+            PsIpmResult result = null;
+            PitchMonitorResultDelegate done = r => result = r;
+            started.PitchMonitorResultChanged += done;
+            started.start();
+            bool rated = waitFor(() => result != null, 20);
+            started.stop();
+            started.PitchMonitorResultChanged -= done;
+            started.requestPitchMonitor(false);
+            Assert.True(rated);
+            Assert.True(result.NotesPlayed > 0 && result.NotesHit > 0, "hit " + result.NotesHit + " of " + result.NotesPlayed);
+        }
+    }
+}

@@ -1,0 +1,368 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Android.App;
+using Android.Content;
+using AndroidCommons.Core;
+using SolnoLor.Common.DataObjects;
+using SolnoLor.Common.Enums;
+using SolnoLor.Common.Parametrization;
+using SolnoLor.Common.SheetMusicWebSearch.Pelledex;
+using Xamarin.Essentials;
+using Xunit;
+
+namespace TelvaLia.Tests
+{
+    /// <summary>
+    /// Part 001, the app, driven as a user drives it through the Android host stand-in: the launcher
+    /// (library, add source, selection mode), SheetViewer (playback, menu, dialogs) and the store
+    /// rules for an unpaid store sheet. The unpaid edition is what the launcher sets.
+    /// </summary>
+    [Collection("Android host")]
+    public class AppTests : IDisposable
+    {
+        private static readonly string Folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "app-tests")).FullName;
+
+        private readonly WebServices.WebServer server;
+
+        /// <summary>
+        /// A store of our own answers the launcher's membership check (not a member); the library
+        /// starts empty and the app starts at its launcher.
+        /// </summary>
+        public AppTests()
+        {
+            TestLogger.Install();
+            Android.Content.Res.ResourceTable.ResourceClass = typeof(TelvaLia.Resource);
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            server = new WebServices.WebServer(Path.Combine(AppContext.BaseDirectory, "data", "catalogue"), port);
+            server.Start();
+            PelledexSearchManager.serverUrl = server.Address + "/store";
+            Host.Reset();
+            if (AndroidCore.LibraryManager != null)
+                foreach (var sheet in AndroidCore.LibraryManager.getSheets(false, true))
+                    AndroidCore.LibraryManager.deleteSheet(sheet);
+        }
+
+        /// <summary>
+        /// The core outlives the app's screens, so what a test switched on it is switched back for
+        /// the tests after it.
+        /// </summary>
+        public void Dispose()
+        {
+            Host.Reset();
+            server.Dispose();
+            var core = AndroidCore.Core;
+            if (core != null)
+            {
+                core.requestLoop(false);
+                core.requestPitchMonitor(false);
+                core.requestRecordingState(false);
+                core.requestMode(PsMode.Midi);
+                core.RecordWhileIpm = true;
+                if (!core.Metronome.Audible)
+                    core.Metronome.setInstrumentParameter(InstrumentParameters.Audible, true);
+                waitFor(() => !core.IsBusy);
+            }
+        }
+
+        private static string score(string name)
+        {
+            string path = Path.Combine(Folder, name);
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "data", "MusicalScoreTest.musicxml"), path, true);
+            return path;
+        }
+
+        private static bool waitFor(Func<bool> condition, int seconds = 20)
+        {
+            for (int i = 0; i < seconds * 20 && !condition(); i++)
+                Thread.Sleep(50);
+            Host.Idle();
+            return condition();
+        }
+
+        /// <summary>The title of the dialog on top, as the screen shows it.</summary>
+        private static string topDialog() =>
+            Host.Describe().Split('\n').Select(l => l.TrimEnd()).LastOrDefault(l => l.StartsWith("dialog: "))?.Substring(8);
+
+        /// <summary>Starts the launcher with a score as "open with" and waits for SheetViewer.</summary>
+        private static AndroidCore openWith(string name)
+        {
+            Host.Start(typeof(PracticeBird), new Intent(Intent.ActionView, Android.Net.Uri.FromFile(new Java.IO.File(score(name)))));
+            Assert.True(waitFor(() => Host.CurrentActivity is SheetViewer && AndroidCore.Core.CurrentMusicSheet != null && !AndroidCore.Core.IsBusy));
+            Assert.DoesNotContain("dialog: Error", Host.Describe());
+            // The free edition's notices.
+            while (Host.TopDialog != null)
+                Host.PressDialogButton("positive");
+            return AndroidCore.Core;
+        }
+
+        [Fact]
+        public void OpenWithAddsTheScoreToTheLibraryAndOpensIt()
+        {
+            var core = openWith("open-with.musicxml");
+
+            Assert.Equal("Test Piece", core.CurrentMusicSheet.TitleString);
+            Assert.Contains(AndroidCore.LibraryManager.getSheets(), s => s.Filename.StartsWith("open-with"));
+            Assert.Empty(Host.Errors);
+        }
+
+        [Fact]
+        public void PlayStopAndResetDriveTheCoreAndThePlaybackService()
+        {
+            var core = openWith("play.musicxml");
+
+            Host.Tap("fab_play_pause");
+            Assert.True(waitFor(() => core.RunningState == PsState.Running));
+            Assert.Contains(Host.Services, s => s is PlaybackService);
+
+            Host.PressNotificationAction("Pause");
+            Assert.True(waitFor(() => core.RunningState != PsState.Running));
+
+            Host.Tap("fab_play_pause");
+            Assert.True(waitFor(() => core.RunningState == PsState.Running));
+            Host.Tap("fab_play_pause");
+            Assert.True(waitFor(() => core.RunningState == PsState.Stopped));
+            Assert.DoesNotContain(Host.Services, s => s is PlaybackService);
+
+            Host.Tap("fab_reset");
+            Assert.Empty(Host.Errors);
+        }
+
+        [Fact]
+        public void MenuActionsAndDialogsApplyTheirSettingToTheCore()
+        {
+            var core = openWith("menu.musicxml");
+
+            bool audible = core.Metronome.Audible;
+            Host.ChooseMenuItem("action_toggle_metronome");
+            Assert.True(waitFor(() => core.Metronome.Audible == !audible));
+
+            Host.ChooseMenuItem("action_toggle_loop");
+            Assert.True(waitFor(() => core.Loop));
+            Assert.Equal("Loop", topDialog());
+            Host.PressDialogButton("positive");
+
+            Host.ChooseMenuItem("action_modify_tempo");
+            Host.SetValue("tempo_bpm_picker", "90");
+            Host.PressDialogButton("positive");
+            Assert.True(waitFor(() => Math.Abs(core.CurrentMusicSheet.UserStartTempoInBPM - 90) < 0.01));
+
+            // Mode 0 is practice (playback), mode 1 page turning (score following), whose notice
+            // leads to the microphone request.
+            Host.ChooseMenuItem("action_choose_mode");
+            Host.ChooseDialogItem(0);
+            Assert.True(waitFor(() => core.Mode == PsMode.Midi && !core.PitchMonitorEnabled));
+            Host.ChooseMenuItem("action_choose_mode");
+            Host.ChooseDialogItem(1);
+            Assert.True(waitFor(() => core.Mode == PsMode.Following));
+            Host.PressDialogButton("positive");
+            Assert.True(waitFor(() => Host.TopDialog == null));
+            Assert.Empty(Host.Errors);
+        }
+
+        [Fact]
+        public void ListeningTogglesAndSettingsListsApplyTheirSettingToTheCore()
+        {
+            var core = openWith("settings.musicxml");
+            var part = core.CurrentMusicSheet.IInstruments[0];
+
+            // Pitch monitoring: its notice leads to the microphone request, which the host grants.
+            bool monitoring = core.PitchMonitorEnabled;
+            Host.ChooseMenuItem("action_toggle_ipm");
+            Host.PressDialogButton("positive");
+            Assert.True(waitFor(() => core.PitchMonitorEnabled == !monitoring));
+
+            // Page turning switches pitch monitoring off; pressed again it goes back to practice.
+            Host.ChooseMenuItem("action_toggle_apt");
+            Assert.True(waitFor(() => core.Mode == PsMode.Following && !core.PitchMonitorEnabled));
+            Host.PressDialogButton("positive");
+            Host.ChooseMenuItem("action_toggle_apt");
+            Assert.True(waitFor(() => core.Mode == PsMode.Midi));
+
+            bool highlight = part.Highlight;
+            Host.ChooseMenuItem("action_modify_layout");
+            Host.Tap("toggleButton_toggleHighlight");
+            Assert.True(waitFor(() => part.Highlight == !highlight));
+            Host.PressDialogButton("positive");
+
+            bool following = part.Following;
+            Host.ChooseMenuItem("action_apt_settings");
+            Host.Tap("apt_instruments_list_item_instrument_checkbox");
+            Assert.True(waitFor(() => part.Following == !following));
+            Host.PressDialogButton("positive");
+
+            bool record = core.RecordWhileIpm;
+            Host.ChooseMenuItem("action_ipm_settings");
+            Host.SetValue("checkBox_RecordIpm", (!record).ToString());
+            Assert.Equal(!record, core.RecordWhileIpm);
+            Host.PressDialogButton("positive");
+            Assert.Empty(Host.Errors);
+        }
+
+        [Fact]
+        public void PaidFeaturesShowTheUpgradeNoticeAndChangeNothing()
+        {
+            var core = openWith("paid.musicxml");
+            float tuning = core.MainTuning;
+
+            Host.ChooseMenuItem("action_modify_tune");
+            Host.SetValue("tune_dialog_picker", "0");
+            Host.PressDialogButton("positive");
+            Assert.Equal("Full version", topDialog());
+            Host.PressDialogButton("positive");
+            Assert.Equal(tuning, core.MainTuning);
+
+            Host.ChooseMenuItem("action_modify_transpose");
+            Host.PressDialogButton("positive");
+            Assert.Equal("Full version", topDialog());
+            Host.PressDialogButton("positive");
+            Assert.Equal(0, core.TransposeValue);
+
+            // The speed trainer's presets and the mixer are not in the free edition.
+            float loopStart = core.LoopStartValue;
+            Host.ChooseMenuItem("action_set_loops");
+            Host.Tap("loop_dialog_increasing_button");
+            Assert.Equal("Full version", topDialog());
+            Host.PressDialogButton("positive");
+            Host.PressDialogButton("negative");
+            Assert.Equal(loopStart, core.LoopStartValue);
+
+            Host.ChooseMenuItem("action_modify_playback");
+            Host.Tap("playbacksettingscontrolvolume1");
+            Assert.Equal("Full version", topDialog());
+        }
+
+        [Fact]
+        public void FullEditionTuneAndTransposeDialogsApplyTheirSettingToTheCore()
+        {
+            var core = openWith("full.musicxml");
+            // Only a test switches to the full edition; the launcher set the free one.
+            AvailableComponents.enablePreset(AvailableComponents.AvailableComponentsPreset.PracticeBird);
+            try
+            {
+                // The signed pickers' rows count down from +48: row 46 shows +2, row 45 shows +3.
+                Host.ChooseMenuItem("action_modify_tune");
+                Host.SetValue("tune_dialog_picker", "46");
+                Host.PressDialogButton("positive");
+                Assert.True(waitFor(() => core.MainTuning == 442f));
+
+                Host.ChooseMenuItem("action_modify_transpose");
+                Host.SetValue("transpose_dialog_picker", "45");
+                Host.PressDialogButton("positive");
+                Assert.True(waitFor(() => core.TransposeValue == 3));
+                Assert.Null(topDialog());
+            }
+            finally
+            {
+                core.requestMainTuning(440f);
+                AvailableComponents.enablePreset(AvailableComponents.AvailableComponentsPreset.PracticeBirdFree);
+            }
+        }
+
+        [Fact]
+        public void UnpaidStoreSheetIsAPreviewThatCannotBePractisedOrKept()
+        {
+            // Saved as the store search saves a download: temporary, encrypted, from the store.
+            Host.Start(typeof(PracticeBird));
+            LibrarySheet sheet;
+            using (var stream = File.OpenRead(score("pelledex_1.xml")))
+                sheet = AndroidCore.LibraryManager.addExternalSheet(stream, "pelledex_1.xml", false, true, true, SheetMusicPackage.Web_MXL, server.Address + "/store/files/1.xml", FileSource.Pelledex);
+            AndroidCore.Core.openLibrarySheet(sheet);
+            Assert.True(waitFor(() => Host.CurrentActivity is SheetViewer && !AndroidCore.Core.IsBusy));
+            Assert.Contains("dialog: Preview", Host.Describe());
+            while (Host.TopDialog != null)
+                Host.PressDialogButton("positive");
+
+            bool audible = AndroidCore.Core.Metronome.Audible;
+            Host.ChooseMenuItem("action_toggle_metronome");
+            Assert.Equal("Store token", topDialog());
+            Assert.Equal(audible, AndroidCore.Core.Metronome.Audible);
+            Host.Back();
+
+            Host.Tap("button_add_to_library");
+            Assert.Equal("Store token", topDialog());
+            Assert.True(sheet.IsTemporary);
+        }
+
+        [Fact]
+        public void KeptStoreSheetWithoutMembershipShowsTheExpiredNotice()
+        {
+            Host.Start(typeof(PracticeBird));
+            LibrarySheet sheet;
+            using (var stream = File.OpenRead(score("pelledex_2.xml")))
+                sheet = AndroidCore.LibraryManager.addExternalSheet(stream, "pelledex_2.xml", false, false, true, SheetMusicPackage.Web_MXL, server.Address + "/store/files/2.xml", FileSource.Pelledex);
+            AndroidCore.Core.openLibrarySheet(sheet);
+            Assert.True(waitFor(() => Host.CurrentActivity is SheetViewer && !AndroidCore.Core.IsBusy));
+
+            Assert.Equal("Membership", topDialog());
+            Assert.DoesNotContain("dialog: Preview", Host.Describe());
+        }
+
+        [Fact]
+        public void SelectionModeDeletesCheckedSheetsOnlyWhenConfirmed()
+        {
+            Host.Start(typeof(PracticeBird));
+            foreach (var name in new[] { "delete-a.musicxml", "delete-b.musicxml" })
+                using (var stream = File.OpenRead(score(name)))
+                    AndroidCore.LibraryManager.addExternalSheet(stream, name);
+            Host.Idle();
+
+            Host.LongPressRow("library_gridview", 0);
+            Host.ChooseMenuItem("CABDeleteButton");
+            Host.PressDialogButton("negative");
+            Assert.Equal(2, AndroidCore.LibraryManager.getSheets().Count);
+
+            Host.ChooseMenuItem("CABDeleteButton");
+            Assert.Equal("Delete", topDialog());
+            Host.PressDialogButton("positive");
+            Assert.True(waitFor(() => AndroidCore.LibraryManager.getSheets().Count == 1));
+        }
+
+        [Fact]
+        public void FileBrowserImportsTheCheckedFilesOnly()
+        {
+            var folder = Directory.CreateDirectory(Path.Combine(Folder, "browse")).FullName;
+            foreach (var f in Directory.GetFiles(folder)) File.Delete(f);
+            File.Copy(score("x.musicxml"), Path.Combine(folder, "one.musicxml"));
+            File.Copy(score("y.musicxml"), Path.Combine(folder, "two.musicxml"));
+            File.WriteAllText(Path.Combine(folder, "notes.txt"), "not a score");
+            Preferences.Set("Android.FileBrowser.Path", folder);
+            Host.Start(typeof(PracticeBird));
+
+            Host.ChooseMenuItem("action_add_source");
+            Host.ChooseDialogItem(2);
+            Assert.IsType<TelvaLia.Util.SimpleFileBrowser>(Host.CurrentActivity);
+            Host.PressDialogButton("positive");
+            // Row 0 goes to the parent folder; the text file is filtered out.
+            Assert.Equal(3, ((Android.Widget.ListView)Host.FindView("listView_files")).Adapter.Count);
+            Host.ClickRow("listView_files", 2);
+            Host.Tap("button_add");
+
+            Assert.True(waitFor(() => Host.CurrentActivity is PracticeBird && AndroidCore.LibraryManager.getSheets().Count == 1));
+            Assert.StartsWith("two", AndroidCore.LibraryManager.getSheets()[0].Filename);
+        }
+
+        [Fact]
+        public void SortingAndTitleModeDialogsSetTheLibrary()
+        {
+            Host.Start(typeof(PracticeBird));
+
+            Host.ChooseMenuItem("action_sorting");
+            Host.ChooseDialogItem(1);
+            Assert.Equal(SortType.Composer, AndroidCore.LibraryManager.ActiveSortType);
+
+            Host.ChooseMenuItem("action_titlemode");
+            Host.ChooseDialogItem(0);
+            Assert.Equal(TitleMode.Filename, AndroidCore.LibraryManager.ActiveTitleMode);
+            Host.ChooseMenuItem("action_titlemode");
+            Host.ChooseDialogItem(1);
+            Assert.Equal(TitleMode.MusicXmlTitle, AndroidCore.LibraryManager.ActiveTitleMode);
+        }
+    }
+}
