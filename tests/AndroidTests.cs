@@ -263,7 +263,8 @@ namespace TelvaLia.Tests
             PitchMonitorResultDelegate done = r => result = r;
             started.PitchMonitorResultChanged += done;
             started.start();
-            bool rated = waitFor(() => result != null, 20);
+            // A result is given each time playback leaves Running; the one that counts has notes in it.
+            bool rated = waitFor(() => result != null && result.NotesPlayed > 0, 20);
             started.stop();
             started.PitchMonitorResultChanged -= done;
             started.requestPitchMonitor(false);

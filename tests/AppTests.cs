@@ -268,13 +268,17 @@ namespace TelvaLia.Tests
         [Fact]
         public void UnpaidStoreSheetIsAPreviewThatCannotBePractisedOrKept()
         {
-            // Saved as the store search saves a download: temporary, encrypted, from the store.
+            // The store search lists the catalogue; Download saves the first score, Open opens it.
             Host.Start(typeof(PracticeBird));
-            LibrarySheet sheet;
-            using (var stream = File.OpenRead(score("pelledex_1.xml")))
-                sheet = AndroidCore.LibraryManager.addExternalSheet(stream, "pelledex_1.xml", false, true, true, SheetMusicPackage.Web_MXL, server.Address + "/store/files/1.xml", FileSource.Pelledex);
-            AndroidCore.Core.openLibrarySheet(sheet);
-            Assert.True(waitFor(() => Host.CurrentActivity is SheetViewer && !AndroidCore.Core.IsBusy));
+            Host.ChooseMenuItem("action_add_source");
+            Host.ChooseDialogItem(0);
+            Assert.True(waitFor(() => Host.VisibleTexts().Contains("Greensleeves")));
+            Host.Tap("MusicSheetDownloadButton");
+            Assert.True(waitFor(() => Host.VisibleTexts().Contains("Open")));
+            Host.Tap("MusicSheetDownloadButton");
+            Assert.True(waitFor(() => Host.CurrentActivity is SheetViewer && AndroidCore.Core.CurrentMusicSheet != null && !AndroidCore.Core.IsBusy));
+            LibrarySheet sheet = AndroidCore.Core.CurrentLibrarySheet;
+            Assert.Equal(FileSource.Pelledex, sheet.Source);
             Assert.Contains("dialog: Preview", Host.Describe());
             while (Host.TopDialog != null)
                 Host.PressDialogButton("positive");
