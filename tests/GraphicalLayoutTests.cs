@@ -40,14 +40,14 @@ namespace TelvaLia.Tests
         /// The score of the reading tests: flute and piano, four measures with a tie, a tuplet,
         /// lyrics, a tempo word, a repeat with two endings and a key and clef change.
         /// </summary>
-        private static string testScore() => File.ReadAllText("data/MusicalScoreTest.musicxml");
+        internal static string testScore() => File.ReadAllText("data/MusicalScoreTest.musicxml");
 
         private static string singlePart(string measureContent) =>
             "<score-partwise version=\"3.1\"><part-list><score-part id=\"P1\"><part-name>Flute</part-name></score-part></part-list>"
             + "<part id=\"P1\"><measure number=\"1\"><attributes><divisions>1</divisions><time><beats>4</beats><beat-type>4</beat-type></time>"
             + $"<clef><sign>G</sign><line>2</line></clef></attributes>{measureContent}</measure></part></score-partwise>";
 
-        private static MusicSheet read(string xml)
+        internal static MusicSheet read(string xml)
         {
             TestLogger.Install();
             var reader = new MusicSheetReader(new List<IAfterSheetReadingModule> { new DynamicsCalculator(), new TemposCalculator() });
@@ -57,9 +57,9 @@ namespace TelvaLia.Tests
             return sheet;
         }
 
-        private static AdvancedMusicSheet layout(MusicSheet sheet, float pageWidth)
+        internal static AdvancedMusicSheet layout(MusicSheet sheet, float pageWidth, ITextMeasurer measurer = null)
         {
-            var measurer = new FixedWidthTextMeasurer();
+            measurer = measurer ?? new FixedWidthTextMeasurer();
             GraphicalLabel.TextMeasurer = measurer;
             MusicSheetCalculator.TextMeasurer = measurer;
             MusicSheetCalculator.TransposeCalculator = new TransposeCalculator();

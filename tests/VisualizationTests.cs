@@ -113,19 +113,9 @@ namespace TelvaLia.Tests
         /// </summary>
         private static AdvancedMusicSheet layout(float pageWidth)
         {
-            TestLogger.Install();
-            var reader = new MusicSheetReader(new List<IAfterSheetReadingModule> { new DynamicsCalculator(), new TemposCalculator() });
-            XDocument document = MusicXMLReader.loadXDocument(File.OpenRead("data/MusicalScoreTest.musicxml"));
-            MusicSheet sheet = reader.createMusicSheet(new XDocumentElement(document.Root), "test.xml");
-            sheet.MusicPartManager.init();
+            MusicSheet sheet = GraphicalLayoutTests.read(GraphicalLayoutTests.testScore());
             sheet.LibrarySheet = new LibrarySheet("test.xml");
-            var measurer = new RecordingRenderer();
-            GraphicalLabel.TextMeasurer = measurer;
-            MusicSheetCalculator.TextMeasurer = measurer;
-            MusicSheetCalculator.TransposeCalculator = new TransposeCalculator();
-            FontInfo.initialize(measurer);
-            sheet.PageWidth = pageWidth;
-            return new AdvancedMusicSheet(sheet, new PsSheetCalculator());
+            return GraphicalLayoutTests.layout(sheet, pageWidth, new RecordingRenderer());
         }
 
         private static List<MusicSystem> systems(GraphicalMusicSheet gms) => gms.MusicPages.SelectMany(p => p.MusicSystems).ToList();
