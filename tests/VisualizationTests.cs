@@ -217,7 +217,8 @@ namespace TelvaLia.Tests
                 new Tone { ParentNote = plain[2], PitchScore = 0.9f }, new Tone { ParentNote = tieStart, PitchScore = 0.9f },
             });
 
-            Assert.Equal(new[] { NoteState.halfImpaired, NoteState.impaired, NoteState.veryImpaired }, plain.Select(n => n.State));
+            // the states the drawer colours as missed, ok and perfect
+            Assert.Equal(new[] { NoteState.FEEDBACK_NOTFOUND, NoteState.FEEDBACK_OK, NoteState.FEEDBACK_FEEDBACKVALID }, plain.Select(n => n.State));
             Assert.All(tieStart.NoteTie.Notes, n => Assert.Equal(NoteState.veryImpaired, n.State));
             var queued = systems(gms).SelectMany(s => s.ObjectsToRedraw).ToList();
             Assert.Equal(3 + tieStart.NoteTie.Notes.Count, queued.Count);

@@ -15,13 +15,14 @@ namespace MusicalScore.Enums
         Recognized,
         Unrecognized,
         BeingPlayed_ByMostLikelyOtherScoreVoice,
-        halfImpaired,
-        impaired,
-        veryImpaired,
         DEBUG1,
         DEBUG2,
         DEBUG3,
         NORMAL = Normal,
-        DEFAULT = Normal
+        DEFAULT = Normal,
+        // The pitch-monitoring ratings, from poor to good, are drawn with the feedback styles.
+        halfImpaired = FEEDBACK_NOTFOUND,
+        impaired = FEEDBACK_OK,
+        veryImpaired = FEEDBACK_FEEDBACKVALID
     }
 }
