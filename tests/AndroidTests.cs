@@ -190,10 +190,10 @@ namespace TelvaLia.Tests
             started.requestMode(PsMode.Midi);
             long before = File.Exists(Android.Media.SoundCard.SinkFile) ? new FileInfo(Android.Media.SoundCard.SinkFile).Length : 0;
             started.start();
-            Thread.Sleep(2500);
+            // The sink takes the audio at real-time pace, behind the synthesizer's buffers.
+            bool heard = waitFor(() => loudest(sink(before)) > 200, 10);
             started.stop();
-            Thread.Sleep(700);
-            Assert.True(loudest(sink(before)) > 200);
+            Assert.True(heard);
         }
 
         /// <summary>
@@ -225,10 +225,9 @@ namespace TelvaLia.Tests
             started.requestMode(PsMode.Midi);
             long before = new FileInfo(Android.Media.SoundCard.SinkFile).Length;
             started.start();
-            Thread.Sleep(2000);
+            bool heard = waitFor(() => loudest(sink(before)) > 200, 10);
             started.stop();
-            Thread.Sleep(700);
-            Assert.True(loudest(sink(before)) > 200);
+            Assert.True(heard);
         }
 
         [Fact]
@@ -236,6 +235,8 @@ namespace TelvaLia.Tests
         {
             AndroidCore started = core();
             Environment.SetEnvironmentVariable("ANDROID_MIC_WAV", melodyWav());
+            // The tone finder's noise level is static: other tests' cores may have raised it.
+            SolnoLor.AudioAnalysis.Algorithms.ToneFinding.AbstractToneFinder.AdaptingSignalToNoiseLevel = 10f;
             started.requestAudioInput("");
             openMelody(started);
             started.requestMode(PsMode.Following);
@@ -255,6 +256,8 @@ namespace TelvaLia.Tests
         {
             AndroidCore started = core();
             Environment.SetEnvironmentVariable("ANDROID_MIC_WAV", melodyWav());
+            // The tone finder's noise level is static: other tests' cores may have raised it.
+            SolnoLor.AudioAnalysis.Algorithms.ToneFinding.AbstractToneFinder.AdaptingSignalToNoiseLevel = 10f;
             started.requestAudioInput("");
             openMelody(started);
             started.requestMode(PsMode.Midi);
@@ -264,11 +267,11 @@ namespace TelvaLia.Tests
             started.PitchMonitorResultChanged += done;
             started.start();
             // A result is given each time playback leaves Running; the one that counts has notes in it.
-            bool rated = waitFor(() => result != null && result.NotesPlayed > 0, 20);
+            bool rated = waitFor(() => result != null && result.NotesPlayed > 0, 30);
             started.stop();
             started.PitchMonitorResultChanged -= done;
             started.requestPitchMonitor(false);
-            Assert.True(rated);
+            Assert.True(rated, string.Join("\n", TestLogger.Install().Errors.TakeLast(8)));
             Assert.True(result.NotesPlayed > 0 && result.NotesHit > 0, "hit " + result.NotesHit + " of " + result.NotesPlayed);
         }
     }

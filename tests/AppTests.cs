@@ -279,7 +279,7 @@ namespace TelvaLia.Tests
             Assert.True(waitFor(() => Host.CurrentActivity is SheetViewer && AndroidCore.Core.CurrentMusicSheet != null && !AndroidCore.Core.IsBusy));
             LibrarySheet sheet = AndroidCore.Core.CurrentLibrarySheet;
             Assert.Equal(FileSource.Pelledex, sheet.Source);
-            Assert.Contains("dialog: Preview", Host.Describe());
+            Assert.True(waitFor(() => Host.Describe().Contains("dialog: Preview")));
             while (Host.TopDialog != null)
                 Host.PressDialogButton("positive");
 
