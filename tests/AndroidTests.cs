@@ -182,18 +182,25 @@ namespace TelvaLia.Tests
 
         private static int loudest(short[] samples) => samples.Length == 0 ? 0 : samples.Max(v => Math.Abs((int)v));
 
-        [Fact]
-        public void PlaybackLeavesSoundInTheSinkFile()
+        /// <summary>
+        /// Plays the melody until its sound reaches the sink file, which takes the audio at real-time
+        /// pace, behind the synthesizer's buffers.
+        /// </summary>
+        private static bool playbackIsHeard(AndroidCore started)
         {
-            AndroidCore started = core();
             openMelody(started);
             started.requestMode(PsMode.Midi);
             long before = File.Exists(Android.Media.SoundCard.SinkFile) ? new FileInfo(Android.Media.SoundCard.SinkFile).Length : 0;
             started.start();
-            // The sink takes the audio at real-time pace, behind the synthesizer's buffers.
             bool heard = waitFor(() => loudest(sink(before)) > 200, 10);
             started.stop();
-            Assert.True(heard);
+            return heard;
+        }
+
+        [Fact]
+        public void PlaybackLeavesSoundInTheSinkFile()
+        {
+            Assert.True(playbackIsHeard(core()));
         }
 
         /// <summary>
@@ -221,13 +228,7 @@ namespace TelvaLia.Tests
             Android.OS.Handler.Main.WaitIdle();
             Assert.Same(second, driver());
 
-            openMelody(started);
-            started.requestMode(PsMode.Midi);
-            long before = new FileInfo(Android.Media.SoundCard.SinkFile).Length;
-            started.start();
-            bool heard = waitFor(() => loudest(sink(before)) > 200, 10);
-            started.stop();
-            Assert.True(heard);
+            Assert.True(playbackIsHeard(started));
         }
 
         [Fact]
