@@ -231,8 +231,10 @@ namespace TelvaLia.Tests
             Assert.True(playbackIsHeard(started));
         }
 
-        [Fact]
-        public void MicrophoneWavMovesTheCursorInAutomaticMode()
+        /// <summary>
+        /// The core with the melody open in the given mode and the melody's WAV as its microphone.
+        /// </summary>
+        private static AndroidCore listeningToTheMelody(PsMode mode)
         {
             AndroidCore started = core();
             Environment.SetEnvironmentVariable("ANDROID_MIC_WAV", melodyWav());
@@ -240,7 +242,14 @@ namespace TelvaLia.Tests
             SolnoLor.AudioAnalysis.Algorithms.ToneFinding.AbstractToneFinder.AdaptingSignalToNoiseLevel = 10f;
             started.requestAudioInput("");
             openMelody(started);
-            started.requestMode(PsMode.Following);
+            started.requestMode(mode);
+            return started;
+        }
+
+        [Fact]
+        public void MicrophoneWavMovesTheCursorInAutomaticMode()
+        {
+            AndroidCore started = listeningToTheMelody(PsMode.Following);
             double furthest = 0;
             CursorPositionChangedDelegate moved = (client, timestamp, data) => furthest = Math.Max(furthest, timestamp.RealValue);
             started.CursorPositionChanged += moved;
@@ -255,13 +264,7 @@ namespace TelvaLia.Tests
         [Fact]
         public void PitchMonitoringOverTheMicrophoneGivesAResult()
         {
-            AndroidCore started = core();
-            Environment.SetEnvironmentVariable("ANDROID_MIC_WAV", melodyWav());
-            // The tone finder's noise level is static: other tests' cores may have raised it.
-            SolnoLor.AudioAnalysis.Algorithms.ToneFinding.AbstractToneFinder.AdaptingSignalToNoiseLevel = 10f;
-            started.requestAudioInput("");
-            openMelody(started);
-            started.requestMode(PsMode.Midi);
+            AndroidCore started = listeningToTheMelody(PsMode.Midi);
             started.requestPitchMonitor(true);
             PsIpmResult result = null;
             PitchMonitorResultDelegate done = r => result = r;
