@@ -8,7 +8,6 @@ using Android.Content;
 using Android.Graphics;
 using AndroidCommons;
 using AndroidCommons.Core;
-using AndroidCommons.Library;
 using SolnoLor.AudioAnalysis.Algorithms.Pipeline;
 using SolnoLor.Common.DataObjects;
 using SolnoLor.Common.Enums;
@@ -146,11 +145,21 @@ namespace TelvaLia.Tests
             started.closeLibrarySheet();
             Assert.True(waitFor(() => sheet.ImagePath != null && started.CurrentLibrarySheet == null, 20));
 
-            var restarted = new AndroidLibraryManager(started.Context, "lib.xml", "sheets", "thumbnails");
-            restarted.retrieveLibrary();
-            LibrarySheet reread = restarted.getSheets().Single(s => s.Filename == sheet.Filename);
-            Assert.Equal(sheet.Title, reread.Title);
-            Assert.True(reread.Image is Bitmap thumbnail && thumbnail.Width == (int)AndroidCore.LibraryManager.getThumbnailImageSize().Width);
+            Assert.True(sheet.Image is Bitmap thumbnail && thumbnail.Width == (int)AndroidCore.LibraryManager.getThumbnailImageSize().Width);
+
+            // Quit and start again: the app starts in a process of its own (examples/Start) on the
+            // same data folder; its sound goes to this process's sound card, its store to a closed port.
+            var start = new System.Diagnostics.ProcessStartInfo("dotnet", new[] { System.IO.Path.Combine(AppContext.BaseDirectory, "Start.dll") }) { RedirectStandardInput = true, RedirectStandardOutput = true };
+            start.Environment["ALSA_CONFIG_PATH"] = "/usr/share/alsa/alsa.conf:" + System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Xamarin.Essentials.FileSystem.AppDataDirectory), "asound-sink.conf");
+            start.Environment["TELVALIA_STORE_URL"] = "http://127.0.0.1:9";
+            string screen;
+            using (var app = System.Diagnostics.Process.Start(start))
+            {
+                app.StandardInput.Close();
+                screen = app.StandardOutput.ReadToEnd();
+                app.WaitForExit();
+            }
+            Assert.Contains(sheet.Title, screen.Split('\n').Single(l => l.StartsWith("texts: PracticeBird")));
         }
 
         [Fact]

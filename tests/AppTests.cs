@@ -11,7 +11,6 @@ using SolnoLor.Common.DataObjects;
 using SolnoLor.Common.Enums;
 using SolnoLor.Common.Parametrization;
 using SolnoLor.Common.SheetMusicWebSearch.Pelledex;
-using Xamarin.Essentials;
 using Xunit;
 
 namespace TelvaLia.Tests
@@ -331,18 +330,23 @@ namespace TelvaLia.Tests
         [Fact]
         public void FileBrowserImportsTheCheckedFilesOnly()
         {
-            var folder = Directory.CreateDirectory(Path.Combine(Folder, "browse")).FullName;
+            // The phone's internal storage holds one folder: two scores and a text file.
+            string storage = Path.Combine(Folder, "storage");
+            var folder = Directory.CreateDirectory(Path.Combine(storage, "browse")).FullName;
             foreach (var f in Directory.GetFiles(folder)) File.Delete(f);
             File.Copy(score("x.musicxml"), Path.Combine(folder, "one.musicxml"));
             File.Copy(score("y.musicxml"), Path.Combine(folder, "two.musicxml"));
             File.WriteAllText(Path.Combine(folder, "notes.txt"), "not a score");
-            Preferences.Set("Android.FileBrowser.Path", folder);
+            Environment.SetEnvironmentVariable("ANDROID_EXTERNAL_STORAGE", storage);
             Host.Start(typeof(PracticeBird));
 
             Host.ChooseMenuItem("action_add_source");
             Host.ChooseDialogItem(2);
             Assert.IsType<TelvaLia.Util.SimpleFileBrowser>(Host.CurrentActivity);
             Host.PressDialogButton("positive");
+            // A first use starts at the root: row 0 is Internal storage; in it the folder is row 1.
+            Host.ClickRow("listView_files", 0);
+            Host.ClickRow("listView_files", 1);
             // Row 0 goes to the parent folder; the text file is filtered out.
             Assert.Equal(3, ((Android.Widget.ListView)Host.FindView("listView_files")).Adapter.Count);
             Host.ClickRow("listView_files", 2);

@@ -88,7 +88,10 @@ namespace TelvaLia.Tests
         [Fact]
         public void Midi2TextGivesOnsetsAndOffsetsInSeconds()
         {
-            List<MidiEntry> entries = new Midi2TextReader().readMusicSheet(midiFile());
+            Midi2TextReader reader = new Midi2TextReader();
+            reader.readMusicSheet(midiFile());
+            // A second read with the same reader gives this file's notes alone.
+            List<MidiEntry> entries = reader.readMusicSheet(midiFile());
 
             Assert.Equal(new[] { 60, 64, 67, 72 }, entries.Select(e => e.MidiKey));
             Assert.Equal(new[] { 0, 0.5, 1.5, 2.0 }, entries.Select(e => Math.Round(e.OnsetTime, 6)));

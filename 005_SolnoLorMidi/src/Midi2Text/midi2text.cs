@@ -60,6 +60,7 @@ namespace SolnoLor.Midi.Midi2Text
             lengthCorrelationDict.Clear();
             keyDict.Clear();
             instruments.Clear();
+            TimeSeries.Clear();
 
             var reader = new MidiFileReader(stream);
             this.sequence = reader.Sequence;

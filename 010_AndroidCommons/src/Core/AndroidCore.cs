@@ -197,6 +197,7 @@ namespace AndroidCommons.Core
                 Logger.DefaultLogger.log(LogLevel.INFO, "InitializeAndroidCore", "Android core initialized");
 
                 libraryManager.initialize(androidCore, androidCore, androidCore);
+                libraryManager.retrieveLibrary();
 
                 Logger.DefaultLogger.log(LogLevel.INFO, "InitializeAndroidCore", "Android library initialized");
 

@@ -1,5 +1,6 @@
 // Stand-in for Java.IO.File and IFileFilter (Mono.Android's Java binding) over System.IO: a path that may or
-// may not exist, listed, created and tested on this machine's file system.
+// may not exist, listed, created and tested on this machine's file system; the phone's /sdcard is the folder
+// of Android.OS.Environment.ExternalStorageDirectory.
 using System.IO;
 using System.Linq;
 
@@ -26,8 +27,11 @@ namespace Java.IO
 
         private readonly string _path;
 
+        /// <summary>The phone's internal storage, /sdcard, is the folder Environment.ExternalStorageDirectory names.</summary>
         public File(string path)
         {
+            if (path == "/sdcard" || path.StartsWith("/sdcard/"))
+                path = Android.OS.Environment.ExternalStorageDirectory.Path + path.Substring(7);
             _path = path.Length > 1 ? path.TrimEnd('/') : path;
         }
 

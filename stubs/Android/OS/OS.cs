@@ -1,6 +1,6 @@
 // Stand-in for Android.OS (Mono.Android): Build.VERSION.SdkInt (setting ANDROID_SDK_INT, default 28), the
-// storage Environment (external storage mounted), Bundle, Binder, and Looper/Handler running posted work in
-// order on one UI thread.
+// storage Environment (external storage mounted, in the folder of setting ANDROID_EXTERNAL_STORAGE, default
+// the user's home folder), Bundle, Binder, and Looper/Handler running posted work in order on one UI thread.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -28,7 +28,9 @@ namespace Android.OS
         public const string MediaMounted = "mounted";
         public static string ExternalStorageState => MediaMounted;
         public static Java.IO.File RootDirectory => new Java.IO.File("/");
-        public static Java.IO.File ExternalStorageDirectory => new Java.IO.File(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile));
+        /// <summary>The phone's internal storage (/sdcard): setting ANDROID_EXTERNAL_STORAGE, default the user's home folder.</summary>
+        public static Java.IO.File ExternalStorageDirectory => new Java.IO.File(System.Environment.GetEnvironmentVariable("ANDROID_EXTERNAL_STORAGE") is string dir && dir.Length > 0
+            ? dir : System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile));
         public static bool IsExternalStorageManager => true;
     }
 

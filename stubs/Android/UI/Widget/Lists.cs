@@ -184,6 +184,8 @@ namespace Android.Widget
                 _adapter = value;
                 if (_adapter is BaseAdapter added) added.DataSetChanged += Refresh;
                 FirstVisiblePosition = 0;
+                // As Android's setAdapter, a new list starts with no row checked.
+                CheckedItemPositions.Clear();
                 Refresh();
             }
         }
