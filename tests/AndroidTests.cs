@@ -184,14 +184,15 @@ namespace TelvaLia.Tests
 
         /// <summary>
         /// Plays the melody until its sound reaches the sink file, which takes the audio at real-time
-        /// pace, behind the synthesizer's buffers.
+        /// pace, behind the synthesizer's buffers; whilePlaying runs once playback has started.
         /// </summary>
-        private static bool playbackIsHeard(AndroidCore started)
+        private static bool playbackIsHeard(AndroidCore started, Action whilePlaying = null)
         {
             openMelody(started);
             started.requestMode(PsMode.Midi);
-            long before = File.Exists(Android.Media.SoundCard.SinkFile) ? new FileInfo(Android.Media.SoundCard.SinkFile).Length : 0;
             started.start();
+            whilePlaying?.Invoke();
+            long before = File.Exists(Android.Media.SoundCard.SinkFile) ? new FileInfo(Android.Media.SoundCard.SinkFile).Length : 0;
             bool heard = waitFor(() => loudest(sink(before)) > 200, 10);
             started.stop();
             return heard;
@@ -203,32 +204,38 @@ namespace TelvaLia.Tests
             Assert.True(playbackIsHeard(core()));
         }
 
+        /// <summary>The processes (pv) of this process that write the sound card's sink: each audio driver starts its own.</summary>
+        private static int[] sinkWriters()
+        {
+            var writers = new List<int>();
+            foreach (var pv in System.Diagnostics.Process.GetProcessesByName("pv"))
+                try
+                {
+                    if (File.ReadAllText("/proc/" + pv.Id + "/stat").Split(' ')[3] == Environment.ProcessId.ToString())
+                        writers.Add(pv.Id);
+                }
+                catch (IOException) { } // a writer that has just ended
+            return writers.ToArray();
+        }
+
         /// <summary>
-        /// The first HEADSET_PLUG only tells the receiver the state; a change of state makes a new
-        /// audio driver, and playback is heard through it.
+        /// Headphones pulled out and plugged in again during playback, as the system tells it: a change
+        /// of state makes a new audio driver, the same state again does not, and playback is heard through it.
         /// </summary>
         [Fact]
         public void HeadsetPlugRecreatesTheAudioDriverAndPlaybackGoesOn()
         {
-            AndroidCore started = core();
-            var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
-            object player = null;
-            for (Type t = started.GetType(); player == null && t != null; t = t.BaseType)
-                player = t.GetFields(flags).Select(f => f.GetValue(started)).FirstOrDefault(v => v is AndroidCommons.Playback.FluidSynthPlayer);
-            var synth = ((AndroidCommons.FluidSynth.FluidSynthWrapper)player.GetType().GetField("_FluidSynthWrapper", flags).GetValue(player)).FluidSynth;
-            Func<object> driver = () => synth.GetType().GetProperty("AudioDriver", flags).GetValue(synth);
-            object first = driver();
-            Context context = started.Context;
-            context.SendStickyBroadcast(new Intent(Intent.ActionHeadsetPlug).PutExtra("state", 0));
-            context.SendStickyBroadcast(new Intent(Intent.ActionHeadsetPlug).PutExtra("state", 1));
-            Assert.True(waitFor(() => driver() != first, 5));
-            // The same state again changes nothing.
-            object second = driver();
-            context.SendStickyBroadcast(new Intent(Intent.ActionHeadsetPlug).PutExtra("state", 1));
-            Android.OS.Handler.Main.WaitIdle();
-            Assert.Same(second, driver());
-
-            Assert.True(playbackIsHeard(started));
+            int[] writers = null, replugged = null;
+            Assert.True(playbackIsHeard(core(), () =>
+            {
+                writers = sinkWriters();
+                Android.App.Host.SendBroadcast(new Intent(Intent.ActionHeadsetPlug).PutExtra("state", 0));
+                Android.App.Host.SendBroadcast(new Intent(Intent.ActionHeadsetPlug).PutExtra("state", 1));
+                replugged = sinkWriters();
+                Android.App.Host.SendBroadcast(new Intent(Intent.ActionHeadsetPlug).PutExtra("state", 1));
+            }));
+            Assert.NotEmpty(replugged.Except(writers));
+            Assert.Equal(replugged, sinkWriters());
         }
 
         /// <summary>

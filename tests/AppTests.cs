@@ -113,6 +113,16 @@ namespace TelvaLia.Tests
         }
 
         [Fact]
+        public void PinchOnTheSheetZoomsAndBreaksTheSystemsAnew()
+        {
+            var core = openWith("pinch.musicxml");
+            float width = core.CurrentMusicSheet.PageWidth;
+
+            Host.Pinch("notesArea", 1.5f);
+            Assert.True(waitFor(() => core.CurrentMusicSheet.PageWidth < width / 1.4f), "page width " + width + " -> " + core.CurrentMusicSheet.PageWidth);
+        }
+
+        [Fact]
         public void PlayStopAndResetDriveTheCoreAndThePlaybackService()
         {
             var core = openWith("play.musicxml");

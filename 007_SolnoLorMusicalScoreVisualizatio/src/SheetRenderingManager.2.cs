@@ -24,6 +24,8 @@ namespace SolnoLor.MusicalScoreVisualization
             // Preview images are drawn at twice their size and scaled down, so thin lines stay visible.
             internalPreviewImageScale = 2.0f;
             yOffsetMouseDown = float.MinValue;
+            // The manager shows its own viewport: zooms, drags and scrolling reach the viewing region.
+            addZoomView(this);
         }
     }
 }

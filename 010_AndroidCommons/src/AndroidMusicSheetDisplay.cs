@@ -107,9 +107,12 @@ namespace AndroidCommons
         public bool doRendering()
         {
             var retVal = false;
-            if (_canvasManager != null && (_canvasManager.Visibility == ViewStates.Visible))
+            // Read once: SetCanvasManager may replace the view on the UI thread while a frame is drawn,
+            // and the canvas must go back to the view that gave it.
+            var canvasManager = _canvasManager;
+            if (canvasManager != null && (canvasManager.Visibility == ViewStates.Visible))
             {
-                Canvas canvas = _canvasManager.PrepareCanvas();
+                Canvas canvas = canvasManager.PrepareCanvas();
                 if (canvas != null)
                 {
                     // Cleared to white each frame because a locked surface canvas can hold old
@@ -126,7 +129,7 @@ namespace AndroidCommons
                         Android.Util.Log.Error("SolnoLor", e.Message);
                     }
                     // Unlocked even when rendering throws, so the surface is never left locked.
-                    _canvasManager.FinalizeCanvas(canvas);
+                    canvasManager.FinalizeCanvas(canvas);
                 }
 
             }

@@ -11,9 +11,9 @@ namespace Start
     public static class Program
     {
         const string Usage =
-@"commands: tap ID | longpress ID | menu ID | row LIST POS | check LIST POS | child LIST GROUP CHILD
+@"commands: tap ID [X Y] | longpress ID [X Y] | drag ID X1 Y1 X2 Y2 | pinch ID FACTOR | menu ID | row LIST POS | check LIST POS | child LIST GROUP CHILD
   | set ID VALUE | button positive|negative|neutral | item POS | search TEXT | back
-  | notify ACTION | broadcast ACTION | answer FILE... | start CLASS | wait MS | png FILE | show | quit";
+  | notify ACTION | broadcast ACTION [KEY=VALUE...] | answer FILE... | start CLASS | wait MS | png FILE | show | quit";
 
         public static int Main(string[] args)
         {
@@ -50,10 +50,13 @@ namespace Start
         static void Run(string[] w, string line)
         {
             string rest(int n) => string.Join(" ", line.Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(n));
+            float? at(int n) => w.Length > n ? float.Parse(w[n], System.Globalization.CultureInfo.InvariantCulture) : (float?)null;
             switch (w[0])
             {
-                case "tap": Host.Tap(w[1]); break;
-                case "longpress": Host.LongPress(w[1]); break;
+                case "tap": Host.Tap(w[1], at(2), at(3)); break;
+                case "longpress": Host.LongPress(w[1], at(2), at(3)); break;
+                case "drag": Host.Drag(w[1], at(2).Value, at(3).Value, at(4).Value, at(5).Value); break;
+                case "pinch": Host.Pinch(w[1], at(2).Value); break;
                 case "menu": Host.ChooseMenuItem(w[1]); break;
                 case "row": Host.ClickRow(w[1], int.Parse(w[2])); break;
                 case "check": Host.LongPressRow(w[1], int.Parse(w[2])); break;
@@ -64,7 +67,7 @@ namespace Start
                 case "search": Host.Search(rest(1)); break;
                 case "back": Host.Back(); break;
                 case "notify": Host.PressNotificationAction(w[1]); break;
-                case "broadcast": Host.SendBroadcast(new Intent(w[1].Contains('.') ? w[1] : "android.intent.action." + w[1])); break;
+                case "broadcast": Host.SendBroadcast(Broadcast(w)); break;
                 case "answer": Host.AnswerRequest(w.Skip(1).ToArray()); break;
                 case "start": StartActivity(w[1]); break;
                 case "wait": Host.Wait(int.Parse(w[1])); break;
@@ -72,6 +75,21 @@ namespace Start
                 case "show": break;
                 default: Console.WriteLine(Usage); break;
             }
+        }
+
+        /// <summary>
+        /// The intent of "broadcast ACTION [KEY=VALUE...]": a short action is Android's (HEADSET_PLUG), an
+        /// integer value an int extra, any other a string extra.
+        /// </summary>
+        static Intent Broadcast(string[] w)
+        {
+            var intent = new Intent(w[1].Contains('.') ? w[1] : "android.intent.action." + w[1]);
+            foreach (string[] extra in w.Skip(2).Select(e => e.Split('=', 2)))
+            {
+                if (int.TryParse(extra[1], out int number)) intent.PutExtra(extra[0], number);
+                else intent.PutExtra(extra[0], extra[1]);
+            }
+            return intent;
         }
 
         /// <summary>

@@ -375,25 +375,66 @@ namespace Android.App
             return null;
         }
 
-        public static void Tap(string idName)
+        /// <summary>Taps a view at a point (pixels from its top left; by default its centre).</summary>
+        public static void Tap(string idName, float? x = null, float? y = null) => Press(idName, x, y, false);
+
+        /// <summary>Holds a finger on a view at a point until it long-clicks, then lifts it.</summary>
+        public static void LongPress(string idName, float? x = null, float? y = null) => Press(idName, x, y, true);
+
+        private static void Press(string idName, float? x, float? y, bool hold)
         {
             View view = FindView(idName);
-            Run(() => Touch(view));
+            Run(() =>
+            {
+                float[] at = { x ?? view.Width / 2f, y ?? view.Height / 2f };
+                Touch(view, MotionEventActions.Down, at);
+                if (hold) view.PerformLongClick();
+                Touch(view, MotionEventActions.Up, at);
+            });
             Idle();
         }
 
-        public static void LongPress(string idName)
+        /// <summary>One finger down at (x1, y1), moved to (x2, y2) and lifted.</summary>
+        public static void Drag(string idName, float x1, float y1, float x2, float y2) =>
+            Stroke(idName, (view, t) => new[] { x1 + (x2 - x1) * t, y1 + (y2 - y1) * t });
+
+        /// <summary>Two fingers on a level through the view's centre moved apart (factor above 1) or together until
+        /// their distance has changed by factor.</summary>
+        public static void Pinch(string idName, float factor) =>
+            Stroke(idName, (view, t) =>
+            {
+                float half = view.Width / 8f * (1 + (factor - 1) * t);
+                return new[] { view.Width / 2f - half, view.Height / 2f, view.Width / 2f + half, view.Height / 2f };
+            });
+
+        /// <summary>Fingers put down at pointers(0) (x, y pairs), moved to pointers(1) in five steps a frame apart and
+        /// lifted; as Android reports it, the first finger goes down first and up last.</summary>
+        private static void Stroke(string idName, Func<View, float, float[]> pointers)
         {
             View view = FindView(idName);
-            Run(() => view.PerformLongClick());
+            Func<float, float[]> at = t => pointers(view, t);
+            bool two = at(0).Length > 2;
+            Run(() =>
+            {
+                Touch(view, MotionEventActions.Down, at(0).Take(2).ToArray());
+                if (two) Touch(view, MotionEventActions.PointerDown, at(0));
+            });
+            for (int step = 1; step <= 5; step++)
+            {
+                Thread.Sleep(16);
+                float t = step / 5f;
+                Run(() => Touch(view, MotionEventActions.Move, at(t)));
+            }
+            Run(() =>
+            {
+                if (two) Touch(view, MotionEventActions.PointerUp, at(1));
+                Touch(view, MotionEventActions.Up, at(1).Take(2).ToArray());
+            });
             Idle();
         }
 
-        private static void Touch(View view)
-        {
-            foreach (MotionEventActions action in new[] { MotionEventActions.Down, MotionEventActions.Up })
-                view.DispatchTouchEvent(MotionEvent.Obtain(0, 0, action, view.Width / 2f, view.Height / 2f, 0));
-        }
+        private static void Touch(View view, MotionEventActions action, params float[] pointers) =>
+            view.DispatchTouchEvent(new MotionEvent(action, pointers));
 
         /// <summary>Sets a view's value as a person would: text, number picker value, seek bar progress, check box.</summary>
         public static void SetValue(string idName, string value)

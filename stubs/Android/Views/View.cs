@@ -78,21 +78,26 @@ namespace Android.Views
             return true;
         }
 
+        private bool _longClicked;
+
         public virtual bool PerformLongClick()
         {
             var args = new LongClickEventArgs(true);
             LongClick?.Invoke(this, args);
-            return LongClick != null && args.Handled;
+            return _longClicked = LongClick != null && args.Handled;
         }
 
-        /// <summary>Touch handlers first; an Up that they leave unhandled is a click, as on Android.</summary>
+        /// <summary>Touch handlers first; an Up that they leave unhandled is a click, as on Android, unless a long
+        /// click since the Down was taken.</summary>
         public virtual bool DispatchTouchEvent(MotionEvent e)
         {
+            if (e.ActionMasked == MotionEventActions.Down)
+                _longClicked = false;
             var args = new TouchEventArgs(true, e);
             Touch?.Invoke(this, args);
             if (Touch != null && args.Handled)
                 return true;
-            if (e.ActionMasked == MotionEventActions.Up && Enabled)
+            if (e.ActionMasked == MotionEventActions.Up && Enabled && !_longClicked)
                 return PerformClick();
             return false;
         }
