@@ -185,10 +185,29 @@ namespace TelvaLia.Tests
             Host.ChooseMenuItem("action_toggle_apt");
             Assert.True(waitFor(() => core.Mode == PsMode.Midi));
 
-            bool highlight = part.Highlight;
+            // Layout: the first part's highlight (light red) shows at once, and hiding the part
+            // takes it off the sheet at once.
+            var sheet = (Android.Views.SurfaceView)Host.FindView("notesArea");
+            Func<int> highlighted = () =>
+            {
+                Android.Graphics.Bitmap frame = sheet.Surface;
+                int w = frame.Width / 4, h = frame.Height / 4;
+                return Enumerable.Range(0, w * h).Select(i => frame.GetPixel(i % w * 4, i / w * 4)).Count(c => (c >> 16 & 255) > 200 && (c >> 8 & 255) < 200);
+            };
             Host.ChooseMenuItem("action_modify_layout");
             Host.Tap("toggleButton_toggleHighlight");
-            Assert.True(waitFor(() => part.Highlight == !highlight));
+            Host.PressDialogButton("positive");
+            Assert.True(waitFor(() => highlighted() > 0));
+            Host.ChooseMenuItem("action_modify_layout");
+            Host.Tap("toggleButton_toggleInstrumentView");
+            Host.PressDialogButton("positive");
+            Assert.True(waitFor(() => highlighted() == 0));
+
+            // The mixer's mute is in the free edition (row 0 is the metronome).
+            bool audible = core.Metronome.Audible;
+            Host.ChooseMenuItem("action_modify_playback");
+            Host.Tap("playbacksettingscontrolmute");
+            Assert.True(waitFor(() => core.Metronome.Audible == !audible));
             Host.PressDialogButton("positive");
 
             bool following = part.Following;

@@ -92,6 +92,9 @@ namespace TelvaLia.Tests
                     for (int i = 1; i < entries.Count; i++)
                         Assert.True(entries[i].PositionAndShape.AbsolutePosition.X > entries[i - 1].PositionAndShape.AbsolutePosition.X);
                 }
+                // Staff lines end with their last measure, also on the last system.
+                foreach (StaffLine line in all.SelectMany(s => s.StaffLines))
+                    Assert.Equal(line.Measures.Last().PositionAndShape.RelativePosition.X + line.Measures.Last().PositionAndShape.BorderRight, line.PositionAndShape.BorderRight, 3);
                 for (int i = 1; i < all.Count; i++)
                 {
                     BoundingBox upper = all[i - 1].PositionAndShape, lower = all[i].PositionAndShape;

@@ -15,12 +15,14 @@ namespace SolnoLor.MusicalScore
     {
         private MidiInstrument midiInstrumentId;
         private bool audible = true, solo, visible = true, following = true, pitchMonitor = true;
+        private readonly IInstrumentController instrumentController;
 
         public Instrument(int id, string idString, IInstrumentController instrumentController, MusicSheet musicSheet, InstrumentalGroup parent)
             : base(idString, musicSheet, parent)
         {
             Id = id;
             IdString = idString;
+            this.instrumentController = instrumentController;
         }
 
         public int Id { get; }
@@ -107,26 +109,12 @@ namespace SolnoLor.MusicalScore
         }
 
         /// <summary>
-        /// Sets the parameter on this instrument and raises InstrumentParameterChanged with the
-        /// new and the previous value.
+        /// A change asked of the instrument itself goes through its controller (the core), which
+        /// stores the value, tells the listeners and does the rest of the change.
         /// </summary>
         public void setInstrumentParameter(InstrumentParameters parameter, object value)
         {
-            object oldValue = null;
-            switch (parameter)
-            {
-                case InstrumentParameters.Visible: oldValue = Visible; Visible = (bool)value; break;
-                case InstrumentParameters.Highlight: oldValue = Highlight; Highlight = (bool)value; break;
-                case InstrumentParameters.Audible: oldValue = Audible; Audible = (bool)value; break;
-                case InstrumentParameters.Solo: oldValue = Solo; Solo = (bool)value; break;
-                case InstrumentParameters.Follow: oldValue = Following; Following = (bool)value; break;
-                case InstrumentParameters.PitchMonitor: oldValue = PitchMonitor; PitchMonitor = (bool)value; break;
-                case InstrumentParameters.MidiSound: oldValue = MidiInstrumentId; MidiInstrumentId = (MidiInstrument)value; break;
-                case InstrumentParameters.MidiVolume: oldValue = Volume; Volume = (float)value; break;
-                case InstrumentParameters.Transpose: oldValue = UserTranspose; UserTranspose = (int)value; break;
-                default: return;
-            }
-            InstrumentParameterChanged?.Invoke(null, Id, parameter, value, oldValue);
+            instrumentController?.requestInstrumentParameter(Id, parameter, value);
         }
 
         public void setVoiceAudible(int voiceId, bool audible)

@@ -39,6 +39,7 @@ namespace MainCore
 			this.parameters = new Parameters();
 			this.previousInstrumentAudibleSettings = new List<bool>();
 			this.sheetReader = new MusicSheetReader(new List<IAfterSheetReadingModule> { new DynamicsCalculator(), new TemposCalculator() });
+			this.sheetReader.setSolnoLorInterface(this);
 			this.TimingSource = new LinearTimingSource();
 
 			this.playbackManager = new SheetSyncedAudioSamplePlaybackManager(this, this.TimingSource, audioMetronomePlayer, audioPlayer, audioFilePlayer, this);

@@ -230,6 +230,9 @@ namespace SolnoLor.MusicalScore.Graphical
                 }
                 x += width;
             }
+            // the staff lines end with the last measure, also on a last system that is not stretched
+            foreach (StaffLine staffLine in currentSystem.StaffLines)
+                staffLine.setWidth(x, rules);
             systemMeasures.Clear();
             currentSystem = null;
         }

@@ -291,6 +291,22 @@ namespace SolnoLor.MainCore
 			this.recalculateGraphicalMusicSheet();
 		}
 
+		/// <summary>
+		/// A part shown or hidden lays the sheet out again; a highlight redraws the systems.
+		/// </summary>
+		protected override void setInstrumentParameter(int instrumentId, InstrumentParameters parameter, object value)
+		{
+			base.setInstrumentParameter(instrumentId, parameter, value);
+			if (parameter == InstrumentParameters.Visible)
+			{
+				this.recalculateGraphicalMusicSheet();
+			}
+			else if (parameter == InstrumentParameters.Highlight)
+			{
+				this.redrawGraphicalMusicSheet(true);
+			}
+		}
+
 		public override void render()
 		{
 			this.renderingManager?.render();
