@@ -305,12 +305,12 @@ namespace TelvaLia.Tests
         }
 
         /// <summary>
-        /// Four quarter notes C D E F a measure, two measures, at 120 bpm.
+        /// Four quarter notes C D E F a measure, two measures (or more), at 120 bpm.
         /// </summary>
-        private static byte[] melody()
+        private static byte[] melody(int measures = 2)
         {
             StringBuilder xml = new StringBuilder("<?xml version=\"1.0\"?><score-partwise><part-list><score-part id=\"P1\"><part-name>Flute</part-name></score-part></part-list><part id=\"P1\">");
-            for (int m = 1; m <= 2; m++)
+            for (int m = 1; m <= measures; m++)
             {
                 xml.Append("<measure number=\"" + m + "\">");
                 if (m == 1)
@@ -457,8 +457,9 @@ namespace TelvaLia.Tests
         public void LoopRepeatsBetweenMarkersWithSpeedTrainerSteps(float start, float end, float step, float[] steps)
         {
             MusicSheet sheet = open();
-            core.requestStartPosition(2);
-            core.requestEndPosition(2);
+            // measure 2, by its index
+            core.requestStartPosition(1);
+            core.requestEndPosition(1);
             core.requestLoop(true);
             core.requestLoopStartValue(start);
             core.requestLoopEndValue(end);
@@ -519,11 +520,17 @@ namespace TelvaLia.Tests
             // C5 on the third space moves up to D5 on the fourth line
             Assert.Equal(y - 0.5f, firstNote().PositionAndShape.RelativePosition.Y);
 
-            core.requestStartPosition(3);
-            core.goToMeasure(3);
+            // the go-to-measure dialog sends the zero-based index: 99 is the last of 100 measures,
+            // far down the sheet
+            library.Files["long.xml"] = melody(100);
+            sheet = open("long.xml");
+            GraphicalMeasure last = display.Logic.GraphicalMusicSheet.MusicPages.Last().MusicSystems.Last().StaffLines[0].Measures.Last();
+            Assert.False(display.Logic.RenderingManager.graphicalObjectIsVisible(last.PositionAndShape));
+            core.requestStartPosition(99);
+            core.goToMeasure(99);
             drain();
-            Assert.Equal(new Fraction(2, 1), sheet.SelectionStart);
-            waitFor(() => cursorMoves().Any(c => c.reset && c.position == 2), "cursor at measure 3");
+            Assert.Equal(new Fraction(99, 1), sheet.SelectionStart);
+            waitFor(() => display.Logic.RenderingManager.graphicalObjectIsVisible(last.PositionAndShape), "view at measure 100");
         }
 
         [Theory]
@@ -594,9 +601,12 @@ namespace TelvaLia.Tests
             core.start();
             waitFor(() => platform.Mic.Capturing, "microphone on");
 
-            platform.Mic.hear(performance(120));
-
-            waitFor(() => cursorMoves().Any(c => !c.reset && c.position >= 1), "cursor following into the second measure");
+            // heard in real time, the drawn cursor glides after the followed position into the
+            // second measure
+            platform.Mic.hear(performance(120), 0);
+            GraphicalMusicSheet graphical = display.Logic.GraphicalMusicSheet;
+            float secondMeasure = graphical.MusicPages[0].MusicSystems[0].StaffLines[0].Measures[1].PositionAndShape.AbsolutePosition.X;
+            waitFor(() => { lock (graphical.Cursors) return graphical.Cursors[0].Start.X > secondMeasure; }, "drawn cursor in the second measure");
             core.stop();
             waitFor(() => !platform.Mic.Capturing, "microphone off");
             Assert.Equal(PsMode.Following, core.Mode);

@@ -222,24 +222,14 @@ namespace SolnoLor.MusicalScoreVisualization
 				return;
 			}
 
-			FollowingMode followingMode = FollowingMode.None;
-			if (scorePositionChangedData is PsCursorPosChangedData)
-			{
-				PsCursorPosChangedData data = (PsCursorPosChangedData) scorePositionChangedData;
-				followingMode = data.CurrentFollowingMode;
-			}
-
 			// The reset flag is read once and cleared on the data object, so replaying the same
 			// data later will not trigger a second reset.
 			bool corePositionResetWorkaround = scorePositionChangedData.ResetOccurred;
 			scorePositionChangedData.ResetOccurred = false;
 
-			// position not "smoothed" in play and dependent followingModes
-			// -> use exact position
-			if (corePositionResetWorkaround || solnoLorInterface.Mode == PsMode.Midi || (followingMode == FollowingMode.None) || cursorPositionTimestamp == null)
-			{
-				cursorPositionTimestamp = scorePositionChangedData.PredictedPosition;
-			}
+			// Every reported position is kept: in Following mode it is the smoother's target, in
+			// the other modes the cursor is put on it exactly.
+			cursorPositionTimestamp = scorePositionChangedData.PredictedPosition;
 
 			if (corePositionResetWorkaround)
 			{

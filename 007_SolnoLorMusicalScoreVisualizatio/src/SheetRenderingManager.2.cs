@@ -24,6 +24,8 @@ namespace SolnoLor.MusicalScoreVisualization
             // Preview images are drawn at twice their size and scaled down, so thin lines stay visible.
             internalPreviewImageScale = 2.0f;
             yOffsetMouseDown = float.MinValue;
+            // The manager is its own zoom view: scrolling and zooming move its viewing region.
+            addZoomView(this);
         }
     }
 }

@@ -398,9 +398,12 @@ namespace SolnoLor.MainCore
 			this.renderingManager?.redraw();
 		}
 
-		protected SourceMeasure findMeasure(int measureNumber)
+		/// <summary>
+		/// The go-to-measure dialog sends the measure's zero-based index in the sheet.
+		/// </summary>
+		protected SourceMeasure findMeasure(int measureIndex)
 		{
-			return this.musicSheet?.SourceMeasures.FirstOrDefault(m => m.MeasureNumber == measureNumber);
+			return this.musicSheet?.SourceMeasures.ElementAtOrDefault(measureIndex);
 		}
 
 		#endregion
