@@ -162,6 +162,8 @@ namespace TelvaLia.Tests
 
             Assert.Equal(new[] { "Ode to Joy" }, Titles(manager.Search("", 0, new List<MidiInstrument> { MidiInstrument.Violin })));
             Assert.Equal(4, manager.Search().Count);
+            // The query has no paging, so the app's list stops at this first page.
+            Assert.True(manager.allPagesFetched());
             Assert.Empty(manager.Search(page: 2));
         }
 

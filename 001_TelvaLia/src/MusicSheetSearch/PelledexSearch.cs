@@ -522,8 +522,10 @@ namespace TelvaLia.MusicSheetSearch {
 
                 using (var inputStream = new MemoryStream(downloadedData)) {
                     // The data goes into the library under the entry's file name; a null result
-                    // counts as a failed download.
-                    sheet = AndroidCore.LibraryManager.addExternalSheet(inputStream, SearchEntry.FileName, false, !saveToDatabase, true, SheetMusicPackage.Web_MXL, SearchEntry.MxlUrl, FileSource.Pelledex);
+                    // counts as a failed download. A store entry is an encrypted, temporary store
+                    // preview; any other entry (MuseScore) is added as an ordinary sheet.
+                    bool store = SearchEntry is PelledexSearchEntry;
+                    sheet = AndroidCore.LibraryManager.addExternalSheet(inputStream, SearchEntry.FileName, false, store && !saveToDatabase, store, SheetMusicPackage.Web_MXL, SearchEntry.MxlUrl, store ? FileSource.Pelledex : FileSource.File);
                 }
                 if (sheet != null) {
                     changeButtonState(DownloadButtonState.Open);

@@ -119,7 +119,7 @@ namespace SolnoLor.Common.SheetMusicWebSearch
                             numberOfScores = (int)scores["count"];
                             // Rounds up so a partial last page is counted. Example: count 101 and
                             // step 50 give 101/50 = 2.02, rounded up to 3 pages. A query sent
-                            // without a parameter object has no step; its subclass counts the pages.
+                            // without a parameter object has no step and no paging; its total stays 0.
                             if (this.parameters != null)
                             {
                                 numberOfPages = (int)Math.Ceiling((double)numberOfScores / (int)this.parameters["step"]);

@@ -69,14 +69,12 @@ namespace SolnoLor.Common.SheetMusicWebSearch.MuseScore
         }
 
         /// <summary>
-        /// Makes one entry for each score in the reply's data array. The base class has no step for
-        /// this query without a parameter object, so the page total is counted here with the
-        /// catalogue's page size. Example: a count of 41 gives 3 pages of 20.
+        /// Makes one entry for each score in the reply's data array. This query is sent without a
+        /// parameter object, so it has no paging: the page total stays 0 and the list stops at the
+        /// first page.
         /// </summary>
         protected override List<SheetMusicSearchEntry> parseSearchResponse(JObject scores)
         {
-            numberOfPages = (int)Math.Ceiling((double)numberOfScores / MuseScoreSearchEntry.ItemsPerPage);
-
             List<SheetMusicSearchEntry> searchEntries = new List<SheetMusicSearchEntry>();
             foreach (JToken score in scores["data"].Children())
             {
