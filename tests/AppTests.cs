@@ -121,6 +121,23 @@ namespace TelvaLia.Tests
             Assert.True(waitFor(() => core.CurrentMusicSheet.PageWidth < width / 1.4f), "page width " + width + " -> " + core.CurrentMusicSheet.PageWidth);
         }
 
+        /// <summary>
+        /// With the loop on, the start marker (x 290 on the first measure, once the sheet is scrolled
+        /// to its top) dragged onto the third measure makes the loop start there.
+        /// </summary>
+        [Fact]
+        public void DraggingTheStartMarkerMovesTheLoopStart()
+        {
+            var core = openWith("loop-marker.musicxml");
+            Host.ChooseMenuItem("action_toggle_loop");
+            Host.PressDialogButton("positive");
+            Assert.True(waitFor(() => core.Loop));
+
+            Host.Drag("notesArea", 540, 1500, 540, 100);
+            Host.Drag("notesArea", 290, 350, 640, 350);
+            Assert.True(waitFor(() => core.CurrentMusicSheet.SelectionStart.RealValue == 2), "start " + core.CurrentMusicSheet.SelectionStart);
+        }
+
         [Fact]
         public void PlayStopAndResetDriveTheCoreAndThePlaybackService()
         {

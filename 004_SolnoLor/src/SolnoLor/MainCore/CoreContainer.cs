@@ -28,6 +28,7 @@ namespace SolnoLor.MainCore
 		protected GraphicalMusicSheet graphicalMusicSheet;
 		protected AnnotationManager annotationManager;
 		protected bool leadSheet;
+		protected LoopTagType? grabbedLoopTag;
 
 		protected CoreContainer(IMailController sendMail, IProcessingPipeline pipeline, IAudioMetronomePlayer audioMetronomePlayer,
 			IAudioPlayer audioPlayer, IMultiAudioFilePlayer audioFilePlayer, ISolnoLorFactory factory, IFontManager tmh,
@@ -303,14 +304,50 @@ namespace SolnoLor.MainCore
 
 		/// <summary>
 		/// A tap on a clef asks the user for another clef; any other tap moves the start marker to
-		/// the nearest entry.
+		/// the nearest entry. With the loop on, a touch on the start or end marker grabs it, the
+		/// finger drags it from entry to entry, and where the finger is lifted the loop starts or ends.
 		/// </summary>
 		protected override void handleUserDisplayInteraction(PointF_2D relativePositionOnDisplay, PointF_2D positionOnMusicSheet, InteractionType type)
 		{
 			AdvancedMusicSheet sheet = this.graphicalMusicSheet as AdvancedMusicSheet;
-			if (sheet == null || type != InteractionType.SingleTouch)
+			if (sheet == null)
 			{
 				return;
+			}
+			switch (type)
+			{
+				case InteractionType.TouchDown:
+					this.grabbedLoopTag = !this.Loop ? (LoopTagType?)null
+						: sheet.SelectionStartSymbol?.PositionAndShape.liesInsideBorders(positionOnMusicSheet) == true ? LoopTagType.StartTag
+						: sheet.SelectionEndSymbol?.PositionAndShape.liesInsideBorders(positionOnMusicSheet) == true ? LoopTagType.EndTag
+						: (LoopTagType?)null;
+					return;
+				case InteractionType.Move:
+					if (this.grabbedLoopTag == LoopTagType.StartTag)
+					{
+						sheet.trySetSelectionStart(positionOnMusicSheet);
+						this.renderingManager.redraw();
+					}
+					else if (this.grabbedLoopTag == LoopTagType.EndTag)
+					{
+						GraphicalStaffEntry entry = sheet.getNearestGraphicalObject<GraphicalStaffEntry>(positionOnMusicSheet, 10, 10);
+						if (entry != null)
+						{
+							this.setEndPosition(entry.getAbsoluteTimestamp());
+						}
+					}
+					return;
+				case InteractionType.TouchUp:
+					if (this.grabbedLoopTag == LoopTagType.StartTag)
+					{
+						this.setStartPosition(this.musicSheet.SelectionStart);
+					}
+					this.grabbedLoopTag = null;
+					return;
+				case InteractionType.SingleTouch:
+					break;
+				default:
+					return;
 			}
 			GraphicalClefInstruction clef = sheet.tryGetClickedClef(positionOnMusicSheet);
 			if (clef != null)
