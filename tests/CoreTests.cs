@@ -36,8 +36,9 @@ namespace TelvaLia.Tests
     {
         static CoreTests()
         {
-            // every core keeps a few endless pool tasks (playback, clock, painting, smoothing)
-            ThreadPool.SetMinThreads(200, 200);
+            // every core keeps a few endless pool tasks (playback, clock, painting, smoothing, input),
+            // and the tests' cores stay for the process's life: over 200 of them were seen waiting
+            ThreadPool.SetMinThreads(1000, 200);
         }
 
         /// <summary>
