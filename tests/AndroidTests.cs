@@ -28,7 +28,7 @@ namespace TelvaLia.Tests
         /// <summary>The C major scale up and down in quarters at 120 bpm, as MIDI keys.</summary>
         private static readonly int[] Melody = { 60, 62, 64, 65, 67, 69, 71, 72, 72, 71, 69, 67, 65, 64, 62, 60 };
 
-        private static readonly string Folder = Directory.CreateDirectory(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "android-tests")).FullName;
+        private static readonly string Folder = Directory.CreateTempSubdirectory("android-tests-").FullName;
 
         private static string melodyFile()
         {

@@ -23,7 +23,7 @@ namespace TelvaLia.Tests
     [Collection("Android host")]
     public class AppTests : IDisposable
     {
-        private static readonly string Folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "app-tests")).FullName;
+        private static readonly string Folder = Directory.CreateTempSubdirectory("app-tests-").FullName;
 
         private readonly WebServices.WebServer server;
 

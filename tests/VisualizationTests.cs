@@ -7,6 +7,7 @@ using SolnoLor.Common.FileIO;
 using MusicalScore.Enums;
 using SolnoLor.Common.DataObjects;
 using SolnoLor.Common.Enums;
+using SolnoLor.Common.Interfaces;
 using SolnoLor.MusicalScore;
 using SolnoLor.MusicalScore.Graphical;
 using SolnoLor.MusicalScore.Graphical.PsImplementation;
@@ -100,6 +101,15 @@ namespace TelvaLia.Tests
             public void setComponents(MusicSheetDisplayLogic displayLogic) { }
         }
 
+        /// <summary>
+        /// The core as the sheet view sees it, stopped: every member answers its type's default.
+        /// </summary>
+        public class StoppedCore : System.Reflection.DispatchProxy
+        {
+            protected override object Invoke(System.Reflection.MethodInfo method, object[] args) =>
+                method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? System.Activator.CreateInstance(method.ReturnType) : null;
+        }
+
         private class Tone : IIpmTone
         {
             public Note ParentNote { get; set; }
@@ -129,7 +139,7 @@ namespace TelvaLia.Tests
         {
             AdvancedMusicSheet gms = layout(120f);
             var display = new TestDisplay();
-            var manager = new SheetRenderingManager(null, display);
+            var manager = new SheetRenderingManager(System.Reflection.DispatchProxy.Create<ISolnoLorSheetMusicDisplayInterface, StoppedCore>(), display);
             manager.setMusicSheet(gms);
             var drawn = (List<(IRenderable item, int layer)>)manager.createPreviewImage(300, 600);
 
