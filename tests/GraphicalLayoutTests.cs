@@ -95,6 +95,8 @@ namespace TelvaLia.Tests
                 // Staff lines end with their last measure, also on the last system.
                 foreach (StaffLine line in all.SelectMany(s => s.StaffLines))
                     Assert.Equal(line.Measures.Last().PositionAndShape.RelativePosition.X + line.Measures.Last().PositionAndShape.BorderRight, line.PositionAndShape.BorderRight, 3);
+                // A system's box, which its image is drawn into, ends with its last barline (past the instrument labels too).
+                Assert.All(all, s => Assert.Equal(s.SystemLines.Max(l => l.PositionAndShape.RelativePosition.X + l.PositionAndShape.BorderRight), s.PositionAndShape.BorderRight, 3));
                 for (int i = 1; i < all.Count; i++)
                 {
                     BoundingBox upper = all[i - 1].PositionAndShape, lower = all[i].PositionAndShape;

@@ -50,9 +50,9 @@ namespace SolnoLor.MusicalScore.Graphical.PsImplementation
             boundingBox.BorderBottom = boundingBoxBorderBottom;
             boundingBox.BorderMarginBottom = boundingBoxBorderBottom;
 
-            // The right border is the end of the staff lines, which all have the system's width.
-            boundingBox.BorderRight = staffLines[0].PositionAndShape.BorderRight;
-            boundingBox.BorderMarginRight = staffLines[0].PositionAndShape.BorderRight;
+            // The right border is the end of the staff lines, which start after any instrument labels.
+            boundingBox.BorderRight = staffLines[0].PositionAndShape.RelativePosition.X + staffLines[0].PositionAndShape.BorderRight;
+            boundingBox.BorderMarginRight = boundingBox.BorderRight;
 
             // Both flags are set only after all four borders are written. Later layout steps may
             // rely on them.
