@@ -34,13 +34,6 @@ namespace TelvaLia.Tests
     [Collection("Android host")]
     public class CoreTests : IDisposable
     {
-        static CoreTests()
-        {
-            // every core keeps a few endless pool tasks (playback, clock, painting, smoothing, input),
-            // and the tests' cores stay for the process's life: over 200 of them were seen waiting
-            ThreadPool.SetMinThreads(1000, 200);
-        }
-
         /// <summary>
         /// The synthesizer and metronome player: what was played, in order.
         /// </summary>
@@ -188,7 +181,7 @@ namespace TelvaLia.Tests
         private class Platform : ISolnoLorFactory
         {
             public readonly Microphone Mic = new Microphone();
-            public readonly string RecordingPath = Path.Combine(Path.GetTempPath(), "core-" + Guid.NewGuid() + ".raw");
+            public readonly string RecordingPath = Path.Combine(Environment.GetEnvironmentVariable("TELVALIA_DATA"), "core-recording.raw");
             public IFourierTransform constructFourierTransform(int sampleSize) { return new LomontFFT(sampleSize); }
             public IAudioSource createAudioInput(string name, uint chunkSize, uint samplingFrequency) { return Mic; }
             public IAudioRecorder createAudioOutput(int samplesPerSecond, short bitsPerSample, short channels) { return new FileRecorder(RecordingPath); }
@@ -224,18 +217,24 @@ namespace TelvaLia.Tests
             public void Dispose() { }
         }
 
-        private readonly Sound sound = new Sound();
-        private readonly Display display = new Display();
-        private readonly Platform platform = new Platform();
-        private readonly Library library = new Library();
-        private readonly string settingsPath = Path.Combine(Path.GetTempPath(), "core-" + Guid.NewGuid() + ".xml");
-        private readonly XmlSettingsWindows settings;
-        private readonly PsCoreContainer core;
-        private readonly List<(int measure, float position, bool reset)> cursor = new List<(int, float, bool)>();
+        // One core for all the tests, as the app keeps one: a core's loops (playback, clock, painting,
+        // smoothing, input) never end.
+        private static readonly Sound sound = new Sound();
+        private static readonly Display display = new Display();
+        private static readonly Platform platform = new Platform();
+        private static readonly Library library = new Library();
+        private static readonly XmlSettingsWindows settings;
+        private static readonly PsCoreContainer core;
+        private static readonly List<(int measure, float position, bool reset)> cursor = new List<(int, float, bool)>();
 
-        public CoreTests()
+        static CoreTests()
         {
+            // the core's endless loops each keep a pool thread, more than the pool starts with,
+            // so the pool gets threads for them at once, as on the Android host
+            ThreadPool.GetMinThreads(out int workers, out int io);
+            ThreadPool.SetMinThreads(Math.Max(workers, 128), io);
             TestLogger.Install();
+            string settingsPath = Path.Combine(Environment.GetEnvironmentVariable("TELVALIA_DATA"), "core-settings.xml");
             File.WriteAllText(settingsPath, "<settings/>");
             settings = XmlSettingsWindows.Create(settingsPath);
             core = new PsCoreContainer(library, null, new PartiallySequentialProcessingPipeline(), sound, sound,
@@ -251,14 +250,30 @@ namespace TelvaLia.Tests
             display.Logic.displaySizeChanged(new SizeF_2D(800, 1200), 0, 0);
         }
 
+        public CoreTests()
+        {
+            TestLogger.Install();
+        }
+
+        /// <summary>
+        /// What a test switched on the core is switched back and its sheet closed, for the next test.
+        /// </summary>
         public void Dispose()
         {
-            // the pipeline's stages may not have started yet in a busy thread pool: not waited for
-            Thread dispose = new Thread(core.Dispose) { IsBackground = true };
-            dispose.Start();
-            dispose.Join(2000);
-            File.Delete(settingsPath);
-            File.Delete(platform.RecordingPath);
+            core.stop();
+            waitFor(() => core.RunningState == PsState.Stopped, "stop");
+            core.requestLoop(false);
+            core.requestPreCount(false);
+            core.requestPitchMonitor(false);
+            core.requestRecordingState(false);
+            core.requestMode(PsMode.Midi);
+            core.Metronome.setInstrumentParameter(InstrumentParameters.Audible, false);
+            core.closeLibrarySheet();
+            drain();
+            lock (sound.Events) sound.Events.Clear();
+            lock (cursor) cursor.Clear();
+            library.Files.Clear();
+            library.Saved = 0;
         }
 
         private static void waitFor(Func<bool> condition, string what, int ms = 10000)
