@@ -458,6 +458,7 @@ namespace SolnoLor.MusicalScore.ScoreIO
             if (partInst.Any())
             {
                 repetitionInstructionReader.MusicSheet = musicSheet;
+                repetitionInstructionReader.RepetitionInstructions.Clear();
                 currentFraction = new Fraction(0, 1, 0, true);
                 currentMeasure = null;
                 previousMeasure = null;
