@@ -33,9 +33,14 @@ namespace TelvaLia.Tests
             return new MusicSheetReader(new List<IAfterSheetReadingModule> { new DynamicsCalculator(), new TemposCalculator() });
         }
 
+        /// <summary>
+        /// One reader reads every sheet, as the core keeps one.
+        /// </summary>
+        private static readonly MusicSheetReader reader = createReader();
+
         private static MusicSheet read(XDocument document, string path)
         {
-            MusicSheet sheet = createReader().createMusicSheet(new XDocumentElement(document.Root), path);
+            MusicSheet sheet = reader.createMusicSheet(new XDocumentElement(document.Root), path);
             sheet?.MusicPartManager.init();
             return sheet;
         }
