@@ -590,8 +590,15 @@ namespace TelvaLia.Tests
             GraphicalMeasure firstMeasure = display.Logic.GraphicalMusicSheet.MusicPages[0].MusicSystems[0].StaffLines[0].Measures[0];
             GraphicalClefInstruction clef = firstMeasure.firstInstructionStaffEntry.GraphicalInstructions.OfType<GraphicalClefInstruction>().First();
 
-            display.Input.tap(region.transformToScreenCoordinates(clef.PositionAndShape.AbsolutePosition));
-            waitFor(() => { lock (queries) return queries.Count > 0; }, "clef query");
+            // the view may still scroll to where the sheet opens: each tap aims where the object is shown then
+            void tapUntil(BoundingBox target, Func<bool> done, string what) => waitFor(() =>
+            {
+                display.Input.tap(region.transformToScreenCoordinates(target.AbsolutePosition));
+                Thread.Sleep(200);
+                return done();
+            }, what);
+
+            tapUntil(clef.PositionAndShape, () => { lock (queries) return queries.Count > 0; }, "clef query");
             Assert.Equal(QueryType.ClefChange, queries[0].type);
             Assert.Same(clef, queries[0].data);
 
@@ -602,9 +609,7 @@ namespace TelvaLia.Tests
             Assert.Equal(MusicSymbol.F_CLEF, relaid.firstInstructionStaffEntry.GraphicalInstructions.OfType<GraphicalClefInstruction>().First().GetClefSymbol);
 
             GraphicalStaffEntry third = relaid.staffEntries[2];
-            display.Input.tap(region.transformToScreenCoordinates(third.PositionAndShape.AbsolutePosition));
-            drain();
-            waitFor(() => sheet.SelectionStart == third.getAbsoluteTimestamp(), "start marker moved");
+            tapUntil(third.PositionAndShape, () => sheet.SelectionStart == third.getAbsoluteTimestamp(), "start marker moved");
         }
 
         [Fact]

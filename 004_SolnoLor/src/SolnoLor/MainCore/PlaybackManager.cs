@@ -478,16 +478,21 @@ namespace SolnoLor.MainCore
         /// </summary>
         public virtual void play()
         {
-            if (iterator != null)
+            // Under the lock, as pause and reset: the loop, which parks itself when it sees the
+            // core stopped, cannot park after this wakes it.
+            lock (playbackThreadSyncObject)
             {
-                if (iterator.EndReached)
+                if (iterator != null)
                 {
-                    reset();
+                    if (iterator.EndReached)
+                    {
+                        reset();
+                    }
                 }
+                // Any leftover interrupt is cleared before resuming so the first wait is not skipped.
+                interruptWaiting.Reset();
+                playHandle.Set();
             }
-            // Any leftover interrupt is cleared before resuming so the first wait is not skipped.
-            interruptWaiting.Reset();
-            playHandle.Set();
         }
         /// <summary>
         /// pause the playback at its current position
