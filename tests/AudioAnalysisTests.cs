@@ -24,6 +24,8 @@ namespace TelvaLia.Tests
     /// <summary>
     /// Part 002 (audio analysis): the live pipeline fed with generated microphone chunks.
     /// </summary>
+    // Runs apart from the cores' tests: they share the static tone finder's noise level.
+    [Collection("Android host")]
     public class AudioAnalysisTests
     {
         private const int SamplingRate = 22050;

@@ -26,6 +26,8 @@ namespace TelvaLia.Tests
     /// the geometry: measures fill systems left to right, systems stack without overlap, notes
     /// follow time, expressions sit outside the staff.
     /// </summary>
+    // Runs apart from the cores' tests: they share the static symbol sizes and text measurer.
+    [Collection("Android host")]
     public class GraphicalLayoutTests
     {
         /// <summary>

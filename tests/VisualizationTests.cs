@@ -29,6 +29,8 @@ namespace TelvaLia.Tests
     /// Draws laid-out scores through the sheet drawing of part 007 into a recording renderer and
     /// checks where staff lines, note heads and cursors land in pixels.
     /// </summary>
+    // Runs apart from the cores' tests: they share the static symbol sizes and text measurer.
+    [Collection("Android host")]
     public class VisualizationTests
     {
         /// <summary>

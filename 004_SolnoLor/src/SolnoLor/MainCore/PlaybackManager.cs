@@ -890,8 +890,14 @@ namespace SolnoLor.MainCore
                     {
                         // The loop only works while running and initialized. Metronome-only mode
                         // needs no loaded sheet. If this check fails, the thread leaves the loop
-                        // and ends for good.
-                        if (isRunning && (isInitialized || mode == PlaybackMode.MetronomeOnly))
+                        // and ends for good. It is read under the lock, which initialize holds
+                        // while it clears isInitialized for a new sheet.
+                        bool works;
+                        lock (playbackThreadSyncObject)
+                        {
+                            works = isRunning && (isInitialized || mode == PlaybackMode.MetronomeOnly);
+                        }
+                        if (works)
                         {
                             switch (mode)
                             {
