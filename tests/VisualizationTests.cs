@@ -7,6 +7,7 @@ using SolnoLor.Common.FileIO;
 using MusicalScore.Enums;
 using SolnoLor.Common.DataObjects;
 using SolnoLor.Common.Enums;
+using SolnoLor.Common.Interfaces;
 using SolnoLor.MusicalScore;
 using SolnoLor.MusicalScore.Graphical;
 using SolnoLor.MusicalScore.Graphical.PsImplementation;
@@ -28,6 +29,8 @@ namespace TelvaLia.Tests
     /// Draws laid-out scores through the sheet drawing of part 007 into a recording renderer and
     /// checks where staff lines, note heads and cursors land in pixels.
     /// </summary>
+    // Runs apart from the cores' tests: they share the static symbol sizes and text measurer.
+    [Collection("Android host")]
     public class VisualizationTests
     {
         /// <summary>
@@ -100,6 +103,15 @@ namespace TelvaLia.Tests
             public void setComponents(MusicSheetDisplayLogic displayLogic) { }
         }
 
+        /// <summary>
+        /// The core as the sheet view sees it, stopped: every member answers its type's default.
+        /// </summary>
+        public class StoppedCore : System.Reflection.DispatchProxy
+        {
+            protected override object Invoke(System.Reflection.MethodInfo method, object[] args) =>
+                method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? System.Activator.CreateInstance(method.ReturnType) : null;
+        }
+
         private class Tone : IIpmTone
         {
             public Note ParentNote { get; set; }
@@ -129,7 +141,7 @@ namespace TelvaLia.Tests
         {
             AdvancedMusicSheet gms = layout(120f);
             var display = new TestDisplay();
-            var manager = new SheetRenderingManager(null, display);
+            var manager = new SheetRenderingManager(System.Reflection.DispatchProxy.Create<ISolnoLorSheetMusicDisplayInterface, StoppedCore>(), display);
             manager.setMusicSheet(gms);
             var drawn = (List<(IRenderable item, int layer)>)manager.createPreviewImage(300, 600);
 

@@ -478,16 +478,21 @@ namespace SolnoLor.MainCore
         /// </summary>
         public virtual void play()
         {
-            if (iterator != null)
+            // Under the lock, as pause and reset: the loop, which parks itself when it sees the
+            // core stopped, cannot park after this wakes it.
+            lock (playbackThreadSyncObject)
             {
-                if (iterator.EndReached)
+                if (iterator != null)
                 {
-                    reset();
+                    if (iterator.EndReached)
+                    {
+                        reset();
+                    }
                 }
+                // Any leftover interrupt is cleared before resuming so the first wait is not skipped.
+                interruptWaiting.Reset();
+                playHandle.Set();
             }
-            // Any leftover interrupt is cleared before resuming so the first wait is not skipped.
-            interruptWaiting.Reset();
-            playHandle.Set();
         }
         /// <summary>
         /// pause the playback at its current position
@@ -885,8 +890,14 @@ namespace SolnoLor.MainCore
                     {
                         // The loop only works while running and initialized. Metronome-only mode
                         // needs no loaded sheet. If this check fails, the thread leaves the loop
-                        // and ends for good.
-                        if (isRunning && (isInitialized || mode == PlaybackMode.MetronomeOnly))
+                        // and ends for good. It is read under the lock, which initialize holds
+                        // while it clears isInitialized for a new sheet.
+                        bool works;
+                        lock (playbackThreadSyncObject)
+                        {
+                            works = isRunning && (isInitialized || mode == PlaybackMode.MetronomeOnly);
+                        }
+                        if (works)
                         {
                             switch (mode)
                             {
