@@ -398,8 +398,8 @@ namespace TelvaLia.Dialogs
         }
 
         /// <summary>
-        /// Unlike the other Show methods, this one drops any exception without logging it, so a
-        /// failed loop dialog leaves no trace.
+        /// Like the other Show methods, this one logs and swallows any exception, so callers get
+        /// no signal that the loop dialog did not appear.
         /// </summary>
         public static void ShowLoopDialog(AndroidX.AppCompat.App.AppCompatActivity activity, SolnoLor.Common.Interfaces.IMusicSheet musicSheet)
         {
@@ -408,8 +408,10 @@ namespace TelvaLia.Dialogs
                 LoopDialogFragment dialog = new LoopDialogFragment();
                 dialog.Show(activity.SupportFragmentManager, "loopdialog");
             }
-            catch (System.Exception)
+            catch (System.Exception ex)
             {
+                var currentMethod = MethodBase.GetCurrentMethod();
+                Logger.DefaultLogger.logError(LogLevel.Error, $"{currentMethod.DeclaringType.Name}: {currentMethod.Name}", ex);
             }
         }
         /// <summary>
