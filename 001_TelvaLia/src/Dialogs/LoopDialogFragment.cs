@@ -167,7 +167,7 @@ namespace TelvaLia.Dialogs
 
         /// <summary>
         /// Converts a fraction to a picker value. Example: 0.5f gives 50. Speed is clamped to at
-        /// most 495, below the picker maximum of 500.
+        /// most 500, the picker maximum.
         /// </summary>
         public static int GetSpinnerRowFromPercentValue(float percentValue, NumberPicker picker)
         {
@@ -175,7 +175,7 @@ namespace TelvaLia.Dialogs
             {
                 case Resource.Id.loop_dialog_start_speed_picker:
                 case Resource.Id.loop_dialog_end_speed_picker:
-                    return Math.Max(0, Math.Min(495, System.Convert.ToInt32(Math.Round(percentValue * 100))));
+                    return Math.Max(0, Math.Min(500, System.Convert.ToInt32(Math.Round(percentValue * 100))));
                 case Resource.Id.loop_dialog_step_speed_picker:
                     return Math.Max(0, Math.Min(100, System.Convert.ToInt32(Math.Round(percentValue * 100))));
             }
