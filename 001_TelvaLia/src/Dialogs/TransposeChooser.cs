@@ -51,14 +51,14 @@ namespace TelvaLia.Dialogs
 
       // After recreation the default constructor ran, so the part is looked up again from the
       // saved position.
-      if (savedInstanceState != null)
+      if (savedInstanceState != null && androidCore.CurrentMusicSheet != null)
       {
-        int position = savedInstanceState.GetInt("currentInstrumentPosition");
+        int position = currentInstrumentPosition = savedInstanceState.GetInt("currentInstrumentPosition");
         currentInstrument = (SolnoLor.MusicalScore.Instrument)androidCore.CurrentMusicSheet.IInstruments[position];
       }
 
-      // This check comes after the restore lookup, so a restore without a sheet throws before
-      // reaching it.
+      // The restore lookup above is skipped when no sheet is loaded, so this check is always
+      // reached.
       if (androidCore.CurrentMusicSheet == null)
         return null;
 
@@ -102,7 +102,7 @@ namespace TelvaLia.Dialogs
       
       builder.SetPositiveButton(Android.Resource.String.Ok, (object sender, DialogClickEventArgs args) =>
       {
-        Dispose();
+        Dismiss();
       });
 
       return builder.Create();
