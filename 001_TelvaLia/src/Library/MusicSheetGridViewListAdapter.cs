@@ -140,10 +140,10 @@ namespace TelvaLia.Library
 					titleText = musicSheetObject.Filename;
 				}
 
-				// Title and composer are joined into HTML without escaping, so characters such as
-				// "<" or "&" in them are read as markup.
-				textView.TextFormatted = Android.Text.Html.FromHtml("<b>" + titleText + "</b><br /><br /><i>" +
-					musicSheetObject.Composer + "</i>");
+				// Title and composer are escaped before being joined into HTML, so characters such as
+				// "<" or "&" in them are shown as text.
+				textView.TextFormatted = Android.Text.Html.FromHtml("<b>" + Android.Text.TextUtils.HtmlEncode(titleText ?? "") + "</b><br /><br /><i>" +
+					Android.Text.TextUtils.HtmlEncode(musicSheetObject.Composer ?? "") + "</i>");
 			}
 			
 			return view;

@@ -1,5 +1,5 @@
 // Stand-in for Android.Text (Mono.Android): TextPaint (a Paint for text), Html.FromHtml (markup to styled text,
-// kept here as the plain text), TextUtils.TruncateAt, and the input filter interfaces.
+// kept here as the plain text), TextUtils.TruncateAt and HtmlEncode, and the input filter interfaces.
 using System.Net;
 using System.Text.RegularExpressions;
 
@@ -39,5 +39,7 @@ namespace Android.Text
     public static class TextUtils
     {
         public enum TruncateAt { Start, Middle, End, Marquee }
+
+        public static string HtmlEncode(string s) => WebUtility.HtmlEncode(s);
     }
 }
