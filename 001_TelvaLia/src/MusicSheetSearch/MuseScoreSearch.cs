@@ -31,7 +31,7 @@ namespace TelvaLia.MusicSheetSearch
         private Android.Widget.ListView listView;
         private FrameLayout progressBar;
 
-        private MuseScoreSearchManager searchManager = new MuseScoreSearchManager(AndroidCore.Core);
+        private MuseScoreSearchManager searchManager;
 
         public MuseScoreSearch()
         {
@@ -52,6 +52,7 @@ namespace TelvaLia.MusicSheetSearch
             // The core may not exist yet when this screen is the first one started; it must be
             // ready before the core events are subscribed below.
             AndroidCore.InitializeAndroidCoreIfNeeded(this.ApplicationContext, PsComponentsFactory.CreateAudioProcessingPipeline());
+            searchManager = new MuseScoreSearchManager(AndroidCore.Core);
 
             AndroidX.AppCompat.App.AppCompatDelegate.CompatVectorFromResourcesEnabled = true;
 
