@@ -276,9 +276,11 @@ namespace TelvaLia.MusicSheetSearch {
                             });
                         }
                     } catch (Exception ex) {
-                        // This path changes the list from the worker thread.
-                        fetching = false;
-                        listView.RemoveFooterView(progressFooter);
+                        // This path hands the list change to the UI thread.
+                        activity.RunOnUiThread(() => {
+                            fetching = false;
+                            listView.RemoveFooterView(progressFooter);
+                        });
                         Logger.DefaultLogger.logError(LogLevel.Error, $"{mb.DeclaringType.Name}: {mb.Name}", "Failed adding next results page.", ex);
                     }
                 });
@@ -539,7 +541,9 @@ namespace TelvaLia.MusicSheetSearch {
                 } else {
                     changeButtonState(DownloadButtonState.Download);
                 }
-            } catch (Exception) {
+            } catch (Exception ex) {
+                var method = MethodBase.GetCurrentMethod();
+                Logger.DefaultLogger.logError(LogLevel.Error, $"{method.DeclaringType.Name}: {method.Name}", ex);
                 try {
                     changeButtonState(DownloadButtonState.Download);
                 } catch (Exception ex1) {
