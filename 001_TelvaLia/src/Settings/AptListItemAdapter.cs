@@ -16,6 +16,8 @@ namespace TelvaLia.Settings
     {
         private List<IInstrument> _instruments;
         private Activity _context;
+        private Dictionary<IInstrument, System.Action<ISolnoLorPlaybackClient, int, SolnoLor.Common.Enums.InstrumentParameters, object, object>> _handlers =
+            new Dictionary<IInstrument, System.Action<ISolnoLorPlaybackClient, int, SolnoLor.Common.Enums.InstrumentParameters, object, object>>();
 
         public AptListItemAdapter(Activity context, List<IInstrument> instruments) : base()
         {
@@ -89,9 +91,13 @@ namespace TelvaLia.Settings
                         AndroidCore.Core.requestInstrumentParameter(instrument.Id, SolnoLor.Common.Enums.InstrumentParameters.Follow, !instrument.Following);
                     };
 
-                // Added on every GetView call and never removed, so each rebuild of a row adds
-                // another handler on the instrument.
-                instrument.InstrumentParameterChanged +=
+                // Each rebuild of a row replaces the previous handler on the instrument.
+                System.Action<ISolnoLorPlaybackClient, int, SolnoLor.Common.Enums.InstrumentParameters, object, object> previousHandler;
+                if (_handlers.TryGetValue(instrument, out previousHandler))
+                {
+                    instrument.InstrumentParameterChanged -= previousHandler.Invoke;
+                }
+                System.Action<ISolnoLorPlaybackClient, int, SolnoLor.Common.Enums.InstrumentParameters, object, object> handler =
                 (ISolnoLorPlaybackClient client, int id, SolnoLor.Common.Enums.InstrumentParameters parameter, object value, object previousValue) =>
                 {
                     switch (parameter)
@@ -114,10 +120,25 @@ namespace TelvaLia.Settings
                             break;
                     }
                 };
+                _handlers[instrument] = handler;
+                instrument.InstrumentParameterChanged += handler.Invoke;
             }
 
             return layout;
         }
         #endregion
+
+        /// <summary>
+        /// Removes the handlers the rows added to the instruments; the dialog calls this when it
+        /// closes.
+        /// </summary>
+        public void RemoveParameterHandlers()
+        {
+            foreach (var entry in _handlers)
+            {
+                entry.Key.InstrumentParameterChanged -= entry.Value.Invoke;
+            }
+            _handlers.Clear();
+        }
     }
 }

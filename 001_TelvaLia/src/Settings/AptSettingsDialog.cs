@@ -25,6 +25,8 @@ namespace TelvaLia.Settings
 	/// </summary>
 	public class AptSettingsDialog : DialogFragment
 	{
+		private AptListItemAdapter _adapter;
+
 		public AptSettingsDialog() : base()
 		{
 		}
@@ -54,7 +56,7 @@ namespace TelvaLia.Settings
 
 				ListView listView_IpmActive = view.FindViewById<ListView>(Resource.Id.listView_IpmActive);
 
-				listView_IpmActive.Adapter = new AptListItemAdapter(Activity, _listItems);
+				listView_IpmActive.Adapter = _adapter = new AptListItemAdapter(Activity, _listItems);
 			}
 
 			// The OK handler is empty; changes are sent as soon as each row is used.
@@ -63,6 +65,12 @@ namespace TelvaLia.Settings
 			}));
 
 			return builder.Create();
+		}
+
+		public override void OnDismiss(IDialogInterface dialog)
+		{
+			_adapter?.RemoveParameterHandlers();
+			base.OnDismiss(dialog);
 		}
 	}
 }

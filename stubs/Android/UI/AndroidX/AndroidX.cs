@@ -98,7 +98,10 @@ namespace AndroidX.Fragment.App
             else DialogDismissed();
         }
 
-        internal void DialogDismissed() => _manager?.Remove(this);
+        /// <summary>Called when the dialog closes; removes the fragment.</summary>
+        public virtual void OnDismiss(IDialogInterface dialog) => _manager?.Remove(this);
+
+        internal void DialogDismissed() => OnDismiss(Dialog);
     }
 }
 
