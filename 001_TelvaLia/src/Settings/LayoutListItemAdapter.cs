@@ -19,6 +19,8 @@ namespace TelvaLia.Settings
 	{
 		List<IInstrument> _instruments;
 		Activity _context;
+		Dictionary<IInstrument, ToggleButton[]> _rowButtons = new Dictionary<IInstrument, ToggleButton[]>();
+		Dictionary<IInstrument, InstrumentParameterChangedDelegate> _handlers = new Dictionary<IInstrument, InstrumentParameterChangedDelegate>();
 
 		public LayoutListItemAdapter(Activity context, List<IInstrument> instruments) : base()
 		{
@@ -78,9 +80,12 @@ namespace TelvaLia.Settings
 			};
 
 
-			// A handler is added on each GetView and never removed, and values are cast straight
-			// to bool.
-			currentInstrument.InstrumentParameterChanged += (client, id, parameter, value, previousValue) =>
+			// One handler is added per instrument and updates the latest row's buttons, and values
+			// are cast straight to bool.
+			bool subscribed = _rowButtons.ContainsKey(currentInstrument);
+			_rowButtons[currentInstrument] = new ToggleButton[] { buttonToggleView, buttonToggleHighlight };
+			if (!subscribed)
+			currentInstrument.InstrumentParameterChanged += _handlers[currentInstrument] = (client, id, parameter, value, previousValue) =>
 			{
 				switch (parameter)
 				{
@@ -88,7 +93,7 @@ namespace TelvaLia.Settings
 
 						_context.RunOnUiThread(() =>
 						{
-							buttonToggleView.Checked = (bool)value;
+							_rowButtons[currentInstrument][0].Checked = (bool)value;
 						});
 						break;
 
@@ -97,7 +102,7 @@ namespace TelvaLia.Settings
 
 						_context.RunOnUiThread(() =>
 						{
-							buttonToggleHighlight.Checked = (bool)value;
+							_rowButtons[currentInstrument][1].Checked = (bool)value;
 						});
 						break;
 
@@ -109,6 +114,17 @@ namespace TelvaLia.Settings
 
 
 			return row;
+		}
+
+		/// <summary>
+		/// Removes the handlers added to the instruments; the dialog calls this when it closes.
+		/// </summary>
+		public void RemoveParameterHandlers()
+		{
+			foreach (var entry in _handlers)
+				entry.Key.InstrumentParameterChanged -= entry.Value;
+			_handlers.Clear();
+			_rowButtons.Clear();
 		}
 	}
 

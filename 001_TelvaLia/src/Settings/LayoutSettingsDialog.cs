@@ -25,6 +25,8 @@ namespace TelvaLia.Settings
 	/// </summary>
 	public class LayoutSettingsDialog : DialogFragment
 	{
+		private LayoutListItemAdapter _adapter;
+
 		public LayoutSettingsDialog() : base()
 		{			
 		}
@@ -54,7 +56,7 @@ namespace TelvaLia.Settings
 
 				ListView listView_LayoutList = view.FindViewById<ListView>(Resource.Id.listView_LayoutList);
 
-				listView_LayoutList.Adapter = new LayoutListItemAdapter(Activity, _listItems);
+				listView_LayoutList.Adapter = _adapter = new LayoutListItemAdapter(Activity, _listItems);
 			}
 
 
@@ -63,6 +65,12 @@ namespace TelvaLia.Settings
 			}));
 
 			return builder.Create();
+		}
+
+		public override void OnDismiss(IDialogInterface dialog)
+		{
+			_adapter?.RemoveParameterHandlers();
+			base.OnDismiss(dialog);
 		}
 	}
 }
