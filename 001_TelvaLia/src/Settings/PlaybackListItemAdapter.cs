@@ -22,6 +22,7 @@ namespace TelvaLia.Settings
     {
         private List<IInstrument> _instruments;
         private AppCompatActivity _context;
+        private Dictionary<IInstrument, Action<ISolnoLorPlaybackClient, int, InstrumentParameters, object, object>> _handlers = new Dictionary<IInstrument, Action<ISolnoLorPlaybackClient, int, InstrumentParameters, object, object>>();
 
         public PlaybackListItemAdapter(AppCompatActivity context, List<IInstrument> instruments) : base()
         {
@@ -45,8 +46,8 @@ namespace TelvaLia.Settings
         public override int Count { get { return _instruments.Count; } }
 
         /// <summary>
-        /// A new row is inflated on every call and convertView is never reused, so handlers from
-        /// earlier rows stay attached to their instrument.
+        /// A new row is inflated on every call and convertView is never reused; its handler replaces
+        /// the one an earlier row of the instrument added.
         /// </summary>
         public override View GetView(int position, View convertView, ViewGroup parent)
         {
@@ -104,8 +105,8 @@ namespace TelvaLia.Settings
                 instrument.setInstrumentParameter(InstrumentParameters.MidiVolume, (float)seekBarVolume.Progress / 100.0f);
             };
 
-            // assign event handler to instrument
-            instrument.InstrumentParameterChanged +=
+            // assign event handler to instrument, in place of the one an earlier row of it added
+            Action<ISolnoLorPlaybackClient, int, InstrumentParameters, object, object> onParameterChanged =
                 (ISolnoLorPlaybackClient client, int id, InstrumentParameters parameter, object value, object previousValue) =>
                 {
                     switch (parameter)
@@ -135,6 +136,11 @@ namespace TelvaLia.Settings
                             break;
                     }
                 };
+            Action<ISolnoLorPlaybackClient, int, InstrumentParameters, object, object> previousHandler;
+            if (_handlers.TryGetValue(instrument, out previousHandler))
+                instrument.InstrumentParameterChanged -= previousHandler.Invoke;
+            _handlers[instrument] = onParameterChanged;
+            instrument.InstrumentParameterChanged += onParameterChanged.Invoke;
             return layout;
         }
 
@@ -155,6 +161,17 @@ namespace TelvaLia.Settings
             }
         }
         #endregion
+
+        /// <summary>
+        /// Removes the handlers the rows added to the instruments; the dialog calls this when it
+        /// closes.
+        /// </summary>
+        public void RemoveParameterHandlers()
+        {
+            foreach (var entry in _handlers)
+                entry.Key.InstrumentParameterChanged -= entry.Value.Invoke;
+            _handlers.Clear();
+        }
     }
 
 }

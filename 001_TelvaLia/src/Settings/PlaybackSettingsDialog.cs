@@ -18,6 +18,7 @@ namespace TelvaLia.Settings
     /// </summary>
     public class PlaybackSettingsDialog : AndroidX.Fragment.App.DialogFragment
     {
+        private PlaybackListItemAdapter _adapter;
 
         public PlaybackSettingsDialog() : base()
         {
@@ -56,7 +57,7 @@ namespace TelvaLia.Settings
                 instruments.Insert(0, core.Metronome);
 
                 ListView listPlaybackSettings = inflatedView.FindViewById<ListView>(Resource.Id.playbackSettingsDialogList);
-                listPlaybackSettings.Adapter = new PlaybackListItemAdapter((AppCompatActivity)Activity, instruments);
+                listPlaybackSettings.Adapter = _adapter = new PlaybackListItemAdapter((AppCompatActivity)Activity, instruments);
             }
 
             // The handler is empty; OK only closes the dialog, because changes have already been
@@ -66,6 +67,12 @@ namespace TelvaLia.Settings
             });
 
             return builder.Create();
+        }
+
+        public override void OnDismiss(Android.Content.IDialogInterface dialog)
+        {
+            _adapter?.RemoveParameterHandlers();
+            base.OnDismiss(dialog);
         }
     }
 }
