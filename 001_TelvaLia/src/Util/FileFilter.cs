@@ -30,6 +30,7 @@ namespace TelvaLia.Util
 
         void IDisposable.Dispose()
         {
+            base.Dispose();
         }
     }
 }
