@@ -378,7 +378,7 @@ namespace SolnoLor.AudioAnalysis.Algorithms.AudioToSheetSynching
                 FFTChunk chunk = _fftChunkList[i];
                 short[] filteredChunk = _harmonicsRemover.removeHarmonicContent(chunk.Amplitude, chunk.Windowedamplitude, chunk.Phase);
                 filteredChunks[i] = filteredChunk;
-                if (i < filteredChunk.Length - 1)
+                if (1024 + (i + 1) * filteredChunk.Length <= hihatFilteredSignal.Length)
                 {
                     // shift signal by one chunk to avoid reverb from drum beat
                     for (int j = 0; j < filteredChunk.Length; j++)
@@ -411,7 +411,7 @@ namespace SolnoLor.AudioAnalysis.Algorithms.AudioToSheetSynching
             foreach (float beatSecond in beatList)
             {
                 float secondsByStep = (float)_samplesIncrementStep / samplingRate;
-                int index = (int)Math.Round(beatSecond / secondsByStep);
+                int index = Math.Min(_fftChunkList.Length - 1, (int)Math.Round(beatSecond / secondsByStep));
                 _fftChunkList[index].BeatFactor = weightFactor;
                 _fftChunkList[index].BeatSecond = beatSecond;
             }
@@ -550,10 +550,10 @@ namespace SolnoLor.AudioAnalysis.Algorithms.AudioToSheetSynching
                 backgroundNoise[i - noBgSmpWnd2] = bgSampleBuffer.GetAveraged(zeroMidIndex - 1, zeroMidIndex + 1);
             }
 
-            int jDiff = noBgSmpWndSuf - noBgSmpWnd2;
+            int jDiff = noBgSmpWndSuf - noBgSmpWnd2 + 1;
             // The last half-window of bins has no centred window, so it reuses the last computed
             // noise value.
-            for (int j = jDiff; j < noBgSmpWndSuf; j++)
+            for (int j = jDiff; j <= noBgSmpWndSuf; j++)
             {
                 backgroundNoise[j] = backgroundNoise[jDiff - 1];
                 var value1 = backgroundNoise[jDiff - 1];
@@ -616,7 +616,7 @@ namespace SolnoLor.AudioAnalysis.Algorithms.AudioToSheetSynching
             bool isDrumingEventActive = false;
             int maxTrackingDurationInSamples = (int)(maxTrackingDurationInSeconds * samplingFrequencyHz);
             int wasDrumingCounterFullLength = (int)(trackingDurationInSeconds * samplingFrequencyHz);
-            int wasDrumingCounter = wasDrumingCounterFullLength;
+            int wasDrumingCounter = 0;
             int wasDrumingStartSample = 0;
             int wasDrumingEndSample = 0;
             float lastValue = filteredSignal[0];
