@@ -27,8 +27,8 @@ namespace SolnoLor.AudioAnalysis.Algorithms.AudioToSheetSynching
 
 
         /// <summary>
-        /// Writes only if the file already exists and there are mappings. If that write throws, a
-        /// second attempt creates the file.
+        /// Writes only if there are mappings, creating the file when it does not exist yet. If that
+        /// write throws, a second attempt is made.
         /// </summary>
         public static void writeToFile()
         {
@@ -39,11 +39,8 @@ namespace SolnoLor.AudioAnalysis.Algorithms.AudioToSheetSynching
                 {
                     return;
                 }
-                if (System.IO.File.Exists(filePath))
-                {
-                    WriteToBinaryFile(filePath, mappings.AudioTimeMappingList, false);
-                    mappings.clearMapping();
-                }
+                WriteToBinaryFile(filePath, mappings.AudioTimeMappingList, false);
+                mappings.clearMapping();
             }
             catch (Exception)
             {
