@@ -62,11 +62,11 @@ namespace SolnoLor.AudioAnalysis.Algorithms.AudioToSheetSynching
 
                 }
 
-                // With no matching energy the fit falls back to the bare weight rather than zero.
+                // With no matching energy the fit is zero.
                 if (sumFit > 0)
                 { chunk.Fit = (float)(chunk.Weight * (sumFit / chunk.FourierChunkSet.Count)); }
                 else
-                { chunk.Fit = chunk.Weight; }
+                { chunk.Fit = 0; }
             }
 
 
