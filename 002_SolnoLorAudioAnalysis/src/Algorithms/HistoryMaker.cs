@@ -1100,12 +1100,12 @@ namespace SolnoLor.AudioAnalysis.Algorithms
 
                 printEatingMessage(eater, tonesToEatList, eater, timestamp);
 
-                lock (debug_eatenTones[debug_eatenTones.Count - 1])
+                lock (debug_eatenTones)
                 {
                     debug_eatenTones[debug_eatenTones.Count - 1].AddRange(tonesToEatList);
                 }
 
-                lock (debug_eatingTones[debug_eatingTones.Count - 1])
+                lock (debug_eatingTones)
                 {
                     debug_eatingTones[debug_eatingTones.Count - 1].Add(eater);
                 }
