@@ -65,6 +65,7 @@ public class SecondDerivativeBasedPeakFinder : AbstractSpectralPeakFinder
                 if (secondDerivative < 0f - threshold)
                 {
                     inPeak = true;
+                    maximumPassed = false;
                 }
                 // Reads derivativeBuffer[index + 1], so highCutoffIndex must be below
                 // dataArrayLength.
