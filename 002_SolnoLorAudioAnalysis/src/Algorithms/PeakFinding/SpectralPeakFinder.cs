@@ -158,6 +158,8 @@ public class SpectralPeakFinder : AbstractSpectralPeakFinder
                         }
                         lastPeakEndIndex = (int)index;
                         peakStartIndex = -1;
+                        minAmplitude = float.MaxValue;
+                        minAmplitudeIndex = -1;
                     }
                 }
                 else if (derivativeBuffer[(int)index] > 0.8 * onsetRise)
@@ -175,6 +177,8 @@ public class SpectralPeakFinder : AbstractSpectralPeakFinder
                         // The second peak starts here, and minAmplitude is reset to search for its
                         // own dip.
                         peakStartIndex = (int)index;
+                        onsetRise = amplitudeData[peakStartIndex] - amplitudeData[peakStartIndex - 1];
+                        peakStartAmplitude = amplitudeData[peakStartIndex];
                         minAmplitude = float.MaxValue;
                         minAmplitudeIndex = -1;
                     }
