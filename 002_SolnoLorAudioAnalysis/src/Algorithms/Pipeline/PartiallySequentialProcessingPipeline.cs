@@ -78,11 +78,12 @@ namespace SolnoLor.AudioAnalysis.Algorithms.Pipeline
     /// are reset, or a worker could take stale data after the reset.
     /// </summary>
     protected override void abort_() {
-      // Set before the buffers are aborted, so each worker's finally block sees it and reports in.
-      aborting = true;
       abortCount = 0;
       this.allThreadsAborted.Reset();
       this.reActivateThreads.Reset();
+      // Set after the count and events are reset and before the buffers are aborted, so each
+      // worker's finally block sees it and reports in.
+      aborting = true;
       this.audioDataInputBuffer.abort();
       this.peakFinderInputBuffer.abort();
       this.toneHistoryScoreInputBuffer.abort();
@@ -156,7 +157,7 @@ namespace SolnoLor.AudioAnalysis.Algorithms.Pipeline
           }
         }
       }
-      threadCount--;
+      lock (abortCountLockObject) { threadCount--; if (aborting && abortCount >= threadCount) this.allThreadsAborted.Set(); }
     } //fftCalculationUnit
     private void peakFindingUnit() { //operates on audio datat
       while (processing) {
@@ -181,7 +182,7 @@ namespace SolnoLor.AudioAnalysis.Algorithms.Pipeline
           }
         }
       }
-      threadCount--;
+      lock (abortCountLockObject) { threadCount--; if (aborting && abortCount >= threadCount) this.allThreadsAborted.Set(); }
     }
     private void toneHistoryScoreFindingUnits() {
       while (processing) {
@@ -228,7 +229,7 @@ namespace SolnoLor.AudioAnalysis.Algorithms.Pipeline
           }
         }
       }
-      threadCount--;
+      lock (abortCountLockObject) { threadCount--; if (aborting && abortCount >= threadCount) this.allThreadsAborted.Set(); }
     }
   }
 }
