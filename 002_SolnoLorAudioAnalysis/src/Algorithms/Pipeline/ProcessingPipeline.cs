@@ -112,7 +112,7 @@ namespace SolnoLor.AudioAnalysis.Algorithms.Pipeline
           var signal = new SignalData(audioAmpData, frequencyData, transformedPhaseData);
           // Cloned because the peak finder reuses its buffer for later spectra.
           signal.TestData1 = new EvenlySpacedDataObject((float[])core.PeakFinder.averageDerivativeBuffer.Clone(), 0, frequencyData.getMaxUnitValue());
-          var pp = new ToneFindingPipelineData(null, null, null);
+          var pp = new ToneFindingPipelineData(null, null, signal);
           this.peakFinderInputBuffer.push(pp);
           this.delegateDataList.add(new DelegateData(DelegateEnum.FftCalculationUnitFinished, pp));
           lastFftOutputData = pp;
