@@ -137,7 +137,7 @@ namespace SolnoLor.AudioAnalysis.Algorithms.QualityFeedback
                 idx = ~idx;
             }
 
-            exceededLastPosition = expectedTones[expectedTones.Count - 1].EntryTimestamp <= currentTimestamp;
+            exceededLastPosition = expectedTones.Count == 0 || expectedTones[expectedTones.Count - 1].EntryTimestamp <= currentTimestamp;
 
             return idx;
         }
