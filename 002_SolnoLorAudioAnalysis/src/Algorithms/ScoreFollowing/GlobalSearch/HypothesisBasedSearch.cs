@@ -106,6 +106,7 @@ namespace SolnoLor.AudioAnalysis.Algorithms.ScoreFollowing.GlobalSearch
                 {
                     qualifiedStarterPositions[qualifiedHypo.Position] = qualifiedHypo;
                     tmp.deleteHypoCascadingIfNecessary();
+                    qualifiedHyposSwitchList.Remove(tmp);
                     qualifiedHyposSwitchList.Add(qualifiedHypo);
                 }
             }
