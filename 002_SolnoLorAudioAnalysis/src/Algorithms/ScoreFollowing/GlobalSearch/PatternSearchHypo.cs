@@ -142,7 +142,7 @@ namespace SolnoLor.AudioAnalysis.Algorithms.ScoreFollowing.GlobalSearch
 			}
 			else
 			{
-				return "";
+				return pathString;
 			}
 
 			return pathString;
@@ -185,7 +185,7 @@ namespace SolnoLor.AudioAnalysis.Algorithms.ScoreFollowing.GlobalSearch
 
 						if (distance < 0)
 						{
-							continue;
+							break;
 						}
 
 						// A step counts as a match when it is at most NumHolesAllowed + 1 ahead;
