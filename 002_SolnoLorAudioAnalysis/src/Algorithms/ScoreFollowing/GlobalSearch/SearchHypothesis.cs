@@ -155,6 +155,7 @@ namespace SolnoLor.AudioAnalysis.Algorithms.ScoreFollowing.GlobalSearch
 		{ 
             this.initialize(source, creationTimestamp, persistentTones, expirationTime, meanPtStartTime);
             deleted = false;
+            this.previousHypothesis = null;
             // -1 marks a successor slot as not yet used; the array has room for two successors
             // only.
             for (int i = 0; i < nextChildCreationTimeForSuccessingSources.Length; i++)
