@@ -121,12 +121,11 @@ namespace SolnoLor.AudioAnalysis.Algorithms.ScoreFollowing.Search
             int[] backPosIndexesSpeedModSlower = posIndexesSpeedModSlower.Skip(this.numFrontSearchPositionEntries).Take(
                 posIndexesSpeedModSlower.Length - this.numFrontSearchPositionEntries).ToArray();
 
-            // The front index array is built with PlaybackSettingsList[1], but it is scored with
-            // the settings from Take(1), which is PlaybackSettingsList[0]. The slower-index pass
-            // below is scored with PlaybackSettingsList[1].
+            // The front index array is built with PlaybackSettingsList[1] and is scored with the
+            // same settings. The slower-index pass below is scored with PlaybackSettingsList[0].
             this.searchPosition(frontPosIndexesUnmSpeed, false, validTonesTimestamp, 
                 this.parameters.ScoreFollowing_NumEntriesToEndSearchMode.Value, futureStepsStart,
-                searchModeTones, new List<PlaybackSettings>(this.pbSpeedMod.PlaybackSettingsList.Take(1)),
+                searchModeTones, new List<PlaybackSettings>(this.pbSpeedMod.PlaybackSettingsList.Skip(1).Take(1)),
                 ref searchResults);
             
             // PlaybackSettingsList[0] is only searched when its tempo really differs from
@@ -136,7 +135,7 @@ namespace SolnoLor.AudioAnalysis.Algorithms.ScoreFollowing.Search
             {
                 this.searchPosition(frontPosIndexesSpeedModSlower, false, validTonesTimestamp,
                     this.parameters.ScoreFollowing_NumEntriesToEndSearchMode.Value, futureStepsStart,
-                    searchModeTones, new List<PlaybackSettings>(this.pbSpeedMod.PlaybackSettingsList.Skip(1).Take(1)),
+                    searchModeTones, new List<PlaybackSettings>(this.pbSpeedMod.PlaybackSettingsList.Take(1)),
                     ref searchResults);
             }
 
@@ -154,7 +153,7 @@ namespace SolnoLor.AudioAnalysis.Algorithms.ScoreFollowing.Search
                 
                 this.searchPosition(frontPosIndexesUnmSpeed, true, validTonesTimestamp,
                     this.parameters.ScoreFollowing_NumEntriesToEndSearchMode.Value, futureStepsStart,
-                    searchModeTones, new List<PlaybackSettings>(this.pbSpeedMod.PlaybackSettingsList.Take(1)),
+                    searchModeTones, new List<PlaybackSettings>(this.pbSpeedMod.PlaybackSettingsList.Skip(1).Take(1)),
                     ref searchResults);
 
                 if (Math.Abs(this.pbSpeedMod.PlaybackSettingsList[0].BeatsPerMinute -
@@ -162,7 +161,7 @@ namespace SolnoLor.AudioAnalysis.Algorithms.ScoreFollowing.Search
                 {
                     this.searchPosition(frontPosIndexesSpeedModSlower, true, validTonesTimestamp,
                         this.parameters.ScoreFollowing_NumEntriesToEndSearchMode.Value, futureStepsStart,
-                        searchModeTones, new List<PlaybackSettings>(this.pbSpeedMod.PlaybackSettingsList.Skip(1).Take(1)),
+                        searchModeTones, new List<PlaybackSettings>(this.pbSpeedMod.PlaybackSettingsList.Take(1)),
                         ref searchResults);
                 }
 
@@ -178,7 +177,7 @@ namespace SolnoLor.AudioAnalysis.Algorithms.ScoreFollowing.Search
             {
                 this.searchPosition(backPosIndexesUnmSpeed, false, validTonesTimestamp,
                     this.parameters.ScoreFollowing_NumEntriesToEndSearchMode.Value, futureStepsStart,
-                    searchModeTones, new List<PlaybackSettings>(this.pbSpeedMod.PlaybackSettingsList.Take(1)),
+                    searchModeTones, new List<PlaybackSettings>(this.pbSpeedMod.PlaybackSettingsList.Skip(1).Take(1)),
                     ref searchResults);
 
                 if (Math.Abs(this.pbSpeedMod.PlaybackSettingsList[0].BeatsPerMinute -
@@ -186,7 +185,7 @@ namespace SolnoLor.AudioAnalysis.Algorithms.ScoreFollowing.Search
                 {
                     this.searchPosition(backPosIndexesSpeedModSlower, false, validTonesTimestamp,
                         this.parameters.ScoreFollowing_NumEntriesToEndSearchMode.Value, futureStepsStart,
-                        searchModeTones, new List<PlaybackSettings>(this.pbSpeedMod.PlaybackSettingsList.Skip(1).Take(1)),
+                        searchModeTones, new List<PlaybackSettings>(this.pbSpeedMod.PlaybackSettingsList.Take(1)),
                         ref searchResults);
                 }
 
@@ -438,6 +437,7 @@ namespace SolnoLor.AudioAnalysis.Algorithms.ScoreFollowing.Search
             bool enoughData = false;
 
             if (searchModePersistentTones.Count == 0 || positions.Length == 0) return false;
+            int initialResultCount = searchResults.Count;
 
             int minResultLength = numEntriesToEndSearchMode - 1;
             int minResultLength_FirstSearch = Math.Max(2, minResultLength - 2); // this is used for the first searchmode
@@ -567,6 +567,7 @@ namespace SolnoLor.AudioAnalysis.Algorithms.ScoreFollowing.Search
                                         if (searchModePositionEntries.Count > minResultLength_FirstSearch)
                                         {
                                             enoughData_inner = true;
+                                            enoughData = true;
                                         }
                                     }
                                     if (searchModePositionEntries.Count > minResultLength)
@@ -618,11 +619,11 @@ namespace SolnoLor.AudioAnalysis.Algorithms.ScoreFollowing.Search
                 }
             }
             
-            // If no candidate reached minResultLength in this call, all results are dropped,
-            // including those collected by earlier calls.
+            // If no candidate reached minResultLength in this call, the results added by this
+            // call are dropped. Those collected by earlier calls are kept.
             if(!enoughData)
             {
-                searchResults.Clear();
+                searchResults.RemoveRange(initialResultCount, searchResults.Count - initialResultCount);
             }
 
             searchResults.Sort();
