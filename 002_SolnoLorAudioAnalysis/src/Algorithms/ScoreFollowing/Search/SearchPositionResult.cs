@@ -91,7 +91,7 @@ namespace SolnoLor.AudioAnalysis.Algorithms.ScoreFollowing.Search
             foreach (KeyValuePair<ExpectedTone, List<PersistentTone>> item in ConfirmedTones[index])
             {
                 item.Key.MatchingPersistentTones.Clear();
-                item.Key.MatchingPersistentTones = item.Value;
+                item.Key.MatchingPersistentTones = new List<PersistentTone>(item.Value);
                 result.Add(item.Key);
             }
             return result;
