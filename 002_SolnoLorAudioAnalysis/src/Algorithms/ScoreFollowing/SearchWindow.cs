@@ -512,9 +512,8 @@ namespace SolnoLor.AudioAnalysis.Algorithms.ScoreFollowing
                     //      For already updated start positions the current algorithm will not update below the current actual position!
                     ActualPosition.copyPositionAndConfirmData(StartPosition);
                     NextPosition.reset();
-                    NextPosition.Position = StartPosition.Position + 1;
-                    // NextPosition is not clamped here, so StartPosition must not be the last
-                    // entry.
+                    NextPosition.Position = Math.Min(StartPosition.Position + 1, possibleTones.Count - 1);
+                    // NextPosition is clamped to the last score entry, as in the shift loop.
                     NextPosition.setExpectedTonesAndTimestamp(possibleTones[NextPosition.Position], curTimestamp, scoreFollower.ConfirmThreshPlaybackSettings);
                     End = NextPosition.Position;
                 }
