@@ -105,7 +105,7 @@ namespace SolnoLor.AudioAnalysis.Algorithms.ScoreFollowing
                     {
                         usedPersistentTonesInThisStep++;
                         startTimeCenter += et.MatchingPersistentTones[i].AlternativeStartTimeMs;
-                        usedPersistentTones.Add(et.MatchingPersistentTones[0]);
+                        usedPersistentTones.Add(et.MatchingPersistentTones[i]);
                         confirmedExpectedTones.Add(et);
                         // At most one persistent tone is taken per expected tone.
                         break;
