@@ -89,20 +89,20 @@ namespace SolnoLor.AudioAnalysis.Algorithms.ToneFinding {
                 foreach (Tone testTone in tones) {
                     if (predictedTone == testTone) continue;
                     // peakIndex only advances across the harmonics of the test tone, which keeps
-                    // one pass linear; FindClosestPeak leaves it one past the last candidate, so
-                    // the match is at peakIndex - 1.
+                    // one pass linear; the match is located by the peak FindClosestPeak returns.
                     int peakIndex = 0;
                     foreach (Harmonic testHarmonic in testTone.Harmonics) {
                         float overlapFactor;
-                        FindClosestPeak(testHarmonic.Peak, predictedHarmonicsPeaks, ref peakIndex, out overlapFactor);
+                        SpectralPeak closestPeak = FindClosestPeak(testHarmonic.Peak, predictedHarmonicsPeaks, ref peakIndex, out overlapFactor);
                         // Only near-complete frequency overlaps, above 90%, count as occlusion.
                         if (overlapFactor <= 0.9f) continue;
+                        int matchIndex = predictedHarmonicsPeaks.FindIndex(p => ReferenceEquals(p, closestPeak));
                         // When a fundamental coincides with the first predicted harmonic, the
                         // tones share a root, and the remaining harmonics of the test tone are
                         // skipped.
-                        if (testHarmonic.Order == 1 && peakIndex == 1) break;
+                        if (testHarmonic.Order == 1 && matchIndex == 0) break;
 
-                        KeyValuePair<Harmonic, float> commonHarmonic = new KeyValuePair<Harmonic, float>(predictedTone.Harmonics[peakIndex - 1], overlapFactor);
+                        KeyValuePair<Harmonic, float> commonHarmonic = new KeyValuePair<Harmonic, float>(predictedTone.Harmonics[matchIndex], overlapFactor);
                         if (!harmonicOcclusionDict.ContainsKey(testHarmonic)) {
                             List<KeyValuePair<Harmonic, float>> newList = new List<KeyValuePair<Harmonic, float>>();
                             newList.Add(commonHarmonic);
@@ -386,9 +386,8 @@ namespace SolnoLor.AudioAnalysis.Algorithms.ToneFinding {
                         energy += energyFactor;
                     }
                 }
-                // The boundary is taken from the current peak even when that peak ends below the
-                // previous one.
-                lastHarmonicsUpperFrequencyBoundry = harm.Frequency + harm.Width/2;
+                // The boundary is the highest upper edge seen so far.
+                lastHarmonicsUpperFrequencyBoundry = Math.Max(lastHarmonicsUpperFrequencyBoundry, harm.Frequency + harm.Width/2);
             }
 
             return (float)energy;
@@ -432,7 +431,7 @@ namespace SolnoLor.AudioAnalysis.Algorithms.ToneFinding {
                     }
                 }
                 // peakIndex advances past every examined peak, including the best match, so
-                // callers read the match at peakIndex - 1.
+                // callers take the match from the returned peak.
                 ++peakIndex;
             }
             return matchingPeak;
