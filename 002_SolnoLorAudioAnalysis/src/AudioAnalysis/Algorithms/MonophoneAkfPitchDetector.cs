@@ -91,7 +91,7 @@ namespace AudioAnalysis.Algorithms
                     float frequency = sampleRate / correlationLag;
                     // The time is the midpoint of the start and one period, in samples; it is
                     // relative to this block, not to the stream.
-                    float timeFrame = (startIndex + correlationLag) / 2;
+                    float timeFrame = startIndex + correlationLag / 2;
                     float timeMs = 1000f / sampleRate * timeFrame;
                     pitchesWithTimeFrame.Add((timeMs, frequency, fractionalAmplitude));
                 }
