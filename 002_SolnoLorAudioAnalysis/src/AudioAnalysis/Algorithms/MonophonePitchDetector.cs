@@ -29,6 +29,7 @@ namespace AudioAnalysis.Algorithms
         {
             medianHistory.Clear();
             avgHistory.Clear();
+            prevFrequency = 0f;
         }
 
         public float detectPitchKey(List<PersistentTone> pTones)
