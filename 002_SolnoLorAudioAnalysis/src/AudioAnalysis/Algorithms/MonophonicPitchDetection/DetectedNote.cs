@@ -160,9 +160,8 @@ namespace AudioAnalysis.Algorithms.MonophonicPitchDetection
     {
         public int Compare(DetectedNote first, DetectedNote second)
         {
-            // Ceiling turns any positive difference below 1 into 1 and any negative difference
-            // above -1 into 0, so close amplitudes do not give a consistent order.
-            return (int) System.Math.Ceiling((double) (first!.AverageAmplitude - second!.AverageAmplitude));
+            // Returns the sign of the amplitude difference, so equal amplitudes compare as 0.
+            return first!.AverageAmplitude.CompareTo(second!.AverageAmplitude);
         }
     }
 
@@ -189,9 +188,8 @@ namespace AudioAnalysis.Algorithms.MonophonicPitchDetection
             }
             else
             {
-                // Rounds the same way as the amplitude comparer, so pitches within one unit of
-                // each other may compare as 0 or 1 depending on argument order.
-                return (int) System.Math.Ceiling((double) (first.MedianPitch - second!.MedianPitch));
+                // Compares the same way as the amplitude comparer, by the sign of the difference.
+                return first.MedianPitch.CompareTo(second!.MedianPitch);
             }
         }
     }
