@@ -41,9 +41,8 @@ namespace AudioAnalysis.Algorithms.MonophonicPitchDetection
                     if (stableConsecutivePitches.Count() > 0)
                     {
                         var filteredInputs = stableConsecutivePitches.ToList();
-                        // InputDataPitchComparer rounds differences up to whole integers, so
-                        // pitches less than one unit apart may not come out strictly ordered, and
-                        // the median is approximate.
+                        // InputDataPitchComparer orders by the sign of the pitch difference, so
+                        // the median is exact.
                         filteredInputs.Sort(new InputDataPitchComparer());
                         // Example: with 4 pitches the pivot is 1.5, so the median averages indexes
                         // 1 and 2; with 5 pitches the pivot is 2.

@@ -67,11 +67,11 @@ namespace AudioAnalysis.Algorithms.MonophonicPitchDetection
     public class InputDataAmplitudeComparer : System.Collections.Generic.IComparer<InputData>
     {
         /// <summary>
-        /// A difference of 0.3 becomes 1, while -0.3 becomes 0, so the order is asymmetric for
-        /// amplitudes less than one apart.
+        /// Gives the sign of the amplitude difference, so the order is symmetric for any
+        /// amplitudes.
         /// </summary>
         public int Compare(InputData first, InputData second) =>
-            (int) System.Math.Ceiling((double) (first.Amplitude - second.Amplitude));
+            first.Amplitude.CompareTo(second.Amplitude);
     }
 
     /// <summary>
@@ -96,9 +96,9 @@ namespace AudioAnalysis.Algorithms.MonophonicPitchDetection
             }
             else
             {
-                // Differences are rounded up to whole integers, so this is coarse for pitches less
-                // than one unit apart.
-                return (int) System.Math.Ceiling((double) (first.Pitch!.Value - second!.Pitch!.Value));
+                // Gives the sign of the pitch difference, so pitches less than one unit apart
+                // are still ordered.
+                return first.Pitch!.Value.CompareTo(second.Pitch!.Value);
             }
         }
     }
