@@ -58,8 +58,9 @@ namespace AudioAnalysis.Algorithms.MonophonicPitchDetection
 
         protected void processBeforeTimestamp(float timeStamp)
         {
-            // The whole timeline is rebuilt into notes each time; this depends on notes before the
-            // cutoff being removed afterwards.
+            // The whole timeline from the cutoff on is rebuilt into notes each time, so the notes
+            // of the previous pass are dropped first.
+            this.potentialDetectedNotes.Clear();
             var fullList = this.inputTimeline.Where(input => (input.Timestamp >= this.lastAllowedTimestamp)
                 && (input.Timestamp <= timeStamp)).OrderBy(input => input.Timestamp).ToList();
             this.onsetProcessing(fullList, this.lastAllowedTimestamp);
@@ -94,12 +95,13 @@ namespace AudioAnalysis.Algorithms.MonophonicPitchDetection
                         deltaPitch < this.ExpandedPitchCorridorArea)
                     {
                         // Merge
-                        current.Begin = prev.Begin;
+                        var merged = new DetectedNote(prev.Begin);
+                        merged.NoteTimeline = new SortedSet<InputData>(current.NoteTimeline, new InputDataTimeComparer());
                         foreach (var note in prev.NoteTimeline)
                         {
-                            current.NoteTimeline.Add(note);
+                            merged.NoteTimeline.Add(note);
                         }
-                        result[i] = current;
+                        result[i] = merged;
                         result.RemoveAt(prevIndex);
                     }
                 }
@@ -400,7 +402,7 @@ namespace AudioAnalysis.Algorithms.MonophonicPitchDetection
                 var deltaFloat = Math.Abs(groundTruth.Pitch - note.MedianPitch); //[0..inf]
                 // Full pitch score within 1.5 of the target, then falling off linearly; at a gap
                 // of 6 it is 0 and beyond that it goes negative.
-                pitchDiffScoreUnweighted = deltaFloat >= PitchCorridorArea ? 1 - deltaFloat / (ExpandedPitchCorridorArea - PitchCorridorArea) : 1f;
+                pitchDiffScoreUnweighted = deltaFloat >= PitchCorridorArea ? 1 - (deltaFloat - PitchCorridorArea) / (ExpandedPitchCorridorArea - PitchCorridorArea) : 1f;
                 result += pitchDiffScoreUnweighted * (0.15f);
             }
 
