@@ -21,10 +21,9 @@ namespace AudioAnalysis.Algorithms.MonophonicPitchDetection
         public float Pitch;
 
         /// <summary>
-        /// Rounds up the start difference, so starts less than one second apart compare as 0 when
-        /// this one is earlier and as 1 when it is later.
+        /// Compares by start, so an earlier start sorts before a later one.
         /// </summary>
-        public int CompareTo(MonophonicTimedPitch other) => (int) System.Math.Ceiling(this.Start - other.Start);
+        public int CompareTo(MonophonicTimedPitch other) => this.Start.CompareTo(other.Start);
 
         public void setStart(float start) => this.Start = start;
 
