@@ -117,12 +117,14 @@ namespace AudioAnalysis.Algorithms
         {
             // Lower middle element: 4 tones give index 1 and 5 give index 2; an empty list gives
             // -1 and throws.
-            var i = (int)Math.Round((double)toneList.Count / 2) - 1;
+            var i = (int)Math.Round((double)toneList.Count / 2, MidpointRounding.AwayFromZero) - 1;
             return toneList.Values[i];
         }
 
         protected bool isToneValid(Tone tone)
         {
+            if (tone == null)
+                return false;
             bool SNR = tone.SignalToNoiseRatio >= SNRFloor;
             bool freq = tone.Frequency <= MaxFrequency && tone.Frequency >= MinFrequency;
             bool harmonics = tone.Harmonics.Count > 2;
