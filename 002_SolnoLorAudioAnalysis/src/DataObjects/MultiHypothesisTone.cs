@@ -46,7 +46,12 @@ namespace SolnoLor.AudioAnalysis.DataObjects
                         // Changes the order on entries shared with the other tones, rounding each
                         // one's frequency ratio to this tone's frequency. Example: 660 over 220
                         // gives order 3.
-                        entry.harmonic.Order = (int)Math.Round(entry.virtualTone.Frequency / tone.Frequency);
+                        int order = (int)Math.Round(entry.virtualTone.Frequency / tone.Frequency);
+                        if (order < 1)
+                        {
+                            continue;
+                        }
+                        entry.harmonic.Order = order;
 
                         if (!order2harmonics.TryGetValue(entry.harmonic.Order, out entries))
                         {
@@ -62,7 +67,7 @@ namespace SolnoLor.AudioAnalysis.DataObjects
                 int j = 0; int k = 0;
 
                 // Goes through orders 1, 2, 3 and so on until every order that is present has been
-                // visited. A rounded order of 0 or less is never reached, so the loop never ends.
+                // visited. Entries with a rounded order of 0 or less are left out above.
                 // For each order, the first entry after sorting is kept.
                 while (j < order2harmonics.Count)
                 {
@@ -85,6 +90,7 @@ namespace SolnoLor.AudioAnalysis.DataObjects
             {
                 var methodInfo = MethodBase.GetCurrentMethod();
                 Logger.DefaultLogger.logError(LogLevel.Debug, methodInfo.DeclaringType.Name + ": " + methodInfo.Name, e);
+                throw;
             }
         }
     }
