@@ -86,7 +86,7 @@ namespace SolnoLor.AudioAnalysis.DataObjects
     }
 
     /// <summary>
-    /// Searches from the newest entry backwards and stops at the first entry newer than the
+    /// Searches from the newest entry backwards and stops at the first entry older than the
     /// timestamp; this relies on entries being added in time order. Returns null when no entry
     /// matches.
     /// </summary>
@@ -99,7 +99,7 @@ namespace SolnoLor.AudioAnalysis.DataObjects
           return this.harmonicHistory[index];
         }
 
-        if (this.harmonicHistory[index].timestamp.isNewerThan(timeStamp))
+        if (timeStamp.isNewerThan(this.harmonicHistory[index].timestamp))
         {
           break;
         }
