@@ -295,8 +295,8 @@ namespace SolnoLor.AudioAnalysis.DataObjects
 
       var averageCount = 1;
       var startBackwardsTimeMs = timestamp.startMs - this.AveragingDurationMs;
-      // Index 0 is never included, so the oldest entry never enters a short time average here.
-      for (int index = this.history.Count - 1; index > 0; index--)
+      // Walks back from the newest entry, including the oldest one, while entries lie inside the window.
+      for (int index = this.history.Count - 1; index >= 0; index--)
       {
         if (this.history[index].Timestamp.startMs < startBackwardsTimeMs)
         {
