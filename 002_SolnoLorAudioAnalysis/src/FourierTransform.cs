@@ -121,8 +121,8 @@ namespace SolnoLor.AudioAnalysis
         #endregion
 
         /// <summary>
-        /// The unwrapped phase and instantaneous frequency are computed here, but the input array
-        /// itself is returned unchanged. The array must not be empty, because index 0 is read.
+        /// The unwrapped phase and instantaneous frequency are computed here, and the unwrapped
+        /// phase is returned. The array must not be empty, because index 0 is read.
         /// </summary>
         public static float[] unwrapPhaseData (float[] phaseData)
         {
@@ -162,7 +162,7 @@ namespace SolnoLor.AudioAnalysis
                 instFrequency[i - 1] = diff - prevInst;
                 prevInst = diff;
             }
-            return phaseData;
+            return unwrappedPhase;
         }
     }
 }
