@@ -6,8 +6,8 @@ using SolnoLor.Common.Interfaces;
 namespace SolnoLor.AudioAnalysis
 {
     /// <summary>
-    /// Combines two spectra. A short transform over the windowed buffer gives the level for each
-    /// coarse bin, and a longer transform over the raw chunk fills in the fine detail within it.
+    /// Combines two spectra. A short transform over the raw chunk gives the level for each
+    /// coarse bin, and a longer transform over the windowed buffer fills in the fine detail within it.
     /// </summary>
     public class MultiFourierTransform : IFourierTransform
     {
@@ -68,11 +68,11 @@ namespace SolnoLor.AudioAnalysis
             // matchingTimeArray, which is sized to chunkSize.
             for (int i=0; i<timeData.Length;i++)
             {
-                matchingTimeArray[i] = windowedFrame[i];
+                matchingTimeArray[i] = timeData[i];
             }
 
             matchingFourierTransform.computeSpectrum(matchingTimeArray);
-            windowedFourierTransform.computeSpectrum(timeData);
+            windowedFourierTransform.computeSpectrum(windowedFrame);
 
             // Copy multifrequency resolution spectrum parts
             for (int i = 1; i < matchingFFTLength - 1; i++)
@@ -92,7 +92,7 @@ namespace SolnoLor.AudioAnalysis
                 // Otherwise it stays at 1.
                 if (Math.Abs(windowSpectralEnergy - 0.0f) > 0.0000001f)
                 {
-                    spectralEnergyGain = matchingFourierTransform.Amplitude[i];
+                    spectralEnergyGain = matchingFourierTransform.Amplitude[i] / windowSpectralEnergy;
                 }
 
                 for (int j = 0; j < fftLengthRatio; j++)
