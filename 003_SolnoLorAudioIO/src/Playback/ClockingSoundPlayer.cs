@@ -179,6 +179,30 @@ namespace SolnoLor.AudioIO.Playback
 			runPositionPollingThread = false;
 			pollingThreadHandle.Set();
 			soundPlayer.Dispose();
+			if (positionPollingThread != null)
+			{
+				positionPollingThread.ContinueWith(t => disposeHandles());
+			}
+			else
+			{
+				disposeHandles();
+			}
+		}
+
+		private void disposeHandles()
+		{
+			pollingThreadSleepHandle.Dispose();
+			pollingThreadHandle.Dispose();
+		}
+
+		private bool isSampleTickDue()
+		{
+			long gap = CurrentPosition - nextSampleTickPos;
+			if (gap < 0)
+			{
+				gap += soundPlayer.BufferLengthInBytes;
+			}
+			return gap > 0 && gap < soundPlayer.BufferLengthInBytes - sampleTickSizeInBytes;
 		}
 
 		private void incrementNextSampleTickPos()
@@ -201,13 +225,13 @@ namespace SolnoLor.AudioIO.Playback
 					lock (nextSampleTickPosLock)
 					{
 						// A tick is due only once the position has passed nextSampleTickPos, and
-						// the gap must stay under one buffer length.
-						if (CurrentPosition > nextSampleTickPos && (CurrentPosition - nextSampleTickPos) < soundPlayer.BufferLengthInBytes)
+						// the wrapped gap must stay under one buffer length less one tick.
+						if (isSampleTickDue())
 						{
 							// Advances in whole ticks until the due point lies ahead, so several
 							// missed ticks raise a single event, e.g. position 2500 with the tick
 							// due at 1024 steps to 2048 and then 3072.
-							while (CurrentPosition > nextSampleTickPos && (CurrentPosition - nextSampleTickPos) < soundPlayer.BufferLengthInBytes)
+							while (isSampleTickDue())
 							{
 								incrementNextSampleTickPos();
 							}
