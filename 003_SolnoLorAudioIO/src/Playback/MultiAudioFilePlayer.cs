@@ -88,6 +88,9 @@ namespace SolnoLor.AudioIO.Playback
                 return true;
             }
             loadingList.Add(sampleData);
+            IAudioFilePlayer p;
+            try
+            {
             String filePath = path;
             String fileExt = Path.GetExtension(path).ToLower();
 
@@ -101,9 +104,17 @@ namespace SolnoLor.AudioIO.Playback
                 if (!File.Exists(filePath))
                 {
                     Stream pitchShiftedStream = doPitchShift(stream, path, convertSemitoneToPitchShiftFloat(semitoneTranspose));
-                    using (FileStream fs = new FileStream(filePath, FileMode.Create, FileAccess.Write))
+                    try
                     {
-                        pitchShiftedStream.CopyTo(fs);
+                        using (FileStream fs = new FileStream(filePath, FileMode.Create, FileAccess.Write))
+                        {
+                            pitchShiftedStream.CopyTo(fs);
+                        }
+                    }
+                    catch
+                    {
+                        File.Delete(filePath);
+                        throw;
                     }
 
                     // doPitchShift may hand back the input stream itself, which belongs to the
@@ -118,9 +129,13 @@ namespace SolnoLor.AudioIO.Playback
                 sampleData.TrackMeta = new Track(filePath, true);
             }
 
-            IAudioFilePlayer p = playerFactory.generatePlayerForFile(filePath, sampleData);
-            // Removed before the result is checked, so a failed load can be retried.
-            loadingList.Remove(sampleData);
+            p = playerFactory.generatePlayerForFile(filePath, sampleData);
+            }
+            finally
+            {
+                // Removed before the result is checked, so a failed load can be retried.
+                loadingList.Remove(sampleData);
+            }
             if (p != null)
             {
                 p.Volume = _volume;
@@ -278,9 +293,21 @@ namespace SolnoLor.AudioIO.Playback
             if (!File.Exists(filePath))
             {
                 Stream pitchShiftedStream = doPitchShift(stream, path, convertSemitoneToPitchShiftFloat(0));
-                using (FileStream fs = new FileStream(filePath, FileMode.Create, FileAccess.Write))
+                try
                 {
-                    pitchShiftedStream.CopyTo(fs);
+                    using (FileStream fs = new FileStream(filePath, FileMode.Create, FileAccess.Write))
+                    {
+                        pitchShiftedStream.CopyTo(fs);
+                    }
+                }
+                catch
+                {
+                    File.Delete(filePath);
+                    throw;
+                }
+                if (!pitchShiftedStream.Equals(stream))
+                {
+                    pitchShiftedStream.Close();
                 }
             }
 
