@@ -121,7 +121,17 @@ namespace SolnoLor.AudioIO.Playback
             }
         }
 
-        public float CurrentPositionInSeconds { get; set; }
+        public float CurrentPositionInSeconds
+        {
+            get
+            {
+                return soundPlayer.CurrentPositionInSeconds;
+            }
+            set
+            {
+                soundPlayer.CurrentPositionInSeconds = value;
+            }
+        }
 
         /// <summary>
         /// Ignored while already playing. Starting always rewinds the wrapped player to position 0,
@@ -158,6 +168,7 @@ namespace SolnoLor.AudioIO.Playback
         {
             soundPlayer.stop();
             paused = true;
+            playing = false;
         }
 
         public void stop()
