@@ -20,6 +20,7 @@ namespace SolnoLor.AudioIO
 		/// </summary>
 		private long byteCount;
 		private IFileStream fileStream;
+		private bool finalized;
 		private int samplesPerSecond;
 		private short bitsPerSample;
 		private short channels;
@@ -78,6 +79,9 @@ namespace SolnoLor.AudioIO
 
 		public void finalize()
 		{
+			if (finalized)
+				return;
+			finalized = true;
 			// Rewinds to the placeholder; the fields written below total exactly 44 bytes,
 			// matching the constructor's reservation.
 			fileStream.seek(0, SeekOrigin.Begin);
