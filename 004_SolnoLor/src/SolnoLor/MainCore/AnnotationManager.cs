@@ -62,7 +62,7 @@ namespace SolnoLor.MainCore
 
         public void createComment(Fraction timestamp, int staffLineIndex)
         {
-            comment = new Comment(timestamp, 0, "", new TextStyle("TimesNewRoman", PSColor.Black, FontStyles.Regular));
+            comment = new Comment(timestamp, staffLineIndex, "", new TextStyle("TimesNewRoman", PSColor.Black, FontStyles.Regular));
             if (comment.Position != null)
             {
                 commentPositionSet = true;
