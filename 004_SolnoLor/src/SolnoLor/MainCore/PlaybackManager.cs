@@ -363,8 +363,10 @@ namespace SolnoLor.MainCore
                     // a separate task that takes the lock.
                     Task playStopVoiceEntryNoteTask = new Task(() =>
                     {
-                        EventWaitHandle waitHandle = new EventWaitHandle(false, EventResetMode.AutoReset);
-                        waitHandle.WaitOne(200);
+                        using (EventWaitHandle waitHandle = new EventWaitHandle(false, EventResetMode.AutoReset))
+                        {
+                            waitHandle.WaitOne(200);
+                        }
                         lock (playbackThreadSyncObject)
                         {
                             if (audioPlayer != null)
@@ -420,8 +422,9 @@ namespace SolnoLor.MainCore
                     tooManyInstruments = false;
                     instrumentToMidiChannelDict.Clear();
                     // Channel 9 is left out of the pool because it is kept for percussion, which
-                    // leaves 15 melodic channels. The pool is not cleared first, so a
-                    // re-initialize adds these channels again as duplicates.
+                    // leaves 15 melodic channels. The pool is cleared first, so a
+                    // re-initialize starts from a fresh set of channels.
+                    freeMidiChannels.Clear();
                     for (int i = 0; i < percussionChannel; ++i)
                     {
                         freeMidiChannels.Add(i);
@@ -614,13 +617,13 @@ namespace SolnoLor.MainCore
                             bool fixedPercussionChannel = (channelId == percussionChannel);
                             // A percussion staff moves to the fixed percussion channel. A channel
                             // it held before goes back into the sorted free pool, so channels are
-                            // always handed out lowest first. Channel 0 is never returned here,
-                            // because the check is temp > 0.
+                            // always handed out lowest first. A channel is returned whenever one
+                            // was assigned, because the check is temp >= 0.
                             if (isPercussion)
                             {
                                 int temp = channelId;
                                 channelId = percussionChannel;
-                                if (temp > 0)
+                                if (temp >= 0)
                                 {
                                     if (!fixedPercussionChannel)
                                     {
@@ -1091,8 +1094,8 @@ namespace SolnoLor.MainCore
             {
                 preTime = Fraction.minus(preTime, PrerollDuration);
             }
-            // The clock starts before the first note. It uses the tempo taken from the current
-            // playback settings, not the user-scaled tempo.
+            // The clock starts before the first note, at the tempo held in the current playback
+            // settings, which setTempo keeps scaled by the user and impact factors.
             timingSource.setTimeAndBpm(preTime, iterator.currentPlaybackSettings().BeatsPerMinute);
             calculateClosestNextTimestamp();
         }
