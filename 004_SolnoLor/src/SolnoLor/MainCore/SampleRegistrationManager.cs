@@ -156,7 +156,7 @@ namespace SolnoLor.MainCore
 
                             keyRev++;
                         }
-                    } while (key > 21 || keyRev < 128);
+                    } while (key > 20 || keyRev < 128);
 
 
                     // If no file exists in the whole range, the key is left out.
@@ -186,7 +186,8 @@ namespace SolnoLor.MainCore
             Dictionary<int, SampleFileData> mapping = null;
             if (!samplePathToMidiKeyToSampleMap.TryGetValue(sampleSearchPath + "." + samplePrefix, out mapping))
             {
-                mapping = createSampleDictionaryForXml(samplePrefix, sampleSearchPath);
+                // The trailing dot is the only part stripped, so files are searched with the same prefix.
+                mapping = createSampleDictionaryForXml(samplePrefix + ".", sampleSearchPath);
                 if (mapping.Count > 0)
                 {
                     samplePathToMidiKeyToSampleMap.Add(sampleSearchPath + "." + samplePrefix, mapping);
@@ -324,11 +325,10 @@ namespace SolnoLor.MainCore
 
         public void deregisterAndUnloadSample(SheetSyncedAudioSample sample)
         {
-            // Unloading happens only for registered samples; a loaded but unregistered sample
-            // stays in the loaded map.
+            // Unloading happens for any sample loaded or registered through this manager.
             if (
                 sample != null &&
-                registeredSamples.Contains(sample)
+                (registeredSamples.Contains(sample) || loadedAndSyncedSampleMap.ContainsKey(sample))
             )
             {
                 playbackManager?.deregisterAudioSample(sample);
