@@ -75,12 +75,19 @@ namespace SolnoLor.MainCore.TimingSources
                 {
                     // Listeners are called while the list is locked, so a listener must not
                     // register or deregister from inside TimeChanged on another thread.
-                    foreach (ITimingSourceListener listener in listeners)
+                    foreach (ITimingSourceListener listener in listeners.ToArray())
                     {
-                        if (listener.ListenerReady())
+                        try
                         {
-                            // TimeChanged / Jump to Beat event is executed here
-                            listener.TimeChanged(timeAsFraction);
+                            if (listener.ListenerReady())
+                            {
+                                // TimeChanged / Jump to Beat event is executed here
+                                listener.TimeChanged(timeAsFraction);
+                            }
+                        }
+                        catch (Exception)
+                        {
+                            // A failing listener must not end the poll loop for the others.
                         }
                     }
                 }
