@@ -90,9 +90,8 @@ namespace SolnoLor.Midi
             if (key >= 128)
                 return;
 
-            // The indexer throws if setSound has never run for this channel; the null fallback
-            // only covers a stored null.
-            var soundFont = channelToSoundFontDict[instrumentChannel];
+            // A channel that setSound has never set, or that holds null, falls back to piano.
+            channelToSoundFontDict.TryGetValue(instrumentChannel, out var soundFont);
             if (soundFont == null)
             {
                 soundFont = piano;
@@ -199,6 +198,13 @@ namespace SolnoLor.Midi
             if (drums != null)
             {
                 drums.Dispose();
+            }
+            foreach (var soundFont in memoryLoadedSoundFonts.Values)
+            {
+                if (soundFont != piano)
+                {
+                    soundFont.Dispose();
+                }
             }
         }
 
