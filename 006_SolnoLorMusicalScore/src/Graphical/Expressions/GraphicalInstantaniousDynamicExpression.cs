@@ -55,6 +55,7 @@ namespace SolnoLor.MusicalScore.Graphical.Expressions
             // Example: two glyphs of width 2 give a total of 4, so the left edge is -2 and the
             // first centre is -1 before scaling.
             var posXLeft = -expressionWidth * 0.5f;
+            var previousUnscaledX = 0f;
 
             for (var i = 0; i < ExpressionSymbols.Count; i++)
             {
@@ -66,13 +67,14 @@ namespace SolnoLor.MusicalScore.Graphical.Expressions
                 }
                 else
                 {
-                    // Reads the previous glyph's x after scaling, so the scale factor builds up
-                    // along the row instead of being applied once.
-                    expressionSymbolPos.X = ExpressionSymbols[i - 1].PositionAndShape.RelativePosition.X +
+                    // Uses the previous glyph's x before scaling, so the scale factor is applied
+                    // once per glyph.
+                    expressionSymbolPos.X = previousUnscaledX +
                                             ExpressionSymbols[i - 1].PositionAndShape.MarginSize.Width * 0.5f +
                                             ExpressionSymbols[i].PositionAndShape.MarginSize.Width * 0.5f;
                 }
 
+                previousUnscaledX = expressionSymbolPos.X;
                 //--writing absolute Music Size compensation value
                 expressionSymbolPos.X = expressionSymbolPos.X * .65f;
                 ExpressionSymbols[i].PositionAndShape.RelativePosition = expressionSymbolPos;
