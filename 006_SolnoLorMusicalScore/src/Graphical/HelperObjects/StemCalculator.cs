@@ -911,6 +911,10 @@ namespace SolnoLor.MusicalScore.Graphical.HelperObjects
                     baseNote = topNote;
                     otherNote = bottomNote;
                 }
+                else if (direction == StemEnum.StemUp)
+                {
+                    baseNoteStem = bottomNote.NoteStem;
+                }
             }
             else if (topNote != null && topNote.NoteStem != null)
             {
