@@ -1513,10 +1513,10 @@ namespace SolnoLor.MusicalScore.Graphical {
             GraphicalNote gn1 = gse1.findEndTieGraphicalNoteFromNote(tie.StartNote);
             GraphicalNote gn2 = null;
             for (int h = 1; h < tie.Notes.Count; h++) {
-                gn1 = gse1.findEndTieGraphicalNoteFromNote(tie.Notes[h - 1]);
+                gn1 = gse1?.findEndTieGraphicalNoteFromNote(tie.Notes[h - 1]);
 
                 gse2 = graphicalMusicSheet.getGraphicalFromSourceStaffEntry(tie.Notes[h].ParentStaffEntry);
-                gn2 = gse2.findEndTieGraphicalNoteFromNote(tie.Notes[h]);
+                gn2 = gse2?.findEndTieGraphicalNoteFromNote(tie.Notes[h]);
                 if (gn1 != null && gn2 != null) {
                     if (gse2 != null) {
                         GraphicalTie gt = createGraphicalTie(tie, gse1, gse2, gn1, gn2);
@@ -1640,8 +1640,11 @@ namespace SolnoLor.MusicalScore.Graphical {
                                             }
                                         }
                                     }
-                                    catch (Exception) {
+                                    catch (Exception exc) {
                                         //manage exceptions in order to continue with other symbols
+                                        MethodBase methodBase = MethodBase.GetCurrentMethod();
+                                        Logger.DefaultLogger.logError(LogLevel.ERROR, methodBase.DeclaringType.Name + ": " +
+                                            methodBase.Name, exc);
                                         continue;
                                     }
                                 }
