@@ -87,11 +87,11 @@ namespace SolnoLor.MusicalScore.Graphical.MusicSystemElements
         }
 
         /// <summary>
-        /// Uses brB[0] for top and right and brD[0] for bottom, with zero margins.
+        /// Uses brA[6] for top, brB[0] for right and brD[0] for bottom, with zero margins.
         /// </summary>
         public void calcPositionAndShape()
         {
-            this.boundingBox.BorderTop = this.brB[0].Y;
+            this.boundingBox.BorderTop = this.brA[6].Y;
             this.boundingBox.BorderBottom = this.brD[0].Y;
             this.boundingBox.BorderLeft = this.brA[0].X;
             this.boundingBox.BorderRight = this.brB[0].X;
