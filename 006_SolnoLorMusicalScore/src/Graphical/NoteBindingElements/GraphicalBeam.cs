@@ -586,9 +586,8 @@ namespace SolnoLor.MusicalScore.Graphical.NoteBindingElements
             }
             else
             {
-                // Index 0 is treated the same as "no line", so a beam whose highest or lowest line
-                // is the first gets a height of 0.
-                if (getHighestBeamLineIndex() <= 0 || getLowestBeamLineIndex() <= 0)
+                // A negative index (no lines) gives a height of 0.
+                if (getHighestBeamLineIndex() < 0 || getLowestBeamLineIndex() < 0)
                 {
                     return 0;
                 }
@@ -799,8 +798,8 @@ namespace SolnoLor.MusicalScore.Graphical.NoteBindingElements
             int highestIndex = getHighestBeamLineIndex();
             int lowestIndex = getLowestBeamLineIndex();
 
-            // As in calculateLinesHeight, an index of 0 leaves the box without borders.
-            if (highestIndex <= 0 || lowestIndex <= 0)
+            // A negative index (no lines) leaves the box without borders.
+            if (highestIndex < 0 || lowestIndex < 0)
             {
                 return;
             }
