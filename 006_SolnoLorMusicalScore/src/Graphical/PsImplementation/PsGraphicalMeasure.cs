@@ -41,7 +41,8 @@ namespace SolnoLor.MusicalScore.Graphical.PsImplementation
                 lastInstructionStaffEntry.PositionAndShape.Parent = null;
                 lastInstructionStaffEntry = null;
             }
-
+            beginInstructionsWidth = 0;
+            endInstructionsWidth = 0;
         }
 
         public override float getLineWidth(SystemLinesEnum line)
