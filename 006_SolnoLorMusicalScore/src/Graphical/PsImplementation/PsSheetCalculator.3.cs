@@ -167,7 +167,7 @@ namespace SolnoLor.MusicalScore.Graphical.PsImplementation
                                 label.FontHeight = EngravingRules.Rules.MarkedAreaLabelFontHeight;
                                 // The text starts 1 unit to the right of the icon's right border,
                                 // so the icon and the text read as one left-aligned group.
-                                GraphicalSheetLabel gLabel = calculateLabel(system.StaffLines[0], new PointF_2D(gHighlight.PositionAndShape.RelativePosition.X + gHighlight.PositionAndShape.BorderRight + 1f, 0), label.Text, FontStyles.Bold, PlacementEnum.Above, EngravingRules.Rules.UnknownTextHeight);
+                                GraphicalSheetLabel gLabel = calculateLabel(system.StaffLines[0], new PointF_2D(gHighlight.PositionAndShape.RelativePosition.X + gHighlight.PositionAndShape.BorderRight + 1f, 0), label, FontStyles.Bold, PlacementEnum.Above, EngravingRules.Rules.UnknownTextHeight);
                                 List<GraphicalSheetLabel> commentList = new List<GraphicalSheetLabel>();
                                 commentList.Add(gLabel);
                                 commentList.Add(gHighlight);
