@@ -19,13 +19,13 @@ namespace SolnoLor.MusicalScore.Graphical.PsImplementation
     public partial class PsSheetCalculator : MusicSheetCalculator
     {
         /// <summary>
-        /// Lays out after-grace entries from last to first, each placed BorderMarginRight +
+        /// Lays out after-grace entries from first to last, each placed BorderMarginRight +
         /// GraceNoteXOffset from the main entry.
         /// </summary>
         private void calcGraceAfterBordersAndStems(PsStaffEntry graphicalStaffEntry, bool measureHasMultipleVoices)
         {
             var lastGraceEntryPosOffset = graphicalStaffEntry.PositionAndShape.BorderMarginRight + rules.GraceNoteXOffset;
-            for (int i = graphicalStaffEntry.GraceStaffEntriesAfter.Count - 1; i >= 0; i--)
+            for (int i = 0; i < graphicalStaffEntry.GraceStaffEntriesAfter.Count; i++)
             {
                 GraphicalStaffEntry graphicalGraceStaffEntry = graphicalStaffEntry.GraceStaffEntriesAfter[i];
                 layoutVoiceEntries(graphicalGraceStaffEntry, measureHasMultipleVoices);
