@@ -61,9 +61,8 @@ namespace SolnoLor.MusicalScore.Graphical.PsImplementation
 
 			// calculate startx and end y overall:
 			float start = labels[0].PositionAndShape.RelativePosition.X;
-			// The right end of the range adds BorderMarginBottom to the last X, a vertical margin,
-			// not a horizontal one.
-			float end = labels[labels.Count - 1].PositionAndShape.RelativePosition.X + labels[labels.Count - 1].PositionAndShape.BorderMarginBottom;
+			// The right end of the range adds BorderMarginRight to the last X.
+			float end = labels[labels.Count - 1].PositionAndShape.RelativePosition.X + labels[labels.Count - 1].PositionAndShape.BorderMarginRight;
 
 			// Below, the placement point is the deepest bottom line in [start, end]; above, it is
 			// the highest sky line, i.e. the smallest Y.
@@ -140,24 +139,27 @@ namespace SolnoLor.MusicalScore.Graphical.PsImplementation
 					for (int j = i + 1; j < staffLine.AbstractExpressions.Count; j++)
 					{
 						AbstractGraphicalExpression otherExpression = staffLine.AbstractExpressions[j];
-						// An expression with NotToBeRemoved set keeps currentX at 0. That always
-						// passes the adjacency test below while lower is at least -1.
+						// An expression with NotToBeRemoved set is skipped and never grouped.
 						int currentX = 0;
 						if (otherExpression is GraphicalInstantaniousDynamicExpression)
 						{
 							GraphicalInstantaniousDynamicExpression hasPlacement = (GraphicalInstantaniousDynamicExpression)otherExpression;
 							if (!hasPlacement.NotToBeRemoved)
 								currentX = staffLine.Measures.IndexOf(hasPlacement.Measure);
+							else
+								continue;
 						}
 						else if (otherExpression is GraphicalContinuousDynamicExpression)
 						{
 							GraphicalContinuousDynamicExpression hasPlacement = (GraphicalContinuousDynamicExpression)otherExpression;
 							if (!hasPlacement.NotToBeRemoved)
 								currentX = staffLine.Measures.IndexOf(hasPlacement.StartMeasure);
+							else
+								continue;
 						} // ignore other types.
 
 						// if this x is more than one measure away from lower and upper it is not adjacent.
-						if ((currentX - lower <= 1 || currentX - upper <= 1) && (otherExpression is GraphicalInstantaniousDynamicExpression || otherExpression is GraphicalContinuousDynamicExpression))
+						if ((Math.Abs(currentX - lower) <= 1 || Math.Abs(currentX - upper) <= 1) && (otherExpression is GraphicalInstantaniousDynamicExpression || otherExpression is GraphicalContinuousDynamicExpression))
 						{
 							// otherwise: do the placements match?
 							if (otherExpression is GraphicalInstantaniousDynamicExpression)
