@@ -224,7 +224,7 @@ namespace SolnoLor.MusicalScore.Library
         }
         /// <summary>
         /// Same flow as ActiveSortType, with the title-mode preference key. The change event is
-        /// invoked directly here, not through the null-conditional operator.
+        /// invoked through the null-conditional operator, as there.
         /// </summary>
         public TitleMode ActiveTitleMode
         {
@@ -239,7 +239,7 @@ namespace SolnoLor.MusicalScore.Library
                         Preferences.Set(nameof(LibraryManager) + "." + nameof(TitleMode), (int)activeTitleMode);
                     }
                     sortLibrary();
-                    LibraryCollectionChanged(LibraryCollectionEnum.AllSheets, null);
+                    LibraryCollectionChanged?.Invoke(LibraryCollectionEnum.AllSheets, null);
                 }
             }
         }
@@ -682,9 +682,9 @@ namespace SolnoLor.MusicalScore.Library
                     }
                 }
             }
-            // With equal counts the values are overwritten by position. Otherwise every current
-            // value is appended; an entry with no stored values and three repetitions ends up with
-            // three.
+            // With equal counts the values are overwritten by position. Otherwise the stored values
+            // are replaced by all current values; an entry with no stored values and three
+            // repetitions ends up with three.
             if (sheetParameterObject.RepetitionsValues.Count == musicSheet.IRepetitions.Count)
             {
                 for (int i = 0; i < musicSheet.IRepetitions.Count; ++i)
@@ -694,6 +694,7 @@ namespace SolnoLor.MusicalScore.Library
             }
             else
             {
+                sheetParameterObject.RepetitionsValues.Clear();
                 for (int i = 0; i < musicSheet.IRepetitions.Count; ++i)
                 {
                     sheetParameterObject.RepetitionsValues.Add(musicSheet.IRepetitions[i].UserNumberOfRepetitions);
@@ -1464,10 +1465,10 @@ namespace SolnoLor.MusicalScore.Library
                                         sheet.IdString = computeSheetIdString();
                                     }
 
-                                    // An entry whose filename is already in the list is not added,
+                                    // A non-custom-title entry whose filename is already in the list is not added,
                                     // but it stays current, so its instrument and repetition
                                     // children are still parsed into the discarded object.
-                                    if (!containsReferencingSheet(sheet.Filename))
+                                    if (sheet.IsCustomTitle || !containsReferencingSheet(sheet.Filename))
                                     {
                                         library.Add(sheet);
                                     }
@@ -2134,6 +2135,8 @@ namespace SolnoLor.MusicalScore.Library
                             repetitionsNode.Add(node);
                         }
                     }
+                    // Repetition elements beyond the stored values are removed.
+                    sheetNode.Elements(ps + "repetitions").Elements(ps + "repetition").Skip(sheetParameterObject.RepetitionsValues.Count).Remove();
                 }
             }
         }
@@ -2218,7 +2221,7 @@ namespace SolnoLor.MusicalScore.Library
                         select n;
 
                 XElement node = query.FirstOrDefault();
-                node.Remove();
+                node?.Remove();
                 library.Remove(sheetParameterObject);
             }
         }
