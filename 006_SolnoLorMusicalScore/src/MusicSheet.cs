@@ -380,7 +380,8 @@ namespace SolnoLor.MusicalScore
         public void resetAllNoteStates()
         {
             MusicPartManagerIterator iterator = this.MusicPartManager.getIterator(new Fraction(0, 1, 0, true), false);
-            Fraction start = iterator.CurrentSourceTimestamp;
+            Fraction start = Fraction.createFromFraction(iterator.CurrentSourceTimestamp);
+            int startMeasureIndex = iterator.CurrentMeasureIndex;
             while (!iterator.EndReached && iterator.CurrentVoiceEntries != null)
             {
                 for (int i = 0, len = iterator.CurrentVoiceEntries.Count; i < len; i++)
@@ -393,8 +394,10 @@ namespace SolnoLor.MusicalScore
                 }
                 iterator.moveToNext(false);
                 //break in case if there was no movement in the iterator (can happen in the last voice entry)
-                if (iterator.CurrentSourceTimestamp == start)
+                if (iterator.CurrentSourceTimestamp == start && iterator.CurrentMeasureIndex == startMeasureIndex)
                     return;
+                start = Fraction.createFromFraction(iterator.CurrentSourceTimestamp);
+                startMeasureIndex = iterator.CurrentMeasureIndex;
             }
         }
         
