@@ -44,10 +44,10 @@ namespace MusicalScore.ScoreIO.MusicXmlCorrection
                                         && slur.EndNote.NoteTie != null)
                                 {
                                     // he always adds redundantly a slur to all notes of the tie  
-                                    foreach (Note tieNote in slur.EndNote.NoteTie.Notes)
+                                    foreach (Note tieNote in slur.StartNote.NoteTie.Notes)
                                     {
                                         // The slur is dropped when its end note is one of the
-                                        // notes of the end note's tie.
+                                        // notes of the start note's tie.
                                         if (tieNote == slur.EndNote)
                                         {
                                             removeLst.Add(slur);
