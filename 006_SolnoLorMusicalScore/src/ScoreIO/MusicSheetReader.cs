@@ -664,14 +664,15 @@ namespace SolnoLor.MusicalScore.ScoreIO
             // always keeps the biggest time signature among the instruments.
             Fraction activeRhythm = new Fraction(0, 1, 0, true); //set to a zero for comparison, gets set later on
 
-            var maxTieNoteFractions = new List<Fraction>();
+            var maxTieNoteFractions = musicSheet.Instruments.Select(instrument => new Fraction(0, 1, 0, true)).ToList();
             //search for the instrument with the highest rhythm
             for (int i = 0, len = instrumentReaders.Count; i < len; i++)
             {
                 var instrumentReader = instrumentReaders[i];
-                // One max tie fraction is collected per reader, in reader order, for the duration
+                // Each reader's max tie fraction goes to its instrument's position, so an
+                // instrument without a reader does not shift the later ones, for the duration
                 // calculation below.
-                maxTieNoteFractions.Add(instrumentReader.MaxTieNoteFraction);
+                maxTieNoteFractions[musicSheet.Instruments.IndexOf(instrumentReader.instrument)] = instrumentReader.MaxTieNoteFraction;
                 Fraction rhythm = instrumentReader.ActiveRhythm.Rhythm;
                 if (activeRhythm < rhythm)
                 {
