@@ -39,10 +39,10 @@ namespace SolnoLor.MusicalScore.ScoreIO.MusicSymbolModules
             chordSubInstrument.Volume = 0.8f;
             chordSubInstrument.MidiInstrumentId = Common.Enums.MidiInstrument.Acoustic_Guitar_nylon;
             chordInstrument.SubInstruments.Add(chordSubInstrument);
-            // The new staff takes the id of the staff that carries the chord symbols.
+            // The new staff takes the id matching its position at the end of the staff list.
             var chordStaff = new Staff(chordInstrument, 1)
             {
-                IdInMusicSheet = chordStaffManIndex
+                IdInMusicSheet = musicSheet.Staves.Count
             };
             musicSheet.Staves.Add(chordStaff);
             chordInstrument.Staves.Add(chordStaff);
@@ -143,7 +143,7 @@ namespace SolnoLor.MusicalScore.ScoreIO.MusicSymbolModules
                 case ChordSymbolEnum.diminishedseventh:
                     ChordPattern.Add(3);
                     ChordPattern.Add(6);
-                    ChordPattern.Add(10);
+                    ChordPattern.Add(9);
                     break;
                 case ChordSymbolEnum.augmentedseventh:
                     ChordPattern.Add(4);
