@@ -415,9 +415,10 @@ namespace SolnoLor.MusicalScore.ScoreIO.MusicSymbolModules
                     continue;
                 }
 
-                // if two staves but the expression list is from the lower staff of two staves, 
-                // it shouldn't be aligned
-                if (staffList[i].ParentInstrument.Staves.Count > 1 && staffList[i].Equals(staffList[i].ParentInstrument.Staves[1]))
+                // if the expression list is not from the lower staff of two staves of the same
+                // instrument as the staff before it, it shouldn't be aligned
+                if (staffList[i].ParentInstrument.Staves.Count < 2 || !staffList[i].Equals(staffList[i].ParentInstrument.Staves[1]) ||
+                    !staffList[i - 1].Equals(staffList[i].ParentInstrument.Staves[0]))
                 {
                     continue;
                 }
@@ -451,6 +452,7 @@ namespace SolnoLor.MusicalScore.ScoreIO.MusicSymbolModules
                 // each loop copies only the entries that were there before the copy began.
                 if (shouldAlign)
                 {
+                    int upperCount = dynListStaves[i - 1].Count;
                     for (int j = 0, bound2 = dynListStaves[i].Count; j < bound2; j++)
                     {
                         var container = dynListStaves[i][j];
@@ -463,9 +465,9 @@ namespace SolnoLor.MusicalScore.ScoreIO.MusicSymbolModules
                         }
                     }
 
-                    // This loop copies back what the upper staff now contains, which includes the
-                    // containers it just received from the lower staff.
-                    for (int j = 0, bound2 = dynListStaves[i - 1].Count; j < bound2; j++)
+                    // This loop copies back only what the upper staff contained before it received
+                    // the containers from the lower staff.
+                    for (int j = 0, bound2 = upperCount; j < bound2; j++)
                     {
                         var container = dynListStaves[i - 1][j];
                         if (container.InstantaniousDynamicExpression != null)
