@@ -39,7 +39,7 @@ namespace SolnoLor.MusicalScore.ScoreIO.MusicSymbolModules {
                                     int number = entries[i1].Key;
                                     LyricsEntry entry = entries[i1].Value;
                                     if (entry.Word != null) {
-                                        if (lyricSlur.ContainsKey(voiceEntry.ParentVoice)) {
+                                        if (lyricSlur.ContainsKey(voiceEntry.ParentVoice) && lyricSlur[voiceEntry.ParentVoice].StartNote != voiceEntry.Notes[0]) {
                                             // the last lyrics entry ended a slur that started at the beginning of the lyric word
                                             Slur lyricWordSlur = lyricSlur[voiceEntry.ParentVoice];
                                             // The slur is attached only if it got an end note and
@@ -54,7 +54,7 @@ namespace SolnoLor.MusicalScore.ScoreIO.MusicSymbolModules {
                                         }
                                         // if this is not a lyrics word on its own and this is the first lyrics entry
                                         // of a lyric word, start a new Slur
-                                        if (!voiceEntry.hasStartingSlur() && entry != entry.Word.Syllables.Last()) {
+                                        if (!voiceEntry.hasStartingSlur() && entry != entry.Word.Syllables.Last() && !lyricSlur.ContainsKey(voiceEntry.ParentVoice)) {
                                             Slur lyricWordSlur = new Slur();
                                             lyricWordSlur.StartNote = voiceEntry.Notes[0];
                                             // store Slur in map
