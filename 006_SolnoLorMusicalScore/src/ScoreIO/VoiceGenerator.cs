@@ -525,7 +525,7 @@ namespace SolnoLor.MusicalScore.ScoreIO
             var pitch = new Pitch(noteEnum, halfTone, accidental);
 
             var noteDurationClone = Fraction.createFromFraction(noteDuration);
-            if (filled == false && noteDurationClone.Denominator > 2 && noteHeadShape == Note.NoteHeadShape.NORMAL)
+            if (filled == false && noteDurationClone < new Fraction(1, 2, 0, true) && noteHeadShape == Note.NoteHeadShape.NORMAL)
             {
                 filled = true;
             }
@@ -1059,7 +1059,7 @@ namespace SolnoLor.MusicalScore.ScoreIO
                             {
                                 //override the open Tie Start information with new one, when first time use Tie create a new Tie end list
                                 int tieKey = findCurrentNoteInTieDict(currentNote);
-                                if (tieKey < 0)
+                                if (tieKey >= 0)
                                 {
                                     openTieDict.Remove(tieKey);
                                 }
