@@ -169,7 +169,7 @@ namespace SolnoLor.AudioIO
 
         public bool Equals(SheetSyncedAudioSampleSlice other)
         {
-            return other.ParentSample.Equals(ParentSample) && other.UnrolledTimestamp.Equals(UnrolledTimestamp);
+            return other.ParentSample.Equals(ParentSample) && object.Equals(other.UnrolledTimestamp ?? other.StartTimestamp, UnrolledTimestamp ?? StartTimestamp);
         }
     }
 
