@@ -94,7 +94,7 @@ namespace SolnoLor.MusicalScore.VoiceData.Expressions {
         /// Recognised marking texts, compared as whole strings without regard to case.
         /// </summary>
         private static readonly List<string> listInstantaniousDynamics = new List<string>(new[] {
-            "pppppp", "ppppp", "pppp", "ppp", "pp", "p", "ffffff", "fffff", "ffff", "fff", "ff", "f", "mf", "mp", "sf", "sp", "spp", "fp", "rf", "rfz", "sfz", "sffz", "fz"
+            "pppppp", "ppppp", "pppp", "ppp", "pp", "p", "ffffff", "fffff", "ffff", "fff", "ff", "f", "mf", "mp", "sf", "sfp", "sfpp", "fp", "rf", "rfz", "sfz", "sffz", "fz"
         });
 
         /// <summary>
