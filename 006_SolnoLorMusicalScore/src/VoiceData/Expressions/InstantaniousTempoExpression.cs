@@ -235,7 +235,7 @@ namespace SolnoLor.MusicalScore.VoiceData.Expressions
                     }
                 }
             }
-            for (int i = 0; i < AddonTempos.Count - 1; i++)
+            for (int i = 0; i < AddonTempos.Count; i++)
             {
                 AddonTempos[i] = AddonTempos[i].AsKey();
             }
