@@ -182,7 +182,7 @@ namespace SolnoLor.MusicalScore.VoiceData.Instructions
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return Line.GetHashCode();
         }
     }
 }
