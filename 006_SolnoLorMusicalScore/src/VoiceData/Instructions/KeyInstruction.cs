@@ -221,9 +221,9 @@ namespace SolnoLor.MusicalScore.VoiceData.Instructions {
 
         public static List<KeyInstruction> getAllPossibleMajorKeyInstructions() {
             List<KeyInstruction> ret = new List<KeyInstruction>();
-            // The loop runs while i is below 7, producing major keys for counts -7 through 6 in
-            // ascending order, fourteen in all.
-            for (short i = -7; i < 7; i++) {
+            // The loop runs while i is at most 7, producing major keys for counts -7 through 7 in
+            // ascending order, fifteen in all.
+            for (short i = -7; i <= 7; i++) {
                 KeyInstruction keyInstruction = new KeyInstruction(i, KeyEnum.major);
                 ret.Add(keyInstruction);
             }
@@ -263,7 +263,7 @@ namespace SolnoLor.MusicalScore.VoiceData.Instructions {
             return obj is KeyInstruction && this == (KeyInstruction)obj;
         }
         public override int GetHashCode() {
-            return base.GetHashCode();
+            return unchecked(((int)Key * 397) ^ Mode.GetHashCode());
         }
     }
 }
