@@ -58,7 +58,7 @@ namespace SolnoLor.MusicalScore.VoiceData.Instructions {
             return obj is RhythmInstruction && this == (RhythmInstruction)obj;
         }
         public override int GetHashCode() {
-            return base.GetHashCode();
+            return unchecked(this.numerator * 397 ^ this.denominator);
         }
     }
 }
