@@ -437,11 +437,12 @@ namespace SolnoLor.MusicalScore.VoiceData
         private void createBaseVoiceEntry(Fraction currentTimestamp, Fraction length, Voice baseVoice, Note baseNote,
             List<VoiceEntry> voiceEntries)
         {
-            VoiceEntry newVoiceEntry = new VoiceEntry(currentTimestamp, baseVoice, baseNote.ParentStaffEntry);
+            VoiceEntry newVoiceEntry = new VoiceEntry(Fraction.createFromFraction(currentTimestamp), baseVoice,
+                baseNote.ParentStaffEntry);
             Pitch pitch = new Pitch(baseNote.Pitch.FundamentalNote, baseNote.Pitch.Octave,
                 baseNote.Pitch.Accidental);
 
-            Note newNote = new Note(newVoiceEntry, null, length, pitch);
+            Note newNote = new Note(newVoiceEntry, null, Fraction.createFromFraction(length), pitch);
             newVoiceEntry.Notes.Add(newNote);
             voiceEntries.Add(newVoiceEntry);
         }
@@ -450,10 +451,10 @@ namespace SolnoLor.MusicalScore.VoiceData
         private void createAlteratedVoiceEntry(Fraction currentTimestamp, Fraction length, Voice baseVoice,
             Pitch higherPitch, AccidentalEnum alteration, List<VoiceEntry> voiceEntries)
         {
-            VoiceEntry newVoiceEntry = new VoiceEntry(currentTimestamp, baseVoice);
+            VoiceEntry newVoiceEntry = new VoiceEntry(Fraction.createFromFraction(currentTimestamp), baseVoice);
             Pitch pitch = new Pitch(higherPitch.FundamentalNote, higherPitch.Octave, alteration);
 
-            Note newNote = new Note(newVoiceEntry, null, length, pitch);
+            Note newNote = new Note(newVoiceEntry, null, Fraction.createFromFraction(length), pitch);
             newVoiceEntry.Notes.Add(newNote);
 
             voiceEntries.Add(newVoiceEntry);
