@@ -52,15 +52,14 @@ namespace SolnoLor.MusicalScoreVisualization.Drawing
         }
 
         /// <summary>
-        /// Thumbnail mode turns every overlay off. DrawSelectionEndSymbol is not assigned here and
-        /// keeps its earlier value, which defaults to false.
+        /// Thumbnail mode turns every overlay off.
         /// </summary>
         public void setForThumbmail()
         {
             DrawHighlights = false;
             DrawErrors = false;
             DrawSelectionStartSymbol = false;
-            DrawSelectionStartSymbol = false;
+            DrawSelectionEndSymbol = false;
             DrawCursors = false;
             DrawActivitySymbols = false;
             DrawScrollIndicator = false;
