@@ -75,6 +75,11 @@ namespace SolnoLor.MusicalScoreVisualization
                         continue; // occurs if note is invisible
                     }
                     
+                    if (currentNote.NoteTie != null && currentNote != currentNote.NoteTie.StartNote)
+                    {
+                        continue;
+                    }
+
                     float ipmScore = tone.getOverallIpmScore();
 
                     currentNote.State = NoteState.halfImpaired;
