@@ -33,6 +33,10 @@ namespace SolnoLor.MusicalScoreVisualization
 			float xUnitMargin = logic.RenderingManager.MainViewingRegion.UpperLeftPositionInUnits.X;
 			float xCursorInPixel = logic.RenderingManager.MainViewingRegion.transformPositionXToScreenCoordinates(upperCursorPoint.X);
 			float screenPixelWidth = logic.RenderingManager.MainViewingRegion.DisplaySizeInPixel.Width;
+			if (screenPixelWidth <= 0)
+			{
+				return;
+			}
 
 			// Example: a cursor at 1700 px on a 1000 px screen gives ratio 1.7, which takes two
 			// steps (1.1, then 0.5), so the view moves by 1.2 screen widths.
