@@ -81,9 +81,9 @@ namespace SolnoLor.MusicalScoreVisualization
 				return false;
 			}
 
-			timer.Change(0, timerFrequency);
 			iterationCounter = 0;
 			Animating = true;
+			timer.Change(0, timerFrequency);
 			return true;
 		}
 
@@ -96,6 +96,11 @@ namespace SolnoLor.MusicalScoreVisualization
 		{
 			lock (mainViewingRegion)
 			{
+				if (!Animating)
+				{
+					return;
+				}
+
 				iterationCounter++;
 
 				// end animation a few iterations after "finish-point"
