@@ -333,7 +333,7 @@ namespace SolnoLor.MusicalScoreVisualization
             {
                 repetitionActive = getFirstAndLastSystemFromSelection();
             }
-            else if (currentRepetition != null)
+            else if (currentRepetition != null && currentActiveBackJump != null)
             {
                 repetitionActive = getFirstAndLastSystemFromRepetition(currentRepetition);
             }
