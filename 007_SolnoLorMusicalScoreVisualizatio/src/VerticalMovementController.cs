@@ -84,9 +84,9 @@ namespace SolnoLor.MusicalScoreVisualization
             if (systemsInPage.Count > 0)
             {
                 MusicSystem lastSystemInPage = systemsInPage.Last();
-                // Indices and targets are always taken from the first page's system list. A system
-                // found on any other page has index -1 there.
-                int indexOfSystem = logic.GraphicalMusicSheet.MusicPages[0].MusicSystems.IndexOf(lastSystemInPage);
+                // Indices and targets are taken from the systems of all pages, in page order.
+                List<MusicSystem> allSystems = logic.GraphicalMusicSheet.MusicPages.SelectMany(p => p.MusicSystems).ToList();
+                int indexOfSystem = allSystems.IndexOf(lastSystemInPage);
                 // If the last visible system is fully shown, the step goes to the one after it. A
                 // partly cut-off system is shown again at the top.
                 if (psi.liesInsideBorders(lastSystemInPage.PositionAndShape))
@@ -96,7 +96,7 @@ namespace SolnoLor.MusicalScoreVisualization
 
                 // The index is clamped to the last system, so moving forward at the end of the
                 // sheet stays on the final system.
-                MusicSystem next = logic.GraphicalMusicSheet.MusicPages[0].MusicSystems[Math.Min(indexOfSystem, logic.GraphicalMusicSheet.MusicPages[0].MusicSystems.Count - 1)];
+                MusicSystem next = allSystems[Math.Min(indexOfSystem, allSystems.Count - 1)];
                 // The system is placed one eighth of the view height below the top edge. Example:
                 // with a view 80 units high, the target system's Y minus 10.
                 logic.RenderingManager.setYOffset(next.PositionAndShape.AbsolutePosition.Y - (logic.RenderingManager.MainViewingRegion.ViewRegionInUnits.Height / 8), true);
@@ -119,7 +119,8 @@ namespace SolnoLor.MusicalScoreVisualization
             if (systemsInPage.Count > 0)
             {
                 MusicSystem firstSystemInPage = systemsInPage.First();
-                int indexOfSystem = logic.GraphicalMusicSheet.MusicPages[0].MusicSystems.IndexOf(firstSystemInPage);
+                List<MusicSystem> allSystems = logic.GraphicalMusicSheet.MusicPages.SelectMany(p => p.MusicSystems).ToList();
+                int indexOfSystem = allSystems.IndexOf(firstSystemInPage);
                 // A fully shown first system steps back one more, so the previous system becomes
                 // reachable.
                 if (psi.liesInsideBorders(firstSystemInPage.PositionAndShape))
@@ -139,7 +140,7 @@ namespace SolnoLor.MusicalScoreVisualization
                 }
        
                 // Clamped at zero, so moving backward at the top stays on the first system.
-                MusicSystem previous = logic.GraphicalMusicSheet.MusicPages[0].MusicSystems[Math.Max(currentViewStart, 0)];
+                MusicSystem previous = allSystems[Math.Max(currentViewStart, 0)];
                 logic.RenderingManager.setYOffset(previous.PositionAndShape.AbsolutePosition.Y - (logic.RenderingManager.MainViewingRegion.ViewRegionInUnits.Height / 8), true);
             }
 
