@@ -46,11 +46,14 @@ namespace SolnoLor.Common.Algorithms.Controller
 				// Handle situation, when during a change another change happens
 				// this requires to update some end value parameters.
 
-				startValue = currentValue;
-				startSpeed = 0;
-				this.expectedValue = expectedValue;
-				currentTime = 0;
-				recalculateAcceleration = true;
+				lock (this)
+				{
+					startValue = currentValue;
+					startSpeed = 0;
+					this.expectedValue = expectedValue;
+					currentTime = 0;
+					recalculateAcceleration = true;
+				}
 
 				startControlling();
 			}
@@ -79,7 +82,7 @@ namespace SolnoLor.Common.Algorithms.Controller
 			{
 				// if the wanted position has been reached, stop the ticker, 
 				// because we have reached our position we want
-				if (System.Math.Abs(currentValue - expectedValue) < precision)
+				if (!valueSetDirectly && System.Math.Abs(currentValue - expectedValue) < precision)
 				{
 					stopControlling();
 					return;
