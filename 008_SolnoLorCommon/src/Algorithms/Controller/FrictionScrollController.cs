@@ -94,6 +94,8 @@ namespace SolnoLor.Common.Algorithms.Controller
 		{
 			run = false;
 			startTicking();
+			tickerThread.Wait();
+			tickerRunning.Dispose();
 		}
 
 
