@@ -50,9 +50,9 @@ namespace SolnoLor.Common.Algorithms.Controller
 				// if the change is too less, don't do a change
 				if (Math.Abs(this.expectedValue - expectedValue) > precision)
 				{
-					// The transition starts from the previous target, not from the current
-					// position. A target change during a transition jumps to a new curve.
-					startValue = this.expectedValue;
+					// The transition starts from the current position, so a target change
+					// during a transition continues smoothly on a new curve.
+					startValue = currentValue;
 					this.expectedValue = expectedValue;
 					// start a transition
 					curIteration = 0;
