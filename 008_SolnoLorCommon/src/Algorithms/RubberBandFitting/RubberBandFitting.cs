@@ -178,9 +178,9 @@ namespace SolnoLor.Common.Algorithms.RubberBandFitting
 					}
 				}
 
-				// With no neighbours, fittingNodeCount is 0 and the division gives NaN. A NaN
-				// energy never wins the comparison, so the node falls back to X = 0.
-				positionSrpingEnergy = (_springConstantX) * Math.Abs(proportionSum / fittingNodeCount);
+				// With no neighbours, fittingNodeCount is 0, so there is no spring energy and
+				// only the function energy decides the position.
+				positionSrpingEnergy = fittingNodeCount == 0 ? 0 : (_springConstantX) * Math.Abs(proportionSum / fittingNodeCount);
 
 				// This is 0 at the node's own function maximum and grows as the Y value drops,
 				// scaled by the global maximum.
