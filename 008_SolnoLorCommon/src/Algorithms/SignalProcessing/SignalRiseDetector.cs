@@ -323,8 +323,8 @@ namespace SolnoLor.Common.Algorithms.SignalProcessing
 
 
 		/// <summary>
-		/// This clears the detection state. A pending riseCandidate and LevelSignal are left
-		/// untouched.
+		/// This clears the detection state, including a pending riseCandidate. LevelSignal is
+		/// left untouched.
 		/// </summary>
 		public void reset()
 		{
@@ -332,6 +332,7 @@ namespace SolnoLor.Common.Algorithms.SignalProcessing
 			afterTriggerBlockCounter = 0;
 			levelReductionCounter = 0;
 			eventOutputDelayCounter = 0;
+			riseCandidate = null;
 
 			copyToLongTimeBufferCounter = 0;
 			levelBuffer.Clear();
