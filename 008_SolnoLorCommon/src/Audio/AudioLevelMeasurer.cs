@@ -50,10 +50,10 @@ namespace SolnoLor.Common.Audio
         /// </summary>
         public void calculateLevel(short[] audioData)
         {
-            short max = 0;
+            int max = 0;
             foreach (var sample in audioData)
             {
-                max = (short)Math.Max((double)max, Math.Abs((double)sample));
+                max = (int)Math.Max((double)max, Math.Abs((double)sample));
             }
 
             if (max > 0)
