@@ -129,8 +129,12 @@ namespace SolnoLor.Common.Audio
             // null also removes the measurer from DataReceived.
             set
             {
+                bool wasActive = this.levelMeasurer.AudioSourceLevelChanged != null;
                 this.levelMeasurer.AudioSourceLevelChanged = value;
-                this.measureAudioLevel(value != null);
+                if (wasActive != (value != null))
+                {
+                    this.measureAudioLevel(value != null);
+                }
             }
         }
 
@@ -149,6 +153,8 @@ namespace SolnoLor.Common.Audio
                 if (this.audioSource != null)
                 {
                     this.audioSource.DataReceived -= this.dataReceived;
+                    this.stopCapturing();
+                    this.audioSource.Dispose();
                 }
 
                 this.audioSource = factory.createAudioInput(name, chunkSize, samplingFrequency);
@@ -156,6 +162,11 @@ namespace SolnoLor.Common.Audio
                 if (this.audioSource != null)
                 {
                     this.audioSource.DataReceived += this.dataReceived;
+                    if (this.dataReceivedDelegate != null)
+                    {
+                        this.startCapturing();
+                    }
+
                     selectedName = this.audioSource.Name;
                     return true;
                 }
