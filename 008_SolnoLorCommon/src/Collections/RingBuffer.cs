@@ -101,7 +101,9 @@ namespace SolnoLor.Common.Collections {
         }
 
         public T[] getBufferCopy() {
-            return this.data.ToArray();
+            lock (data) {
+                return this.data.ToArray();
+            }
         }
 
         public void Clear() {
