@@ -110,7 +110,10 @@ namespace SolnoLor.Common.Collections
             }
             while (node != null);
 
-            this.List.AddLast(valueToAdd);
+            if (addItem)
+            {
+                this.List.AddLast(valueToAdd);
+            }
         }
 
         /// <summary>
@@ -149,7 +152,7 @@ namespace SolnoLor.Common.Collections
             var node = this.List.First;
             float averageVal = 0;
 
-            while (node.Next != null)
+            while (node != null)
             {
                 if (count >= startIndex)
                 {
