@@ -303,16 +303,16 @@ namespace SolnoLor.Common.DataObjects
 					nearestUpperFraction.Numerator++;
 				}
 
-				if (numerator > denominator)
+				if (numerator != 0)
 				{
 					Fraction nearestLowerFraction = new Fraction(numerator - 1, denominator, wholeValue);
 					while (nearestLowerFraction.Denominator > maxAllowedDenominator) {
 						nearestLowerFraction.Numerator--;
 					}
 
-					// The candidate with the smaller denominator wins, and on a tie the upper one
-					// is returned.
-					if (nearestLowerFraction.Denominator < nearestUpperFraction.Denominator) {
+					// The nearer candidate wins. On a tie the upper one is returned, and so it is
+					// when the lower one has fallen to zero, which is no length.
+					if (nearestLowerFraction.RealValue != 0 && minus(this, nearestLowerFraction) < minus(nearestUpperFraction, this)) {
 						return nearestLowerFraction;
 					}
 				}
@@ -453,7 +453,16 @@ namespace SolnoLor.Common.DataObjects
 
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			// Hashes the reduced expanded value, so fractions that compare equal share a hash.
+			int n = wholeValue * denominator + numerator;
+			int d = denominator;
+			if (n == 0 || d == 0) return 0;
+			if (d < 0) {
+				n = -n;
+				d = -d;
+			}
+			int g = greatestCommonDenominator(System.Math.Abs(n), d);
+			return unchecked((n / g) * 31 + (d / g));
 		}
 
 		public static Fraction multiply(Fraction f1, Fraction f2)
