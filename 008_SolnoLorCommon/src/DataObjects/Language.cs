@@ -10,6 +10,8 @@ namespace SolnoLor.Common.DataObjects
 		{
 			this.type = type;
 			this.name = name;
+			Type = (int)type;
+			Name = name;
 		}
 
 		public enum LanguageType
