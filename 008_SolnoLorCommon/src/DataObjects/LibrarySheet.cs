@@ -265,7 +265,7 @@ namespace SolnoLor.Common.DataObjects
 				if (InstrumentList is List<LibrarySheetInstrument>)
 					((List<LibrarySheetInstrument>)InstrumentList).Sort();
 
-				foreach (var instrument in InstrumentList)
+				foreach (var instrument in InstrumentList ?? Enumerable.Empty<LibrarySheetInstrument>())
 				{
 					if (firstInstrument)
 					{
