@@ -125,16 +125,17 @@ namespace SolnoLor.Common.DataObjects {
         }
 
         /// <summary>
-        /// Moves factor positions forward in enumValues; stepping past the last member wraps once
-        /// to the start and raises the octave by one.
+        /// Moves factor positions forward in enumValues; each step past the last member wraps to
+        /// the start and raises the octave by one.
         /// </summary>
         private Pitch getHigherPitchByTransposeFactor(int factor) {
             int pos = Array.IndexOf(enumValues, fundamentalNote);
             short newOctave = octave;
             NoteEnum newNote;
             if (pos + factor > enumValues.Length - 1) {
-                newNote = enumValues[pos + factor - enumValues.Length];
-                newOctave++;
+                int octaveShift = 0;
+                newNote = enumValues[wrapAroundCheck(pos + factor, ref octaveShift, enumValues.Length)];
+                newOctave += (short)octaveShift;
             } else {
                 newNote = enumValues[pos + factor];
             }
@@ -147,16 +148,17 @@ namespace SolnoLor.Common.DataObjects {
 
 
         /// <summary>
-        /// Mirror of the upward case: steps back factor positions, wrapping once from the first
-        /// member to the end and lowering the octave by one.
+        /// Mirror of the upward case: steps back factor positions, each wrap from the first
+        /// member to the end lowering the octave by one.
         /// </summary>
         private Pitch getLowerPitchByTransposeFactor(int factor) {
             int pos = Array.IndexOf(enumValues, fundamentalNote);
             short newOctave = octave;
             NoteEnum newNote;
             if (pos - factor < 0) {
-                newNote = enumValues[enumValues.Length + pos - factor];
-                newOctave--;
+                int octaveShift = 0;
+                newNote = enumValues[wrapAroundCheck(pos - factor, ref octaveShift, enumValues.Length)];
+                newOctave += (short)octaveShift;
             } else {
                 newNote = enumValues[pos - factor];
             }
@@ -329,20 +331,23 @@ namespace SolnoLor.Common.DataObjects {
 
         /// <summary>
         /// Respells this instance in place and keeps halfTone. Flats move to the previous member
-        /// and sharps to the next. The new accidental is halfTone minus the new note's halftone at
-        /// the unchanged octave. NONE is left as it is. Equality reads note and accidental, so the
-        /// changed pitch no longer equals pitches it matched before.
+        /// and sharps to the next. The new accidental is halfTone minus the new note's halftone in
+        /// its octave, which moves by one when the step wraps past B or C. NONE is left as it is.
+        /// Equality reads note and accidental, so the changed pitch no longer equals pitches it
+        /// matched before.
         /// </summary>
         public void doEnharmonicChange() {
             switch (accidental) {
                 case AccidentalEnum.DOUBLEFLAT:
                 case AccidentalEnum.FLAT:
                     fundamentalNote = getPreviousFundamentalNote(fundamentalNote);
+                    if (fundamentalNote == enumValues[enumValues.Length - 1]) octave--;
                     accidental = (AccidentalEnum)(halfTone - ((int)fundamentalNote + (octave + xmlOctaveDifference) * 12));
                     break;
                 case AccidentalEnum.SHARP:
                 case AccidentalEnum.DOUBLESHARP:
                     fundamentalNote = getNextFundamentalNote(fundamentalNote);
+                    if (fundamentalNote == enumValues[0]) octave++;
                     accidental = (AccidentalEnum)(halfTone - ((int)fundamentalNote + (octave + xmlOctaveDifference) * 12));
                     break;
 
@@ -421,7 +426,7 @@ namespace SolnoLor.Common.DataObjects {
         }
 
         public override int GetHashCode() {
-            return base.GetHashCode();
+            return ((int)fundamentalNote * 31 + octave) * 31 + (int)accidental;
         }
     }
 
