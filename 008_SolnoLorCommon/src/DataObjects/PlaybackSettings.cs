@@ -16,10 +16,11 @@ namespace SolnoLor.Common.DataObjects {
         double beatRealValue;
 
         /// <summary>
-        /// Leaves every field at zero, including beatRealValue, which only the two-argument
-        /// constructor sets.
+        /// Leaves every field at zero except beatRealValue, which is set to a quarter as in the
+        /// two-argument constructor.
         /// </summary>
         public PlaybackSettings() {
+            this.beatRealValue = 0.25; // so far only quarter notes are supported!
         }
 
         public PlaybackSettings(Fraction rhythm, float beatsPerMinute) {
@@ -83,9 +84,8 @@ namespace SolnoLor.Common.DataObjects {
 
             realvalue = (int)Math.Round((fractionalValue / (1.0f / fractionPrecision)) / 4);
 
-            // Any positive time keeps a remainder of at least one unit, even when it is a whole
-            // number of beats.
-            if (realvalue == 0 && milliseconds > 0) realvalue = 1;
+            // Any positive time shorter than one beat keeps a remainder of at least one unit.
+            if (realvalue == 0 && milliseconds > 0 && framesPerBeat < 1) realvalue = 1;
 
 
             res.add(new Fraction(realvalue, fractionPrecision, 0, true));
