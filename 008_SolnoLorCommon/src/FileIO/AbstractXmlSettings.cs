@@ -85,9 +85,8 @@ namespace SolnoLor.Common.FileIO
             try
             {
                 // Backslashes become slashes so both separator styles work. A leading separator
-                // gives an empty first segment, and Element("") throws; the catch then logs it and
-                // returns null.
-                xpath = xpath.Replace("\\", "/");
+                // is dropped so it does not give an empty first segment.
+                xpath = xpath.Replace("\\", "/").TrimStart('/');
                 string[] elements = xpath.Split(new char[] { '/' });
 
                 var element = startElement;
@@ -125,7 +124,7 @@ namespace SolnoLor.Common.FileIO
         {
             try
             {
-                xpath = xpath.Replace("\\", "/");
+                xpath = xpath.Replace("\\", "/").TrimStart('/');
                 string[] elements = xpath.Split(new char[] { '/' });
 
                 var element = startElement;
@@ -193,7 +192,7 @@ namespace SolnoLor.Common.FileIO
         {
             try
             {
-                xpath = xpath.Replace("\\", "/");
+                xpath = xpath.Replace("\\", "/").TrimStart('/');
                 string[] elements = xpath.Split(new char[] { '/' });
 
                 var element = startElement;
