@@ -15,8 +15,11 @@ namespace GalmeTix.FileIO
             {
                 WebRequest request = WebRequest.Create(this.MusicXmlUri);
                 (request as HttpWebRequest).UserAgent = "PracticeBird";
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-                response.GetResponseStream().CopyTo(this);
+                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+                using (Stream responseStream = response.GetResponseStream())
+                {
+                    responseStream.CopyTo(this);
+                }
                 Position = 0;
             }
         }
