@@ -1,5 +1,7 @@
+using System;
 using System.IO;
 using System.IO.Compression;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 
@@ -16,8 +18,9 @@ namespace GalmeTix.FileIO
         public static XDocument extractSheetFromMxl(Stream filestream)
         {
             XDocument filexml = null;
-            ZipArchive mxl = new ZipArchive
-                (filestream);
+            using (ZipArchive mxl = new ZipArchive
+                (filestream, ZipArchiveMode.Read, true))
+            {
             foreach (ZipArchiveEntry entry in mxl.Entries)
             {
                 string filename = entry.FullName;
@@ -31,11 +34,14 @@ namespace GalmeTix.FileIO
                 {
                     continue;
                 }
-                Stream stream = entry.Open();
                 MemoryStream memory = new MemoryStream();
-                stream.CopyTo(memory);
+                using (Stream stream = entry.Open())
+                {
+                    stream.CopyTo(memory);
+                }
                 filexml = loadXDocument(memory);
                 break;
+            }
             }
             return filexml;
         }
@@ -67,7 +73,7 @@ namespace GalmeTix.FileIO
         {
             // Ignore all lines until the '>' closing tag of the '<!DOCTPYE' opening tag is reached.
             stream.Position = 0;
-            StreamReader sr = new StreamReader(stream);
+            StreamReader sr = new StreamReader(stream, detectDeclaredEncoding(stream));
             MemoryStream readerMem = new MemoryStream();
             StreamWriter sw = new StreamWriter(readerMem);
             bool changedEncoding = false;
@@ -133,6 +139,26 @@ namespace GalmeTix.FileIO
             sw.Flush();
             readerMem.Position = 0;
             return readerMem;
+        }
+
+        private static Encoding detectDeclaredEncoding(Stream stream)
+        {
+            byte[] head = new byte[256];
+            int read = stream.Read(head, 0, head.Length);
+            stream.Position = 0;
+            string text = Encoding.ASCII.GetString(head, 0, read);
+            Match match = Regex.Match(text, "encoding=[\"']([A-Za-z0-9._:-]+)[\"']");
+            if (match.Success)
+            {
+                try
+                {
+                    return Encoding.GetEncoding(match.Groups[1].Value);
+                }
+                catch (ArgumentException)
+                {
+                }
+            }
+            return Encoding.UTF8;
         }
     }
 }
