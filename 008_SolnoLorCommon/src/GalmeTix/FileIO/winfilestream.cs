@@ -47,7 +47,7 @@ namespace GalmeTix.FileIO
         }
         public long seek(long offset, SeekOrigin origin)
         {
-            if (!fileStream.CanRead)
+            if (!fileStream.CanSeek)
             {
                 open();
             }
