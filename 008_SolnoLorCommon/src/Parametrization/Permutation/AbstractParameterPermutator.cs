@@ -32,7 +32,10 @@ namespace SolnoLor.Common.Parametrization.Permutation
         public Parameters GetParametersCopy()
         {
             Parameters copy = new Parameters();
-            copy.copy(parameters);
+            lock (parameters)
+            {
+                copy.copy(parameters);
+            }
             return copy;
         }
 
