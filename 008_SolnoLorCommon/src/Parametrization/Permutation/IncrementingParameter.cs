@@ -44,10 +44,10 @@ namespace SolnoLor.Common.Parametrization.Permutation
         public bool increment() 
         {
             bool overflow = false;
-            actualValue += step;
-            // Values are accumulated doubles, so a bound such as max = 1.0 with step 0.1 can be
-            // missed because of rounding.
-            if (actualValue > max) 
+            actualValue = (double)((decimal)actualValue + (decimal)step);
+            // Values are accumulated as decimals, so a bound such as max = 1.0 with step 0.1 is
+            // reached exactly.
+            if ((decimal)actualValue > (decimal)max) 
             {
                 // Example: min 1, step 2, max 5 gives 3, 5, then wraps to 1 and reports overflow.
                 actualValue = min; //start on min again, this is also equivalent to a carry on
