@@ -138,7 +138,7 @@ namespace SolnoLor.Common.PracticeSessions
 
         public override string ToString()
         {
-            return string.Format("[SessionEntry: {3}\n   PlaybackEntries=[{0}]\n   RecordEntries=[{1}]\n   FeedbackEntries=[{2}]]", string.Join(";", PlaybackEntries), string.Join(";", RecordEntries), string.Join(";", IpmEntries), base.ToString());
+            return string.Format("[SessionEntry: {3}\n   PlaybackEntries=[{0}]\n   RecordEntries=[{1}]\n   FeedbackEntries=[{2}]]", string.Join(";", PlaybackEntries ?? new List<PlaybackEntry>()), string.Join(";", RecordEntries ?? new List<RecordEntry>()), string.Join(";", IpmEntries ?? new List<PsIpmResult>()), base.ToString());
         }
 
         // not uploaded, not downloaded
@@ -191,6 +191,7 @@ namespace SolnoLor.Common.PracticeSessions
                 currentInterruption.Notes = interruptionReason;
             }
             Interruptions.Add(currentInterruption);
+            currentInterruption = null;
         }
 
         public void addIpmResult(PsIpmResult ipmResult)
@@ -217,9 +218,16 @@ namespace SolnoLor.Common.PracticeSessions
         public static Practice toServerPractice(PsPractice psPractice)
         {
             List<IpmResult> feedbackResults = new List<IpmResult>();
-            foreach (PsIpmResult ipmResult in psPractice.IpmEntries)
+            if (psPractice.IpmEntries == null)
             {
-                feedbackResults.Add(ipmResult.toIpmResult());
+                feedbackResults.AddRange(psPractice.IpmResults);
+            }
+            else
+            {
+                foreach (PsIpmResult ipmResult in psPractice.IpmEntries)
+                {
+                    feedbackResults.Add(ipmResult.toIpmResult());
+                }
             }
 
             // The new Practice shares the session's Interruptions list instead of copying it, so
