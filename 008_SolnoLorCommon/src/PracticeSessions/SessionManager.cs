@@ -124,6 +124,7 @@ namespace SolnoLor.Common.PracticeSessions
 
             // A fresh timer ticks every second; removing the handler before adding it keeps it
             // subscribed only once.
+            timer?.Dispose();
             timer = new Timer(TimeChangedUpdateInterval);
             timer.Elapsed -= handleTimeUpdateDelegate;
             timer.Elapsed += handleTimeUpdateDelegate;
@@ -171,7 +172,7 @@ namespace SolnoLor.Common.PracticeSessions
                 cleanedPractices.Add(PsPractice.toServerPractice(practice));
             });
 
-            if (foundFaultyPractice) return null;
+            if (foundFaultyPractice || CurrentSession == null) return null;
 
             CurrentSession.Practices = cleanedPractices;
 
@@ -300,6 +301,7 @@ namespace SolnoLor.Common.PracticeSessions
             if (client.PitchMonitorEnabled && currentIpmResult == null)
             {
                 currentIpmResult = new PsIpmResult(DateTime.UtcNow, client.CurrentMusicSheet.UserStartTempoInBPM);
+                currentIpmResultPracticeId = CurrentPractice?.Id;
                 if (CurrentPractice?.IpmEntries?.Contains(currentIpmResult) == false) CurrentPractice?.IpmEntries.Add(currentIpmResult);
             }
 
