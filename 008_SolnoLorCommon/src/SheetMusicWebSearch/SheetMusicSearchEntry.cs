@@ -98,7 +98,12 @@ namespace SolnoLor.Common.SheetMusicWebSearch
                     // object; anything else ends in the catch below.
                     WebException error = (WebException)e.Error;
                     string errorDescription = "Download failed:\n\nServer response from Pelledex:";
-                    string responseStream = new StreamReader(error.Response.GetResponseStream()).ReadToEnd();
+                    string responseStream;
+                    using (WebResponse response = error.Response)
+                    using (StreamReader reader = new StreamReader(response.GetResponseStream()))
+                    {
+                        responseStream = reader.ReadToEnd();
+                    }
                     var errors = ((dynamic)JsonConvert.DeserializeObject(responseStream))["errors"];
                     Dictionary<string, string> errorDict = errors.ToObject<Dictionary<string, string>>();
                     // Only the first error entry is reported, with its first letter upper-cased.
