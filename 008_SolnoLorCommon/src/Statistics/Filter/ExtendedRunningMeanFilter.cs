@@ -35,7 +35,7 @@ namespace SolnoLor.Common.Statistics.Filter
             }
             // Expands the mean of (x - Mean)^2 into sums of squares and values, giving the
             // population variance over the window.
-            Variance = (quadrSum - 2*Mean*sum + Mean*Mean*kernel.Count)/kernel.Count;
+            Variance = Math.Max(0.0, (quadrSum - 2*Mean*sum + Mean*Mean*kernel.Count)/kernel.Count);
             Std = Math.Sqrt(Variance);
             return Mean;
         }
