@@ -147,7 +147,7 @@ namespace SolnoLor.Common.Strings
                     // occur as whole words.
                     foreach (KeyValuePair<string, T> keyValuePair in decoder.OrderByDescending(kvp => kvp.Key.Length))
                     {
-                        if (Regex.IsMatch(keyString, @"\b" + keyValuePair.Key + @"\b"))
+                        if (Regex.IsMatch(keyString, @"\b" + Regex.Escape(keyValuePair.Key) + @"\b"))
                         {
                             ret = keyValuePair.Value;
                             return true;
@@ -182,7 +182,7 @@ namespace SolnoLor.Common.Strings
                 {
                     foreach (KeyValuePair<string, T> keyValuePair in decoder.OrderByDescending(kvp => kvp.Key.Length))
                     {
-                        if (Regex.IsMatch(keyString, @"\b" + keyValuePair.Key + @"\b"))
+                        if (Regex.IsMatch(keyString, @"\b" + Regex.Escape(keyValuePair.Key) + @"\b"))
                         {
                             ret = keyValuePair.Value;
                             return true;
@@ -220,7 +220,7 @@ namespace SolnoLor.Common.Strings
                 // OrderByDescending is stable, so keys of equal length keep their sequence order.
                 foreach (KeyValuePair<string, T> keyValuePair in decoder.OrderByDescending(kvp => kvp.Key.Length))
                 {
-                    if (Regex.IsMatch(keyString, @"\b" + keyValuePair.Key + @"\b"))
+                    if (Regex.IsMatch(keyString, @"\b" + Regex.Escape(keyValuePair.Key) + @"\b"))
                     {
                         ret = keyValuePair.Value;
                         return true;
@@ -252,7 +252,7 @@ namespace SolnoLor.Common.Strings
             {
                 foreach (var t in decoder.OrderByDescending(kvp => kvp.Item1.Length))
                 {
-                    if (Regex.IsMatch(keyString, @"\b" + t.Item1 + @"\b"))
+                    if (Regex.IsMatch(keyString, @"\b" + Regex.Escape(t.Item1) + @"\b"))
                     {
                         ret = t.Item2;
                         return true;
