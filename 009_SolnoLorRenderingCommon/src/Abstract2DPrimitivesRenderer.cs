@@ -306,9 +306,9 @@ namespace SolnoLor.RenderingCommon
                     if (backbuffers.ContainsKey(backBufferImageId))
                     {
                         BackBuffer backbuffer = backbuffers[backBufferImageId];
-                        // The old image is disposed and removed before a new one is made, but its
-                        // bytes are not subtracted from the used memory count here.
-                        disposeBackbuffer(backbuffer);
+                        // The old image is disposed and removed before a new one is made, and its
+                        // bytes are subtracted from the used memory count here.
+                        CurrentlyUsedImageMemoryInBytes -= disposeBackbuffer(backbuffer);
                         backbuffers.Remove(backBufferImageId);
                     }
 
