@@ -307,9 +307,9 @@ namespace SolnoLor.RenderingCommon
                 {
                     if (!autoScrollY)
                     {
-                        // Re-seeds the Y controller directly when not auto scrolling, which stops
-                        // it from animating away.
-                        scrollControllerY.setDirectly(offsetY);
+                        // Keeps the Y auto controller's current value in step so a later animation
+                        // starts from here.
+                        scrollControllerY.setOnlyCurrentValueDirectly(offsetY);
                     }
                 }
             }
