@@ -136,18 +136,22 @@ namespace SolnoLor.RenderingCommon {
         /// reports cause no repaint.
         /// </summary>
         protected virtual void horizontalViewportChanged(float offsetX, float rangeX) {
-            if (this.mainViewingRegion.UpperLeftPositionInUnits.X != offsetX || this.mainViewingRegion.WidthInUnits != rangeX) {
-                this.mainViewingRegion.UpperLeftPositionInUnits = new PointF_2D(offsetX, this.mainViewingRegion.UpperLeftPositionInUnits.Y);
-                this.mainViewingRegion.WidthInUnits = rangeX;
-                redraw();
+            lock (mainViewingRegion) {
+                if (this.mainViewingRegion.UpperLeftPositionInUnits.X != offsetX || this.mainViewingRegion.WidthInUnits != rangeX) {
+                    this.mainViewingRegion.UpperLeftPositionInUnits = new PointF_2D(offsetX, this.mainViewingRegion.UpperLeftPositionInUnits.Y);
+                    this.mainViewingRegion.WidthInUnits = rangeX;
+                    redraw();
+                }
             }
         }
 
         protected virtual void verticalViewportChanged(float offsetY, float rangeY) {
-            if (this.mainViewingRegion.UpperLeftPositionInUnits.Y != offsetY || this.mainViewingRegion.HeightInUnits != rangeY) {
-				this.mainViewingRegion.UpperLeftPositionInUnits = new PointF_2D(this.mainViewingRegion.UpperLeftPositionInUnits.X, offsetY);
-                this.mainViewingRegion.HeightInUnits = rangeY;
-                redraw();
+            lock (mainViewingRegion) {
+                if (this.mainViewingRegion.UpperLeftPositionInUnits.Y != offsetY || this.mainViewingRegion.HeightInUnits != rangeY) {
+					this.mainViewingRegion.UpperLeftPositionInUnits = new PointF_2D(this.mainViewingRegion.UpperLeftPositionInUnits.X, offsetY);
+                    this.mainViewingRegion.HeightInUnits = rangeY;
+                    redraw();
+                }
             }
         }
 
@@ -192,8 +196,9 @@ namespace SolnoLor.RenderingCommon {
                                 if (this.tryAgainToRenderCount < 5) {
                                     this.tryAgainToRenderCount++;
                                     Task t = new Task(() => {
-                                        EventWaitHandle dontWait = new EventWaitHandle(false, EventResetMode.AutoReset);
-                                        dontWait.WaitOne(300);
+                                        using (EventWaitHandle dontWait = new EventWaitHandle(false, EventResetMode.AutoReset)) {
+                                            dontWait.WaitOne(300);
+                                        }
                                         redraw();
                                     });
                                     t.Start();
@@ -217,6 +222,7 @@ namespace SolnoLor.RenderingCommon {
                     // later redraws.
                     MethodBase mb = MethodInfo.GetCurrentMethod();
                     Logger.DefaultLogger.logError(LogLevel.Debug, mb.DeclaringType.Name + ": " + mb.Name, ex);
+                    this.renderingFinished.Set();
                 }
             }
         }
