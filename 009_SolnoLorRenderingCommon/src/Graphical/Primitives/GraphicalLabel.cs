@@ -33,9 +33,9 @@ namespace SolnoLor.RenderingCommon.Graphical.Primitives {
 			}
             const float verySmallOverhangFactor = (float) 0.1;
             
-            // Splitting on both '\r' and '\n' turns a "\r\n" break into an empty extra entry, so
-            // "a\r\nb" counts as three lines of height.
-            TextLines = Label.Text.Split('\r', '\n');
+            // A "\r\n" pair counts as a single break, as does a lone '\r' or '\n', so
+            // "a\r\nb" counts as two lines of height.
+            TextLines = Label.Text.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
             int lines = TextLines.Length;
             float maxLineWidth = 0;
 
