@@ -169,6 +169,12 @@ namespace AndroidCommons
 
         protected override void dispose()
         {
+            if (_view != null)
+            {
+                _view.Touch -= ViewOnTouch;
+                _view.Click -= ViewOnClick;
+                _view.LongClick -= ViewOnLongClick;
+            }
         }
     }
 }
