@@ -37,9 +37,11 @@ namespace AndroidCommons
                 // An existing user file always wins over the bundled default.
                 if (File.Exists(settingsFilePath))
                 {
-                    FileStream inStream = File.OpenRead(settingsFilePath);
-                    XDocument xDoc = XDocument.Load(inStream);
-                    inStream.Close();
+                    XDocument xDoc;
+                    using (FileStream inStream = File.OpenRead(settingsFilePath))
+                    {
+                        xDoc = XDocument.Load(inStream);
+                    }
 
                     Logger.DefaultLogger.log(LogLevel.Info, "AndroidSettings.RetrieveAndroidSettingsFile",
                         "Successfully read settings xml");
@@ -62,7 +64,7 @@ namespace AndroidCommons
 
                 return defaultDoc;
             }
-            catch (Java.Lang.Exception e)
+            catch (Exception e)
             {
                 Logger.DefaultLogger.logError(LogLevel.Error, "AndroidSettings.RetrieveAndroidSettingsFile",
                     "Error reading settings xml", e);
@@ -123,9 +125,8 @@ namespace AndroidCommons
             bool allSuccessful = true;
             foreach (var kvPair in xmlDocDict)
             {
-                // Because of short-circuit evaluation, files after the first failure are not
-                // saved.
-                allSuccessful = allSuccessful && saveSingleXMLFile(kvPair.Value, kvPair.Key);
+                // Every file is saved, even after an earlier failure.
+                allSuccessful = saveSingleXMLFile(kvPair.Value, kvPair.Key) && allSuccessful;
             }
 
             return allSuccessful;
