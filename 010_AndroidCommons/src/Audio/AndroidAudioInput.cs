@@ -203,6 +203,10 @@ namespace AndroidCommons.Audio
         {
             this._run = false;
             this._isRunningHandle.Set();
+            if (this._record.RecordingState == RecordState.Recording) {
+                this._record.Stop();
+            }
+            this._record.Release();
             this._record.Dispose();
         }
 

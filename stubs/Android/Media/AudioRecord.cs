@@ -70,6 +70,8 @@ namespace Android.Media
             return read;
         }
 
+        public void Release() => Stop();
+
         public override void Dispose() => Stop();
 
         /// <summary>The first channel of a 16-bit PCM WAV file at the given rate (linear interpolation).</summary>
