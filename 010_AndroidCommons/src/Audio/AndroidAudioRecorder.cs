@@ -40,6 +40,9 @@ namespace AndroidCommons.Audio
         protected int _outputBufferIndex;
         protected byte[] _outData;
 
+        private readonly object _taskLock = new object();
+        private Task _lastTask = Task.CompletedTask;
+
         /// <summary>
         /// The ADTS header below is fixed to 22.05 kHz mono AAC LC, so other rates or channel
         /// counts give headers that do not match the audio.
@@ -81,16 +84,36 @@ namespace AndroidCommons.Audio
             Buffer.BlockCopy(data, 0, samples, 0, samples.Length);
             _sumBytes += samples.Length;
 
-            // Encoding runs on a task per chunk, so several chunks can reach the codec at the same
-            // time and in any order.
-            new Task(() => {
-                SaveToFile(samples);
-            }).Start();
+            // Encoding runs on a task per chunk, chained so chunks reach the codec one at a time
+            // and in order.
+            lock (_taskLock)
+            {
+                _lastTask = _lastTask.ContinueWith(t => {
+                    SaveToFile(samples);
+                }, TaskScheduler.Default);
+            }
             
         }
 
         public void Dispose()
         {
+            lock (_taskLock)
+            {
+                _lastTask.Wait();
+            }
+
+            if (_encoder != null && _fileStream != null)
+            {
+                try
+                {
+                    drainEncoder();
+                }
+                catch (Exception ex)
+                {
+                    Logger.DefaultLogger.logError(LogLevel.ERR, "AndroidAudioRecorder.Dispose", ex);
+                }
+            }
+
             if (_fileStream != null)
             {
                 _fileStream.Flush();
@@ -139,7 +162,10 @@ namespace AndroidCommons.Audio
                         _outputBuffer.Position(_bufferInfo.Offset);
                         _outputBuffer.Get(_outData, 7, _bufferInfo.Size);
 
-                        _fileStream.Write(_outData, 0, outBitsSize);
+                        if ((_bufferInfo.Flags & MediaCodecBufferFlags.CodecConfig) == 0)
+                        {
+                            _fileStream.Write(_outData, 0, outBitsSize);
+                        }
                         _encoder.ReleaseOutputBuffer(_outputBufferIndex, false);
                         _outputBufferIndex = _encoder.DequeueOutputBuffer(_bufferInfo, 0);
                     }
@@ -150,6 +176,41 @@ namespace AndroidCommons.Audio
             {
                 Logger.DefaultLogger.logError(LogLevel.ERR, "AndroidAudioRecorder.SaveToFile", ex);
             }
+        }
+
+        private void drainEncoder()
+        {
+            _inputBufferIndex = _encoder.DequeueInputBuffer(-1);
+            if (_inputBufferIndex >= 0)
+            {
+                _encoder.QueueInputBuffer(_inputBufferIndex, 0, 0, 0, MediaCodecBufferFlags.EndOfStream);
+            }
+
+            _bufferInfo = new MediaCodec.BufferInfo();
+            while ((_bufferInfo.Flags & MediaCodecBufferFlags.EndOfStream) == 0)
+            {
+                _outputBufferIndex = _encoder.DequeueOutputBuffer(_bufferInfo, -1);
+                if (_outputBufferIndex < 0)
+                {
+                    continue;
+                }
+
+                if ((_bufferInfo.Flags & MediaCodecBufferFlags.CodecConfig) == 0 && _bufferInfo.Size > 0)
+                {
+                    int outBitsSize = _bufferInfo.Size + 7;
+                    _outputBuffer = getOutputBuffer(_outputBufferIndex);
+                    _outData = addADTStoPacket(new byte[outBitsSize], outBitsSize);
+                    _outputBuffer.Position(_bufferInfo.Offset);
+                    _outputBuffer.Get(_outData, 7, _bufferInfo.Size);
+                    _fileStream.Write(_outData, 0, outBitsSize);
+                }
+                _encoder.ReleaseOutputBuffer(_outputBufferIndex, false);
+            }
+        }
+
+        protected virtual Java.Nio.ByteBuffer getOutputBuffer(int index)
+        {
+            return _encoder.GetOutputBuffer(index);
         }
 
         /**

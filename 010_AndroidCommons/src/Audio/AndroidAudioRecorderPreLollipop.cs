@@ -29,6 +29,12 @@ namespace AndroidCommons.Audio
             outputBuffers = _encoder.GetOutputBuffers();
         }
 
+        // Older versions have no GetOutputBuffer; the array is fetched anew, as it may have changed.
+        protected override Java.Nio.ByteBuffer getOutputBuffer(int index)
+        {
+            return _encoder.GetOutputBuffers()[index];
+        }
+
 
         protected override void SaveToFile(byte[] samples)
         {
