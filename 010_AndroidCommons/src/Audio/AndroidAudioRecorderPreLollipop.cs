@@ -55,11 +55,17 @@ namespace AndroidCommons.Audio
                     _bufferInfo = new MediaCodec.BufferInfo();
                     _outputBufferIndex = _encoder.DequeueOutputBuffer(_bufferInfo, 0);
 
-                    while (_outputBufferIndex >= 0)
+                    while (_outputBufferIndex >= 0 || _outputBufferIndex == MediaCodec.InfoOutputBuffersChanged)
                     {
+                        if (_outputBufferIndex == MediaCodec.InfoOutputBuffersChanged)
+                        {
+                            outputBuffers = _encoder.GetOutputBuffers();
+                            _outputBufferIndex = _encoder.DequeueOutputBuffer(_bufferInfo, 0);
+                            continue;
+                        }
                         int outBitsSize = _bufferInfo.Size + 7;
                         // The index from the codec chooses a buffer from the array fetched in the
-                        // constructor.
+                        // constructor or refetched when the codec reports a change.
                         _outputBuffer = outputBuffers[_outputBufferIndex];
                         _outData = new byte[outBitsSize];
                         _outData = addADTStoPacket(_outData, outBitsSize);
@@ -67,7 +73,10 @@ namespace AndroidCommons.Audio
                         _outputBuffer.Position(_bufferInfo.Offset);
                         _outputBuffer.Get(_outData, 7, _bufferInfo.Size);
 
-                        _fileStream.Write(_outData, 0, outBitsSize);
+                        if ((_bufferInfo.Flags & MediaCodecBufferFlags.CodecConfig) == 0)
+                        {
+                            _fileStream.Write(_outData, 0, outBitsSize);
+                        }
                         _encoder.ReleaseOutputBuffer(_outputBufferIndex, false);
                         _outputBufferIndex = _encoder.DequeueOutputBuffer(_bufferInfo, 0);
                     }

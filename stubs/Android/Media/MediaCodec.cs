@@ -27,6 +27,7 @@ namespace Android.Media
     public class MediaCodec : Java.Lang.Object
     {
         public const int InfoTryAgainLater = -1;
+        public const int InfoOutputBuffersChanged = -3;
         private const int BufferCount = 4, BufferSize = 1 << 16;
 
         public class BufferInfo : Java.Lang.Object
