@@ -118,9 +118,15 @@ namespace AndroidCommons.Core
                 var defaultSheetImage = context.Assets.OpenFd("defaultSheetImage_Android.png");
                 Stream inputStream = context.Assets.Open("defaultSheetImage_Android.png");
                 byte[] buffer = new byte[defaultSheetImage.Length];
-                // A single Read call is assumed to fill the buffer with the whole image.
-                inputStream.Read(buffer, 0, Convert.ToInt32(defaultSheetImage.Length));
+                // Read is repeated until the buffer holds the whole image.
+                int offset = 0;
+                int read;
+                while (offset < buffer.Length && (read = inputStream.Read(buffer, offset, buffer.Length - offset)) > 0)
+                {
+                    offset += read;
+                }
                 inputStream.Close();
+                defaultSheetImage.Close();
                 DefaultPreviewImage = BitmapFactory.DecodeByteArray(buffer, 0, buffer.Length);
 
                 Logger.DefaultLogger.log(LogLevel.INFO, "InitializeAndroidCore", "Default image loaded");

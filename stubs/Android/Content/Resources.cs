@@ -28,6 +28,7 @@ namespace Android.Content.Res
         internal AssetFileDescriptor(string path) { FilePath = path; Length = new FileInfo(path).Length; }
         internal string FilePath { get; }
         public long Length { get; }
+        public void Close() { }
         public override void Dispose() { }
     }
 
