@@ -155,8 +155,13 @@ namespace AndroidCommons.FluidSynth
 		/// <summary>
 		/// The returned native char pointer is marshalled into a managed string.
 		/// </summary>
-		[System.Runtime.InteropServices.DllImport (FLUIDSYNTH_ASSEMBLY)]
-		internal extern static string fluid_preset_get_name (FluidSynthSafeHandle preset);
+		[System.Runtime.InteropServices.DllImport (FLUIDSYNTH_ASSEMBLY, EntryPoint = "fluid_preset_get_name")]
+		private extern static IntPtr fluid_preset_get_name_ptr (FluidSynthSafeHandle preset);
+
+		internal static string fluid_preset_get_name (FluidSynthSafeHandle preset)
+		{
+			return System.Runtime.InteropServices.Marshal.PtrToStringAnsi (fluid_preset_get_name_ptr (preset));
+		}
 
 	}
 }
