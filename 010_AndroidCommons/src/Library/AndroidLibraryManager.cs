@@ -163,6 +163,7 @@ namespace AndroidCommons.Library
             }
             catch (Exception)
             {
+                throw;
             }
             finally
             {
@@ -236,7 +237,10 @@ namespace AndroidCommons.Library
                 else
                 {
                     var ms = new MemoryStream();
-                    _context.Assets.Open("DefaultXMLs" + Path.DirectorySeparatorChar + directory + Path.DirectorySeparatorChar + fileName).CopyTo(ms);
+                    using (var asset = _context.Assets.Open("DefaultXMLs" + Path.DirectorySeparatorChar + directory + Path.DirectorySeparatorChar + fileName))
+                    {
+                        asset.CopyTo(ms);
+                    }
                     ms.Seek(0, SeekOrigin.Begin);
                     return ms;
                 }
@@ -347,9 +351,13 @@ namespace AndroidCommons.Library
                 Stream imageFile = readFile(_imageDirectoryName, imgfile);
 
                 byte[] imageBuffer = new byte[imageFile.Length];
-                // The whole stream is read in one call. This assumes the length fits in an int and
-                // that Read returns all the bytes at once.
-                imageFile.Read(imageBuffer, 0, Convert.ToInt32(imageFile.Length));
+                // Read is repeated until the buffer holds the whole image.
+                int offset = 0;
+                int read;
+                while (offset < imageBuffer.Length && (read = imageFile.Read(imageBuffer, offset, imageBuffer.Length - offset)) > 0)
+                {
+                    offset += read;
+                }
                 imageFile.Close();
 
                 return BitmapFactory.DecodeByteArray(imageBuffer, 0, imageBuffer.Length);
@@ -398,9 +406,10 @@ namespace AndroidCommons.Library
         {
             try
             {
-                // File.Delete does not throw for a missing file. The internal fallback therefore
-                // runs only when the delete itself fails, for example on an invalid path.
+                // File.Delete does not throw for a missing file, so the copy in internal storage is
+                // deleted as well. The catch retries internal storage when a delete itself fails.
                 System.IO.File.Delete(getAvailableStorageDirectory(directoryPath) + (Path.DirectorySeparatorChar) + filename);
+                System.IO.File.Delete(getInternalStorageDirectory(directoryPath) + (Path.DirectorySeparatorChar) + filename);
                 return true;
             }
             catch (Exception ex)
@@ -480,12 +489,9 @@ namespace AndroidCommons.Library
             catch (Exception ex)
             {
                 Logger.DefaultLogger.logError(SolnoLor.Common.Enums.LogLevel.Trace, "LibraryManagerWinRT.copyStreamToFileLocation", ex);
+                // The caller ignores the returned name; the exception keeps it from adding the sheet.
+                throw;
             }
-
-            // The bare file name is returned even when the copy failed, so callers cannot tell a
-            // failure from a success here.
-            return Path.GetFileName(filenameInLibDir);
-
         }
 
         protected override bool deleteSheetAndPreviewImage(LibrarySheet sheet)
