@@ -43,7 +43,7 @@ namespace AndroidCommons.Playback
             public SoundPoolManager(SoundFont soundFont, int maxStreams)
             {
                 SoundFont = soundFont;
-                SamplePool = new SoundPool(maxStreams, Stream.Music, 0);
+                SamplePool = new SoundPool(maxStreams, Android.Media.Stream.Music, 0);
                 // Every new manager registers itself under its font. Dictionary.Add throws if the
                 // same font is registered twice, so each load method may run only once per font.
                 SoundPoolManagersDict.Add(soundFont, this);
@@ -143,7 +143,15 @@ namespace AndroidCommons.Playback
 
             // SoundPool.Load returns immediately and decodes in the background, so the sample may
             // not be ready right after this returns.
-            int sampleId = soundPoolManager.SamplePool.Load(assetDescriptor, 1);
+            int sampleId;
+            try
+            {
+                sampleId = soundPoolManager.SamplePool.Load(assetDescriptor, 1);
+            }
+            finally
+            {
+                assetDescriptor.Close();
+            }
             var entry = new SoundFontEntry();
             entry.Sample = new SoundPoolSample(soundPoolManager, sampleId);
             entry.IndexOfExistingSample = key;
@@ -159,7 +167,15 @@ namespace AndroidCommons.Playback
 			    var filePath = Path.Combine(soundPoolManager.SoundFont.FolderPath, filename);
 			    AssetFileDescriptor assetDescriptor = _context.Assets.OpenFd(filePath);
 
-			    int sampleId = soundPoolManager.SamplePool.Load(assetDescriptor, 1);
+			    int sampleId;
+			    try
+			    {
+			        sampleId = soundPoolManager.SamplePool.Load(assetDescriptor, 1);
+			    }
+			    finally
+			    {
+			        assetDescriptor.Close();
+			    }
 			    var entry = new SoundFontEntry();
 			    entry.Sample = new SoundPoolSample(soundPoolManager, sampleId);
 			    entry.IndexOfExistingSample = key;
@@ -213,6 +229,9 @@ namespace AndroidCommons.Playback
         {
             if (piano != null) piano.Dispose();
             if (drums != null) drums.Dispose();
+            foreach (var manager in SoundPoolManagersDict.Values)
+                manager.Dispose();
+            SoundPoolManagersDict.Clear();
         }
 
         public class SoundPoolCommand
