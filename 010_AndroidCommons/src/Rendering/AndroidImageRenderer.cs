@@ -30,9 +30,9 @@ namespace AndroidCommons.Rendering {
         }
 
         public bool releaseImage(object image) {
-            // Always recycles the internal bitmap whatever object is passed, so getImage results
-            // are unusable after this call.
-            _bitmap.Recycle();
+            // Recycles the passed bitmap, or the internal bitmap when no bitmap is passed.
+            Bitmap bitmap = image as Bitmap ?? _bitmap;
+            bitmap.Recycle();
             return true;
         }
 
