@@ -18,7 +18,7 @@ namespace Android.Media
         private double _startPositionMs;
         private string _path;
 
-        public PlaybackParams PlaybackParams { get; } = new PlaybackParams();
+        public PlaybackParams PlaybackParams { get; set; } = new PlaybackParams();
 
         public bool IsPlaying => _clock.IsRunning;
 

@@ -69,21 +69,26 @@ namespace SolnoLor.AudioIO.Playback
         /// </summary>
         public override bool loadAudioFile(string filepath, float speed = 1, int semitoneTranspose = 0)
         {          
+            MediaPlayer mp = null;
             try
             {
-                var mp = new MediaPlayer();
+                mp = new MediaPlayer();
                 mp.SetDataSource(filepath);
                 mp.Prepare();
                 // Applies a position that was set before the file was loaded.
                 mp.SeekTo(Convert.ToInt32(_positionInMs));
-                mp.PlaybackParams.SetSpeed(speed);                 
+                mp.PlaybackParams = mp.PlaybackParams.SetSpeed(speed);
+                // Setting a nonzero speed can start playback; loading alone should not play.
+                if (mp.IsPlaying) mp.Pause();
                 // Assigned only after Prepare succeeds, so a failed load never replaces a working
                 // player.
+                player?.Release();
                 player = mp;
                 return true;
             }
             catch (Exception)
             {
+                mp?.Release();
                 return false;
             }
         }
