@@ -22,6 +22,7 @@ namespace TelvaLia.Settings
 	{
 		List<IInstrument> _instruments;
 		Activity _context;
+		Dictionary<IInstrument, InstrumentParameterChangedDelegate> _handlers = new Dictionary<IInstrument, InstrumentParameterChangedDelegate>();
 
 		public IpmListItemAdapter(Activity context, List<IInstrument> instruments) : base()
 		{
@@ -80,9 +81,11 @@ namespace TelvaLia.Settings
 					AndroidCore.Core.requestInstrumentParameter(currentInstrument.Id, InstrumentParameters.PitchMonitor, !((bool)currentInstrument.PitchMonitor));
 				};
 
-				// A new handler is added each time a row is built and is never removed, so
-				// scrolling adds more subscribers to the same instrument.
-				currentInstrument.InstrumentParameterChanged += (client, id, parameter, value, previousValue) =>
+				// Each rebuild of a row replaces the previous handler on the instrument.
+				InstrumentParameterChangedDelegate previousHandler;
+				if (_handlers.TryGetValue(currentInstrument, out previousHandler))
+					currentInstrument.InstrumentParameterChanged -= previousHandler;
+				currentInstrument.InstrumentParameterChanged += _handlers[currentInstrument] = (client, id, parameter, value, previousValue) =>
 				{
 					switch (parameter)
 					{
@@ -112,6 +115,17 @@ namespace TelvaLia.Settings
 			}
 
 			return row;
+		}
+
+		/// <summary>
+		/// Removes the handlers the rows added to the instruments; the dialog calls this when it
+		/// closes.
+		/// </summary>
+		public void RemoveParameterHandlers()
+		{
+			foreach (var entry in _handlers)
+				entry.Key.InstrumentParameterChanged -= entry.Value;
+			_handlers.Clear();
 		}
 	}
 

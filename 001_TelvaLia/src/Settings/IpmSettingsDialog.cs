@@ -24,6 +24,8 @@ namespace TelvaLia.Settings
 	/// </summary>
 	public class IpmSettingsDialog : DialogFragment
 	{
+		private IpmListItemAdapter _adapter;
+
 		public IpmSettingsDialog() : base()
 		{
 		}
@@ -58,7 +60,7 @@ namespace TelvaLia.Settings
 
 				ListView listView_IpmActive = view.FindViewById<ListView>(Resource.Id.listView_IpmActive);
 
-				listView_IpmActive.Adapter = new IpmListItemAdapter(Activity, _listItems);
+				listView_IpmActive.Adapter = _adapter = new IpmListItemAdapter(Activity, _listItems);
 			}
 
 			builder.SetPositiveButton(Android.Resource.String.Ok, (System.EventHandler<Android.Content.DialogClickEventArgs>)((sender, e) =>
@@ -66,6 +68,12 @@ namespace TelvaLia.Settings
 			}));
 
 			return builder.Create();
+		}
+
+		public override void OnDismiss(IDialogInterface dialog)
+		{
+			_adapter?.RemoveParameterHandlers();
+			base.OnDismiss(dialog);
 		}
 
 		/// <summary>
