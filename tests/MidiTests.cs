@@ -110,6 +110,40 @@ namespace TelvaLia.Tests
             Assert.Equal(new[] { 0, 0.5, 1.5, 2.0 }, new Midi2TextReader().readMusicSheet(midiFile(false)).Select(e => Math.Round(e.OnsetTime, 6)));
         }
 
+        /// <summary>A sample player whose piano has a sample for C4 alone; it records what it plays.</summary>
+        private class RecordingSamplePlayer : AbstractSamplePlayer
+        {
+            public readonly List<IDisposable> Played = new List<IDisposable>();
+
+            public RecordingSamplePlayer()
+            {
+                piano.Samples[60].Sample = new MemoryStream();
+                piano.Samples[60].IndexOfExistingSample = 60;
+            }
+
+            protected override IDisposable playSound(IDisposable sample, float volume, float panorama, int lengthInMs, bool playCompleteSample, float playBackSpeedFactor)
+            {
+                Played.Add(sample);
+                return new MemoryStream();
+            }
+
+            protected override void setSoundFontSampleFromFile(string audioFilePath, SoundFont soundFont, int key)
+            {
+            }
+        }
+
+        [Fact]
+        public void NoteOnAChannelWithoutProgramChangePlaysThePiano()
+        {
+            TestLogger.Install();
+            var player = new RecordingSamplePlayer();
+            player.open(new List<MidiInstrument>());
+
+            player.playSound(3, 60, 1f, 500);
+
+            Assert.Single(player.Played);
+        }
+
         [Fact]
         public void EveryGeneralMidiInstrumentHasAName()
         {
