@@ -311,6 +311,53 @@ namespace TelvaLia.Tests
         }
 
         [Fact]
+        public void LoopSpeedOfFiveHundredPercentStaysWhenTheLoopDialogIsConfirmedAgain()
+        {
+            var core = openWith("loop-speed.musicxml");
+            float start = core.LoopStartValue, end = core.LoopEndValue;
+            AvailableComponents.enablePreset(AvailableComponents.AvailableComponentsPreset.PracticeBird);
+            try
+            {
+                Host.ChooseMenuItem("action_set_loops");
+                Host.SetValue("loop_dialog_start_speed_picker", "500");
+                Host.PressDialogButton("positive");
+                Assert.True(waitFor(() => core.LoopStartValue == 5f));
+
+                // The end speed is sent after the start speed, so once it is there the start is too.
+                Host.ChooseMenuItem("action_set_loops");
+                Host.SetValue("loop_dialog_end_speed_picker", end == 1.5f ? "160" : "150");
+                Host.PressDialogButton("positive");
+                Assert.True(waitFor(() => core.LoopEndValue != end));
+                Assert.Equal(5f, core.LoopStartValue);
+            }
+            finally
+            {
+                core.requestLoopStartValue(start);
+                core.requestLoopEndValue(end);
+                AvailableComponents.enablePreset(AvailableComponents.AvailableComponentsPreset.PracticeBirdFree);
+            }
+        }
+
+        /// <summary>
+        /// The settings lists subscribe their rows to the parts; once a dialog is closed, none of
+        /// its handlers is left on the part.
+        /// </summary>
+        [Fact]
+        public void ClosedSettingsDialogsLeaveNoHandlerOnThePart()
+        {
+            var core = openWith("handlers.musicxml");
+            var part = core.CurrentMusicSheet.IInstruments[0];
+            int handlers = part.InstrumentParameterChanged?.GetInvocationList().Length ?? 0;
+
+            foreach (string item in new[] { "action_apt_settings", "action_modify_layout", "action_modify_playback", "action_ipm_settings", "action_apt_settings" })
+            {
+                Host.ChooseMenuItem(item);
+                Host.PressDialogButton("positive");
+            }
+            Assert.Equal(handlers, part.InstrumentParameterChanged?.GetInvocationList().Length ?? 0);
+        }
+
+        [Fact]
         public void UnpaidStoreSheetIsAPreviewThatCannotBePractisedOrKept()
         {
             // The store search lists the catalogue; Download saves the first score, Open opens it.
