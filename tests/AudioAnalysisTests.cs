@@ -216,5 +216,47 @@ namespace TelvaLia.Tests
             if (shift < 0)
                 Assert.All(run.Cursor, c => Assert.Equal(0f, c.PredictedPosition.RealValue));
         }
+
+        // Mends: pitch detection and data objects
+
+        [Fact]
+        public void OcclusionNamesTheBestOverlappingHarmonic()
+        {
+            // Wide predicted harmonics at 100, 200 and 300 Hz; the test harmonic at 245 Hz lies
+            // wholly inside the second and partly inside the third.
+            Tone predicted = new Tone(new Harmonic(new SpectralPeak(100, 0, 120, 1, 1), 1));
+            predicted.addHarmonic(new Harmonic(new SpectralPeak(200, 0, 120, 1, 1), 2));
+            predicted.addHarmonic(new Harmonic(new SpectralPeak(300, 0, 120, 1, 1), 3));
+            Tone test = new Tone(new Harmonic(new SpectralPeak(20, 0, 4, 1, 1), 1));
+            test.addHarmonic(new Harmonic(new SpectralPeak(245, 0, 20, 1, 1), 2));
+
+            var occlusions = SolnoLor.AudioAnalysis.Algorithms.ToneFinding.AbstractToneFinder.calculateHarmonicOcclusions(new List<Tone> { predicted, test });
+
+            Assert.Same(predicted.Harmonics[1], occlusions[test.Harmonics[1]].Single().Key);
+        }
+
+        [Fact]
+        public void MultiHypothesisToneOverALowerToneFinishes()
+        {
+            Tone low = new Tone(new Harmonic(new SpectralPeak(100, 0, 10, 1, 1)));
+            Tone high = new Tone(new Harmonic(new SpectralPeak(440, 0, 10, 1, 1)));
+            MultiHypothesisTone lowHypothesis = new MultiHypothesisTone(low, new List<MultiHypothesisTone>());
+
+            var build = System.Threading.Tasks.Task.Run(() => new MultiHypothesisTone(high, new List<MultiHypothesisTone> { lowHypothesis }));
+
+            Assert.True(build.Wait(TimeSpan.FromSeconds(30)), "the constructor did not return");
+            Assert.Single(build.Result.Harmonics);
+        }
+
+        [Fact]
+        public void MedianPitchOfCloseFramesIsTheMiddleOne()
+        {
+            var note = new AudioAnalysis.Algorithms.MonophonicPitchDetection.DetectedNote(0);
+            float[] pitches = { 69.1f, 69.9f, 69.2f, 69.3f, 69.4f };
+            for (int i = 0; i < pitches.Length; i++)
+                note.NoteTimeline.Add(new AudioAnalysis.Algorithms.MonophonicPitchDetection.InputData(i * 0.01f, pitches[i], 1));
+
+            Assert.Equal(69.3f, note.MedianPitch);
+        }
     }
 }
