@@ -3,6 +3,7 @@ using System.IO;
 using System.Text;
 using GalmeTix.Encryption;
 using GalmeTix.FileIO;
+using SolnoLor.Common.Audio;
 using SolnoLor.Common.DataObjects;
 using SolnoLor.Common.Parametrization;
 using SolnoLor.RenderingCommon;
@@ -27,6 +28,28 @@ namespace TelvaLia.Tests
             Assert.Equal(new Pitch(NoteEnum.G, 0, AccidentalEnum.NONE), new Pitch(NoteEnum.C, 1, AccidentalEnum.NONE).getTransposedPitch(-3));
             Assert.Equal(2, Pitch.calculateTransposedHalfTone(new Pitch(NoteEnum.B, 1, AccidentalEnum.NONE), 3, out int octaveChange));
             Assert.Equal(1, octaveChange);
+        }
+
+        [Fact]
+        public void PitchTransposesPastTwoOctaveWraps()
+        {
+            // B up 8 steps crosses into a new octave twice: C two octaves up.
+            Assert.Equal(new Pitch(NoteEnum.C, 3, AccidentalEnum.NONE), new Pitch(NoteEnum.B, 1, AccidentalEnum.NONE).getTransposedPitch(8));
+        }
+
+        [Fact]
+        public void FractionQuantizesToTheNearerCandidate()
+        {
+            // 9/16 lies 1/16 above 1/2 and 3/16 below 3/4.
+            Assert.Equal(new Fraction(1, 2), new Fraction(9, 16).quantize(4));
+        }
+
+        [Fact]
+        public void AudioLevelOfAFullScaleNegativePeakIsOne()
+        {
+            AudioLevelMeasurer measurer = new AudioLevelMeasurer();
+            measurer.calculateLevel(new short[] { 0, short.MinValue, 100 });
+            Assert.Equal(1f, measurer.CurrentAudioLevel);
         }
 
         [Fact]
