@@ -294,5 +294,33 @@ namespace TelvaLia.Tests
             Assert.True(rated, string.Join("\n", TestLogger.Install().Errors.TakeLast(8)));
             Assert.True(result.NotesPlayed > 0 && result.NotesHit > 0, "hit " + result.NotesHit + " of " + result.NotesPlayed);
         }
+
+        /// <summary>
+        /// Microphone chunks handed to the recorder one right after another, then the recording
+        /// closed: every chunk is in the file, once and in order (the stand-in's codec passes the
+        /// samples through, one ADTS frame a chunk).
+        /// </summary>
+        [Fact]
+        public void RecordingKeepsEveryChunkInOrder()
+        {
+            TestLogger.Install();
+            string folder = Directory.CreateTempSubdirectory("recording-").FullName;
+            var chunks = Enumerable.Range(0, 16).Select(c => Enumerable.Range(0, 1024).Select(i => (short)(c * 1024 + i)).ToArray()).ToList();
+            var recorder = new AndroidCommons.Audio.AndroidAudioRecorder(folder);
+            chunks.ForEach(recorder.addAudioData);
+            recorder.Dispose();
+
+            byte[] file = File.ReadAllBytes(recorder.getRecordingFilePath());
+            var samples = new List<short>();
+            for (int at = 0; at + 7 <= file.Length; )
+            {
+                int length = ((file[at + 3] & 3) << 11) | (file[at + 4] << 3) | (file[at + 5] >> 5);
+                Assert.InRange(length, 7, file.Length - at);
+                for (int b = at + 7; b + 1 < at + length; b += 2)
+                    samples.Add(BitConverter.ToInt16(file, b));
+                at += length;
+            }
+            Assert.Equal(chunks.SelectMany(c => c), samples);
+        }
     }
 }
