@@ -238,5 +238,41 @@ namespace TelvaLia.Tests
 
             Assert.Equal(expectedOrder, playedMeasures(sheet));
         }
+
+        // Mends: reading and voice data
+
+        [Fact]
+        public void DynamicOfAPianoStaysWithThatPianoWhenAnotherPianoFollows()
+        {
+            TestLogger.Install();
+            string note = "<note><pitch><step>C</step><octave>4</octave></pitch><duration>1</duration><type>quarter</type></note>";
+
+            MusicSheet sheet = readXml("<score-partwise><part-list><score-part id=\"P1\"><part-name>Piano</part-name></score-part>"
+                + "<score-part id=\"P2\"><part-name>Piano</part-name></score-part></part-list>"
+                + "<part id=\"P1\"><measure number=\"1\"><attributes><divisions>1</divisions><time><beats>1</beats><beat-type>4</beat-type></time><staves>2</staves></attributes>"
+                + note.Replace("</type>", "</type><staff>1</staff>") + "<backup><duration>1</duration></backup>"
+                + "<direction><direction-type><dynamics><p/></dynamics></direction-type><staff>2</staff></direction>"
+                + note.Replace("</type>", "</type><staff>2</staff>") + "</measure></part>"
+                + "<part id=\"P2\"><measure number=\"1\"><attributes><divisions>1</divisions><time><beats>1</beats><beat-type>4</beat-type></time></attributes>"
+                + note + "</measure></part></score-partwise>");
+
+            Assert.Single(sheet.DynListStaves[1]);
+            Assert.Empty(sheet.DynListStaves[2]);
+        }
+
+        [Fact]
+        public void DottedHalfNoteHasAHollowHead()
+        {
+            TestLogger.Install();
+
+            MusicSheet sheet = readXml("<score-partwise><part-list><score-part id=\"P1\"><part-name>P</part-name></score-part></part-list><part id=\"P1\">"
+                + "<measure number=\"1\"><attributes><divisions>2</divisions><time><beats>3</beats><beat-type>4</beat-type></time></attributes>"
+                + "<note><pitch><step>C</step><octave>4</octave></pitch><duration>6</duration><type>half</type><dot/></note>"
+                + "</measure></part></score-partwise>");
+
+            Note note = notesOfStaff(sheet.SourceMeasures[0], 0).Single();
+            Assert.Equal(new Fraction(3, 4), note.Length);
+            Assert.False(note.HeadShapeFilled);
+        }
     }
 }
