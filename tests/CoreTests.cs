@@ -659,5 +659,22 @@ namespace TelvaLia.Tests
             Assert.Equal(platform.RecordingPath, core.RecordingFilepath);
             Assert.True(new FileInfo(core.RecordingFilepath).Length >= 2 * 1024 * 10);
         }
+
+        [Fact]
+        public void OpeningASheetAgainGivesItsStavesTheSameChannels()
+        {
+            List<int> channels()
+            {
+                List<int> set = sound.Played().Where(e => e.what == "sound").Select(e => e.channel).ToList();
+                lock (sound.Events) sound.Events.Clear();
+                return set;
+            }
+            open();
+            List<int> first = channels();
+            core.closeLibrarySheet();
+            drain();
+            open();
+            Assert.Equal(first, channels());
+        }
     }
 }
