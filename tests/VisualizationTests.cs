@@ -236,5 +236,19 @@ namespace TelvaLia.Tests
             Assert.Equal(3 + tieStart.NoteTie.Notes.Count, queued.Count);
             Assert.Contains(queued, o => ((GraphicalNote)o).SourceNote == plain[1]);
         }
+
+        /// <summary>
+        /// A label of two lines broken by Windows line ends is two font heights high.
+        /// </summary>
+        [Fact]
+        public void LabelWithWindowsLineBreaksIsAsHighAsItsLines()
+        {
+            GraphicalLabel.TextMeasurer = new RecordingRenderer();
+            var label = new GraphicalLabel(new Label("Allegro\r\nma non troppo"), 2f, TextAlignment.CENTER_BOTTOM);
+            label.setLabelPositionAndShapeBorders();
+
+            Assert.Equal(new[] { "Allegro", "ma non troppo" }, label.TextLines);
+            Assert.Equal(-4f, label.PositionAndShape.BorderTop);
+        }
     }
 }
