@@ -30,9 +30,8 @@ namespace SolnoLor.MusicalScore.Graphical.Primitives
                 Label.FontHeight = EngravingRules.Rules.FingeringLabelFontHeight;
             }
 
-            // Splitting on both characters makes "\r\n" yield an empty extra line, which still
-            // adds one line of height.
-            TextLines = Label.Text.Split('\r', '\n');
+            // A "\r\n" pair counts as a single break, as does a lone '\r' or '\n'.
+            TextLines = Label.Text.Split(new[] { "\r\n", "\r", "\n" }, System.StringSplitOptions.None);
             var numberOfLines = TextLines.Length;
             float maxWidth = 0;
             foreach (var line in TextLines)
