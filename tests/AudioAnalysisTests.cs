@@ -5,6 +5,7 @@ using System.Text;
 using System.Threading;
 using System.Xml.Linq;
 using MainCore.TimingSources.Interfaces;
+using SolnoLor.AudioAnalysis.Algorithms.AudioToSheetSynching;
 using SolnoLor.AudioAnalysis.Algorithms.Pipeline;
 using SolnoLor.AudioAnalysis.DataObjects;
 using SolnoLor.Common.Algorithms.SignalProcessing;
@@ -257,6 +258,25 @@ namespace TelvaLia.Tests
                 note.NoteTimeline.Add(new AudioAnalysis.Algorithms.MonophonicPitchDetection.InputData(i * 0.01f, pitches[i], 1));
 
             Assert.Equal(69.3f, note.MedianPitch);
+        }
+
+        // Mends: algorithms
+
+        [Fact]
+        public void BassDrumHitsGiveOneBeatEach()
+        {
+            // Three 60 Hz hits of 100 ms, half a second apart, in silence.
+            float[] signal = new float[2 * SamplingRate];
+            foreach (int start in new[] { SamplingRate / 2, SamplingRate, 3 * SamplingRate / 2 })
+                for (int i = 0; i < SamplingRate / 10; i++)
+                    signal[start + i] = (float)(10000 * Math.Sin(2 * Math.PI * 60 * i / SamplingRate));
+            AudioToSheetSync sync = new AudioToSheetSync(new FftFactory(), 4096, null, null);
+
+            List<float> beats = sync.TrackDrumBeats(signal, 0.40f, SamplingRate, 0.04f, 0.15f);
+
+            Assert.Equal(3, beats.Count);
+            Assert.Equal(0.5f, beats[0], 2);
+            Assert.Equal(1.5f, beats[2], 2);
         }
     }
 }
