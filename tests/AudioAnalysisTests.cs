@@ -278,5 +278,17 @@ namespace TelvaLia.Tests
             Assert.Equal(0.5f, beats[0], 2);
             Assert.Equal(1.5f, beats[2], 2);
         }
+
+        [Fact]
+        public void FirstFiveNotesStartFollowing()
+        {
+            MusicSheet sheet = readMelody();
+
+            Run run = feed(perform(Melody.Take(5)), sheet);
+
+            List<float> positions = run.Cursor.Where(c => !c.ResetOccurred).Select(c => c.PredictedPosition.RealValue).ToList();
+            // The first search needs fewer matched notes than later ones.
+            Assert.Contains(positions, p => p > 0.75f);
+        }
     }
 }
