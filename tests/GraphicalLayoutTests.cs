@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Xml.Linq;
 using GalmeTix.FileIO;
+using SolnoLor.Common.DataObjects;
 using SolnoLor.Common.Enums;
 using SolnoLor.Common.FileIO;
 using SolnoLor.MusicalScore;
@@ -169,6 +170,37 @@ namespace TelvaLia.Tests
             AdvancedMusicSheet gms = layout(read(singlePart(content)), 120f);
             Assert.Single(systems(gms));
             Assert.Single(gms.MeasureList[0][0].staffEntries);
+        }
+
+        /// <summary>
+        /// The letters of a dynamic sit side by side, centred on the expression's position.
+        /// </summary>
+        [Fact]
+        public void DynamicLettersAreCentred()
+        {
+            AdvancedMusicSheet gms = layout(read(singlePart("<direction placement=\"below\"><direction-type><dynamics><ff/></dynamics></direction-type></direction>"
+                + "<note><pitch><step>C</step><octave>5</octave></pitch><duration>4</duration><type>whole</type></note>")), 120f);
+            GraphicalInstantaniousDynamicExpression forte = systems(gms)[0].StaffLines.Cast<PsStaffLine>()
+                .SelectMany(l => l.AbstractExpressions).OfType<GraphicalInstantaniousDynamicExpression>().Single();
+            List<float> x = forte.ExpressionSymbols.Select(symbol => symbol.PositionAndShape.RelativePosition.X).ToList();
+            Assert.Equal(2, x.Count);
+            Assert.True(x[1] > 0);
+            Assert.Equal(-x[0], x[1], 4);
+        }
+
+        /// <summary>
+        /// Grace notes after a main note follow it in reading order.
+        /// </summary>
+        [Fact]
+        public void AfterGraceNotesFollowTheMainNoteInOrder()
+        {
+            string grace(string step) => $"<note><grace/><pitch><step>{step}</step><octave>5</octave></pitch><voice>1</voice><type>16th</type></note>";
+            AdvancedMusicSheet gms = layout(read(singlePart("<note><pitch><step>C</step><octave>5</octave></pitch><duration>4</duration><type>whole</type></note>"
+                + grace("D") + grace("E"))), 120f);
+            List<GraphicalStaffEntry> after = gms.MeasureList[0][0].staffEntries[0].GraceStaffEntriesAfter;
+            Assert.Equal(2, after.Count);
+            Assert.Equal(NoteEnum.D, after[0].GraphicalVoiceEntries[0].Notes[0].SourceNote.Pitch.FundamentalNote);
+            Assert.True(after[0].PositionAndShape.RelativePosition.X < after[1].PositionAndShape.RelativePosition.X);
         }
     }
 }
