@@ -274,5 +274,23 @@ namespace TelvaLia.Tests
             Assert.Equal(new Fraction(3, 4), note.Length);
             Assert.False(note.HeadShapeFilled);
         }
+
+        // Mends: sheet and library
+
+        /// <summary>
+        /// Resetting the note states walks the whole piece, also past a repeat back to the start.
+        /// </summary>
+        [Fact]
+        public void ResettingNoteStatesReachesEveryNotePastARepeat()
+        {
+            TestLogger.Install();
+            MusicSheet sheet = readXml(score("N", "N<barline location=\"right\"><repeat direction=\"backward\"/></barline>", "N"));
+            List<Note> notes = sheet.SourceMeasures.SelectMany(m => m.getNotes()).ToList();
+            notes.ForEach(n => n.State = global::MusicalScore.Enums.NoteState.PLAYED);
+
+            sheet.resetAllNoteStates();
+
+            Assert.All(notes, n => Assert.Equal(global::MusicalScore.Enums.NoteState.Normal, n.State));
+        }
     }
 }
