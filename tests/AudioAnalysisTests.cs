@@ -218,8 +218,6 @@ namespace TelvaLia.Tests
                 Assert.All(run.Cursor, c => Assert.Equal(0f, c.PredictedPosition.RealValue));
         }
 
-        // Mends: pitch detection and data objects
-
         [Fact]
         public void OcclusionNamesTheBestOverlappingHarmonic()
         {
@@ -259,8 +257,6 @@ namespace TelvaLia.Tests
 
             Assert.Equal(69.3f, note.MedianPitch);
         }
-
-        // Mends: algorithms
 
         [Fact]
         public void BassDrumHitsGiveOneBeatEach()

@@ -239,8 +239,6 @@ namespace TelvaLia.Tests
             Assert.Equal(expectedOrder, playedMeasures(sheet));
         }
 
-        // Mends: reading and voice data
-
         [Fact]
         public void DynamicOfAPianoStaysWithThatPianoWhenAnotherPianoFollows()
         {
@@ -274,8 +272,6 @@ namespace TelvaLia.Tests
             Assert.Equal(new Fraction(3, 4), note.Length);
             Assert.False(note.HeadShapeFilled);
         }
-
-        // Mends: sheet and library
 
         /// <summary>
         /// Resetting the note states walks the whole piece, also past a repeat back to the start.
