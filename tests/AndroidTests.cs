@@ -19,7 +19,7 @@ using Xunit;
 namespace TelvaLia.Tests
 {
     /// <summary>
-    /// Part 010 (AndroidCommons) on the Android host stand-in: the core starts, keeps its library,
+    /// AndroidCommons on the Android host stand-in: the core starts, keeps its library,
     /// draws, plays into the sound card's file sink and listens to the microphone's WAV file.
     /// </summary>
     [Collection("Android host")]

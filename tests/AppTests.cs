@@ -16,7 +16,7 @@ using Xunit;
 namespace TelvaLia.Tests
 {
     /// <summary>
-    /// Part 001, the app, driven as a user drives it through the Android host stand-in: the launcher
+    /// TelvaLia, the app, driven as a user drives it through the Android host stand-in: the launcher
     /// (library, add source, selection mode), SheetViewer (playback, menu, dialogs) and the store
     /// rules for an unpaid store sheet. The unpaid edition is what the launcher sets.
     /// </summary>

@@ -23,7 +23,7 @@ using Xunit;
 namespace TelvaLia.Tests
 {
     /// <summary>
-    /// Part 002 (audio analysis): the live pipeline fed with generated microphone chunks.
+    /// SolnoLor.AudioAnalysis: the live pipeline fed with generated microphone chunks.
     /// </summary>
     // Runs apart from the cores' tests: they share the static tone finder's noise level.
     [Collection("Android host")]

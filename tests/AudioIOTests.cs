@@ -9,7 +9,7 @@ using Xunit;
 namespace TelvaLia.Tests
 {
     /// <summary>
-    /// Part 003 (audio file I/O).
+    /// SolnoLor.AudioIO (audio file I/O).
     /// </summary>
     public class AudioIOTests
     {

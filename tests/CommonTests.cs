@@ -12,7 +12,7 @@ using Xunit;
 namespace TelvaLia.Tests
 {
     /// <summary>
-    /// Parts 008 (common) and 009 (rendering common).
+    /// SolnoLor.Common and SolnoLor.RenderingCommon.
     /// </summary>
     public class CommonTests
     {

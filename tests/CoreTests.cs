@@ -27,7 +27,7 @@ using Xunit;
 namespace TelvaLia.Tests
 {
     /// <summary>
-    /// Part 004 (the core): PsCoreContainer, the parent of the Android core, with doubles only for
+    /// SolnoLor (the core): PsCoreContainer, the parent of the Android core, with doubles only for
     /// the platform's sound, display, factory and library. It runs apart from the Android core's
     /// tests: cores share static state (text measurer, tuning, the tone finder's noise level).
     /// </summary>

@@ -14,7 +14,7 @@ using Xunit;
 namespace TelvaLia.Tests
 {
     /// <summary>
-    /// Part 005 (MIDI reading).
+    /// SolnoLor.Midi (MIDI reading).
     /// </summary>
     public class MidiTests
     {

@@ -21,7 +21,7 @@ using Xunit;
 namespace TelvaLia.Tests
 {
     /// <summary>
-    /// Part 006, source side: reading MusicXML into a MusicSheet as the core and the library do it,
+    /// SolnoLor.MusicalScore, source side: reading MusicXML into a MusicSheet as the core and the library do it,
     /// unrolling repetitions, transposing.
     /// </summary>
     public class MusicalScoreTests

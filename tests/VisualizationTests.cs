@@ -26,7 +26,7 @@ using Xunit;
 namespace TelvaLia.Tests
 {
     /// <summary>
-    /// Draws laid-out scores through the sheet drawing of part 007 into a recording renderer and
+    /// Draws laid-out scores through the sheet drawing of SolnoLor.MusicalScoreVisualization into a recording renderer and
     /// checks where staff lines, note heads and cursors land in pixels.
     /// </summary>
     // Runs apart from the cores' tests: they share the static symbol sizes and text measurer.

@@ -18,7 +18,7 @@ using Store = SolnoLor.Common.SheetMusicWebSearch.Pelledex.PelledexSearchManager
 namespace TelvaLia.Tests
 {
     /// <summary>
-    /// The store's and MuseScore's searches through 008's managers against the local server
+    /// The store's and MuseScore's searches through SolnoLor.Common's managers against the local server
     /// (stubs/WebServices) started in this process on a free loopback port.
     /// </summary>
     [Collection("Android host")]

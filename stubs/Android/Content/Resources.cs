@@ -1,7 +1,7 @@
 // Stand-in for Android.Content.Res (Resources, AssetManager, AssetFileDescriptor, ColorStateList) and
 // Android.Content.PM (Permission, LaunchMode) of Mono.Android. Strings and colours come from the app's
 // resources (ResourceTable); assets are the files of the app's Assets folder: setting ANDROID_ASSETS, default
-// the folder 001_TelvaLia/Assets found upwards from the program's folder.
+// the folder TelvaLia/Assets found upwards from the program's folder.
 using System;
 using System.IO;
 using System.Linq;
@@ -49,7 +49,7 @@ namespace Android.Content.Res
                     return _folder = setting;
                 for (DirectoryInfo dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
                 {
-                    string candidate = Path.Combine(dir.FullName, "001_TelvaLia", "Assets");
+                    string candidate = Path.Combine(dir.FullName, "TelvaLia", "Assets");
                     if (Directory.Exists(candidate))
                         return _folder = candidate;
                 }

@@ -1,7 +1,7 @@
 // Stand-in for Android's compiled resource table (resources.arsc): the app's resource ids come from its
 // Resource class (TelvaLia.Resource, const ints) and their values are read at run time from the app's
 // Resources folder (values/*.xml, layout/*.xml, menu/*.xml), as Android reads them from the APK.
-// Setting: TELVALIA_RESOURCES = the Resources folder; default: the first 001_TelvaLia/Resources found walking up
+// Setting: TELVALIA_RESOURCES = the Resources folder; default: the first TelvaLia/Resources found walking up
 // from the program's folder. Framework ids (android.R, 0x01......) are answered from a small built-in table.
 using System;
 using System.Collections.Generic;
@@ -45,8 +45,8 @@ namespace Android.Content.Res
                 string dir = Environment.GetEnvironmentVariable("TELVALIA_RESOURCES");
                 for (var d = new DirectoryInfo(AppContext.BaseDirectory); string.IsNullOrEmpty(dir) && d != null; d = d.Parent)
                 {
-                    if (Directory.Exists(Path.Combine(d.FullName, "001_TelvaLia", "Resources")))
-                        dir = Path.Combine(d.FullName, "001_TelvaLia", "Resources");
+                    if (Directory.Exists(Path.Combine(d.FullName, "TelvaLia", "Resources")))
+                        dir = Path.Combine(d.FullName, "TelvaLia", "Resources");
                 }
                 return folder = dir ?? "Resources";
             }
