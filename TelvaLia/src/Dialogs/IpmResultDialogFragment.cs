@@ -135,10 +135,10 @@ namespace TelvaLia.Dialogs
                 string filename = "ipm_result_image.png";
                 string path = System.IO.Path.Combine(AndroidCore.FilesPath, filename);
 
-                // Despite its name, this flag is true when the permission is NOT granted on versions
-                // that still grant it, which triggers the request instead of sharing.
-                bool hasPermission = Build.VERSION.SdkInt < BuildVersionCodes.Tiramisu && ContextCompat.CheckSelfPermission(Activity, Manifest.Permission.ReadExternalStorage) != (int)Permission.Granted;
-                if (hasPermission)
+                // True when the permission is not granted on versions that still grant it, which
+                // triggers the request instead of sharing.
+                bool needsPermission = Build.VERSION.SdkInt < BuildVersionCodes.Tiramisu && ContextCompat.CheckSelfPermission(Activity, Manifest.Permission.ReadExternalStorage) != (int)Permission.Granted;
+                if (needsPermission)
                 {
                     // This only asks for permission; the user has to tap share again after
                     // granting it.
