@@ -69,9 +69,9 @@ namespace AndroidCommons.Playback
             // Keeps the larger of the minimum buffer sizes for 44.1 kHz and 48 kHz stereo 16-bit
             // output.
             _minBufferSize = AudioTrack.GetMinBufferSize(44100, ChannelOut.Stereo, Encoding.Pcm16bit);
-		    var mindBufferSize2 = AudioTrack.GetMinBufferSize(48000, ChannelOut.Stereo, Encoding.Pcm16bit);
-		    if (mindBufferSize2 > _minBufferSize)
-		        _minBufferSize = mindBufferSize2;
+		    var minBufferSize48kHz = AudioTrack.GetMinBufferSize(48000, ChannelOut.Stereo, Encoding.Pcm16bit);
+		    if (minBufferSize48kHz > _minBufferSize)
+		        _minBufferSize = minBufferSize48kHz;
         }
 
         public void LoadDefaultSoundFont(string path)
