@@ -202,8 +202,7 @@ namespace AndroidCommons.Playback
             int streamId = soundPoolSample.SoundPoolManager.SamplePool.Play(soundPoolSample.SoundPoolSampleId, volume, volume, priority, 0, playBackSpeedFactor);
 		    // Wraps the stream id, not the sample id, so disposing the result stops this playing
 		    // stream.
-		    var sp = new SoundPoolSample(soundPoolSample.SoundPoolManager, streamId);
-            return sp;
+		    return new SoundPoolSample(soundPoolSample.SoundPoolManager, streamId);
 		}
 
         public List<ISoundFont> GetAvailableSoundFonts()
