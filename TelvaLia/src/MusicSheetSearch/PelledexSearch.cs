@@ -577,8 +577,7 @@ namespace TelvaLia.MusicSheetSearch {
         /// </summary>
         private View getItemView() {
             var firstItemIndex = listView.FirstVisiblePosition;
-            var itemView = listView.GetChildAt(itemIndex - firstItemIndex);
-            return itemView;
+            return listView.GetChildAt(itemIndex - firstItemIndex);
         }
 
     }
