@@ -388,9 +388,9 @@ namespace AndroidCommons.Library
                 MemoryStream ms = new MemoryStream();
                 // PNG is lossless, so the quality argument of 0 has no effect on the output.
                 thumb.Compress(Bitmap.CompressFormat.Png, 0, ms);
-                var Val = ms.ToArray();
+                var pngBytes = ms.ToArray();
 
-                img.Write(Val, 0, Val.Length);
+                img.Write(pngBytes, 0, pngBytes.Length);
                 img.Flush();
                 img.Close();
                 return new Uri(filename + _thumbnailFileExtension, UriKind.Relative);
@@ -451,9 +451,9 @@ namespace AndroidCommons.Library
 
             MemoryStream ms = new MemoryStream();
             thumb.Compress(Bitmap.CompressFormat.Png, 0, ms);
-            var Val = ms.ToArray();
+            var pngBytes = ms.ToArray();
 
-            hash = md5.ComputeHash(Val);
+            hash = md5.ComputeHash(pngBytes);
 
             return hash;
         }
