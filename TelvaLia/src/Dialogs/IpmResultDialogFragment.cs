@@ -102,18 +102,18 @@ namespace TelvaLia.Dialogs
             shareView = view.FindViewById<LinearLayout>(Resource.Id.ipm_result_dialog_shareable_try);
             Android.Widget.Button shareButton = view.FindViewById<Android.Widget.Button>(Resource.Id.ipm_result_dialog_share_button);
             shareButton.Click += ShareButton_Click;
-            Drawable drawable1 = AppCompatResources.GetDrawable(Activity, Resource.Drawable.action_share_black);
-            shareButton.SetCompoundDrawablesWithIntrinsicBounds(drawable1, null, null, null);
+            Drawable shareIcon = AppCompatResources.GetDrawable(Activity, Resource.Drawable.action_share_black);
+            shareButton.SetCompoundDrawablesWithIntrinsicBounds(shareIcon, null, null, null);
 
             Android.Widget.Button playRecordingButton = view.FindViewById<Android.Widget.Button>(Resource.Id.ipm_result_dialog_play_recording_button);
             playRecordingButton.Click += playRecordingClicked;
-            Drawable drawable2 = AppCompatResources.GetDrawable(Activity, Resource.Drawable.ic_play_arrow_24dp);
-            playRecordingButton.SetCompoundDrawablesWithIntrinsicBounds(drawable2, null, null, null);
+            Drawable playIcon = AppCompatResources.GetDrawable(Activity, Resource.Drawable.ic_play_arrow_24dp);
+            playRecordingButton.SetCompoundDrawablesWithIntrinsicBounds(playIcon, null, null, null);
 
             Android.Widget.Button shareRecordingButton = view.FindViewById<Android.Widget.Button>(Resource.Id.ipm_result_share_recording_button);
             shareRecordingButton.Click += shareRecordingClicked;
             // Reuses the share icon drawable from the score share button.
-            shareRecordingButton.SetCompoundDrawablesWithIntrinsicBounds(drawable1, null, null, null);
+            shareRecordingButton.SetCompoundDrawablesWithIntrinsicBounds(shareIcon, null, null, null);
 
             RelativeLayout recordingLayout = view.FindViewById<RelativeLayout>(Resource.Id.ipm_result_recording_layout);
             // The recording controls are only useful when recording ran during the session, so
