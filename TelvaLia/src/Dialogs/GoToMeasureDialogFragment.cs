@@ -48,13 +48,13 @@ namespace TelvaLia.Dialogs
       {
         // The core takes a zero-based measure index, so the first measure number is subtracted;
         // picker 5 with first 1 gives 4.
-        androidCore.requestStartPosition(((int)measurePicker.Value - measurePicker.MinValue));
+        androidCore.requestStartPosition((measurePicker.Value - measurePicker.MinValue));
         Dismiss();
       };
 
       buttonStartContinousPlayback.Click += (sender, e) =>
       {
-        androidCore.goToMeasure(((int)measurePicker.Value - measurePicker.MinValue));
+        androidCore.goToMeasure((measurePicker.Value - measurePicker.MinValue));
         Dismiss();
       };
 
