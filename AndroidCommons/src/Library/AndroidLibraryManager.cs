@@ -119,9 +119,9 @@ namespace AndroidCommons.Library
                 {
                     //copies the default library xml file to the partitioned storage area.
                     string dest = copyFileFromAssetsToFilesDir(_libxml, _libxml);
-                    XDocument doct = this.GetXDocumentFromFileLocation(dest);
+                    XDocument defaultDoc = this.GetXDocumentFromFileLocation(dest);
                     Logger.DefaultLogger.log(LogLevel.Trace, "AndroidLibraryManager.prepareLibraryXml", "Library xml not found. Created new default");
-                    doc = doct;
+                    doc = defaultDoc;
                 }
             }
             catch (Exception ex)
