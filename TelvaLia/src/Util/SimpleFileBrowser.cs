@@ -396,8 +396,8 @@ namespace TelvaLia.Util
 				{
 					// Writes back the state the ListView has already toggled, then redraws so the
 					// row's check mark updates.
-					bool wasChecked = listView_files.IsItemChecked(e.Position);
-					listView_files.SetItemChecked(e.Position, wasChecked);
+					bool isChecked = listView_files.IsItemChecked(e.Position);
+					listView_files.SetItemChecked(e.Position, isChecked);
 					listView_files.InvalidateViews();
 				}
 			}
