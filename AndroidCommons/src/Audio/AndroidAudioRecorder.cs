@@ -153,10 +153,10 @@ namespace AndroidCommons.Audio
                     while (_outputBufferIndex >= 0)
                     {
                         // Each packet is seven header bytes plus the encoded data.
-                        int outBitsSize = _bufferInfo.Size + 7;
+                        int packetSize = _bufferInfo.Size + 7;
                         _outputBuffer = _encoder.GetOutputBuffer(_outputBufferIndex);
-                        _outData = new byte[outBitsSize];
-                        _outData = addADTStoPacket(_outData, outBitsSize);
+                        _outData = new byte[packetSize];
+                        _outData = addADTStoPacket(_outData, packetSize);
 
                         // The encoded data starts at the offset the codec reports, not at zero.
                         _outputBuffer.Position(_bufferInfo.Offset);
@@ -164,7 +164,7 @@ namespace AndroidCommons.Audio
 
                         if ((_bufferInfo.Flags & MediaCodecBufferFlags.CodecConfig) == 0)
                         {
-                            _fileStream.Write(_outData, 0, outBitsSize);
+                            _fileStream.Write(_outData, 0, packetSize);
                         }
                         _encoder.ReleaseOutputBuffer(_outputBufferIndex, false);
                         _outputBufferIndex = _encoder.DequeueOutputBuffer(_bufferInfo, 0);
@@ -197,12 +197,12 @@ namespace AndroidCommons.Audio
 
                 if ((_bufferInfo.Flags & MediaCodecBufferFlags.CodecConfig) == 0 && _bufferInfo.Size > 0)
                 {
-                    int outBitsSize = _bufferInfo.Size + 7;
+                    int packetSize = _bufferInfo.Size + 7;
                     _outputBuffer = getOutputBuffer(_outputBufferIndex);
-                    _outData = addADTStoPacket(new byte[outBitsSize], outBitsSize);
+                    _outData = addADTStoPacket(new byte[packetSize], packetSize);
                     _outputBuffer.Position(_bufferInfo.Offset);
                     _outputBuffer.Get(_outData, 7, _bufferInfo.Size);
-                    _fileStream.Write(_outData, 0, outBitsSize);
+                    _fileStream.Write(_outData, 0, packetSize);
                 }
                 _encoder.ReleaseOutputBuffer(_outputBufferIndex, false);
             }

@@ -63,19 +63,19 @@ namespace AndroidCommons.Audio
                             _outputBufferIndex = _encoder.DequeueOutputBuffer(_bufferInfo, 0);
                             continue;
                         }
-                        int outBitsSize = _bufferInfo.Size + 7;
+                        int packetSize = _bufferInfo.Size + 7;
                         // The index from the codec chooses a buffer from the array fetched in the
                         // constructor or refetched when the codec reports a change.
                         _outputBuffer = outputBuffers[_outputBufferIndex];
-                        _outData = new byte[outBitsSize];
-                        _outData = addADTStoPacket(_outData, outBitsSize);
+                        _outData = new byte[packetSize];
+                        _outData = addADTStoPacket(_outData, packetSize);
 
                         _outputBuffer.Position(_bufferInfo.Offset);
                         _outputBuffer.Get(_outData, 7, _bufferInfo.Size);
 
                         if ((_bufferInfo.Flags & MediaCodecBufferFlags.CodecConfig) == 0)
                         {
-                            _fileStream.Write(_outData, 0, outBitsSize);
+                            _fileStream.Write(_outData, 0, packetSize);
                         }
                         _encoder.ReleaseOutputBuffer(_outputBufferIndex, false);
                         _outputBufferIndex = _encoder.DequeueOutputBuffer(_bufferInfo, 0);
