@@ -1245,13 +1245,13 @@ namespace SolnoLor.AudioAnalysis.Algorithms
                             continue;
                         }
 
-                        Harmonic edb = pEntry.Tone.getHarmonic(harmonicIndex);
-                        if (edb == null)
+                        Harmonic eaterHarmonic = pEntry.Tone.getHarmonic(harmonicIndex);
+                        if (eaterHarmonic == null)
                         {
                             continue;
                         }
 
-                        if (tSP.Equals(edb.Peak))
+                        if (tSP.Equals(eaterHarmonic.Peak))
                         {
                             toneToEatOvertoneAsExpected = true;
                             nullCounter = 0;
