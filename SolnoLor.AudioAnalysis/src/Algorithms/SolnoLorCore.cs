@@ -234,12 +234,12 @@ namespace SolnoLor.AudioAnalysis.Algorithms
             double tempValueOfDataSample;
             // A relFadeLength that gives fadeLength 0 divides by zero here, but the loop then runs
             // no iterations.
-            double magicNumber = Math.PI / fadeLength;
+            double phaseStep = Math.PI / fadeLength;
 
             for (int i = 0; i < fadeLength; i++) {
                 // The gain rises from 0 at the edge toward 1 at fadeLength; the mirrored sample at
                 // the other end receives the same gain.
-                tempValueOfDataSample = 0.5 * (1.0 - Math.Cos(magicNumber * i));
+                tempValueOfDataSample = 0.5 * (1.0 - Math.Cos(phaseStep * i));
                 data[i] = (short)(tempValueOfDataSample * data[i]);
                 int mirroredIndex = signalSize - 1 - i;
                 data[mirroredIndex] = (short)(tempValueOfDataSample * data[mirroredIndex]);
@@ -252,10 +252,10 @@ namespace SolnoLor.AudioAnalysis.Algorithms
             int signalSize = data.Length;
             int fadeLength = (int)(signalSize * relFadeLength);
             double tempValueOfDataSample;
-            double magicNumber = Math.PI / fadeLength;
+            double phaseStep = Math.PI / fadeLength;
 
             for (int i = 0; i < fadeLength; i++) {
-                tempValueOfDataSample = 0.5 * (1.0 - Math.Cos(magicNumber * i));
+                tempValueOfDataSample = 0.5 * (1.0 - Math.Cos(phaseStep * i));
                 data[i] = (float)(tempValueOfDataSample * data[i]);
                 int mirroredIndex = signalSize - 1 - i;
                 data[mirroredIndex] = (float)(tempValueOfDataSample * data[mirroredIndex]);
