@@ -37,7 +37,7 @@ namespace SolnoLor.AudioAnalysis.Algorithms.PhaseRegionFinding
             float phaseDerivStopVal = 0.1f;
 
             phaseRegions.Clear();
-            List<int> pis = new List<int>();
+            List<int> jumpIndices = new List<int>();
 
             //We start by finding all points which stick out due to a high derivative
             for (int i = 0; i < unwrappedPhaseDerivative.Length; i++)
@@ -46,11 +46,11 @@ namespace SolnoLor.AudioAnalysis.Algorithms.PhaseRegionFinding
                 // region, so neighbouring jump bins give overlapping regions.
                 if (unwrappedPhaseDerivative[i] > minPiJumpValue && amplitudeData[i] > amplitudeNoiseThresh)
                 {
-                    pis.Add(i);
+                    jumpIndices.Add(i);
                 }
             }
 
-            foreach (int val in pis)
+            foreach (int val in jumpIndices)
             {
                 bool continueSearch = true;
                 bool continueSearch_HighIndex = true;
