@@ -523,7 +523,7 @@ namespace SolnoLor.AudioAnalysis.Algorithms.AudioToSheetSynching
             int noBgSmpWnd = (50 + 1);
             int noBgSmpWnd2 = ((noBgSmpWnd - 1) / 2);
 
-            int noBgSmpWndSuf = amplitudeData.Length - 1;
+            int lastBin = amplitudeData.Length - 1;
             SortedBuffer bgSampleBuffer = new SortedBuffer();
 
             for (int i = 0; i < noBgSmpWnd2; i++)
@@ -540,7 +540,7 @@ namespace SolnoLor.AudioAnalysis.Algorithms.AudioToSheetSynching
                 backgroundNoise[i - noBgSmpWnd2] = bgSampleBuffer.Get(midIndex);
             }
             int zeroMidIndex = noBgSmpWnd / 2;
-            for (int i = noBgSmpWnd; i <= noBgSmpWndSuf; i++)
+            for (int i = noBgSmpWnd; i <= lastBin; i++)
             {
                 value = amplitudeData[i];
                 float removedValue = amplitudeData[i - noBgSmpWnd];
@@ -550,10 +550,10 @@ namespace SolnoLor.AudioAnalysis.Algorithms.AudioToSheetSynching
                 backgroundNoise[i - noBgSmpWnd2] = bgSampleBuffer.GetAveraged(zeroMidIndex - 1, zeroMidIndex + 1);
             }
 
-            int jDiff = noBgSmpWndSuf - noBgSmpWnd2 + 1;
+            int jDiff = lastBin - noBgSmpWnd2 + 1;
             // The last half-window of bins has no centred window, so it reuses the last computed
             // noise value.
-            for (int j = jDiff; j <= noBgSmpWndSuf; j++)
+            for (int j = jDiff; j <= lastBin; j++)
             {
                 backgroundNoise[j] = backgroundNoise[jDiff - 1];
                 var value1 = backgroundNoise[jDiff - 1];
