@@ -112,7 +112,7 @@ namespace SolnoLor.AudioIO
 			fileStream.write(BitConverter.GetBytes((UInt16)channels), 0, 2);
 			fileStream.write(BitConverter.GetBytes((UInt32)samplesPerSecond), 0, 4);            //sample rate
 			fileStream.write(BitConverter.GetBytes((UInt32)(blockAlign * samplesPerSecond)), 0, 4);                 //byte rate
-			fileStream.write(BitConverter.GetBytes((UInt16)blockAlign), 0, 2);             //block align
+			fileStream.write(BitConverter.GetBytes(blockAlign), 0, 2);             //block align
 			fileStream.write(BitConverter.GetBytes((UInt16)bitsPerSample), 0, 2);
 			fileStream.write(data, 0, data.Length);
 			fileStream.write(BitConverter.GetBytes((UInt32)byteCount), 0, 4);

@@ -245,7 +245,7 @@ namespace SolnoLor.Common.Audio
                 for (int i = low; i <= high; i++)
                 {
                     int ind = i - low;
-                    var delData = ((float)rangeData[ind]) - threshold;
+                    var delData = rangeData[ind] - threshold;
 
                     if (delData > 0)
                     {

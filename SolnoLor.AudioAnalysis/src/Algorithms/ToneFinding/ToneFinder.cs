@@ -447,7 +447,7 @@ namespace SolnoLor.AudioAnalysis.Algorithms.ToneFinding
 		/// </summary>
 		private void checkCombQuality(Tone tone)
 		{
-			int amountOfHarmonics = (int)tone.Harmonics.Count;
+			int amountOfHarmonics = tone.Harmonics.Count;
 			if (amountOfHarmonics == 1)
 				return;
 
