@@ -121,8 +121,8 @@ namespace SolnoLor.Midi
             int activeId = key * 100 + instrumentChannel;
             // The product is capped at 1 so a loud channel and a loud note together cannot exceed
             // full scale.
-            float laVolume = Math.Min(1, _channelVolumes[instrumentChannel] * volume);
-            float laPanorama = _channelPanoramas[instrumentChannel];
+            float effectiveVolume = Math.Min(1, _channelVolumes[instrumentChannel] * volume);
+            float channelPanorama = _channelPanoramas[instrumentChannel];
             // Playing and stopping can come from different threads, so every access to
             // _activeSamples takes this lock.
             lock (_activeSamples)
@@ -133,13 +133,13 @@ namespace SolnoLor.Midi
                     IDisposable old = _activeSamples[activeId];
                     old.Dispose();
                     // Percussion is played to the end of its sample rather than cut at lengthInMs.
-                    var newSamplePlayer = playSound(sample, laVolume, laPanorama, lengthInMs, isPercussion, entry.SpeedFactor * _mainTuningRatio);
+                    var newSamplePlayer = playSound(sample, effectiveVolume, channelPanorama, lengthInMs, isPercussion, entry.SpeedFactor * _mainTuningRatio);
                     _activeSamples[activeId] = newSamplePlayer;
                         
                 }
                 else
                 {
-                    var newSamplePlayer = playSound(sample, laVolume, laPanorama, lengthInMs, isPercussion, entry.SpeedFactor * _mainTuningRatio);
+                    var newSamplePlayer = playSound(sample, effectiveVolume, channelPanorama, lengthInMs, isPercussion, entry.SpeedFactor * _mainTuningRatio);
                     _activeSamples.Add(activeId, newSamplePlayer);
                 }
             }
