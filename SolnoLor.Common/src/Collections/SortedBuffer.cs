@@ -148,16 +148,16 @@ namespace SolnoLor.Common.Collections
         public float GetAveraged(int startIndex, int endIndex)
         {
             var count = 0;
-            var count2 = 0;
+            var summedCount = 0;
             var node = this.List.First;
-            float averageVal = 0;
+            float sum = 0;
 
             while (node != null)
             {
                 if (count >= startIndex)
                 {
-                    averageVal += node.Value;
-                    count2++;
+                    sum += node.Value;
+                    summedCount++;
                 }
 
                 if (count > endIndex)
@@ -170,7 +170,7 @@ namespace SolnoLor.Common.Collections
                 node = node.Next;
             }
 
-            return averageVal / count2;
+            return sum / summedCount;
         }
     }
 }
