@@ -112,8 +112,8 @@ namespace SolnoLor.AudioAnalysis.Algorithms.InstantPitchMonitoring
         /// </summary>
         public Fraction GetExtendedEnd(Fraction extendToneLengthBy)
         {
-            var start = extendToneLengthBy == null ? End : Fraction.plus(End, extendToneLengthBy);
-            return start;
+            var end = extendToneLengthBy == null ? End : Fraction.plus(End, extendToneLengthBy);
+            return end;
         }
 
         public Tone GetPredictedTone(float highFrequencyCutOff)
