@@ -930,7 +930,7 @@ namespace SolnoLor.MusicalScore.Graphical {
                 return new PointF_2D(0f, 0f);
             }
 
-            float firstVisibleMeasureRelativePosition = ((GraphicalMeasure) gse1.ParentMeasure).PositionAndShape.RelativePosition.X;
+            float firstVisibleMeasureRelativePosition = gse1.ParentMeasure.PositionAndShape.RelativePosition.X;
             // A positive firstVisibleMeasureRelativeX replaces the measure X of the first entry. A
             // value of 0 keeps the entry's own measure position.
             if (minIndex > 0 || firstVisibleMeasureRelativeX > 0) {
@@ -1567,7 +1567,7 @@ namespace SolnoLor.MusicalScore.Graphical {
                                     MethodBase methodBase = MethodBase.GetCurrentMethod();
                                     Logger.DefaultLogger.logError(LogLevel.ERROR, methodBase.DeclaringType.Name + ": " +
                                                                                 methodBase.Name,
-                                        (Exception)exc);
+                                        exc);
                                     continue;
                                 }
                             }
@@ -1675,7 +1675,7 @@ namespace SolnoLor.MusicalScore.Graphical {
                                     var methodBase = MethodBase.GetCurrentMethod();
                                     Logger.DefaultLogger.logError(LogLevel.ERROR, methodBase.DeclaringType.Name + ": " +
                                                                                 methodBase.Name,
-                                        (Exception) exc);
+                                        exc);
                                     continue;
                                 }
                             }
