@@ -288,7 +288,7 @@ namespace SolnoLor.MusicalScore.MusicParts
                 // Returns the pass number of CurrentRepetition, or 0 when none has been met.
                 if (this.CurrentRepetition != null)
                 {
-                    return this.repetitionIterationCountDict[(MusicSource.Repetition)this.CurrentRepetition];
+                    return this.repetitionIterationCountDict[this.CurrentRepetition];
                 }
                 return 0;
             }
@@ -303,7 +303,7 @@ namespace SolnoLor.MusicalScore.MusicParts
                     // repetition, so subtracting 1 gives the pass that ended with the jump. For
                     // example, the first back jump moves the counter from 1 to 2, and this
                     // property returns 1.
-                    return this.repetitionIterationCountDict[(MusicSource.Repetition)this.JumpResponsibleRepetition] - 1;
+                    return this.repetitionIterationCountDict[this.JumpResponsibleRepetition] - 1;
                 }
                 return 0;
             }
@@ -932,11 +932,11 @@ namespace SolnoLor.MusicalScore.MusicParts
                     if (this.ActiveDynamicExpressions[i] is ContinuousDynamicExpression)
                     {
                         var expr = (ContinuousDynamicExpression)this.ActiveDynamicExpressions[i];
-                        var startTimestamp = ((ContinuousDynamicExpression)expr).StartMultiExpression.AbsoluteTimestamp;
-                        var endTimestamp = ((ContinuousDynamicExpression)expr).EndMultiExpression.AbsoluteTimestamp;
+                        var startTimestamp = expr.StartMultiExpression.AbsoluteTimestamp;
+                        var endTimestamp = expr.EndMultiExpression.AbsoluteTimestamp;
                         if (this.CurrentSourceTimestamp >= startTimestamp && this.CurrentSourceTimestamp <= endTimestamp)
                         {
-                            this.currentDynamicChangingExpressions.Add(new SolnoLor.MusicalScore.VoiceData.HelperObjects.DynamicsContainer((ContinuousDynamicExpression)expr, i));
+                            this.currentDynamicChangingExpressions.Add(new SolnoLor.MusicalScore.VoiceData.HelperObjects.DynamicsContainer(expr, i));
                         }
                     }
                     else
