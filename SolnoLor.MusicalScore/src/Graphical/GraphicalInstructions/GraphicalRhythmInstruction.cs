@@ -78,9 +78,9 @@ namespace SolnoLor.MusicalScore.Graphical.GraphicalInstructions
             {
                 // For 12, tens is 1 and ones is 2; the ones digit starts at the right border of
                 // the tens digit.
-                var tens = (int) (numerator / 10);
+                var tens = numerator / 10;
                 var tensOffset = createSingleSymbol(NumeratorObject, tens, new PointF_2D(0,0));
-                var ones = (int) (numerator % 10);
+                var ones = numerator % 10;
                 createSingleSymbol(NumeratorObject, ones, new PointF_2D(tensOffset,0));
             }
 
@@ -90,9 +90,9 @@ namespace SolnoLor.MusicalScore.Graphical.GraphicalInstructions
             }
             else
             {
-                var tens = (int) (denominator / 10);
+                var tens = denominator / 10;
                 var tensOffset = createSingleSymbol(DenominatorObject, tens, new PointF_2D(0,0));
-                var ones = (int) (denominator % 10);
+                var ones = denominator % 10;
                 createSingleSymbol(DenominatorObject, ones, new PointF_2D(tensOffset,0));
             }
 

@@ -945,7 +945,7 @@ namespace SolnoLor.MusicalScore.Graphical.NoteBindingElements
             List<PsGraphicalNote> graphicalNotesList = new List<PsGraphicalNote>();
             for (int i = 0; i < Notes.Count; i++)
             {
-                PsGraphicalNote graphicalNote = ((PsGraphicalNote)Notes[i]);
+                PsGraphicalNote graphicalNote = Notes[i];
                 if (graphicalNote.NoteStem != null && graphicalNote.NoteStem.Direction == StemEnum.StemUp)
                 {
                     graphicalNotesList.Add(graphicalNote);
@@ -961,7 +961,7 @@ namespace SolnoLor.MusicalScore.Graphical.NoteBindingElements
 
             for (int i = 0; i < Notes.Count; i++)
             {
-                PsGraphicalNote graphicalNote = ((PsGraphicalNote)Notes[i]);
+                PsGraphicalNote graphicalNote = Notes[i];
                 if (graphicalNote.NoteStem != null && graphicalNote.NoteStem.Direction == StemEnum.StemDown)
                 {
                     graphicalNotesList.Add(graphicalNote);

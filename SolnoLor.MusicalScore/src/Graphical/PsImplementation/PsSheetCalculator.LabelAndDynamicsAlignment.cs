@@ -358,7 +358,7 @@ namespace SolnoLor.MusicalScore.Graphical.PsImplementation
 			
 					for (int k = 0, kLen = system.GroupBrackets.Count; k < kLen; k++)
 					{
-						GroupBracket groupBracket = (GroupBracket)system.GroupBrackets[k];
+						GroupBracket groupBracket = system.GroupBrackets[k];
 						skyMin2 = Math.Min(skyMin2, (groupBracket.PositionAndShape.BorderTop));
 					}
 				}
