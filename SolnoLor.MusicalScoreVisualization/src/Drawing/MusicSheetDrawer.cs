@@ -201,8 +201,8 @@ namespace SolnoLor.MusicalScoreVisualization.Drawing
                 applyScreenTransformation(absBoundingRectWithMargin);
             // Rounds the origin up to whole pixels. Example: an X of 10.2 becomes 11. Width and
             // height are left unrounded.
-            boundingRectangleInPixels.X = (int)Math.Ceiling((float)boundingRectangleInPixels.X);
-            boundingRectangleInPixels.Y = (int)Math.Ceiling((float)boundingRectangleInPixels.Y);
+            boundingRectangleInPixels.X = (int)Math.Ceiling(boundingRectangleInPixels.X);
+            boundingRectangleInPixels.Y = (int)Math.Ceiling(boundingRectangleInPixels.Y);
             
             return boundingRectangleInPixels;
         }

@@ -416,7 +416,7 @@ namespace SolnoLor.MusicalScoreVisualization.Drawing.PsImplementation
             //                            [  1 ]
             // where the co-efficient 'a' is determined by the current unitToWindowScaleFactor and current _renderingScale.
 
-            float unitViewingAreaHeight = (float)activeDrawingRegion.ViewRegionInUnits.Height;
+            float unitViewingAreaHeight = activeDrawingRegion.ViewRegionInUnits.Height;
             // Nothing is drawn when the view has no height, which also avoids dividing by a zero
             // view height in the indicator.
             if (unitViewingAreaHeight > 0)
@@ -424,18 +424,18 @@ namespace SolnoLor.MusicalScoreVisualization.Drawing.PsImplementation
                 // Determine the indicator position
                 float pageBottomMargin =
                     graphicalMusicSheet.MusicPages[0].PositionAndShape.BorderMarginBottom;
-                float unitViewingAreaTop = (float)activeDrawingRegion.UpperLeftPositionInUnits.Y;
+                float unitViewingAreaTop = activeDrawingRegion.UpperLeftPositionInUnits.Y;
 
                 PointF_2D indicatorPos = scrollIndicator.calculatePositionInPixel(
-                    ((float)activeDrawingRegion.RelativeDisplayPosition.Y) * activeDrawingRegion.DisplaySizeInPixel.Height,
-                    ((float)activeDrawingRegion.RegionSizeInPixel.Width),
-                    ((float)activeDrawingRegion.RegionSizeInPixel.Height),
+                    activeDrawingRegion.RelativeDisplayPosition.Y * activeDrawingRegion.DisplaySizeInPixel.Height,
+                    activeDrawingRegion.RegionSizeInPixel.Width,
+                    activeDrawingRegion.RegionSizeInPixel.Height,
                     unitViewingAreaHeight,
                     pageBottomMargin,
                     unitViewingAreaTop);
 
                 bool wasResized = scrollIndicator.calculateSize(
-                    ((float)activeDrawingRegion.RegionSizeInPixel.Height),
+                    activeDrawingRegion.RegionSizeInPixel.Height,
                     unitViewingAreaHeight,
                     pageBottomMargin);
 
