@@ -520,13 +520,13 @@ namespace SolnoLor.MusicalScore.ScoreIO
         {
             // get all RhythmInstructions in the current measure
             List<RhythmInstruction> rhythmInstructions = new List<RhythmInstruction>();
-            var hasFirstInstructionsStaffEntries = currentMeasure.FirstInstructionsStaffEntries;
+            var firstInstructionsStaffEntries = currentMeasure.FirstInstructionsStaffEntries;
             for (int i = 0; i < CompleteNumberOfStaves; i++)
             {
-                var fistalaInstruction = hasFirstInstructionsStaffEntries[i];
-                if (fistalaInstruction != null && (fistalaInstruction.Instructions.Last() is RhythmInstruction))
+                var firstInstructionsStaffEntry = firstInstructionsStaffEntries[i];
+                if (firstInstructionsStaffEntry != null && (firstInstructionsStaffEntry.Instructions.Last() is RhythmInstruction))
                 {
-                    var lastInstruction = fistalaInstruction.Instructions.Last();
+                    var lastInstruction = firstInstructionsStaffEntry.Instructions.Last();
                     rhythmInstructions.Add((RhythmInstruction)lastInstruction);
                 }
             }
