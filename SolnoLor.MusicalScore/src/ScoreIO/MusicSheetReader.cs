@@ -531,32 +531,32 @@ namespace SolnoLor.MusicalScore.ScoreIO
                 }
             }
 
-            // find RhythmInstruction with smallest value
-            float clefInstructionSmallestRhythmValue = 0.0f;
+            // find RhythmInstruction with largest value
+            float largestRhythmValue = 0.0f;
             // This stays -1 when no rhythm instruction is found. The block below indexes with it
             // only when at least one was found.
-            int rhythmInstructionWithSmallestRhythm = -1;
+            int largestRhythmInstructionIndex = -1;
             for (int i = 0, len = rhythmInstructions.Count; i < len; i++)
             {
                 var rhythmInstr = rhythmInstructions[i];
-                // The field name says smallest, but this picks the largest RealValue. When symbols
-                // are mixed, only instructions with RhythmSymbolEnum.NONE may be chosen.
-                if (rhythmInstr.Rhythm.RealValue > clefInstructionSmallestRhythmValue)
+                // This picks the largest RealValue. When symbols are mixed, only instructions with
+                // RhythmSymbolEnum.NONE may be chosen.
+                if (rhythmInstr.Rhythm.RealValue > largestRhythmValue)
                 {
                     if (areRhythmInstructionsMixed(rhythmInstructions) && ((int)rhythmInstr.SymbolEnum) != (int)RhythmSymbolEnum.NONE)
                     {
                         continue;
                     }
-                    clefInstructionSmallestRhythmValue = rhythmInstr.Rhythm.RealValue;
-                    rhythmInstructionWithSmallestRhythm = rhythmInstructions.IndexOf(rhythmInstr);
+                    largestRhythmValue = rhythmInstr.Rhythm.RealValue;
+                    largestRhythmInstructionIndex = rhythmInstructions.IndexOf(rhythmInstr);
                 }
             }
 
             // check if there is more than one RhythmInstruction but not all (not equal size of List VoiceEntries)
             if (rhythmInstructions.Count > 0 && rhythmInstructions.Count < CompleteNumberOfStaves)
             {
-                // set all RhythmInstructions with the smallest RhythmInstruction
-                RhythmInstruction tempRhythmInstruction = new RhythmInstruction(rhythmInstructions[rhythmInstructionWithSmallestRhythm]);
+                // set all RhythmInstructions with the largest RhythmInstruction
+                RhythmInstruction tempRhythmInstruction = new RhythmInstruction(rhythmInstructions[largestRhythmInstructionIndex]);
 
                 for (int i = 0; i < CompleteNumberOfStaves; i++)
                 {
@@ -614,14 +614,14 @@ namespace SolnoLor.MusicalScore.ScoreIO
             {
                 var rhythmInstr = rhythmInstructions[i];
                 // smallest RhythmInstruction stands always at first position
-                if (rhythmInstr.Rhythm.RealValue < clefInstructionSmallestRhythmValue)
+                if (rhythmInstr.Rhythm.RealValue < largestRhythmValue)
                 {
                     // The index into rhythmInstructions is used as a staff index. This lines up
                     // only while staves without a rhythm instruction do not come before those that
                     // have one.
                     if (currentMeasure.FirstInstructionsStaffEntries[rhythmInstructions.IndexOf(rhythmInstr)].Instructions.Last() is RhythmInstruction)
                     {
-                        RhythmInstruction tempRhythmInstruction = new RhythmInstruction(rhythmInstructions[rhythmInstructionWithSmallestRhythm]);
+                        RhythmInstruction tempRhythmInstruction = new RhythmInstruction(rhythmInstructions[largestRhythmInstructionIndex]);
                         currentMeasure.FirstInstructionsStaffEntries[rhythmInstructions.IndexOf(rhythmInstr)].Instructions.RemoveAt(currentMeasure.FirstInstructionsStaffEntries[rhythmInstructions.IndexOf(rhythmInstr)].Instructions.Count - 1);
                         currentMeasure.FirstInstructionsStaffEntries[rhythmInstructions.IndexOf(rhythmInstr)].Instructions.Add(tempRhythmInstruction);
                     }
@@ -629,7 +629,7 @@ namespace SolnoLor.MusicalScore.ScoreIO
 
                 // When time signatures are mixed, the chosen value is shown without a symbol, so
                 // equal rhythms written as common time and as 4/4 render the same way.
-                if (Math.Abs(rhythmInstr.Rhythm.RealValue - clefInstructionSmallestRhythmValue) < 1e-6f && (int)rhythmInstr.SymbolEnum != (int)RhythmSymbolEnum.NONE && areRhythmInstructionsMixed(rhythmInstructions))
+                if (Math.Abs(rhythmInstr.Rhythm.RealValue - largestRhythmValue) < 1e-6f && (int)rhythmInstr.SymbolEnum != (int)RhythmSymbolEnum.NONE && areRhythmInstructionsMixed(rhythmInstructions))
                 {
                     rhythmInstr.SymbolEnum = RhythmSymbolEnum.NONE;
                 }
