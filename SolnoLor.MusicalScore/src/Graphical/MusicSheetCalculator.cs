@@ -1557,11 +1557,11 @@ namespace SolnoLor.MusicalScore.Graphical {
                             for (int i2 = 0, staffEntriesCount = measure.staffEntries.Count;
                                  i2 < staffEntriesCount;
                                  ++i2) {
-                                GraphicalStaffEntry gace = measure.staffEntries[i2];
+                                GraphicalStaffEntry graphicalStaffEntry = measure.staffEntries[i2];
                                 // A failure while laying out one staff entry's beams is logged and
                                 // skipped, so the rest of the sheet is still laid out.
                                 try {
-                                    layoutBeams(gace);
+                                    layoutBeams(graphicalStaffEntry);
                                 }
                                 catch (Exception exc) {
                                     MethodBase methodBase = MethodBase.GetCurrentMethod();
