@@ -49,7 +49,7 @@ namespace SolnoLor.MusicalScore.Graphical.PsImplementation
         private void handleStaffEntryDotsAndAccidentals(PsStaffEntry graphicalStaffEntry)
         {
             PsGraphicalNote firstNote = (PsGraphicalNote)graphicalStaffEntry.GraphicalVoiceEntries[0].Notes[0];
-            var upOuninterrupted = false;
+            var hasDotBefore = false;
             GraphicalVoiceEntry[] graphicalVoiceEntries = graphicalStaffEntry.GraphicalVoiceEntries.Where(n => n.Notes.Count > 0).ToArray();
             for (int i = 0, length = graphicalVoiceEntries.Length; i < length; i++)
             {
@@ -71,7 +71,7 @@ namespace SolnoLor.MusicalScore.Graphical.PsImplementation
                         dotsExist = true;
                     }
                 }
-                // upOuninterrupted is never reset inside the loop, so once set it stays true for
+                // hasDotBefore is never reset inside the loop, so once set it stays true for
                 // all later voices.
                 if (dotsExist && !ReferenceEquals(gve.Notes, graphicalStaffEntry.GraphicalVoiceEntries[0].Notes))
                 {
@@ -84,13 +84,13 @@ namespace SolnoLor.MusicalScore.Graphical.PsImplementation
                         PsGraphicalNote graphicalNote = (PsGraphicalNote)upperGve.Notes[note];
                         if (graphicalNote.Dots != null)
                         {
-                            upOuninterrupted = true;
+                            hasDotBefore = true;
                         }
                     }
                 }
                 if (dotsExist)
                 {
-                    graphicalStaffEntry.handleVoiceEntryDots(gve, placeDotsUp, upOuninterrupted, rules.BetweenDotsDistance);
+                    graphicalStaffEntry.handleVoiceEntryDots(gve, placeDotsUp, hasDotBefore, rules.BetweenDotsDistance);
                 }
             }
             // Runs once after all voices so dot positions are corrected together.
