@@ -153,8 +153,7 @@ namespace SolnoLor.MusicalScore.VoiceData.Expressions.ContinuousExpressions
 				float ratio = valueDifference / AbsoluteTimeSpan;
 				float changeInTempo = EndTempo - StartTempo;
 				float tempoIncrement = ratio * changeInTempo;
-				float returnValue = StartTempo + tempoIncrement;
-				return returnValue;
+				return StartTempo + tempoIncrement;
 			}
 		}
     }
