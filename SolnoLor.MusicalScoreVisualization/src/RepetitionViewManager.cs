@@ -251,8 +251,7 @@ namespace SolnoLor.MusicalScoreVisualization
         {
             RectangleF_2D screenRect = repetitionStartRegion.transformToScreenCoordinates(outOfRepOverlayRect);
 
-            Rectangle2D result = new Rectangle2D(screenRect.X, screenRect.Y, screenRect.Width, screenRect.Height, 13, 0f, 0f);
-            return result;
+            return new Rectangle2D(screenRect.X, screenRect.Y, screenRect.Width, screenRect.Height, 13, 0f, 0f);
         }
 
         public void syncCurrentPosRegionToMainRegion()
