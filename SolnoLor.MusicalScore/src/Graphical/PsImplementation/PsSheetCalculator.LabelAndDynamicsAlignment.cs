@@ -112,25 +112,25 @@ namespace SolnoLor.MusicalScore.Graphical.PsImplementation
 					PlacementEnum placementOfVisibleExpressions = PlacementEnum.Above;
 					if (observedExpression is GraphicalInstantaniousDynamicExpression)
 					{
-						GraphicalInstantaniousDynamicExpression hasPlacement = (GraphicalInstantaniousDynamicExpression)observedExpression;
-						if (!hasPlacement.NotToBeRemoved)
+						GraphicalInstantaniousDynamicExpression instantaniousDynamic = (GraphicalInstantaniousDynamicExpression)observedExpression;
+						if (!instantaniousDynamic.NotToBeRemoved)
 						{
-							lower = staffLine.Measures.IndexOf(hasPlacement.Measure);
-							upper = staffLine.Measures.IndexOf(hasPlacement.Measure);
-							placementOfVisibleExpressions = hasPlacement.GetInstantaniousDynamic.Placement;
+							lower = staffLine.Measures.IndexOf(instantaniousDynamic.Measure);
+							upper = staffLine.Measures.IndexOf(instantaniousDynamic.Measure);
+							placementOfVisibleExpressions = instantaniousDynamic.GetInstantaniousDynamic.Placement;
 						}
 					}
 					else
 					{
-						GraphicalContinuousDynamicExpression hasPlacement = (GraphicalContinuousDynamicExpression)observedExpression;
-						if (!hasPlacement.NotToBeRemoved)
+						GraphicalContinuousDynamicExpression continuousDynamic = (GraphicalContinuousDynamicExpression)observedExpression;
+						if (!continuousDynamic.NotToBeRemoved)
 						{
 							// A continuous dynamic covers measures from its start to its end, so
 							// lower and upper can differ. A measure not on this line gives an
 							// index of -1.
-							lower = staffLine.Measures.IndexOf(hasPlacement.StartMeasure);
-							upper = staffLine.Measures.IndexOf(hasPlacement.EndMeasure);
-							placementOfVisibleExpressions = hasPlacement.ContinuousDynamic.Placement;
+							lower = staffLine.Measures.IndexOf(continuousDynamic.StartMeasure);
+							upper = staffLine.Measures.IndexOf(continuousDynamic.EndMeasure);
+							placementOfVisibleExpressions = continuousDynamic.ContinuousDynamic.Placement;
 						}
 					}
 
@@ -143,17 +143,17 @@ namespace SolnoLor.MusicalScore.Graphical.PsImplementation
 						int currentX = 0;
 						if (otherExpression is GraphicalInstantaniousDynamicExpression)
 						{
-							GraphicalInstantaniousDynamicExpression hasPlacement = (GraphicalInstantaniousDynamicExpression)otherExpression;
-							if (!hasPlacement.NotToBeRemoved)
-								currentX = staffLine.Measures.IndexOf(hasPlacement.Measure);
+							GraphicalInstantaniousDynamicExpression instantaniousDynamic = (GraphicalInstantaniousDynamicExpression)otherExpression;
+							if (!instantaniousDynamic.NotToBeRemoved)
+								currentX = staffLine.Measures.IndexOf(instantaniousDynamic.Measure);
 							else
 								continue;
 						}
 						else if (otherExpression is GraphicalContinuousDynamicExpression)
 						{
-							GraphicalContinuousDynamicExpression hasPlacement = (GraphicalContinuousDynamicExpression)otherExpression;
-							if (!hasPlacement.NotToBeRemoved)
-								currentX = staffLine.Measures.IndexOf(hasPlacement.StartMeasure);
+							GraphicalContinuousDynamicExpression continuousDynamic = (GraphicalContinuousDynamicExpression)otherExpression;
+							if (!continuousDynamic.NotToBeRemoved)
+								currentX = staffLine.Measures.IndexOf(continuousDynamic.StartMeasure);
 							else
 								continue;
 						} // ignore other types.
@@ -164,8 +164,8 @@ namespace SolnoLor.MusicalScore.Graphical.PsImplementation
 							// otherwise: do the placements match?
 							if (otherExpression is GraphicalInstantaniousDynamicExpression)
 							{
-								GraphicalInstantaniousDynamicExpression hasPlacement = (GraphicalInstantaniousDynamicExpression)otherExpression;
-								if (hasPlacement.GetInstantaniousDynamic.Placement == placementOfVisibleExpressions)
+								GraphicalInstantaniousDynamicExpression instantaniousDynamic = (GraphicalInstantaniousDynamicExpression)otherExpression;
+								if (instantaniousDynamic.GetInstantaniousDynamic.Placement == placementOfVisibleExpressions)
 								{
 									expressionsToBeAligned.Add(otherExpression);
 									// Once an expression is accepted, the window moves to its
@@ -177,8 +177,8 @@ namespace SolnoLor.MusicalScore.Graphical.PsImplementation
 							}
 							else
 							{
-								GraphicalContinuousDynamicExpression hasPlacement = (GraphicalContinuousDynamicExpression)otherExpression;
-								if (hasPlacement.ContinuousDynamic.Placement == placementOfVisibleExpressions)
+								GraphicalContinuousDynamicExpression continuousDynamic = (GraphicalContinuousDynamicExpression)otherExpression;
+								if (continuousDynamic.ContinuousDynamic.Placement == placementOfVisibleExpressions)
 								{
 									expressionsToBeAligned.Add(otherExpression);
 									lower = currentX;
