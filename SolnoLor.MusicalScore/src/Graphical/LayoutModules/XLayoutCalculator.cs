@@ -300,7 +300,7 @@ namespace SolnoLor.MusicalScore.Graphical.LayoutModules
             {
                 VerticalGraphicalStaffEntryContainer verticalStaffEntryContainer = graphicalMusicSheet.VerticalGraphicalStaffEntryContainers[i];
 
-                var hasNoVisibleStaffEntry = false;
+                var hasVisibleStaffEntry = false;
                 for (int j = 0, size = verticalStaffEntryContainer.StaffEntries.Count; j < size; j++)
                 {
                     GraphicalStaffEntry gse1 = verticalStaffEntryContainer.StaffEntries[j];
@@ -312,13 +312,13 @@ namespace SolnoLor.MusicalScore.Graphical.LayoutModules
                             triggerMinSpacingEndMeasure = duration.RealValue / smallestDuration.RealValue * smallestDurationRequiredDistance;
                             triggerDefaultSpacingEndMeasure = getDefaultDistanceForDuration(duration);
                         }
-                        hasNoVisibleStaffEntry = true;
+                        hasVisibleStaffEntry = true;
                         break;
                     }
                 }
 
                 // Only the first later column with a visible entry is used.
-                if (hasNoVisibleStaffEntry) break;
+                if (hasVisibleStaffEntry) break;
             }
 
             maxRight = Math.Max(maxRight, triggerDefaultSpacingEndMeasure);
