@@ -218,7 +218,7 @@ namespace SolnoLor.MusicalScore.Graphical.PsImplementation
                 {
                     graphicalNote = graphicalTie.EndNote;
                 }
-                var multipleVoices = graphicalNote.ParentVoiceEntry.ParentVoiceEntry.ParentVoice;
+                var parentVoice = graphicalNote.ParentVoiceEntry.ParentVoiceEntry.ParentVoice;
                 var isStartMeasure = true;
                 // A staff entry with more than one voice entry means the voices share the entry,
                 // so the tie is not treated as the first voice entry in the measure.
@@ -245,7 +245,7 @@ namespace SolnoLor.MusicalScore.Graphical.PsImplementation
                 else
                 {
                     //measure has multiple voices but no unlinked stem is present
-                    if (multipleVoices != null && multipleVoices.GetType() == typeof(LinkedVoice))
+                    if (parentVoice != null && parentVoice.GetType() == typeof(LinkedVoice))
                     { //linked measure
 
                         calculateTieBezierPoints(graphicalTie, startX, endX, startY, StemEnum.StemDown, true, tieSplit);
