@@ -727,8 +727,7 @@ namespace SolnoLor.MainCore
                 bool endReached = false;
                 if (resetOccurred)
                 {
-                    bool innerShallDoPrecount = DoPreCount;
-                    doReset(innerShallDoPrecount);
+                    doReset(DoPreCount);
                 }
                 if (musicPartManager == null)
                 {
