@@ -1138,7 +1138,7 @@ namespace SolnoLor.MusicalScore.Graphical {
                         // the key unchanged.
                         if ((graphicalMusicSheet.ParentMusicSheet.Transpose != 0 ||
                              staff.ParentInstrument.UserTranspose != 0) &&
-                            (int)graphicalMeasure.parentStaff.ParentInstrument.MidiInstrumentId != 128 && TransposeCalculator != null) {
+                            (int)graphicalMeasure.parentStaff.ParentInstrument.MidiInstrumentId != (int)MidiInstrument.Percussion && TransposeCalculator != null) {
                             TransposeCalculator.transposeKey(ref keyInstruction, (graphicalMusicSheet.ParentMusicSheet
                                                                                           .Transpose -
                                                                                      staff.ParentInstrument
@@ -1404,7 +1404,7 @@ namespace SolnoLor.MusicalScore.Graphical {
             ClefInstruction activeClef,
             ContinuousExpressions.OctaveEnum octaveEnum, bool grace = false) {
             Pitch notePitch = graphicalNote.SourceNote.Pitch;
-            if ((int)graphicalNote.SourceNote.ParentStaffEntry.ParentStaff.ParentInstrument.MidiInstrumentId != 128) {
+            if ((int)graphicalNote.SourceNote.ParentStaffEntry.ParentStaff.ParentInstrument.MidiInstrumentId != (int)MidiInstrument.Percussion) {
                 var halftones = graphicalMusicSheet.ParentMusicSheet.Transpose
                                  - graphicalNote.SourceNote.ParentStaffEntry.ParentStaff.ParentInstrument.UserTranspose;
                 // A difference of 0 keeps the source pitch, so no transposition work happens.

@@ -163,7 +163,7 @@ namespace SolnoLor.MusicalScore.Graphical
         private KeyInstruction transposedKey(KeyInstruction key, Staff staff)
         {
             int halftones = graphicalMusicSheet.ParentMusicSheet.Transpose - staff.ParentInstrument.UserTranspose;
-            if (halftones == 0 || MusicSheetCalculator.TransposeCalculator == null || (int)staff.ParentInstrument.MidiInstrumentId == 128)
+            if (halftones == 0 || MusicSheetCalculator.TransposeCalculator == null || (int)staff.ParentInstrument.MidiInstrumentId == (int)MidiInstrument.Percussion)
                 return key;
             KeyInstruction transposed = new KeyInstruction(key);
             MusicSheetCalculator.TransposeCalculator.transposeKey(ref transposed, halftones);

@@ -822,7 +822,7 @@ namespace SolnoLor.MusicalScore.ScoreIO {
         }
       }
       if (node.element("key") != null &&
-          (int)this.instrument.MidiInstrumentId != 128) { //No key signature for drums
+          (int)this.instrument.MidiInstrumentId != (int)MidiInstrument.Percussion) { //No key signature for drums
         short key = 0;
 
         IXmlElement fifthsNode = node.element("key").element("fifths");
