@@ -318,7 +318,7 @@ namespace SolnoLor.MainCore
                     // dictionary lookup or the iterator access fails.
                     int channel = instrumentToMidiChannelDict[ventry.Notes[0].ParentStaff];
                     Instrument instrument = ventry.ParentVoice.Parent;
-                    bool isPercussionChannel = ((int) (instrument.MidiInstrumentId)) == 128;
+                    bool isPercussionChannel = ((int) (instrument.MidiInstrumentId)) == (int)MidiInstrument.Percussion;
                     float volume = 0.8f;
                     List<ChannelNote> notesToPlay = new List<ChannelNote>();
                     foreach (Note playbackNote in ventry.Notes.Where(n => n.Pitch != null))
@@ -588,7 +588,7 @@ namespace SolnoLor.MainCore
             {
                 try
                 {
-                    bool isPercussion = (int) (newSoundId) == 128;
+                    bool isPercussion = (int) (newSoundId) == (int)MidiInstrument.Percussion;
                     // -1 means the metronome. It is set up on channel 0 and never for percussion.
                     if (instrumentId == -1)
                     {
@@ -1617,7 +1617,7 @@ namespace SolnoLor.MainCore
                             Instrument instrument = ventry.ParentVoice.Parent;
                             Staff staff = ventry.Notes[0].ParentStaff;
                             int channel = instrumentToMidiChannelDict[staff];
-                            bool isPercussionChannel = ((int) (instrument.MidiInstrumentId)) == 128;
+                            bool isPercussionChannel = ((int) (instrument.MidiInstrumentId)) == (int)MidiInstrument.Percussion;
                             if (isPercussionChannel)
                             {
                                 channel = percussionChannel;
