@@ -1788,22 +1788,22 @@ namespace SolnoLor.MusicalScore.Graphical {
                                     continue;
                                 }
 
-                                List<GraphicalTie> gtvector1 = new List<GraphicalTie>();
+                                List<GraphicalTie> startingTies = new List<GraphicalTie>();
                                 foreach (GraphicalTie gt in gseTies) {
                                     // Only ties that start on this entry are laid out here. Copies
                                     // added to end entries have no StartNote and are skipped.
                                     if (gt.StartNote != null && gt.StartNote.ParentStaffEntry == gse) {
-                                        gtvector1.Add(gt);
+                                        startingTies.Add(gt);
                                     }
                                 }
 
-                                if (gtvector1.Count == 0) {
+                                if (startingTies.Count == 0) {
                                     continue;
                                 }
 
                                 // Only the first tie decides whether the whole chord crosses a
                                 // system break.
-                                GraphicalTie gtie = gtvector1[0];
+                                GraphicalTie gtie = startingTies[0];
                                 bool tieIsAtSystemBreak =
                                     gtie.StartNote.ParentStaffEntry.ParentMeasure.ParentStaffLine !=
                                     gtie.EndNote.ParentStaffEntry.ParentMeasure.ParentStaffLine;
@@ -1825,7 +1825,7 @@ namespace SolnoLor.MusicalScore.Graphical {
 
                                     // add a new ties to the dst gse (with no initial end note)
                                     List<GraphicalTie> endTies = new List<GraphicalTie>();
-                                    foreach (GraphicalTie tie in gtvector1) {
+                                    foreach (GraphicalTie tie in startingTies) {
                                         GraphicalTie gt = new GraphicalTie(tie.GetTie, null, null);
                                         gt.EndNote = tie.EndNote;
                                         psse.GraphicalTies.Add(gt);
@@ -1834,7 +1834,7 @@ namespace SolnoLor.MusicalScore.Graphical {
                                     }
 
                                     // call insertTie for both gse, this should link the correct notes again
-                                    foreach (GraphicalTie tie in gtvector1) {
+                                    foreach (GraphicalTie tie in startingTies) {
                                         layoutGraphicalTie(tie, tieIsAtSystemBreak);
                                     }
 
@@ -1843,7 +1843,7 @@ namespace SolnoLor.MusicalScore.Graphical {
                                     }
                                 }
                                 else {
-                                    foreach (GraphicalTie tie in gtvector1) {
+                                    foreach (GraphicalTie tie in startingTies) {
                                         layoutGraphicalTie(tie, tieIsAtSystemBreak);
                                     }
                                 }
