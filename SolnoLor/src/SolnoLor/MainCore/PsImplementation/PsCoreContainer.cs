@@ -83,8 +83,8 @@ namespace SolnoLor.MainCore.PsImplementation
 					}
 					catch (Exception ex)
 					{
-						var typeOf = MethodInfo.GetCurrentMethod();
-						Logger.DefaultLogger.logError(LogLevel.Error, typeOf.DeclaringType.Name + ": " + typeOf.Name, ex);
+						var method = MethodInfo.GetCurrentMethod();
+						Logger.DefaultLogger.logError(LogLevel.Error, method.DeclaringType.Name + ": " + method.Name, ex);
 					}
 
 					// The title is used only for the checkpoint log.
@@ -102,8 +102,8 @@ namespace SolnoLor.MainCore.PsImplementation
 					}
 					catch (Exception ex)
 					{
-						var typeOf = MethodInfo.GetCurrentMethod();
-						Logger.DefaultLogger.logError(LogLevel.ERROR, typeOf.DeclaringType.Name + ": " + typeOf.Name, ex);
+						var method = MethodInfo.GetCurrentMethod();
+						Logger.DefaultLogger.logError(LogLevel.ERROR, method.DeclaringType.Name + ": " + method.Name, ex);
 					}
 
 					// A running playback is stopped before the sheet is replaced, so it never
@@ -123,8 +123,8 @@ namespace SolnoLor.MainCore.PsImplementation
 					}
 					catch (Exception ex)
 					{
-						var typeOf = MethodInfo.GetCurrentMethod();
-						Logger.DefaultLogger.logError(LogLevel.ERROR, typeOf.DeclaringType.Name + ": " + typeOf.Name, ex);
+						var method = MethodInfo.GetCurrentMethod();
+						Logger.DefaultLogger.logError(LogLevel.ERROR, method.DeclaringType.Name + ": " + method.Name, ex);
 					}
 
 					MusicSheet musicSheet = null;
@@ -152,8 +152,8 @@ namespace SolnoLor.MainCore.PsImplementation
 						if (librarySheet != null)
 							musicSheetInfo = "musicSheet: " + librarySheet;
 
-						var typeOf = MethodInfo.GetCurrentMethod();
-						Logger.DefaultLogger.logError(LogLevel.ERROR, string.Format("{0}: {1}", typeOf.DeclaringType.Name, typeOf.Name), musicSheetInfo, fileNotFoundException);
+						var method = MethodInfo.GetCurrentMethod();
+						Logger.DefaultLogger.logError(LogLevel.ERROR, string.Format("{0}: {1}", method.DeclaringType.Name, method.Name), musicSheetInfo, fileNotFoundException);
 						MessageOccurred?.Invoke(MessageBoxType.Error, msg, MessageBoxTopic.SheetLoadingProblem, librarySheet.Filename);
 						CommandProcessingCompleted?.Invoke(CommandType.openMusicSheet, false);
 						return;
@@ -213,8 +213,8 @@ namespace SolnoLor.MainCore.PsImplementation
 					catch (Exception ex)
 					{
 						string errorMsg = strings.PsCoreContainer_UserLoadSettingsError;
-						var typeOf = MethodInfo.GetCurrentMethod();
-						Logger.DefaultLogger.logError(LogLevel.FATAL, typeOf.DeclaringType.Name + ": " + typeOf.Name, errorMsg, ex);
+						var method = MethodInfo.GetCurrentMethod();
+						Logger.DefaultLogger.logError(LogLevel.FATAL, method.DeclaringType.Name + ": " + method.Name, errorMsg, ex);
 						if (MessageOccurred != null)
 						{
 							errorMsg += " - Detailed Error Message: " + ex.Message;
@@ -244,8 +244,8 @@ namespace SolnoLor.MainCore.PsImplementation
 					catch (Exception ex)
 					{
 						string errorMsg = strings.PsCoreContainer_MidiOutputError;
-						var typeOf = MethodInfo.GetCurrentMethod();
-						Logger.DefaultLogger.logError(LogLevel.FATAL, typeOf.DeclaringType.Name + ": " + typeOf.Name, errorMsg, ex);
+						var method = MethodInfo.GetCurrentMethod();
+						Logger.DefaultLogger.logError(LogLevel.FATAL, method.DeclaringType.Name + ": " + method.Name, errorMsg, ex);
 						if (MessageOccurred != null)
 						{
 							errorMsg += " - Detailed Error Message: " + ex.Message;
@@ -271,8 +271,8 @@ namespace SolnoLor.MainCore.PsImplementation
 			catch (Exception ex)
 			{
 				string errorMsg = strings.PsCoreContainer_MusicSheetReadError;
-				var typeOf = MethodInfo.GetCurrentMethod();
-				Logger.DefaultLogger.logError(LogLevel.FATAL, typeOf.DeclaringType.Name + ": " + typeOf.Name, errorMsg, ex);
+				var method = MethodInfo.GetCurrentMethod();
+				Logger.DefaultLogger.logError(LogLevel.FATAL, method.DeclaringType.Name + ": " + method.Name, errorMsg, ex);
 				if (MessageOccurred != null)
 				{
 					errorMsg += $" - {strings.DetailedErrorMessage}: " + ex.Message;
@@ -311,8 +311,8 @@ namespace SolnoLor.MainCore.PsImplementation
 				{
 					var uiResText = TextTranslation.translateText("CoreContainerMessages/SavePreviewImageError", "The preview Image for this music score couldn't be saved.");
 					MessageOccurred?.Invoke(MessageBoxType.Error, uiResText, MessageBoxTopic.Default, null);
-					var typeOf = MethodInfo.GetCurrentMethod();
-					Logger.DefaultLogger.logError(LogLevel.FATAL, typeOf.DeclaringType.Name + ": " + typeOf.Name, uiResText, ex);
+					var method = MethodInfo.GetCurrentMethod();
+					Logger.DefaultLogger.logError(LogLevel.FATAL, method.DeclaringType.Name + ": " + method.Name, uiResText, ex);
 				}
 
 				try
@@ -322,8 +322,8 @@ namespace SolnoLor.MainCore.PsImplementation
 				catch (Exception ex)
 				{
 					string errorMsg = strings.PsCoreContainer_UserSaveSettingsError;
-					var typeOf = MethodInfo.GetCurrentMethod();
-					Logger.DefaultLogger.logError(LogLevel.FATAL, typeOf.DeclaringType.Name + ": " + typeOf.Name, errorMsg, ex);
+					var method = MethodInfo.GetCurrentMethod();
+					Logger.DefaultLogger.logError(LogLevel.FATAL, method.DeclaringType.Name + ": " + method.Name, errorMsg, ex);
 					if (MessageOccurred != null)
 						MessageOccurred(MessageBoxType.Error, errorMsg, MessageBoxTopic.Default, null);
 				}
@@ -339,8 +339,8 @@ namespace SolnoLor.MainCore.PsImplementation
 					catch (Exception ex)
 					{
 						string errorMsg = strings.PsCoreContainer_UserSaveSettingsError;
-						var typeOf = MethodInfo.GetCurrentMethod();
-						Logger.DefaultLogger.logError(LogLevel.FATAL, typeOf.DeclaringType.Name + ": " + typeOf.Name, errorMsg, ex);
+						var method = MethodInfo.GetCurrentMethod();
+						Logger.DefaultLogger.logError(LogLevel.FATAL, method.DeclaringType.Name + ": " + method.Name, errorMsg, ex);
 						if (MessageOccurred != null)
 							MessageOccurred(MessageBoxType.Error, errorMsg, MessageBoxTopic.Default, null);
 					}
