@@ -1210,8 +1210,8 @@ namespace SolnoLor.MusicalScore.ScoreIO {
       // Searches forward from the current measure and stops at the first usable note that is not a
       // tuplet.
       int iDiv = currentXmlMeasureIndex;
-      bool bTest = false;
-      while (!bTest) {
+      bool divisionsFound = false;
+      while (!divisionsFound) {
         IXmlElement[] childNodes = this.xmlMeasureList[iDiv].elements().ToArray<IXmlElement>();
         foreach (IXmlElement node in childNodes) {
           if (node.Name == "note") {
@@ -1278,7 +1278,7 @@ namespace SolnoLor.MusicalScore.ScoreIO {
                       break;
                   }
                   if (nDivisions > 0) {
-                    bTest = true;
+                    divisionsFound = true;
                     break; //break foreach loop
                   } //if nDivisions
                 } //durationNode, typeNode
@@ -1294,7 +1294,7 @@ namespace SolnoLor.MusicalScore.ScoreIO {
             throw new MusicSheetReadingException(sWarning + this.instrument.Name);
           } //if
         } //if nDivisions
-      }//while loop bTest
+      }//while loop divisionsFound
       return nDivisions;
     }//readDivisionsFromNotes
 
