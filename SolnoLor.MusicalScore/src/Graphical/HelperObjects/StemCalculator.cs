@@ -804,8 +804,8 @@ namespace SolnoLor.MusicalScore.Graphical.HelperObjects
         {
             // Each line beyond two adds one beam width and one gap. For example, 4 lines give 2 *
             // (BeamWidth + BeamSpaceWidth).
-            var linesgsf = graphicalBeam.Beams[index].Count - 2;
-            return linesgsf * rules.BeamWidth + linesgsf * rules.BeamSpaceWidth;
+            var extraLines = graphicalBeam.Beams[index].Count - 2;
+            return extraLines * rules.BeamWidth + extraLines * rules.BeamSpaceWidth;
         }
 
         /// <summary>
