@@ -1493,15 +1493,15 @@ namespace SolnoLor.MusicalScore.Graphical.PsImplementation
         private float findRightMarginFromSingleNoteListForDotPlacement(List<GraphicalNote> graphicalNotes)
         {
             // The margin starts at 0, so the result is never left of the entry origin.
-            float fl = 0;
+            float rightMargin = 0;
             for (int i = 0, len = graphicalNotes.Count; i < len; ++i)
             {
                 var gn = graphicalNotes[i];
-                fl = Math.Max(fl,
+                rightMargin = Math.Max(rightMargin,
                     gn.PositionAndShape.RelativePosition.X + gn.PositionAndShape.BorderMarginRight);
             }
 
-            return fl;
+            return rightMargin;
         }
 
         /// <summary>
@@ -1510,7 +1510,7 @@ namespace SolnoLor.MusicalScore.Graphical.PsImplementation
         /// </summary>
         private float findRightMarginForDotPlacement(GraphicalVoiceEntry gve)
         {
-            float fl = findRightMarginFromSingleNoteListForDotPlacement(gve.Notes);
+            float rightMargin = findRightMarginFromSingleNoteListForDotPlacement(gve.Notes);
             //check other voiceEntries for collisions
             if (GraphicalVoiceEntries.Count > 1)
             {
@@ -1521,13 +1521,13 @@ namespace SolnoLor.MusicalScore.Graphical.PsImplementation
                     {
                         if (doNoteListsCollide(gve.Notes, GraphicalVoiceEntries[i].Notes))
                         {
-                            fl = Math.Max(fl, findRightMarginFromSingleNoteListForDotPlacement(GraphicalVoiceEntries[i].Notes));
+                            rightMargin = Math.Max(rightMargin, findRightMarginFromSingleNoteListForDotPlacement(GraphicalVoiceEntries[i].Notes));
                         }
                     }
                 }
             }
 
-            return fl;
+            return rightMargin;
         }
 
         /// <summary>
