@@ -705,10 +705,10 @@ namespace SolnoLor.MusicalScore.Graphical.PsImplementation
             // This is true when the note's y is a whole number, meaning the note sits on a line.
             // Its dot is then raised half a space into the space above. For example, y = 2 puts
             // the dot at 1.5, while y = 2.5 leaves it at 2.5.
-            bool dotPositonFlag =
+            bool noteIsOnLine =
                 Math.Abs(Math.Floor(gnMin.PositionAndShape.RelativePosition.Y) -
                          gnMin.PositionAndShape.RelativePosition.Y) < 0.0000999999974737875f;
-            float yOffset = dotPositonFlag ? 0.5f : 0.0f;
+            float yOffset = noteIsOnLine ? 0.5f : 0.0f;
             pos.Y = gnMin.PositionAndShape.RelativePosition.Y - yOffset;
             dotBB.RelativePosition = pos;
 
@@ -728,7 +728,7 @@ namespace SolnoLor.MusicalScore.Graphical.PsImplementation
                         PointF_2D position = new PointF_2D();
                         position.X = pos.X;
                         position.Y = gn.PositionAndShape.RelativePosition.Y;
-                        dotPositonFlag =
+                        noteIsOnLine =
                             Math.Abs(Math.Floor(gn.PositionAndShape.RelativePosition.Y) -
                                      gn.PositionAndShape.RelativePosition.Y) <
                             0.0000999999974737875f;
@@ -738,11 +738,11 @@ namespace SolnoLor.MusicalScore.Graphical.PsImplementation
                         // half a space applies.
                         if (yPos > 1)
                         {
-                            offset = dotPositonFlag ? 0.5f : 0f;
+                            offset = noteIsOnLine ? 0.5f : 0f;
                         }
                         else if (Math.Abs(yPos - 1.0f) < 0.0001f)
                         {
-                            offset = dotPositonFlag ? -0.5f : 0;
+                            offset = noteIsOnLine ? -0.5f : 0;
                             if (yOffset > 0)
                             {
                                 offset += yPos;
@@ -753,7 +753,7 @@ namespace SolnoLor.MusicalScore.Graphical.PsImplementation
                             // These notes are closer than one space, as in a second. A note in a
                             // space pushes its dot a whole space down, and a note on a line pushes
                             // it half a space down, so the dot clears the neighbour's dot.
-                            offset = dotPositonFlag ? -0.5f : -1;
+                            offset = noteIsOnLine ? -0.5f : -1;
                             if (yOffset > 0)
                             {
                                 offset += yPos;
