@@ -1392,7 +1392,7 @@ namespace MainCore
 					// the change, and the part manager is re-initialised before the reset so the
 					// reset works on the new timeline.
 					this.stop_();
-					this.musicSheet.setRepetitionNewUserNumberOfRepetitions((int)repetitionIndex, newUserNumberOfRepetitionsValue);
+					this.musicSheet.setRepetitionNewUserNumberOfRepetitions(repetitionIndex, newUserNumberOfRepetitionsValue);
 					musicSheet.MusicPartManager.reInit();
 					this.reset_();
 
