@@ -408,7 +408,7 @@ namespace SolnoLor.MainCore
                     musicSheet.MusicSheetParameterChanged += musicSheetParameterChanged;
                     if (audioPlayer != null)
                     {
-                        List<MidiInstrument> instruments = musicSheet.Instruments.Select(item => (MidiInstrument)item.MidiInstrumentId).Distinct().ToList();
+                        List<MidiInstrument> instruments = musicSheet.Instruments.Select(item => item.MidiInstrumentId).Distinct().ToList();
                         // Opens the player with 16 channels and only the distinct sounds used by
                         // the sheet.
                         audioPlayer.open(instruments, 16);
