@@ -16,8 +16,7 @@ namespace TelvaLia.Settings
     {
         private List<IInstrument> _instruments;
         private Activity _context;
-        private Dictionary<IInstrument, System.Action<ISolnoLorPlaybackClient, int, SolnoLor.Common.Enums.InstrumentParameters, object, object>> _handlers =
-            new Dictionary<IInstrument, System.Action<ISolnoLorPlaybackClient, int, SolnoLor.Common.Enums.InstrumentParameters, object, object>>();
+        private Dictionary<IInstrument, InstrumentParameterChangedDelegate> _handlers = new Dictionary<IInstrument, InstrumentParameterChangedDelegate>();
 
         public AptListItemAdapter(Activity context, List<IInstrument> instruments) : base()
         {
@@ -92,12 +91,12 @@ namespace TelvaLia.Settings
                     };
 
                 // Each rebuild of a row replaces the previous handler on the instrument.
-                System.Action<ISolnoLorPlaybackClient, int, SolnoLor.Common.Enums.InstrumentParameters, object, object> previousHandler;
+                InstrumentParameterChangedDelegate previousHandler;
                 if (_handlers.TryGetValue(instrument, out previousHandler))
                 {
-                    instrument.InstrumentParameterChanged -= previousHandler.Invoke;
+                    instrument.InstrumentParameterChanged -= previousHandler;
                 }
-                System.Action<ISolnoLorPlaybackClient, int, SolnoLor.Common.Enums.InstrumentParameters, object, object> handler =
+                instrument.InstrumentParameterChanged += _handlers[instrument] =
                 (ISolnoLorPlaybackClient client, int id, SolnoLor.Common.Enums.InstrumentParameters parameter, object value, object previousValue) =>
                 {
                     switch (parameter)
@@ -120,8 +119,6 @@ namespace TelvaLia.Settings
                             break;
                     }
                 };
-                _handlers[instrument] = handler;
-                instrument.InstrumentParameterChanged += handler.Invoke;
             }
 
             return layout;
@@ -136,7 +133,7 @@ namespace TelvaLia.Settings
         {
             foreach (var entry in _handlers)
             {
-                entry.Key.InstrumentParameterChanged -= entry.Value.Invoke;
+                entry.Key.InstrumentParameterChanged -= entry.Value;
             }
             _handlers.Clear();
         }

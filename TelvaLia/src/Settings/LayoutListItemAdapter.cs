@@ -19,7 +19,6 @@ namespace TelvaLia.Settings
 	{
 		List<IInstrument> _instruments;
 		Activity _context;
-		Dictionary<IInstrument, ToggleButton[]> _rowButtons = new Dictionary<IInstrument, ToggleButton[]>();
 		Dictionary<IInstrument, InstrumentParameterChangedDelegate> _handlers = new Dictionary<IInstrument, InstrumentParameterChangedDelegate>();
 
 		public LayoutListItemAdapter(Activity context, List<IInstrument> instruments) : base()
@@ -80,11 +79,11 @@ namespace TelvaLia.Settings
 			};
 
 
-			// One handler is added per instrument and updates the latest row's buttons, and values
-			// are cast straight to bool.
-			bool subscribed = _rowButtons.ContainsKey(currentInstrument);
-			_rowButtons[currentInstrument] = new ToggleButton[] { buttonToggleView, buttonToggleHighlight };
-			if (!subscribed)
+			// Each rebuild of a row replaces the previous handler on the instrument, and values are
+			// cast straight to bool.
+			InstrumentParameterChangedDelegate previousHandler;
+			if (_handlers.TryGetValue(currentInstrument, out previousHandler))
+				currentInstrument.InstrumentParameterChanged -= previousHandler;
 			currentInstrument.InstrumentParameterChanged += _handlers[currentInstrument] = (client, id, parameter, value, previousValue) =>
 			{
 				switch (parameter)
@@ -93,7 +92,7 @@ namespace TelvaLia.Settings
 
 						_context.RunOnUiThread(() =>
 						{
-							_rowButtons[currentInstrument][0].Checked = (bool)value;
+							buttonToggleView.Checked = (bool)value;
 						});
 						break;
 
@@ -102,7 +101,7 @@ namespace TelvaLia.Settings
 
 						_context.RunOnUiThread(() =>
 						{
-							_rowButtons[currentInstrument][1].Checked = (bool)value;
+							buttonToggleHighlight.Checked = (bool)value;
 						});
 						break;
 
@@ -124,7 +123,6 @@ namespace TelvaLia.Settings
 			foreach (var entry in _handlers)
 				entry.Key.InstrumentParameterChanged -= entry.Value;
 			_handlers.Clear();
-			_rowButtons.Clear();
 		}
 	}
 

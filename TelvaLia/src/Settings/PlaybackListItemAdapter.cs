@@ -22,7 +22,7 @@ namespace TelvaLia.Settings
     {
         private List<IInstrument> _instruments;
         private AppCompatActivity _context;
-        private Dictionary<IInstrument, Action<ISolnoLorPlaybackClient, int, InstrumentParameters, object, object>> _handlers = new Dictionary<IInstrument, Action<ISolnoLorPlaybackClient, int, InstrumentParameters, object, object>>();
+        private Dictionary<IInstrument, InstrumentParameterChangedDelegate> _handlers = new Dictionary<IInstrument, InstrumentParameterChangedDelegate>();
 
         public PlaybackListItemAdapter(AppCompatActivity context, List<IInstrument> instruments) : base()
         {
@@ -106,7 +106,10 @@ namespace TelvaLia.Settings
             };
 
             // assign event handler to instrument, in place of the one an earlier row of it added
-            Action<ISolnoLorPlaybackClient, int, InstrumentParameters, object, object> onParameterChanged =
+            InstrumentParameterChangedDelegate previousHandler;
+            if (_handlers.TryGetValue(instrument, out previousHandler))
+                instrument.InstrumentParameterChanged -= previousHandler;
+            instrument.InstrumentParameterChanged += _handlers[instrument] =
                 (ISolnoLorPlaybackClient client, int id, InstrumentParameters parameter, object value, object previousValue) =>
                 {
                     switch (parameter)
@@ -136,11 +139,6 @@ namespace TelvaLia.Settings
                             break;
                     }
                 };
-            Action<ISolnoLorPlaybackClient, int, InstrumentParameters, object, object> previousHandler;
-            if (_handlers.TryGetValue(instrument, out previousHandler))
-                instrument.InstrumentParameterChanged -= previousHandler.Invoke;
-            _handlers[instrument] = onParameterChanged;
-            instrument.InstrumentParameterChanged += onParameterChanged.Invoke;
             return layout;
         }
 
@@ -169,7 +167,7 @@ namespace TelvaLia.Settings
         public void RemoveParameterHandlers()
         {
             foreach (var entry in _handlers)
-                entry.Key.InstrumentParameterChanged -= entry.Value.Invoke;
+                entry.Key.InstrumentParameterChanged -= entry.Value;
             _handlers.Clear();
         }
     }
