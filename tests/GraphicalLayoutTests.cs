@@ -45,7 +45,7 @@ namespace TelvaLia.Tests
         /// </summary>
         internal static string testScore() => File.ReadAllText("data/MusicalScoreTest.musicxml");
 
-        private static string singlePart(string measureContent) =>
+        internal static string singlePart(string measureContent) =>
             "<score-partwise version=\"3.1\"><part-list><score-part id=\"P1\"><part-name>Flute</part-name></score-part></part-list>"
             + "<part id=\"P1\"><measure number=\"1\"><attributes><divisions>1</divisions><time><beats>4</beats><beat-type>4</beat-type></time>"
             + $"<clef><sign>G</sign><line>2</line></clef></attributes>{measureContent}</measure></part></score-partwise>";

@@ -211,6 +211,34 @@ namespace TelvaLia.Tests
         }
 
         /// <summary>
+        /// Note heads queued for redrawing keep their size: a grace note's head stays smaller than a main note's.
+        /// </summary>
+        [Fact]
+        public void RedrawnGraceNoteHeadStaysSmall()
+        {
+            MusicSheet sheet = GraphicalLayoutTests.read(GraphicalLayoutTests.singlePart(
+                "<note><grace/><pitch><step>D</step><octave>5</octave></pitch><voice>1</voice><type>eighth</type></note>"
+                + "<note><pitch><step>C</step><octave>5</octave></pitch><duration>1</duration><voice>1</voice><type>quarter</type></note>"));
+            sheet.LibrarySheet = new LibrarySheet("grace.xml");
+            AdvancedMusicSheet gms = GraphicalLayoutTests.layout(sheet, 40f, new RecordingRenderer());
+            var renderer = new RecordingRenderer();
+            var drawer = new PsMusicSheetDrawer(null, renderer, renderer, FontInfo.Info);
+            drawer.DrawingParameters.DrawActivitySymbols = false;
+            drawer.ScreenViewingRegion = new ScreenViewingRegion(new SizeF_2D(400, 40000), 40);
+            drawer.drawSheet(gms);
+
+            GraphicalStaffEntry entry = gms.MeasureList[0][0].staffEntries[0];
+            MusicSystem system = systems(gms)[0];
+            system.ObjectsToRedraw.Add(entry.GraceStaffEntriesBefore[0].GraphicalVoiceEntries[0].Notes[0]);
+            system.ObjectsToRedraw.Add(entry.GraphicalVoiceEntries[0].Notes[0]);
+            drawer.drawSheet(gms);
+
+            List<float> widths = renderer.Images[system.UniqueId].Select(d => ((BackBuffer)d.item).rect.Width).ToList();
+            Assert.Equal(2, widths.Count);
+            Assert.True(widths[0] < widths[1], $"grace head {widths[0]} pixels wide, main head {widths[1]}");
+        }
+
+        /// <summary>
         /// A pitch-monitoring result rates each note by its score and queues it for redrawing;
         /// a tie takes the rating of its first note.
         /// </summary>

@@ -549,7 +549,7 @@ namespace SolnoLor.MusicalScoreVisualization.Drawing.PsImplementation
                         // Notes without a pitch get no note head.
                         if (gn.SourceNote.Pitch != null)
                         {
-                            drawNoteHead(gn);
+                            drawNoteHead(gn, gn.scaleFactor);
                         }
                     }
                     else if (o is StaffLineActivitySymbol)
