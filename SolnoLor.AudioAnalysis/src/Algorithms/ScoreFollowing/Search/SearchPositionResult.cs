@@ -269,8 +269,8 @@ namespace SolnoLor.AudioAnalysis.Algorithms.ScoreFollowing.Search
         }
 
         /// <summary>
-        /// Averages the pitch-difference scores of consecutive entries. A single entry divides 0 by
-        /// 0 and gives NaN.
+        /// Averages the pitch-difference scores of consecutive entries. A single entry has no pair
+        /// and scores 0.
         /// </summary>
         private static float calculatePitchChangeScore(List<SearchModePositionEntry> searchModeEntries)
         {
@@ -286,7 +286,7 @@ namespace SolnoLor.AudioAnalysis.Algorithms.ScoreFollowing.Search
                 pitchChangeScore += currScore;
                 prevSource = curr;
             }
-            return (pitchChangeScore / lastIndex);
+            return (pitchChangeScore / Math.Max(lastIndex, 1));
         }
     }
 }
