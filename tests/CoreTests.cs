@@ -204,7 +204,8 @@ namespace TelvaLia.Tests
             public bool loadSheetParameters(ISettableMusicSheet sheet) { return true; }
             public bool saveSheetParameters(IMusicSheet sheet) { Saved++; return true; }
             public bool setThumbnailImage(LibrarySheet sheet, object image) { return true; }
-            public bool saveMusicSheetParameterObject(LibrarySheet sheet) { return true; }
+            public LibrarySheet SavedObject;
+            public bool saveMusicSheetParameterObject(LibrarySheet sheet) { SavedObject = sheet; return true; }
             public void initialize(ISolnoLorClient_partLibrary sheetManager, IMessageViewer messageViewer, IInstrumentController instrumentController) { }
             public void retrieveLibrary() { }
             public SortType ActiveSortType => default(SortType);
@@ -274,6 +275,7 @@ namespace TelvaLia.Tests
             lock (cursor) cursor.Clear();
             library.Files.Clear();
             library.Saved = 0;
+            library.SavedObject = null;
         }
 
         private static void waitFor(Func<bool> condition, string what, int ms = 10000)
@@ -383,6 +385,21 @@ namespace TelvaLia.Tests
             library.Files["song.mid"] = MidiTests.midiFile().ToArray();
             open("song.mid");
             Assert.NotEmpty(display.Logic.GraphicalMusicSheet.MusicPages[0].MusicSystems);
+        }
+
+        /// <summary>
+        /// A guitar tab opened after a score gets its own settings saved, not the score's.
+        /// </summary>
+        [Fact]
+        public void GuitarTabAfterAScoreSavesTheTabsSettings()
+        {
+            open();
+            LibrarySheet tab = new LibrarySheet("tab.pdf");
+            core.openLibrarySheet(tab);
+            core.closeLibrarySheet();
+            drain();
+            Assert.Equal(1, library.Saved);
+            Assert.Same(tab, library.SavedObject);
         }
 
         [Fact]

@@ -113,13 +113,16 @@ namespace SolnoLor.MainCore.PsImplementation
 					playbackManager.MetronomeOnlyBPM = 100f;
 
 					// CurrentLibrarySheet is set before the guitar-tab return, so tabs still
-					// become the current sheet. As a result, saveSheetUserSettings_ can store
-					// their parameter object later.
+					// become the current sheet. With the previous graphical sheet dropped,
+					// saveSheetUserSettings_ can store their parameter object later.
 					CurrentLibrarySheet = librarySheet;
 					try
 					{
 						if (librarySheet.MusicSheetType == MusicSheetType.pdf)
+						{
+							graphicalMusicSheet = null;
 							return;
+						}
 					}
 					catch (Exception ex)
 					{
