@@ -402,6 +402,42 @@ namespace TelvaLia.Tests
             Assert.Same(tab, library.SavedObject);
         }
 
+        /// <summary>
+        /// A file of another type leaves the open sheet as it is; one that cannot be parsed leaves the core not busy.
+        /// </summary>
+        [Fact]
+        public void FileThatCannotBeOpenedLeavesTheOpenSheet()
+        {
+            MusicSheet sheet = open();
+            InstrumentParameterChangedDelegate handler = (client, id, parameter, value, previous) => { };
+            sheet.Instruments[0].InstrumentParameterChanged += handler;
+            int changed = 0, messages = 0;
+            SolnoLor.Common.Interfaces.MusicSheetChangedDelegate changedHandler = (client, current) => changed++;
+            ShowMessageDelegate messageHandler = (type, text, topic, data) => messages++;
+            core.MusicSheetChanged += changedHandler;
+            core.MessageOccurred += messageHandler;
+            string dir = Path.Combine(Environment.GetEnvironmentVariable("TELVALIA_DATA"), "unreadable");
+            Directory.CreateDirectory(dir);
+            try
+            {
+                File.WriteAllText(Path.Combine(dir, "notes.txt"), "C D E F");
+                core.openMusicSheetFromPath(Path.Combine(dir, "notes.txt"));
+                Assert.Same(sheet, core.CurrentMusicSheet);
+                Assert.Equal(0, changed);
+                Assert.Equal(1, messages);
+                Assert.NotNull(sheet.Instruments[0].InstrumentParameterChanged);
+
+                File.WriteAllText(Path.Combine(dir, "broken.musicxml"), "<score-partwise><part");
+                Assert.ThrowsAny<System.Xml.XmlException>(() => core.openMusicSheetFromPath(Path.Combine(dir, "broken.musicxml")));
+                Assert.False(core.IsBusy);
+            }
+            finally
+            {
+                core.MusicSheetChanged -= changedHandler;
+                core.MessageOccurred -= messageHandler;
+            }
+        }
+
         [Fact]
         public void PlaybackPlaysNotesMovesCursorThroughRepetitionsAndResets()
         {

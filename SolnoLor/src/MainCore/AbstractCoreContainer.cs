@@ -439,17 +439,20 @@ namespace MainCore
 				return;
 			}
 
-			// If opening throws, IsBusy stays true, because the reset below is not in a finally
-			// block.
 			this.IsBusy = true;
-
-			using (Stream fileStream = File.Open(filePath, FileMode.Open))
+			try
 			{
-				this.openMusicSheetFromStream(fileStream, filePath);
-			}
+				using (Stream fileStream = File.Open(filePath, FileMode.Open))
+				{
+					this.openMusicSheetFromStream(fileStream, filePath);
+				}
 
-			this.firstLoopActivation = true;
-			this.IsBusy = false;
+				this.firstLoopActivation = true;
+			}
+			finally
+			{
+				this.IsBusy = false;
+			}
 
 			return;
 		}
@@ -511,9 +514,9 @@ namespace MainCore
 
 			// Both a failed parse and a sheet with no measures are reported as "no music sheet".
 			// In that case the field keeps whatever the reader returned, which may be null, and
-			// that is also the return value. An unknown extension leaves the previous sheet in
-			// place and reaches this check.
-			if (this.musicSheet == null || this.musicSheet.SourceMeasures.Count == 0)
+			// that is also the return value. An unknown extension or a file not found leaves the
+			// previous sheet in place, unchanged, and null is returned.
+			if (this.musicSheet == null || this.musicSheet == thisMusicSheet || this.musicSheet.SourceMeasures.Count == 0)
 			{
 				var text = GalmeTix.Resources.strings.PsCoreContainer_IsNoMusicSheetError;
 				if (this.MessageOccurred != null)
@@ -524,7 +527,7 @@ namespace MainCore
 				{
 					CommandProcessingCompleted(CommandType.openMusicSheet, false);
 				}
-				return this.musicSheet;
+				return this.musicSheet == thisMusicSheet ? null : this.musicSheet;
 			}
 			else
 			{
