@@ -21,14 +21,14 @@ namespace TelvaLia.Tests
         /// <summary>
         /// A format 1 file, 480 ticks a quarter: a meta track (tempo 120 bpm unless left out, 4/4, C major,
         /// name "Song") and a track of the given program (piano by default): C4, E4 (ended by a note-on of velocity 0, in running status),
-        /// a quarter rest, G4, then a whole C5.
+        /// a quarter rest, G4, then a whole C5; or the given note track.
         /// </summary>
-        internal static MemoryStream midiFile(bool withTempo = true, byte program = 0)
+        internal static MemoryStream midiFile(bool withTempo = true, byte program = 0, byte[] noteTrack = null)
         {
             List<byte> meta = new List<byte> { 0, 0xFF, 0x58, 4, 4, 2, 24, 8, 0, 0xFF, 0x59, 2, 0, 0, 0, 0xFF, 0x03, 4, (byte)'S', (byte)'o', (byte)'n', (byte)'g' };
             if (withTempo)
                 meta.InsertRange(0, new byte[] { 0, 0xFF, 0x51, 3, 0x07, 0xA1, 0x20 });
-            byte[] notes = { 0, 0xC0, program, 0, 0x90, 60, 100, 0x83, 0x60, 0x80, 60, 0, 0, 0x90, 64, 100, 0x83, 0x60, 64, 0,
+            byte[] notes = noteTrack ?? new byte[] { 0, 0xC0, program, 0, 0x90, 60, 100, 0x83, 0x60, 0x80, 60, 0, 0, 0x90, 64, 100, 0x83, 0x60, 64, 0,
                 0x83, 0x60, 67, 100, 0x83, 0x60, 0x80, 67, 0, 0, 0x90, 72, 100, 0x8F, 0x00, 0x80, 72, 0 };
             List<byte> file = new List<byte> { (byte)'M', (byte)'T', (byte)'h', (byte)'d', 0, 0, 0, 6, 0, 1, 0, 2, 0x01, 0xE0 };
             foreach (IList<byte> track in new[] { meta, notes.ToList() })
@@ -108,6 +108,20 @@ namespace TelvaLia.Tests
             // Without a tempo event MIDI's default of 120 bpm holds.
             Assert.Equal(120f, sheet.DefaultStartTempoInBpm);
             Assert.Equal(new[] { 0, 0.5, 1.5, 2.0 }, new Midi2TextReader().readMusicSheet(midiFile(false)).Select(e => Math.Round(e.OnsetTime, 6)));
+        }
+
+        [Fact]
+        public void PickupFileKeepsItsLastMeasure()
+        {
+            TestLogger.Install();
+            // 4/4 from a quarter G4 pickup: a whole C5, a whole D5, then a half E5 in the last measure.
+            byte[] notes = { 0, 0x90, 67, 100, 0x83, 0x60, 67, 0, 0, 72, 100, 0x8F, 0x00, 72, 0, 0, 74, 100, 0x8F, 0x00, 74, 0, 0, 76, 100, 0x87, 0x40, 76, 0 };
+            MusicSheet sheet = (MusicSheet)new MidiReader().createIMusicSheet(midiFile(noteTrack: notes), "pickup.mid");
+
+            Assert.True(sheet.SourceMeasures[0].ImplicitMeasure);
+            Assert.Equal(4, sheet.SourceMeasures.Count);
+            Assert.Contains(sheet.SourceMeasures[3].VerticalSourceStaffEntryContainers.SelectMany(c => c.StaffEntries).Where(e => e != null)
+                .SelectMany(e => e.VoiceEntries.SelectMany(v => v.Notes)), n => Equals(n.Pitch, new Pitch(NoteEnum.E, 2, AccidentalEnum.NONE)));
         }
 
         /// <summary>A sample player whose piano has a sample for C4 alone; it records what it plays.</summary>

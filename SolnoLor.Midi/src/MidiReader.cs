@@ -382,8 +382,8 @@ namespace SolnoLor.Midi
             this.measureLength = numerator * baseLength;
             this.measureOffset = measureOffset * baseLength;
 
-            //estimate number of measures needed and create measures
-            int measureNumber = (int)Math.Ceiling(totalTicks / this.measureLength);
+            //estimate number of measures needed and create measures; a pickup shifts the notes by the excess length
+            int measureNumber = (int)Math.Ceiling((totalTicks + (this.measureOffset > 0 ? this.measureLength - this.measureOffset : 0)) / this.measureLength);
 
             //Create Music Sheet
             MusicSheet sheet = createMusicSheet(measureNumber);
