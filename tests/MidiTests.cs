@@ -111,7 +111,7 @@ namespace TelvaLia.Tests
         }
 
         [Fact]
-        public void PickupFileKeepsItsLastMeasure()
+        public void PickupFileKeepsItsFirstAndLastNotes()
         {
             TestLogger.Install();
             // 4/4 from a quarter G4 pickup: a whole C5, a whole D5, then a half E5 in the last measure.
@@ -119,6 +119,9 @@ namespace TelvaLia.Tests
             MusicSheet sheet = (MusicSheet)new MidiReader().createIMusicSheet(midiFile(noteTrack: notes), "pickup.mid");
 
             Assert.True(sheet.SourceMeasures[0].ImplicitMeasure);
+            SourceStaffEntry first = sheet.SourceMeasures[0].VerticalSourceStaffEntryContainers[0].StaffEntries[0];
+            Assert.Equal(new Fraction(0, 1), first.Timestamp);
+            Assert.Equal(new Pitch(NoteEnum.G, 1, AccidentalEnum.NONE), first.VoiceEntries[0].Notes[0].Pitch);
             Assert.Equal(4, sheet.SourceMeasures.Count);
             Assert.Contains(sheet.SourceMeasures[3].VerticalSourceStaffEntryContainers.SelectMany(c => c.StaffEntries).Where(e => e != null)
                 .SelectMany(e => e.VoiceEntries.SelectMany(v => v.Notes)), n => Equals(n.Pitch, new Pitch(NoteEnum.E, 2, AccidentalEnum.NONE)));

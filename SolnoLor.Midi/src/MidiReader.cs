@@ -703,17 +703,20 @@ namespace SolnoLor.Midi
                     int start = timeEvent.startOffset;
                     // Shifting by the excess length lines up a pickup measure. Example: a measure
                     // of 1920 ticks with a 480-tick offset gives an excess of 1440, so tick 0
-                    // lands 1440 ticks into measure 0, the implicit measure.
+                    // lands 1440 ticks into the span of measure 0, where the implicit measure starts.
                     int measureIndex = (int)Math.Floor((start + excessLength) / measureLength);
                     int excess = (int)((start + excessLength) - (measureLength * measureIndex));
                     // The tick position within the measure is scaled to a fraction of the measure
                     // duration and quantized to 1/64 so that timing jitter collapses onto grid
                     // positions.
                     Fraction excessFraction = new Fraction(excess * measureDuration.Numerator, (int)measureLength * measureDuration.Denominator, 0, true).quantize(64);
-                    Fraction TimeStamp = new Fraction(measureIndex * measureDuration.Numerator, measureDuration.Denominator, 0, true);
+                    Fraction TimeStamp = Fraction.plus(new Fraction(measureIndex * measureDuration.Numerator, measureDuration.Denominator, 0, true), excessFraction);
                     SourceMeasure currentMeasure = sheet.findSourceMeasureFromTimeStamp(TimeStamp);
                     if (currentMeasure == null)
                         continue;
+                    // The position counts from the start of the measure found, so a shorter implicit
+                    // measure gets its notes from its start.
+                    excessFraction = Fraction.minus(TimeStamp, currentMeasure.AbsoluteTimestamp);
                     SourceStaffEntry currentStaffEntry = currentMeasure.findOrCreateStaffEntry(excessFraction, staff);
 
                     VoiceEntry currentVoiceEntry;
