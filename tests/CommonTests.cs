@@ -6,6 +6,7 @@ using GalmeTix.FileIO;
 using SolnoLor.Common.Audio;
 using SolnoLor.Common.DataObjects;
 using SolnoLor.Common.Parametrization;
+using SolnoLor.Common.Statistics.Filter;
 using SolnoLor.RenderingCommon;
 using Xunit;
 
@@ -50,6 +51,19 @@ namespace TelvaLia.Tests
             AudioLevelMeasurer measurer = new AudioLevelMeasurer();
             measurer.calculateLevel(new short[] { 0, short.MinValue, 100 });
             Assert.Equal(1f, measurer.CurrentAudioLevel);
+        }
+
+        [Fact]
+        public void ExtendedMeanFilterKeepsVarianceThroughTheFilterInterface()
+        {
+            ExtendedRunningMeanFilter extended = new ExtendedRunningMeanFilter(4);
+            IRunningFilter filter = extended;
+            filter.addNewValue(1);
+            filter.addNewValue(3);
+            Assert.Equal(1.0, extended.Variance, 6);
+            filter.reset();
+            filter.addNewValue(2);
+            Assert.Equal(0.0, extended.Variance, 6);
         }
 
         [Fact]

@@ -18,7 +18,7 @@ namespace SolnoLor.Common.Statistics.Filter
         public double Variance { get; private set; }
         public double Std { get; private set; }
 
-        public new double addNewValue(double value)
+        public override double addNewValue(double value)
         {
             var quadr = value*value;
             quadrSum += quadr;
@@ -40,7 +40,7 @@ namespace SolnoLor.Common.Statistics.Filter
             return Mean;
         }
 
-        public new void reset()
+        public override void reset()
         {
             kernel.Buffer.Clear();
             quadraticValues.Buffer.Clear();

@@ -21,7 +21,7 @@ namespace SolnoLor.Common.Statistics.Filter
             return Mean;
         }
 
-        public double addNewValue(double value)
+        public virtual double addNewValue(double value)
         {
             // Keeps a running sum so each update costs constant time instead of re-summing the
             // window.
@@ -43,7 +43,7 @@ namespace SolnoLor.Common.Statistics.Filter
             return Mean;
         }
 
-        public void reset()
+        public virtual void reset()
         {
             kernel.Buffer.Clear();
             sum = 0;
