@@ -7,6 +7,7 @@ using SolnoLor.Common.Audio;
 using SolnoLor.Common.DataObjects;
 using SolnoLor.Common.Parametrization;
 using SolnoLor.Common.Statistics.Filter;
+using SolnoLor.Common.Strings;
 using SolnoLor.RenderingCommon;
 using Xunit;
 
@@ -75,6 +76,14 @@ namespace TelvaLia.Tests
             Assert.Equal(new Fraction(3, 2), Fraction.plus(new Fraction(3, 4), new Fraction(3, 4)));
             Assert.True(new Fraction(1, 3) < new Fraction(1, 2));
             Assert.Equal(0.625f, sum.RealValue);
+        }
+
+        [Fact]
+        public void ContainsWordTakesPeriodsAndBracketsLiterally()
+        {
+            Assert.True("ca. 5 min".ContainsWord("ca. 5"));
+            Assert.False("poco a poco".ContainsWord("a.poco"));
+            Assert.False("Violin (solo".ContainsWord("(tutti"));
         }
 
         [Fact]

@@ -103,9 +103,7 @@ namespace SolnoLor.Common.Strings
             {
                 return true;
             }
-            // word is inserted into the pattern unescaped, so regex metacharacters in it take
-            // their regex meaning.
-            if (Regex.IsMatch(str, @"\b" + word + @"\b"))
+            if (Regex.IsMatch(str, @"\b" + Regex.Escape(word) + @"\b"))
             {
                 return true;
             }
