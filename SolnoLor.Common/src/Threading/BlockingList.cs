@@ -105,9 +105,9 @@ namespace SolnoLor.Common.Threading
 
             list.Clear();
 
-            listAccessHandle.Set();
-
             takeHandle.Reset();
+
+            listAccessHandle.Set();
         }
     }
 }
