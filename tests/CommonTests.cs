@@ -3,6 +3,7 @@ using System.IO;
 using System.Text;
 using GalmeTix.Encryption;
 using GalmeTix.FileIO;
+using SolnoLor.Common.Algorithms.Controller;
 using SolnoLor.Common.Audio;
 using SolnoLor.Common.DataObjects;
 using SolnoLor.Common.Parametrization;
@@ -44,6 +45,20 @@ namespace TelvaLia.Tests
         {
             // 9/16 lies 1/16 above 1/2 and 3/16 below 3/4.
             Assert.Equal(new Fraction(1, 2), new Fraction(9, 16).quantize(4));
+        }
+
+        [Fact]
+        public void VelocityErrorFunctionControllerReachesATargetSetAtRest()
+        {
+            using (VelocityErrorFunctionController controller = new VelocityErrorFunctionController(null, 15, 1500))
+            {
+                // Each set runs one 15 ms step; 100 steps span the travel time.
+                for (int i = 0; i < 100; i++)
+                {
+                    controller.setExpectedValues(100, 0);
+                }
+                Assert.Equal(100.0, controller.CurrentValue, 1);
+            }
         }
 
         [Fact]

@@ -48,15 +48,12 @@ namespace SolnoLor.Common.Algorithms.Controller
 				{
 					// Handle situation, when during a change another change happens
 					// this requires to update some end value parameters.
-					if (currentTime / travelDistanceTimeMs > 0.9)
-					{
-						startValue = currentValue;
-						startVelocity = currentVelocity;
-						this.expectedValue = expectedValue;
-						this.expectedVelocity = expectedVelocity;
-						currentTime = 0;
-						recalculateParameters = true;
-					}
+					startValue = currentValue;
+					startVelocity = currentVelocity;
+					this.expectedValue = expectedValue;
+					this.expectedVelocity = expectedVelocity;
+					currentTime = 0;
+					recalculateParameters = true;
 				}
 			}
 
