@@ -250,6 +250,23 @@ namespace TelvaLia.Tests
             Assert.Empty(Host.Errors);
         }
 
+        /// <summary>
+        /// With pitch monitoring on, the monitored part may not sound: unmuting it as the mixer
+        /// does brings the core's notice, sent from its command thread, as a dialog.
+        /// </summary>
+        [Fact]
+        public void CoreNoticeFromItsCommandThreadShowsAsADialog()
+        {
+            var core = openWith("notice.musicxml");
+            Host.ChooseMenuItem("action_toggle_ipm");
+            Host.PressDialogButton("positive");
+            Assert.True(waitFor(() => core.PitchMonitorEnabled));
+
+            core.CurrentMusicSheet.IInstruments.First(i => i.PitchMonitor).setInstrumentParameter(InstrumentParameters.Audible, true);
+            Assert.True(waitFor(() => topDialog() == "Info"));
+            Assert.Empty(Host.Errors);
+        }
+
         [Fact]
         public void PaidFeaturesShowTheUpgradeNoticeAndChangeNothing()
         {

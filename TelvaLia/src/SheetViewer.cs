@@ -128,7 +128,7 @@ namespace TelvaLia
                 notesArea.Touch += notesAreaTouch;
 
                 // The core may raise these events from worker threads. Handlers that touch views
-                // move that work onto the UI thread, except messageOccurred.
+                // move that work onto the UI thread.
                 core.MessageOccurred += messageOccurred;
                 core.StateChanged += stateChanged;
                 core.ModeChanged += modeChanged;
@@ -1043,40 +1043,43 @@ namespace TelvaLia
         /// <param name="data"></param>
         void messageOccurred(MessageBoxType type, String text, MessageBoxTopic topic, object data)
         {
-            switch (type)
+            RunOnUiThread(() =>
             {
-                // Debug messages are dropped on purpose.
-                case MessageBoxType.Debug:
-                    break;
-                case MessageBoxType.Error:
-                    DialogFactory.ShowErrorDialog(this, "Error", text, null);
-                    break;
-                case MessageBoxType.Info:
-                    // Loop relocation notices go to a toast, a sheet update also triggers a
-                    // redraw, and store messages open the token dialog. Every other info message
-                    // gets a dialog.
-                    if (topic == MessageBoxTopic.LoopMarkerChanged && data is LoopTagType)
-                    {
-                        loopTagPositionChanged((LoopTagType)data);
-                    } 
-                    else if (topic == MessageBoxTopic.SheetUpdated)
-                    {
-                        Toast.MakeText(this, text, ToastLength.Long).Show();
-                        AndroidCore.Core.redrawGraphicalMusicSheet(true);
-                    }
-                    else if (topic == MessageBoxTopic.PelledexTokenRequired)
-                    {
-                        DialogFactory.showPelledexTokenDialog(this);
-                    }
-                    else
-                    {
-                        DialogFactory.ShowErrorDialog(this, "Info", text, null);
-                    }
-                    break;
-                case MessageBoxType.Warning:
-                    DialogFactory.ShowErrorDialog(this, "Warning", text, null);
-                    break;
-            }
+                switch (type)
+                {
+                    // Debug messages are dropped on purpose.
+                    case MessageBoxType.Debug:
+                        break;
+                    case MessageBoxType.Error:
+                        DialogFactory.ShowErrorDialog(this, "Error", text, null);
+                        break;
+                    case MessageBoxType.Info:
+                        // Loop relocation notices go to a toast, a sheet update also triggers a
+                        // redraw, and store messages open the token dialog. Every other info message
+                        // gets a dialog.
+                        if (topic == MessageBoxTopic.LoopMarkerChanged && data is LoopTagType)
+                        {
+                            loopTagPositionChanged((LoopTagType)data);
+                        } 
+                        else if (topic == MessageBoxTopic.SheetUpdated)
+                        {
+                            Toast.MakeText(this, text, ToastLength.Long).Show();
+                            AndroidCore.Core.redrawGraphicalMusicSheet(true);
+                        }
+                        else if (topic == MessageBoxTopic.PelledexTokenRequired)
+                        {
+                            DialogFactory.showPelledexTokenDialog(this);
+                        }
+                        else
+                        {
+                            DialogFactory.ShowErrorDialog(this, "Info", text, null);
+                        }
+                        break;
+                    case MessageBoxType.Warning:
+                        DialogFactory.ShowErrorDialog(this, "Warning", text, null);
+                        break;
+                }
+            });
         }
 
         /// <summary>

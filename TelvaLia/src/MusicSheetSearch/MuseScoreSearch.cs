@@ -191,7 +191,7 @@ namespace TelvaLia.MusicSheetSearch
                     }
             }
 
-            DialogFactory.ShowErrorDialog(this, title, text);
+            RunOnUiThread(() => DialogFactory.ShowErrorDialog(this, title, text));
         }
 
         /// <summary>

@@ -147,7 +147,7 @@ namespace TelvaLia.MusicSheetSearch {
                     title = "Warning";
                     break;
             }
-            DialogFactory.ShowErrorDialog(this, title, text, null);
+            RunOnUiThread(() => DialogFactory.ShowErrorDialog(this, title, text, null));
         }
 
         /// <summary>
