@@ -374,6 +374,27 @@ namespace TelvaLia.Tests
             Assert.Equal(handlers, part.InstrumentParameterChanged?.GetInvocationList().Length ?? 0);
         }
 
+        /// <summary>
+        /// SheetViewer subscribes to the core's metronome when it opens; once it is left, its
+        /// handler is gone, so opening and leaving the sheet again adds none.
+        /// </summary>
+        [Fact]
+        public void LeftSheetViewerLeavesNoHandlerOnTheMetronome()
+        {
+            var core = openWith("metronome-handler.musicxml");
+            Host.Back();
+            Assert.True(waitFor(() => Host.CurrentActivity is PracticeBird));
+            int handlers = core.Metronome.InstrumentParameterChanged?.GetInvocationList().Length ?? 0;
+
+            Host.ClickRow("library_gridview", 0);
+            Assert.True(waitFor(() => Host.CurrentActivity is SheetViewer && !core.IsBusy));
+            while (Host.TopDialog != null)
+                Host.PressDialogButton("positive");
+            Host.Back();
+            Assert.True(waitFor(() => Host.CurrentActivity is PracticeBird));
+            Assert.Equal(handlers, core.Metronome.InstrumentParameterChanged?.GetInvocationList().Length ?? 0);
+        }
+
         [Fact]
         public void UnpaidStoreSheetIsAPreviewThatCannotBePractisedOrKept()
         {

@@ -403,6 +403,7 @@ namespace TelvaLia
                 core.SpeedTrainerParameterChangedDelegate -= loopValueChanged;
                 core.BusyChanged -= busyChanged;
                 core.QueryRequested -= queryRequested;
+                core.Metronome.InstrumentParameterChanged -= metronomeParameterChanged;
 
                 SupportActionBar.RemoveOnMenuVisibilityListener(this);
             }
