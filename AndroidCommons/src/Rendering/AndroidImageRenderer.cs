@@ -38,8 +38,8 @@ namespace AndroidCommons.Rendering {
 
         public void createNewImage(SizeF_2D newSize) {
             try {
-                // Any failure, including out-of-memory, is only logged, leaving the previous
-                // bitmap and canvas in place.
+                // Any failure, including out-of-memory, is logged and passed on, so the caller
+                // draws nothing onto the previous bitmap and canvas.
                 _bitmap = Bitmap.CreateBitmap((int)newSize.Width, (int)newSize.Height, Bitmap.Config.Argb4444);
                 var canvas = new Canvas(_bitmap);
                 canvas.DrawColor(Color.White);
@@ -50,6 +50,7 @@ namespace AndroidCommons.Rendering {
                         basicRender.SetCanvas(canvas);
             } catch(System.Exception e) {
                 Logger.DefaultLogger.logError(LogLevel.Error, "AndroidImageRenderer.SetImageSize", e);
+                throw;
             }
         }
     }
