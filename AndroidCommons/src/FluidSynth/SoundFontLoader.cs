@@ -25,6 +25,13 @@ namespace AndroidCommons.FluidSynth
 
         MemoryStream _memoryStream;
 
+        // Native code holds only pointers to the callbacks, so the loader keeps the delegates.
+        DllWrapper.sfloader_callback_open _open;
+        DllWrapper.sfloader_callback_read _read = read;
+        DllWrapper.sfloader_callback_seek _seek = seek;
+        DllWrapper.sfloader_callback_tell _tell = tell;
+        DllWrapper.sfloader_callback_close _close = close;
+
         public SoundFontLoader(FluidSettings settings, AssetManager assets)
         {
             NativeSoundfontLoader = DllWrapper.new_fluid_defsfloader(settings.NativeSettings);
@@ -34,7 +41,7 @@ namespace AndroidCommons.FluidSynth
 
             // The loader must be registered with the synth before any sound font is loaded through
             // it; the callbacks are only invoked during loading.
-            DllWrapper.fluid_sfloader_set_callbacks(NativeSoundfontLoader, open, read, seek, tell, close);
+            DllWrapper.fluid_sfloader_set_callbacks(NativeSoundfontLoader, _open = open, _read, _seek, _tell, _close);
         }
 
         protected IntPtr open(string filename)
