@@ -265,6 +265,8 @@ namespace TelvaLia.Tests
             core.CurrentMusicSheet.IInstruments.First(i => i.PitchMonitor).setInstrumentParameter(InstrumentParameters.Audible, true);
             Assert.True(waitFor(() => topDialog() == "Info"));
             Assert.Empty(Host.Errors);
+            core.requestPitchMonitor(false);
+            Assert.True(waitFor(() => !core.PitchMonitorEnabled));
         }
 
         [Fact]
