@@ -230,10 +230,6 @@ namespace TelvaLia.Tests
 
         static CoreTests()
         {
-            // the core's endless loops each keep a pool thread, more than the pool starts with,
-            // so the pool gets threads for them at once, as on the Android host
-            ThreadPool.GetMinThreads(out int workers, out int io);
-            ThreadPool.SetMinThreads(Math.Max(workers, 512), io);
             TestLogger.Install();
             string settingsPath = Path.Combine(Environment.GetEnvironmentVariable("TELVALIA_DATA"), "core-settings.xml");
             File.WriteAllText(settingsPath, "<settings/>");

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.CompilerServices;
+using System.Threading;
 using SolnoLor.Common.Enums;
 using SolnoLor.Common.Logging;
 
@@ -19,6 +20,17 @@ namespace TelvaLia.Tests
         /// </summary>
         [ModuleInitializer]
         internal static void UseFreshDataFolder() => Environment.SetEnvironmentVariable("TELVALIA_DATA", Directory.CreateTempSubdirectory("telvalia-").FullName);
+
+        /// <summary>
+        /// The cores' endless loops each keep a pool thread, more than the pool starts with, so the
+        /// pool gets threads for them at once, as on the Android host, whichever tests start first.
+        /// </summary>
+        [ModuleInitializer]
+        internal static void GivePoolThreadsToTheCores()
+        {
+            ThreadPool.GetMinThreads(out int workers, out int io);
+            ThreadPool.SetMinThreads(Math.Max(workers, 512), io);
+        }
 
         /// <summary>
         /// One logger for all tests, since test classes run in parallel and share the static logger.
